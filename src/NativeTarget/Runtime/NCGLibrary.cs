@@ -99,10 +99,8 @@ namespace NationalInstruments.NativeTarget.Runtime
                 _waitLVClientReady = NativeInstance.LoadFunction<WaitLVClientReadyDelegate>("WaitLVClientReady");
                 _postUserProcedure = NativeInstance.LoadFunction<PostUserProcedureDelegate>("NCGLVPostUserProcess");
                 _uninitLVClient = NativeInstance.LoadFunction<UninitLVClientDelegate>("UninitLVClient");
-                // The whitelist add and reset calls are bound to entry points with logging names;
-                // the delegate signatures, not the export names, define what is passed.
-                _addWhitelistedExternalLib = NativeInstance.LoadFunction<AddWhitelistedExternalLib>("NCGSetLoggingOptions");
-                _resetWhitelistedExternalLibs = NativeInstance.LoadFunction<ResetWhitelistedExternalLib>("NCGResetLoggingOptions");
+                _addWhitelistedExternalLib = NativeInstance.LoadFunction<AddWhitelistedExternalLib>("NCGAddWhitelistedExternalLib");
+                _resetWhitelistedExternalLibs = NativeInstance.LoadFunction<ResetWhitelistedExternalLib>("NCGResetWhitelistedExternalLibs");
                 _setLanguage = NativeInstance.LoadFunction<SetLanguageDelegate>("NCGSetLanguage");
                 _setUseSharedErrorFiles = NativeInstance.LoadFunction<SetUseSharedErrorFilesDelegate>("NCGSetUseSharedErrorFiles");
                 _isStartupThread = NativeInstance.LoadFunction<IsStartUpThreadDelegate>("NCGIsStartUpThread");
@@ -249,8 +247,12 @@ namespace NationalInstruments.NativeTarget.Runtime
             {
                 MainNativeThreadDispatcher = null;
 
-                // The handle is only dropped; UninitLVClient is not called here.
-                _client = IntPtr.Zero;
+                // Only the instance that started the client holds its handle and stops it.
+                if (_client != IntPtr.Zero)
+                {
+                    _uninitLVClient(_client).LogIfError(2871903514u, "UninitLVClient");
+                    _client = IntPtr.Zero;
+                }
 
                 foreach (var nativeLogRegistration in _nativeLogRegistrations.Values)
                 {
@@ -293,12 +295,13 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // NCGStrings For NCGLangIndex_Duplicate and NCGLangIndex_AC_ND are "";
             };
 
-            // A null code yields English without logging; an unknown code is logged, and ret then
-            // holds null because TryGetValue resets it.
+            // A null code yields English without logging; an unknown code is logged and yields
+            // English too.
             string ret = "English";
             if (languageCode != null && !languages.TryGetValue(languageCode, out ret))
             {
                 LogExtensions.ReportErrorInternal(Log, 56434134u, "Language code" + languageCode + " not supported by NCG?");
+                ret = "English";
             }
             return ret;
         }

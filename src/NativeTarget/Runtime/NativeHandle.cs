@@ -20,7 +20,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             // because the ThrowIf has a conditional attribute that is passed at compile time.
             // But right now, this native library does not get compiled with the proper environment
             // defines.
-            if (mgErr != MgErr.Success)
+            if (mgErr != MgErr.mgNoErr)
             {
                 // The numeric MgErr becomes the exception code, and the method name identifies
                 // which native call failed.
@@ -37,7 +37,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// call to fix this problem in the ThrowIf block.</param>
         public static void LogIfError(this MgErr mgErr, uint errorId, string nativeMethod)
         {
-            if (mgErr != MgErr.Success)
+            if (mgErr != MgErr.mgNoErr)
             {
                 // Same check as ThrowIfError, but the failure is logged under the caller's error
                 // id and execution continues.
