@@ -1,13 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
+using NationalInstruments.Composition.Hosting;
 using NationalInstruments.Core;
 using NationalInstruments.NativeTarget.Runtime;
 
 namespace RunVI
 {
     /// <summary>
-    /// The host program's part of joining the engine: the engine's main thread pumps the host's
-    /// dispatcher queue, as a real main thread pumps the platform's messages.
+    /// The host program's part of joining the engine and the library: the engine's main thread
+    /// pumps the host's dispatcher queue (as a real main thread pumps the platform's messages),
+    /// the host creates application contexts and execution targets, and opens the VIs it compiled.
     /// </summary>
     public static class EngineHost
     {
@@ -19,6 +27,12 @@ namespace RunVI
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void SetMainThreadPump(MessagePump pump);
 
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate IntPtr CreateContextDelegate();
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate void SetVIFolderDelegate([MarshalAs(UnmanagedType.LPStr)] string folder);
+
         /// <summary>The engine the library loads, for the host's own calls into it.</summary>
         public static NativeSharedLibrary Engine { get; } = new NativeSharedLibrary(NCGLibrary.GetRuntimeLibraryPath(NCGLibraryKind.Execution), false);
 
@@ -26,6 +40,68 @@ namespace RunVI
         public static void Join()
         {
             Engine.LoadFunction<SetMainThreadPump>("LVStubSetMainThreadPump")(_pump);
+        }
+
+        /// <summary>Creates an execution target on a new application context of the engine, initialized.</summary>
+        public static LocalNativeRuntimeExecutionTarget CreateTarget()
+        {
+            var context = new NativeLVContext(Engine.LoadFunction<CreateContextDelegate>("LVStubCreateContext")());
+            var host = new CompositionHost(new TypeCatalog(LibraryTypes()));
+            var target = LocalNativeRuntimeExecutionTarget.CreateInstance(host, () => false);
+            target.Initialize(context);
+            return target;
+        }
+
+        /// <summary>
+        /// Gets the VI from the engine and creates its runtime executable with its dataspace; the
+        /// engine's main thread is the host's UI thread.
+        /// </summary>
+        public static LocalNativeRuntimeExecutableFunction OpenVI(LocalNativeRuntimeExecutionTarget target, ViDefinition vi)
+        {
+            Engine.LoadFunction<SetVIFolderDelegate>("LVStubSetVIFolder")(vi.Folder);
+            var viReference = NativeRuntimeExecutionLibrary.Instance.GetVIReference(vi.RuntimeName, 0, target.LVContext);
+            return target.GetOrCreateRuntimeVI(viReference, vi.RuntimeName, null, vi.DataItemMap, vi.DataItemStorages, NativeRuntimeExecutionLibrary.Instance.MainNativeThreadDispatcher);
+        }
+
+        /// <summary>Waits until the condition holds or the time is up; says whether it holds.</summary>
+        public static bool WaitUntil(Func<bool> condition, TimeSpan timeout)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < timeout)
+            {
+                System.Threading.Thread.Sleep(1);
+            }
+            return condition();
+        }
+
+        /// <summary>
+        /// The library's exported parts. MEF is handed just these, since under Mono, which has no
+        /// WPF, the types that use WPF cannot be reflected over.
+        /// </summary>
+        private static IEnumerable<Type> LibraryTypes()
+        {
+            Type[] types;
+            try
+            {
+                types = typeof(NativeRuntimeExecutionLibrary).Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException partlyLoaded)
+            {
+                types = partlyLoaded.Types;
+            }
+            return types.Where(type => type != null && IsExported(type));
+        }
+
+        private static bool IsExported(Type type)
+        {
+            try
+            {
+                return type.IsDefined(typeof(ExportAttribute), false);
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                return false;
+            }
         }
 
         private static void PumpPendingWork()

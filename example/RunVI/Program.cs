@@ -1,20 +1,23 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using NationalInstruments.Core;
+using NationalInstruments.ExecutionFramework;
 using NationalInstruments.NativeTarget.Runtime;
 
 namespace RunVI
 {
     /// <summary>
-    /// Does what the host program does: starts the runtime library in the engine and reports what
-    /// the engine did.
-    /// Usage: RunVI.exe [--whitelist name.dll[,name.dll...]]
+    /// Does what the host program does: starts the runtime library in the engine, and runs a VI.
+    /// Usage: RunVI.exe [--whitelist name.dll[,name.dll...]] [vi-file [control=value ...]]
     /// </summary>
     internal static class Program
     {
         private static int Main(string[] args)
         {
             var whitelist = args.SkipWhile(a => a != "--whitelist").Skip(1).FirstOrDefault()?.Split(',') ?? new string[0];
+            var rest = args.TakeWhile(a => a != "--whitelist").Concat(args.SkipWhile(a => a != "--whitelist").Skip(2)).ToArray();
 
             EngineHost.Join();
             var library = NativeRuntimeExecutionLibrary.Instance;
@@ -29,13 +32,59 @@ namespace RunVI
                 library.AddWhitelistedDlls(whitelist);
             }
 
+            int result = rest.Length > 0 ? RunVI(new ViDefinition(rest[0]), rest.Skip(1)) : 0;
+
             Console.WriteLine("engine log:");
             foreach (var entry in library.Log.Entries)
             {
                 Console.WriteLine($"  {entry}");
             }
             library.Dispose();
-            return 0;
+            return result;
+        }
+
+        private static int RunVI(ViDefinition vi, IEnumerable<string> controlValues)
+        {
+            var target = EngineHost.CreateTarget();
+            NativeDialogSupport.SetNativeDialogHelper(new NativeDialogHelper(PlatformDispatcher.Current));
+            var executable = EngineHost.OpenVI(target, vi);
+
+            var dataspace = (NativeDataspace)executable.Dataspace;
+            var states = new List<string>();
+            bool stopped = false;
+            executable.ExecutionStateChangedFromExecutable += (sender, e) => states.Add(e.NewState.ToString());
+            executable.ExecutionStopped += (sender, e) => stopped = true;
+
+            foreach (var assignment in controlValues.Select(a => a.Split(new[] { '=' }, 2)))
+            {
+                var item = vi.Items.Single(i => i.Name == assignment[0] && i.IsControl);
+                dataspace.SetPropertyValue(item.Name, item.Parse(assignment[1]));
+            }
+
+            int result = 0;
+            try
+            {
+                executable.StartRun();
+                if (!EngineHost.WaitUntil(() => stopped, TimeSpan.FromSeconds(30)))
+                {
+                    Console.WriteLine("the VI did not stop in time");
+                    result = 1;
+                }
+            }
+            catch (Exception error)
+            {
+                Console.WriteLine($"run refused: {error.Message}");
+                result = 1;
+            }
+
+            Console.WriteLine($"{vi.RuntimeName} execution states: {string.Join(" -> ", states)}");
+            dataspace.Update(PeriodicUpdateCondition.Always);
+            foreach (var item in vi.Items.Where(i => !i.IsControl))
+            {
+                Console.WriteLine($"  {item.Name} = {dataspace.GetPropertyValue(item.Name)}");
+            }
+            target.Uninitialize();
+            return result;
         }
     }
 }

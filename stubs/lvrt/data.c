@@ -1,11 +1,12 @@
 /* Stand-in for the native runtime engine (lvrt): its data part. It is not the real engine.
  * - the memory manager (DSNewHandle, DSSetHandleSize, DSGetHandleSize, DSDisposeHandle,
  *   DSNewPointer, DSDisposePointer), done for real: a handle points to a master pointer that
- *   points to the block, and every block (handle or pointer) has a header in front of it that
- *   keeps its size;
- * - the exports that NativeDataLibrary binds for type descriptors (TDRs), data, variants, paths,
- *   refnums, class data and ActiveX variants. Not yet: each of those is a placeholder that answers
- *   "not supported" (or nothing) until a later issue gives it its work.
+ *   points to the block, and every block (the master pointer too) has a header in front of it
+ *   that keeps its size and what it is;
+ * - the exports that NativeDataLibrary binds for data of arrays, sub-arrays and sub-strings,
+ *   variants, paths, refnums, class data and ActiveX variants. Not yet: each of those is a
+ *   placeholder that answers "not supported" (or nothing) until a later issue gives it its work.
+ *   Type descriptors and deflate / copy of data are in types.c.
  *
  * Conventions of those exports (the managed side relies on them):
  * - every TdrPointer handed back is a new descriptor that the caller owns and deletes with
@@ -25,32 +26,6 @@
 
 typedef void *TdrPointer;
 typedef void *NativeLVContext;
-
-/* NativeDataLibrary.ArrayType */
-enum {
-    kArrayTypeVariable = 0,
-    kArrayTypeFixed = 1,
-    kArrayTypeBounded = 2
-};
-
-/* NativeDataLibrary.MeasurementDataFlavor (-1: not measurement data) */
-enum {
-    kTimestamp = 0,
-    kUniformFloat32Waveform = 1,
-    kUniformFloat64Waveform = 2,
-    kUniformInt8Waveform = 3,
-    kUniformInt16Waveform = 4,
-    kUniformInt32Waveform = 5,
-    kUniformInt64Waveform = 6,
-    kUniformUInt8Waveform = 7,
-    kUniformUInt16Waveform = 8,
-    kUniformUInt32Waveform = 9,
-    kUniformUInt64Waveform = 10,
-    kUniformComplex64Waveform = 11,
-    kUniformComplex128Waveform = 12,
-    kDigitalTable = 13,
-    kDigitalWaveform = 14
-};
 
 /* NativeDataLibrary.NativePathType */
 enum {
@@ -88,28 +63,6 @@ enum {
     kUDClassInstRefnumKind = 23
 };
 
-/* ExternalDataTypeKind (managed, existing) */
-enum {
-    kUnknownExternalDataType = 0,
-    kActiveXVariant = 1,
-    kActiveXIDispatch = 2,
-    kActiveXIUnknown = 3
-};
-
-/* NativeDataLibrary.DimInfo */
-typedef struct {
-    int32_t arrayType;
-    int32_t size;       /* fixed size or bound; 0 for a variable dimension */
-} DimInfo;
-
-/* NativeDataLibrary.FixedPointInfo */
-typedef struct {
-    int32_t isSigned;
-    uint32_t leftBits;  /* bits left of the binary point */
-    uint32_t rightBits; /* bits right of the binary point (fractional bits) */
-    int32_t includeOverflow;
-} FixedPointInfo;
-
 /* Marshaling.ActiveXVariantInformationStruct: the variant type (VT_*) and a native VARIANT in COM
  * task memory. Handed back, the VARIANT is the caller's (the managed side frees it with
  * Marshal.FreeCoTaskMem, which is free() under Mono, so the stand-in allocates it with malloc);
@@ -124,7 +77,9 @@ typedef struct {
  * ------------------------------------------------------------------------------------------- */
 
 #define HANDLE_BLOCK_MAGIC ((size_t)0x48444c42u)  /* block of a handle */
+#define MASTER_BLOCK_MAGIC ((size_t)0x4d53544cu)  /* master pointer of a handle */
 #define POINTER_BLOCK_MAGIC ((size_t)0x50544c42u) /* block of a pointer */
+#define BUFFER_BLOCK_MAGIC ((size_t)0x42554642u)  /* data buffer (NCGAllocateTdrDataBuffer) */
 
 /* The header in front of every block; the union keeps the block aligned for any type. */
 typedef union {
@@ -138,6 +93,11 @@ typedef union {
 static BlockHeader *block_header(void *block)
 {
     return (BlockHeader *)block - 1;
+}
+
+static size_t block_magic(void *block)
+{
+    return block_header(block)->info.magic;
 }
 
 /* A new zeroed block of the given size with its header filled in, or NULL. */
@@ -164,14 +124,12 @@ static void free_block(void *block)
 
 LVRT_EXPORT UHandle DSNewHandle(size_t size)
 {
-    void **masterPointer = malloc(sizeof(void *));
-    if (!masterPointer) {
-        LVRT_LOG(kLogWarning, 301, "DSNewHandle: out of memory");
-        return NULL;
-    }
-    void *block = new_block(size, HANDLE_BLOCK_MAGIC);
+    void **masterPointer = new_block(sizeof(void *), MASTER_BLOCK_MAGIC);
+    void *block = masterPointer ? new_block(size, HANDLE_BLOCK_MAGIC) : NULL;
     if (!block) {
-        free(masterPointer);
+        if (masterPointer) {
+            free_block(masterPointer);
+        }
         LVRT_LOG(kLogWarning, 302, "DSNewHandle: out of memory for %zu bytes", size);
         return NULL;
     }
@@ -182,16 +140,11 @@ LVRT_EXPORT UHandle DSNewHandle(size_t size)
 /* The header of a handle's block, or NULL (logged) when the handle is not one. */
 static BlockHeader *handle_header(UHandle handle, const char *function)
 {
-    if (!handle || !*handle) {
-        LVRT_LOG(kLogWarning, 303, "%s: not a handle", function);
-        return NULL;
-    }
-    BlockHeader *header = block_header(*handle);
-    if (header->info.magic != HANDLE_BLOCK_MAGIC) {
+    if (!handle || block_magic(handle) != MASTER_BLOCK_MAGIC || !*handle || block_magic(*handle) != HANDLE_BLOCK_MAGIC) {
         LVRT_LOG(kLogWarning, 304, "%s: not a handle", function);
         return NULL;
     }
-    return header;
+    return block_header(*handle);
 }
 
 LVRT_EXPORT MgErr DSSetHandleSize(UHandle handle, size_t size)
@@ -226,9 +179,14 @@ LVRT_EXPORT size_t DSGetHandleSize(UHandle handle)
     return header ? header->info.size : 0;
 }
 
+/* Also frees a data buffer from NCGAllocateTdrDataBuffer: the library frees event data that way. */
 LVRT_EXPORT MgErr DSDisposeHandle(UHandle handle)
 {
     if (!handle) {
+        return mgNoErr;
+    }
+    if (block_magic(handle) == BUFFER_BLOCK_MAGIC) {
+        free_block(handle);
         return mgNoErr;
     }
     if (!handle_header(handle, "DSDisposeHandle")) {
@@ -236,7 +194,7 @@ LVRT_EXPORT MgErr DSDisposeHandle(UHandle handle)
     }
     free_block(*handle);
     *handle = NULL;
-    free(handle);
+    free_block(handle);
     return mgNoErr;
 }
 
@@ -249,12 +207,13 @@ LVRT_EXPORT void *DSNewPointer(size_t size)
     return block;
 }
 
+/* Frees a block from DSNewPointer or a data buffer from NCGAllocateTdrDataBuffer. */
 LVRT_EXPORT MgErr DSDisposePointer(void *pointer)
 {
     if (!pointer) {
         return mgNoErr;
     }
-    if (block_header(pointer)->info.magic != POINTER_BLOCK_MAGIC) {
+    if (block_magic(pointer) != POINTER_BLOCK_MAGIC && block_magic(pointer) != BUFFER_BLOCK_MAGIC) {
         LVRT_LOG(kLogWarning, 307, "DSDisposePointer: not a pointer from DSNewPointer");
         return mgArgErr;
     }
@@ -262,249 +221,18 @@ LVRT_EXPORT MgErr DSDisposePointer(void *pointer)
     return mgNoErr;
 }
 
-/* ---------------------------------------------------------------------------------------------
- * Type descriptors
- * ------------------------------------------------------------------------------------------- */
-
-/* Type code (NativeTypeCode) of a type. */
-LVRT_EXPORT int32_t NCGGetNativeDataTypeTypeCode(TdrPointer tdr)
+void *lvrt_new_data_buffer(size_t size)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return 0;
-}
-
-/* MeasurementDataFlavor of a measurement data type; -1 for other types. */
-LVRT_EXPORT int32_t NCGGetMeasurementDataFlavor(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return -1;
-}
-
-/* Rank of an array or sub-array type; -1 for other types. */
-LVRT_EXPORT int32_t NCGGetNativeDataTypeArrayRank(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return -1;
-}
-
-/* Name of a type (of a cluster element: the element's name); "" when unnamed. */
-LVRT_EXPORT MgErr NCGGetNativeDataTypeName(TdrPointer tdr, char **name)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    *name = NULL;
-    return mgNotSupported;
-}
-
-/* Key equal for identical types (typedef information included), even allocated separately. */
-LVRT_EXPORT void *NCGGetNativeDataTypeKey(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return NULL;
-}
-
-/* Bytes data of a type takes in place (a handle's size for strings and arrays). */
-LVRT_EXPORT int32_t NCGGetNativeDataSize(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return 0;
-}
-
-/* New descriptor of the element type of an array or sub-array (index 0) or of cluster element
- * `index` (counted from 0); mgArgErr for an index out of range. */
-LVRT_EXPORT MgErr NCGGetNativeDataTypeElementType(TdrPointer tdr, uint32_t index, TdrPointer *elementType)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    (void)index;
-    *elementType = NULL;
-    return mgNotSupported;
-}
-
-/* Number of elements of a cluster type; 0 for other types. */
-LVRT_EXPORT uint32_t NCGGetNativeDataTypeNumberOfElements(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return 0;
-}
-
-/* `offset` rounded up to the alignment of data of the type. */
-LVRT_EXPORT int64_t NCGGetNativeDataSpaceAlignmentOffset(TdrPointer tdr, int64_t offset)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    (void)offset;
-    return -1;
-}
-
-/* Nonzero when data of the type is flattened through an external deep copy. */
-LVRT_EXPORT int32_t NCGIsDataValueReferenceExternal(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return 0;
-}
-
-/* New descriptor equal to `tdr`. */
-LVRT_EXPORT MgErr NCGCopyNativeDataType(TdrPointer tdr, TdrPointer *copy)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    *copy = NULL;
-    return mgNotSupported;
-}
-
-/* Deletes a descriptor handed out by this part; NULL is ignored. */
-LVRT_EXPORT MgErr NCGDeleteNativeType(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return mgNotSupported;
-}
-
-/* New descriptor of the array type a sub-array type views. */
-LVRT_EXPORT MgErr NCGGetArrayTypeFromSubArrayType(TdrPointer subArrayType, TdrPointer *arrayType)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)subArrayType;
-    *arrayType = NULL;
-    return mgNotSupported;
-}
-
-/* New descriptor of the string type a sub-string type views. */
-LVRT_EXPORT MgErr NCGGetStringTypeFromSubStringType(TdrPointer subStringType, TdrPointer *stringType)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)subStringType;
-    *stringType = NULL;
-    return mgNotSupported;
-}
-
-/* Names of an enum type's values in value order: `*count` strings in a list (see the top). */
-LVRT_EXPORT MgErr NCGGetEnumInfo(TdrPointer tdr, int32_t *count, char ***names)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    *count = 0;
-    *names = NULL;
-    return mgNotSupported;
-}
-
-/* RefnumFlavor of a refnum type. */
-LVRT_EXPORT int32_t NCGGetRefnumFlavor(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return -1;
-}
-
-/* Nonzero when the type is a typedef. */
-LVRT_EXPORT int32_t NCGHasTypedef(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return 0;
-}
-
-/* Name of the type's typedef; "" when it has none. */
-LVRT_EXPORT MgErr NCGGetTypedefName(TdrPointer tdr, char **name)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    *name = NULL;
-    return mgNotSupported;
-}
-
-/* Assembly-qualified .NET type name the type carries; "" when it has none. */
-LVRT_EXPORT MgErr NCGGetNativeDataTypeAssemblyQualifiedName(TdrPointer tdr, char **name)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    *name = NULL;
-    return mgNotSupported;
-}
-
-/* ExternalDataTypeKind of an external data type; kUnknownExternalDataType for other types. */
-LVRT_EXPORT int32_t NCGGetExternalDataTypeKind(TdrPointer tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    return kUnknownExternalDataType;
-}
-
-/* Representation of a fixed-point or complex fixed-point type. */
-LVRT_EXPORT MgErr NCGGetFixedPointInfo(TdrPointer tdr, FixedPointInfo *info)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    memset(info, 0, sizeof *info);
-    return mgNotSupported;
-}
-
-/* Fills dims[0..rank-1] for an array type of that rank and gives a new descriptor of its element
- * type; mgArgErr when `rank` is not the type's rank. */
-LVRT_EXPORT MgErr NCGGetArrayInfo(TdrPointer arrayType, int32_t rank, DimInfo *dims, TdrPointer *elementType)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)arrayType;
-    (void)rank;
-    (void)dims;
-    *elementType = NULL;
-    return mgNotSupported;
-}
-
-/* New descriptor built from the JSON type text that the managed type serialization writes,
- * named `name` (may be ""). */
-LVRT_EXPORT MgErr NCGCreateNativeDataTypeFromJsonFlatTDR(const char *jsonFlatTdr, const char *name, TdrPointer *tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)jsonFlatTdr;
-    (void)name;
-    *tdr = NULL;
-    return mgNotSupported;
-}
-
-/* New descriptor built from a flattened type of `flattenedTypeSize` bytes. */
-LVRT_EXPORT MgErr NCGUnflattenNativeDataType(NativeLVContext context, const uint8_t *flattenedType, uint32_t flattenedTypeSize,
-    TdrPointer *tdr)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)context;
-    (void)flattenedType;
-    (void)flattenedTypeSize;
-    *tdr = NULL;
-    return mgNotSupported;
+    void *block = new_block(size, BUFFER_BLOCK_MAGIC);
+    if (!block) {
+        LVRT_LOG(kLogWarning, 308, "NCGAllocateTdrDataBuffer: out of memory for %zu bytes", size);
+    }
+    return block;
 }
 
 /* ---------------------------------------------------------------------------------------------
  * Data
  * ------------------------------------------------------------------------------------------- */
-
-/* Frees what data of the type owns (handles, variant contents...) and leaves it at its default;
- * the memory the data sits in stays. */
-LVRT_EXPORT MgErr NCGDeflateNativeData(TdrPointer tdr, void *data)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    (void)data;
-    return mgNotSupported;
-}
-
-/* Deep copy of data of the type into a new DSNewPointer block of the type's size. */
-LVRT_EXPORT MgErr NCGCopyNativeData(TdrPointer tdr, const void *data, void **copy)
-{
-    /* not yet: later issue (type descriptors/data) */
-    (void)tdr;
-    (void)data;
-    *copy = NULL;
-    return mgNotSupported;
-}
 
 /* The elements a sub-array views, copied into a new DSNewPointer block holding data of the
  * matching array type. */

@@ -14,7 +14,8 @@ enum {
     mgArgErr = 1,
     mFullErr = 2,
     bogusError = 42,
-    mgNotSupported = 53
+    mgNotSupported = 53,
+    ncBusyErr = 57
 };
 
 /* Log levels, as DebugOutputLevel on the managed side. */
@@ -43,5 +44,41 @@ size_t DSGetHandleSize(UHandle handle);
 MgErr DSDisposeHandle(UHandle handle);
 void *DSNewPointer(size_t size);
 MgErr DSDisposePointer(void *pointer);
+
+/* A zeroed block for data of a type (NCGAllocateTdrDataBuffer): freed by DSDisposePointer, and also
+ * by DSDisposeHandle, since the library frees such blocks either way. */
+void *lvrt_new_data_buffer(size_t size);
+
+/* NativeTypeCode on the managed side. */
+enum {
+    kVoid = 0, iB, iW, iL, iQ, uB, uW, uL, uQ, fS, fD, fX, cS, cD, cX, eB, eW, eL,
+    boolCode, stringCode, pathCode, arrayCode, subArrayCode, substringCode, clusterCode, fxpCode,
+    cfpCode, lvVariantCode, measureDataCode, refNumCode, tagCode, extDataCode
+};
+
+/* NativeDataLibrary.ArrayType and NativeDataLibrary.DimInfo */
+enum {
+    kArrayTypeVariable = 0,
+    kArrayTypeFixed = 1,
+    kArrayTypeBounded = 2
+};
+typedef struct {
+    int32_t arrayType;
+    int32_t size;       /* fixed size or bound; 0 for a variable dimension */
+} DimInfo;
+
+/* Type descriptors (types.c). A TDR is an opaque heap object; these are the engine's own calls.
+ * "data" is data as it sits in a dataspace: for strings, the place that holds the handle. */
+MgErr lvrt_tdr_from_json(const char *jsonText, const char *name, void **tdr);
+void *lvrt_tdr_copy(const void *tdr);         /* NULL when out of memory */
+void lvrt_tdr_delete(void *tdr);
+int lvrt_tdr_valid(const void *tdr);
+int32_t lvrt_tdr_code(const void *tdr);
+size_t lvrt_tdr_size(const void *tdr);
+size_t lvrt_tdr_alignment(const void *tdr);
+int lvrt_tdr_same(const void *a, const void *b); /* same type (names aside) */
+MgErr lvrt_data_init(const void *tdr, void *data);  /* default data into raw memory */
+void lvrt_data_deflate(const void *tdr, void *data); /* frees what the data owns, zeroes it */
+MgErr lvrt_data_copy(const void *tdr, const void *from, void *to); /* deep copy over valid data */
 
 #endif

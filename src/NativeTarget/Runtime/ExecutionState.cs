@@ -35,6 +35,9 @@ namespace NationalInstruments.NativeTarget.Runtime
         viIdleRunningReserved = 13,
 
         /// <summary>running in multi-thread</summary>
-        viActiveRunningThread = 14
+        viActiveRunningThread = 14,
+
+        /// <summary>the runtime does not know the state</summary>
+        viUnknown = -1
     }
 }

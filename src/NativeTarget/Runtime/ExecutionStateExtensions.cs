@@ -1,8 +1,5 @@
 using System;
 
-using NI.CLR.RunTimeEngine;
-using NI.CLR.RunTimeEngine.Interop;
-
 using NationalInstruments.Core;
 using NationalInstruments.ExecutionFramework;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using NationalInstruments.CommonModel;
 using NationalInstruments.Core;
 using NationalInstruments.DataValues;
 

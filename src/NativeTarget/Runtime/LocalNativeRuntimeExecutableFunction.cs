@@ -1,7 +1,6 @@
 using Microsoft.Win32.SafeHandles;
 using NationalInstruments.DataValues;
 using NationalInstruments.ExecutionFramework;
-using NationalInstruments.DataServices;
 using NationalInstruments.NativeTarget.Runtime;
 using NationalInstruments.NativeTarget.Runtime.Marshaling;
 using NationalInstruments.Restricted.NativeTarget.Runtime;
@@ -134,7 +133,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             var marshaler = new NativeMarshal(NativeRuntimeExecutionLibrary.Instance, Host.GetSharedExportedValue<IJsonTypeSerialization>(), LVContext);
             using (var nativeType = NativeRuntimeExecutionLibrary.Instance.UnflattenNativeDataType(LVContext, Convert.FromBase64String(type)))
             {
-                IntPtr buf = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(nativeType);
+                IntPtr buf = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(nativeType, false);
                 marshaler.Write(buf, nativeType, buffer);
 
                 // The wrapper is two pointer-sized slots: the data size, then the buffer pointer.
@@ -552,7 +551,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
         private IntPtr AllocateNativeEventData(object eventData, NativeDataType eventDataType)
         {
-            IntPtr tdrEventBuffer = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(eventDataType);
+            IntPtr tdrEventBuffer = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(eventDataType, false);
             if ((short)eventDataType.NativeTypeCode != 0)
             {
                 Marshaler.Write(tdrEventBuffer, eventDataType, eventData);

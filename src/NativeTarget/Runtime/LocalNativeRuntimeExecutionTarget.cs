@@ -148,6 +148,8 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // Set before any registration, because every native registration below is keyed by
                 // this context.
                 LVContext = lvContext;
+                // Static panel lookups find this target from the context until Uninitialize.
+                AddToTargetContextMap(LVContext.Value, this);
                 // Created before AddRefAndRegisterManagedReferenceToDialogCallbacks, which binds
                 // delegates to this helper's methods.
                 _nativeDialogHelper = NativeDialogHandler.CreateWithLoggingExceptionBehavior();

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.ComponentModel;
 using NationalInstruments.DataInfrastructure;
-using NationalInstruments.Restricted.Core.DataValues;
 using NationalInstruments.Core;
-using NationalInstruments.Shared.DataValues;
 using NationalInstruments.ExecutionFramework;
 using NationalInstruments.Restricted.NativeTarget.Runtime;
 

@@ -5,8 +5,6 @@ using System.Linq;
 using NationalInstruments.DataInfrastructure;
 using NationalInstruments.DataInfrastructure.Descriptors;
 using NationalInstruments.DataValues;
-using NationalInstruments.Restricted.Core.DataValues;
-using NationalInstruments.Shared.DataValues;
 
 namespace NationalInstruments.NativeTarget.Runtime
 {

@@ -5,14 +5,11 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using NationalInstruments.Annotations;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.DataValues;
 using NationalInstruments.ExecutionFramework;
-using NationalInstruments.Native.Channels;
 using NationalInstruments.NativeTarget.Runtime.Marshaling;
-using NationalInstruments.Properties;
 using NationalInstruments.Restricted.NativeTarget.Runtime;
 
 namespace NationalInstruments.NativeTarget.Runtime

@@ -9,7 +9,6 @@ using NationalInstruments.Composition;
 using NationalInstruments.Composition.Hosting;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
-using NationalInstruments.DebugFramework;
 using NationalInstruments.ExecutionFramework;
 using NationalInstruments.SourceModel;
 
@@ -451,23 +450,23 @@ namespace NationalInstruments.NativeTarget.Runtime
             if (currentExecState.IsReservedButNotRunning())
             {
                 // It has just been reserved and isn't running.
-                cloneExecutable.SetCurrentState(currentExecState);
+                cloneExecutable.SetCurrentState(currentExecState, ExecutionStateChangeReason.Unspecified);
             }
             else if (currentExecState.IsRunning())
             {
                 // A running clone is first moved to Reserved, so it passes through the same state
                 // order as a clone that starts normally.
-                cloneExecutable.SetCurrentState(DefaultExecutionState.Reserved);
+                cloneExecutable.SetCurrentState(DefaultExecutionState.Reserved, ExecutionStateChangeReason.Unspecified);
 
                 if (currentExecState.IsRunningAndNotPaused())
                 {
                     // This is when the clone is created and already running
-                    cloneExecutable.SetCurrentState(currentExecState);
+                    cloneExecutable.SetCurrentState(currentExecState, ExecutionStateChangeReason.Unspecified);
                 }
                 else if (currentExecState.IsRunningButPaused())
                 {
                     // This is when the clone is reentrantly created in a paused state and it is running
-                    cloneExecutable.SetCurrentState(DefaultExecutionState.Running);
+                    cloneExecutable.SetCurrentState(DefaultExecutionState.Running, ExecutionStateChangeReason.Unspecified);
                     // A paused clone goes Reserved, then Running, then paused. The pause is
                     // reported as a breakpoint change so listeners treat it like a breakpoint hit.
                     cloneExecutable.SetCurrentState(currentExecState, ExecutionStateChangeReason.VIBreakpointChanged);

@@ -523,9 +523,6 @@ namespace NationalInstruments.NativeTarget.Runtime
             {
                 throw new ExecutionException("The VI is already running.");
             }
-            // The flag is set before the reserved and broken checks. If either throws, it stays
-            // set until a later state change that is not running clears it.
-            _startRunInProgress = true;
             if (CurrentSimpleExecutionState.IsReserved())
             {
                 throw new ExecutionException("The VI is currently run-reserved for usage as a subVI by some other running VI.");
@@ -534,6 +531,9 @@ namespace NationalInstruments.NativeTarget.Runtime
             {
                 throw new ExecutionException("VI status is bad: ".NotLocalized() + CompiledName);
             }
+            // The flag is set only once the start is accepted; a later state change that is not
+            // running clears it.
+            _startRunInProgress = true;
             DoStartRun();
         }
 
@@ -683,8 +683,8 @@ namespace NationalInstruments.NativeTarget.Runtime
             if (!someoneCaresAboutFrontPanelUpdatesFromOutsideExecutable)
             {
                 // With no listeners left, an executable that is marked to be purged lets the
-                // dataspace close with the NeitherPanelWindowNorDataspace option.
-                AbstractDataspace.DisableFrontPanelUpdates((_shouldBePurgedWhenWindowClosed ? CloseVIOption.NeitherPanelWindowNorDataspace : CloseVIOption.None));
+                // dataspace close the VI.
+                AbstractDataspace.DisableFrontPanelUpdates((_shouldBePurgedWhenWindowClosed ? CloseVIOption.CloseVI : CloseVIOption.DoNotCloseVI));
             }
             else if (CurrentSimpleExecutionState.IsIdle() || CurrentSimpleExecutionState.IsRunningTopLevel() || CurrentState.IsRunningButPaused())
             {

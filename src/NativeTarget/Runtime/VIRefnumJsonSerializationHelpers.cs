@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
-using NationalInstruments.CommonModel;
 
 namespace NationalInstruments.NativeTarget.Runtime
 {

@@ -8,7 +8,8 @@ using NationalInstruments.DataTypes;
 namespace NationalInstruments.Restricted.NativeTarget
 {
     using NationalInstruments.NativeTarget.Runtime;
-    using NationalInstruments.NativeTarget.Runtime.NativeDataLibrary;
+    using static NationalInstruments.NativeTarget.Runtime.NativeDataLibrary;
+    using RefnumKind = NationalInstruments.RefnumKind;
 
     public class NativeDataTypeToNITypeVisitor
     {

@@ -68,5 +68,25 @@ namespace NationalInstruments.Core
 
         /// <summary>Combines two hash codes, order sensitive; a null code counts as zero.</summary>
         public static int CombineHashCodes(int? h1, int? h2) => CombineHashCodes(h1 ?? 0, h2 ?? 0);
+
+        /// <summary>Combines the seed with the hash codes of the values, ignoring their order.</summary>
+        public static int CombineHashCodesOrderInvariant<T>(int seed, System.Collections.Generic.IEnumerable<T> values)
+        {
+            if (values == null)
+            {
+                return seed;
+            }
+            unchecked
+            {
+                int sum = 0, count = 0;
+                foreach (var value in values)
+                {
+                    uint h = (uint)(value?.GetHashCode() ?? 0) * 0x9E3779B1u;
+                    sum += (int)(h ^ (h >> 15));
+                    count++;
+                }
+                return CombineHashCodes(CombineHashCodes(seed, sum), count);
+            }
+        }
     }
 }

@@ -211,7 +211,8 @@ namespace NationalInstruments.Core
                             {
                                 return;
                             }
-                            Monitor.Wait(_queue);
+                            // The frame may be stopped from another thread, which does not pulse.
+                            Monitor.Wait(_queue, 10);
                         }
                         next = _queue.Dequeue();
                     }

@@ -2,10 +2,8 @@ using System;
 using System.Collections;
 using System.Linq;
 using System.Diagnostics;
-using InteropMarshallingHelpers;
 using NationalInstruments.DataTypes;
 using NationalInstruments.DataValues;
-using NationalInstruments.Shared;
 using System.Runtime.InteropServices;
 
 namespace NationalInstruments.NativeTarget.Runtime.Marshaling
@@ -55,7 +53,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                         var reusableData = data as ReusableData;
                         // Existing data, unwrapped from ReusableData, is passed so DSPtrToArray
                         // can fill it in place when it fits.
-                        var currentData = reusableData != null ? reusableData.Data : data;
+                        var currentData = reusableData != null ? reusableData.Value : data;
                         var result = marshaler.InteropLibrary.DSPtrToArray((IntPtr)dataStart, elementSize, sizes, currentData, canFastCopy, out success);
                         if (success)
                         {
@@ -71,7 +69,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     bool reuseArrayElements = false;
                     // Class elements are reused only when the caller supplied a ReusableClass;
                     // otherwise every element is read fresh.
-                    if (NativeDataTypeHelper.ElementTypeIsClass(elementType) && data != null)
+                    if (NativeDataTypeHelper.IsUserDefinedClass(elementType) && data != null)
                     {
                         var reusableClass = data as ReusableClass;
                         reuseArrayElements = reusableClass != null;

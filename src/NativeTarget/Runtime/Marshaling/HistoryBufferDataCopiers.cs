@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using NationalInstruments.Core;
 using NationalInstruments.DataValues;
-using NationalInstruments.DataValues.Interop;
 
 namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 {

@@ -2,18 +2,16 @@ using System;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using NationalInstruments.Core;
-using NationalInstruments.Data;
 using NationalInstruments.DataTypes;
 using NationalInstruments.DataValues;
 using NationalInstruments.Restricted;
-using NationalInstruments.Tdms.Interop;
 
 namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 {
     /// <summary>
     /// Provides implementations of IMarshalCopier that can be used to convert NIAnalogWaveforms, NIComplexWaveforms, NIDigitalWaveforms, and PrecisionDateTimes between .NET and Custom Native representations.
     /// </summary>
-    internal static class MeasurementDataCopiers
+    internal static unsafe class MeasurementDataCopiers
     {
         /// <summary>
         /// Byte offsets of each field inside the native waveform cluster, plus the element copiers
@@ -490,7 +488,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             WaveformInfo<BufferToDataCopier> info = GetWaveformInfo(marshaler, waveformType, marshaler.GetReader);
             return (buffer, oldData) =>
             {
-                ITimedWaveform analogWaveform = oldData.UnwrapTo<ITimedWaveform>();
+                ITimedWaveform analogWaveform = ReusableData.UnwrapTo<ITimedWaveform>(oldData);
                 T[] reusableArray = WaveformHelper<T>.GetReusableArray(analogWaveform);
 
                 // A different array means the copier could not reuse the old one. A new waveform
@@ -521,7 +519,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         private static unsafe T[] GetNewArray<T>(WaveformInfo<BufferToDataCopier> info, T[] oldArray, void* buffer)
         {
             Byte* p = (Byte*)buffer + info.YOffset;
-            T[] newArray = (T[])info.YCopier(p, oldArray.Wrap());
+            T[] newArray = (T[])info.YCopier(p, ReusableData.Wrap(oldArray));
             return newArray ?? new T[0];
         }
 

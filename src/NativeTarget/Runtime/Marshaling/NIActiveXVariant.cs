@@ -6,7 +6,6 @@ using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
 using NationalInstruments.DataValues;
 using NationalInstruments.NativeTarget.Runtime.Resources;
-using NationalInstruments.Shared;
 
 namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 {

@@ -1,7 +1,6 @@
 using System;
 using NationalInstruments.DataTypes;
 using NationalInstruments.DataValues;
-using NationalInstruments.SourceModel.Persistence;
 
 namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 {
@@ -55,7 +54,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 else
                 {
                     // call the copier for the inner type in order to create the NIVariant
-                    variant = new NIVariant(copier(innerDataPtr, null), innerNIType);
+                    variant = new NIVariant(copier(innerDataPtr.ToPointer(), null), innerNIType);
                 }
 
                 // Read the attributes of the variant as well.
