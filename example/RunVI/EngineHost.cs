@@ -76,7 +76,7 @@ namespace RunVI
 
         /// <summary>
         /// The library's exported parts. MEF is handed just these, since under Mono, which has no
-        /// WPF, the types that use WPF cannot be reflected over.
+        /// WPF, the dialog windows cannot be reflected over.
         /// </summary>
         private static IEnumerable<Type> LibraryTypes()
         {
@@ -89,19 +89,7 @@ namespace RunVI
             {
                 types = partlyLoaded.Types;
             }
-            return types.Where(type => type != null && IsExported(type));
-        }
-
-        private static bool IsExported(Type type)
-        {
-            try
-            {
-                return type.IsDefined(typeof(ExportAttribute), false);
-            }
-            catch (System.IO.FileNotFoundException)
-            {
-                return false;
-            }
+            return types.Where(type => type != null && type.BaseType?.Name != nameof(BaseWindow) && type.IsDefined(typeof(ExportAttribute), false));
         }
 
         private static void PumpPendingWork()

@@ -179,9 +179,9 @@ namespace NationalInstruments.NativeTarget.Runtime
                 }
                 else if ((wrapperView == null) || NativeDataWrapperHelper.IsCopyOnWriteActive())
                 {
-                    //If we don't have a wrapper or if we are in copy on write mode just use the managed copier.
-                    ReadFromNativeDiagramCore(index, dcoBuffer, managedCopier);
-                    // Here the unmanaged copier is dropped entirely, not just already applied.
+                    //If we don't have a wrapper or if we are in copy on write mode just use the plain copiers.
+                    ReadFromNativeDiagramCore(index, dcoBuffer, combinedCopier);
+                    // The combined copier has already run the unmanaged copy, if any.
                     unmanagedCopierAvailable = false;
                 }
             }

@@ -106,13 +106,13 @@ namespace NationalInstruments
         internal bool ContentEquals(WaveformSamples<T> other) => GetBuffer().SequenceEqual(other.GetBuffer());
     }
 
-    /// <summary>An analog waveform: samples of T with timing and extended properties.</summary>
-    public class AnalogWaveform<T> : ITimedWaveform, IAnalogWaveformService2<T>, IDeepCopyData, IEquatable<AnalogWaveform<T>>
+    /// <summary>Samples of T with timing and extended properties: what analog and complex waveforms share.</summary>
+    public abstract class SampledWaveform<T> : ITimedWaveform, IDeepCopyData
     {
         private readonly WaveformSamples<T> _samples;
         private PrecisionWaveformTiming _timing = PrecisionWaveformTiming.Default;
 
-        internal AnalogWaveform(int sampleCount)
+        internal SampledWaveform(int sampleCount)
         {
             _samples = new WaveformSamples<T>(sampleCount);
         }
@@ -130,86 +130,71 @@ namespace NationalInstruments
         /// <summary>Named attributes.</summary>
         public ExtendedPropertyDictionary ExtendedProperties { get; } = new ExtendedPropertyDictionary();
 
-        /// <summary>The waveform as the service of the given kind (<see cref="IAnalogWaveformService2{T}"/>), else null.</summary>
+        /// <summary>The waveform as the service of the given kind, else null.</summary>
         public TService GetService<TService>() => this is TService service ? service : default(TService);
 
-        ArraySegment<T> IAnalogWaveformService2<T>.GetBuffer() => _samples.GetBuffer();
+        internal ArraySegment<T> GetBuffer() => _samples.GetBuffer();
 
-        void IAnalogWaveformService2<T>.LoadDataNoChangedEvent(T[] data) => _samples.Load(data);
+        internal void LoadData(T[] data) => _samples.Load(data);
+
+        /// <summary>A new, empty waveform of the same kind.</summary>
+        private protected abstract SampledWaveform<T> CreateEmpty();
 
         object IDeepCopyData.DeepCopy()
         {
-            var copy = new AnalogWaveform<T>(0) { _timing = _timing };
+            var copy = CreateEmpty();
+            copy._timing = _timing;
             _samples.CopyTo(copy._samples);
             ExtendedProperties.CopyTo(copy.ExtendedProperties);
             return copy;
         }
 
         /// <inheritdoc />
-        public bool Equals(AnalogWaveform<T> other) =>
-            !ReferenceEquals(other, null) && _samples.ContentEquals(other._samples) && _timing.Equals(other._timing) && ExtendedProperties.ContentEquals(other.ExtendedProperties);
-
-        /// <inheritdoc />
-        public override bool Equals(object obj) => Equals(obj as AnalogWaveform<T>);
+        public override bool Equals(object obj) =>
+            obj is SampledWaveform<T> other && other.GetType() == GetType()
+            && _samples.ContentEquals(other._samples) && _timing.Equals(other._timing) && ExtendedProperties.ContentEquals(other.ExtendedProperties);
 
         /// <inheritdoc />
         public override int GetHashCode() => (SampleCount * 397) ^ _timing.GetHashCode();
 
         /// <inheritdoc />
-        public override string ToString() => $"AnalogWaveform<{typeof(T).Name}>: {SampleCount} samples, {_timing}";
+        public override string ToString() => $"{GetType().Name.Split('`')[0]}<{typeof(T).Name}>: {SampleCount} samples, {_timing}";
+    }
+
+    /// <summary>An analog waveform: samples of T with timing and extended properties.</summary>
+    public class AnalogWaveform<T> : SampledWaveform<T>, IAnalogWaveformService2<T>, IEquatable<AnalogWaveform<T>>
+    {
+        internal AnalogWaveform(int sampleCount)
+            : base(sampleCount)
+        {
+        }
+
+        ArraySegment<T> IAnalogWaveformService2<T>.GetBuffer() => GetBuffer();
+
+        void IAnalogWaveformService2<T>.LoadDataNoChangedEvent(T[] data) => LoadData(data);
+
+        private protected override SampledWaveform<T> CreateEmpty() => new AnalogWaveform<T>(0);
+
+        /// <inheritdoc />
+        public bool Equals(AnalogWaveform<T> other) => Equals((object)other);
     }
 
     /// <summary>A complex waveform: complex samples of T with timing and extended properties.</summary>
-    public class ComplexWaveform<T> : ITimedWaveform, IComplexWaveformService2<T>, IDeepCopyData, IEquatable<ComplexWaveform<T>>
+    public class ComplexWaveform<T> : SampledWaveform<T>, IComplexWaveformService2<T>, IEquatable<ComplexWaveform<T>>
     {
-        private readonly WaveformSamples<T> _samples;
-        private PrecisionWaveformTiming _timing = PrecisionWaveformTiming.Default;
-
         internal ComplexWaveform(int sampleCount)
+            : base(sampleCount)
         {
-            _samples = new WaveformSamples<T>(sampleCount);
         }
 
-        /// <summary>The number of samples.</summary>
-        public int SampleCount => _samples.Count;
+        ArraySegment<T> IComplexWaveformService2<T>.GetBuffer() => GetBuffer();
 
-        /// <summary>The timing of the samples (a regular 1 s interval without start time when new).</summary>
-        public PrecisionWaveformTiming PrecisionTiming
-        {
-            get => _timing;
-            set => _timing = value ?? throw new ArgumentNullException(nameof(value));
-        }
+        void IComplexWaveformService2<T>.LoadDataNoChangedEvent(T[] data) => LoadData(data);
 
-        /// <summary>Named attributes.</summary>
-        public ExtendedPropertyDictionary ExtendedProperties { get; } = new ExtendedPropertyDictionary();
-
-        /// <summary>The waveform as the service of the given kind (<see cref="IComplexWaveformService2{T}"/>), else null.</summary>
-        public TService GetService<TService>() => this is TService service ? service : default(TService);
-
-        ArraySegment<T> IComplexWaveformService2<T>.GetBuffer() => _samples.GetBuffer();
-
-        void IComplexWaveformService2<T>.LoadDataNoChangedEvent(T[] data) => _samples.Load(data);
-
-        object IDeepCopyData.DeepCopy()
-        {
-            var copy = new ComplexWaveform<T>(0) { _timing = _timing };
-            _samples.CopyTo(copy._samples);
-            ExtendedProperties.CopyTo(copy.ExtendedProperties);
-            return copy;
-        }
+        private protected override SampledWaveform<T> CreateEmpty() => new ComplexWaveform<T>(0);
 
         /// <inheritdoc />
-        public bool Equals(ComplexWaveform<T> other) =>
-            !ReferenceEquals(other, null) && _samples.ContentEquals(other._samples) && _timing.Equals(other._timing) && ExtendedProperties.ContentEquals(other.ExtendedProperties);
-
-        /// <inheritdoc />
-        public override bool Equals(object obj) => Equals(obj as ComplexWaveform<T>);
-
-        /// <inheritdoc />
-        public override int GetHashCode() => (SampleCount * 397) ^ _timing.GetHashCode();
-
-        /// <inheritdoc />
-        public override string ToString() => $"ComplexWaveform<{typeof(T).Name}>: {SampleCount} samples, {_timing}";
+        public bool Equals(ComplexWaveform<T> other) => Equals((object)other);
     }
 
     /// <summary>A digital waveform: states indexed [sample, signal] with timing and extended properties.</summary>
