@@ -2,7 +2,8 @@
  * - the memory manager (DSNewHandle, DSSetHandleSize, DSGetHandleSize, DSDisposeHandle,
  *   DSNewPointer, DSDisposePointer), done for real: a handle points to a master pointer that
  *   points to the block, and every block (the master pointer too) has a header in front of it
- *   that keeps its size and what it is;
+ *   that keeps its size and what it is; the host sees how many blocks are live through
+ *   LVStubLiveBlockCount;
  * - the exports that NativeDataLibrary binds for data of arrays, sub-arrays and sub-strings,
  *   variants, paths, refnums, class data and ActiveX variants. Not yet: each of those is a
  *   placeholder that answers "not supported" (or nothing) until a later issue gives it its work.
@@ -100,6 +101,9 @@ static size_t block_magic(void *block)
     return block_header(block)->info.magic;
 }
 
+/* Blocks allocated and not yet freed (master pointers of handles included). */
+static int64_t g_liveBlocks;
+
 /* A new zeroed block of the given size with its header filled in, or NULL. */
 static void *new_block(size_t size, size_t magic)
 {
@@ -112,6 +116,7 @@ static void *new_block(size_t size, size_t magic)
     }
     header->info.size = size;
     header->info.magic = magic;
+    __atomic_add_fetch(&g_liveBlocks, 1, __ATOMIC_RELAXED);
     return header + 1;
 }
 
@@ -120,6 +125,14 @@ static void free_block(void *block)
     BlockHeader *header = block_header(block);
     header->info.magic = 0;
     free(header);
+    __atomic_sub_fetch(&g_liveBlocks, 1, __ATOMIC_RELAXED);
+}
+
+/* Host side: how many blocks of the memory manager are live (allocated and not yet freed; a
+ * handle counts two, its master pointer and its block), so the host can see data being freed. */
+LVRT_EXPORT int64_t LVStubLiveBlockCount(void)
+{
+    return __atomic_load_n(&g_liveBlocks, __ATOMIC_RELAXED);
 }
 
 LVRT_EXPORT UHandle DSNewHandle(size_t size)

@@ -36,11 +36,13 @@ namespace NationalInstruments.Restricted.NativeTarget.Runtime
             for (int i = 0; i < _signalDataInfoArray.Length; i++)
             {
                 // The type wrapper is disposed right after its reader copies the value; each
-                // signal gets its own wrapper and reader.
+                // signal gets its own wrapper and reader. The TDR is the engine's, so the wrapper
+                // lets go of it instead of deleting it.
                 using (NativeDataType nativeDataType = new NativeDataType(_signalDataInfoArray[i].DataTdr, NativeRuntimeExecutionLibrary.Instance))
                 {
                     BufferToDataCopier valueGetter = _marshaler.GetReader(nativeDataType);
                     _wireValues[i] = valueGetter((void*)_signalDataInfoArray[i].DataPointer, null);
+                    nativeDataType.SetTdrToNull();
                 }
             }
 
