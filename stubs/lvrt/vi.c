@@ -15,6 +15,13 @@
  *   step copy <from-index> <to-index>                    the diagram copies one data item to another
  *                                                        (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
+ *   step panel <to-index>                                the engine asks the context's get-VI-panel
+ *                                                        callback for this VI's panel reference and
+ *                                                        writes it into the item (a "U64"), marked written
+ *   step testset added|removed                           the engine sends the context's added-to (with
+ *                                                        the VI reference and id) or removed-from (with
+ *                                                        the id) test-set callback for this VI; nothing
+ *                                                        when none is registered (logged)
  *
  * The dataspace is one block: the items in index order at offsets aligned for their types, default
  * data zeros (a string: a handle to an empty string). A run (NCGRunVirtualInstrument) goes
@@ -254,6 +261,7 @@ typedef struct {
 } Item;
 
 enum { kStepCopy, kStepWait };
+enum { kStepPanel = 1300, kStepTestSetAdded, kStepTestSetRemoved }; /* panels and test sets */
 
 typedef struct {
     int kind;
@@ -405,6 +413,11 @@ static int parse_line(VI *vi, char *line)
         } else if (kind && !strcmp(kind, "wait") && parse_long(first, 0, INT32_MAX, &a) && !second) {
             step.kind = kStepWait;
             step.milliseconds = a;
+        } else if (kind && !strcmp(kind, "panel") && parse_long(first, 0, INT32_MAX, &a) && !second) {
+            step.kind = kStepPanel;
+            step.to = (int32_t)a;
+        } else if (kind && !strcmp(kind, "testset") && first && (!strcmp(first, "added") || !strcmp(first, "removed")) && !second) {
+            step.kind = !strcmp(first, "added") ? kStepTestSetAdded : kStepTestSetRemoved;
         } else {
             return 0;
         }
@@ -792,6 +805,56 @@ static void copy_step(VI *vi, const Step *step)
     }
 }
 
+/* NativeRuntimeExecutionLibrary.GetVIPanelReferenceCallback; PanelReference wraps one pointer. */
+typedef struct {
+    void *value;
+} PanelReference;
+typedef PanelReference (*GetVIPanelReferenceCallback)(VIReference reference);
+
+/* Asks the context's get-VI-panel callback for the VI's panel reference (none without one) and
+ * writes it into the step's item, which must be a U64. */
+static void panel_step(VI *vi, const Step *step)
+{
+    int slot = item_slot(vi, step->to);
+    if (slot < 0 || lvrt_tdr_code(vi->items[slot].type) != uQ) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: step panel %d: no such U64 item", vi->name, (int)step->to);
+        return;
+    }
+    pthread_mutex_lock(&g_lock);
+    GetVIPanelReferenceCallback callback = (GetVIPanelReferenceCallback)vi->context->getVIPanel;
+    pthread_mutex_unlock(&g_lock);
+    PanelReference panel = { NULL };
+    if (callback) {
+        panel = callback(vi->reference);
+    }
+    Item *item = &vi->items[slot];
+    pthread_mutex_lock(&vi->dataLock);
+    *(uint64_t *)(vi->data + item->offset) = (uintptr_t)panel.value;
+    item->written = 1;
+    pthread_mutex_unlock(&vi->dataLock);
+}
+
+/* AddedToTestSetCallback and RemovedFromTestSetCallback. */
+typedef void (*AddedToTestSetCallback)(VIReference reference, MarshallableExecutableId id);
+typedef void (*RemovedFromTestSetCallback)(MarshallableExecutableId id);
+
+/* Sends the context's added-to or removed-from test-set callback for the VI, if registered. */
+static void test_set_step(VI *vi, int kind)
+{
+    pthread_mutex_lock(&g_lock);
+    Callback callback = kind == kStepTestSetAdded ? vi->context->lifetimeAdded : vi->context->lifetimeRemoved;
+    pthread_mutex_unlock(&g_lock);
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    if (!callback) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: no %s test set callback registered", vi->name,
+                 kind == kStepTestSetAdded ? "added-to" : "removed-from");
+    } else if (kind == kStepTestSetAdded) {
+        ((AddedToTestSetCallback)callback)(vi->reference, id);
+    } else {
+        ((RemovedFromTestSetCallback)callback)(id);
+    }
+}
+
 /* A run's thread: it holds a reference to the VI, taken over from NCGRunVirtualInstrument. */
 static void *execute(void *argument)
 {
@@ -815,6 +878,10 @@ static void *execute(void *argument)
         }
         if (vi->steps[i].kind == kStepCopy) {
             copy_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepPanel) {
+            panel_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepTestSetAdded || vi->steps[i].kind == kStepTestSetRemoved) {
+            test_set_step(vi, vi->steps[i].kind);
         } else {
             wait_step(vi, vi->steps[i].milliseconds);
         }

@@ -44,12 +44,14 @@ namespace NationalInstruments.NativeTarget.Runtime
         private bool _shouldBePurgedWhenWindowClosed;
 
         /// <summary>
-        /// Resolved once per process. If the assembly loads but the type is missing, the value is
-        /// null and CreatePanel falls back to returning the bare XAML panel without a host wrapper.
+        /// Resolved once per process. If the assembly is missing, or loads but the type is missing,
+        /// the value is null and CreatePanel falls back to returning the bare XAML panel without a
+        /// host wrapper.
         /// </summary>
         private static readonly Lazy<Type> _runtimeHostPanelType = new Lazy<Type>(() =>
         {
-            var assembly = System.Reflection.Assembly.Load("NationalInstruments.LabVIEW.FrontPanelRuntime");
+            Assembly assembly;
+            try { assembly = System.Reflection.Assembly.Load("NationalInstruments.LabVIEW.FrontPanelRuntime"); } catch (System.IO.FileNotFoundException) { assembly = null; }
             return assembly?.GetType("NationalInstruments.PanelRuntime.FrontPanelRuntimeOwner");
         });
 
