@@ -137,11 +137,11 @@ namespace NativeTarget.Tests
         public void PanelReference_WithoutAProviderTheEngineGetsNoneAndTheFailureIsLogged()
         {
             var executable = Open(CreateTarget(Host()), "PanelReference.vi");
+            int logged = _library.Log.Entries.Count(entry => entry.Id == 1604040288u);
 
             Assert.Equal(0ul, RunAndReadPanel(executable));
-            Assert.Contains(_library.Log.Entries, entry => entry.Id == 1604040288u);
+            Assert.Equal(logged + 1, _library.Log.Entries.Count(entry => entry.Id == 1604040288u));
         }
-
 
         [Fact]
         public void FrontPanelRuntime_MissingGivesNoHostPanelType()
