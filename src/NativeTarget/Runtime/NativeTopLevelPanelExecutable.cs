@@ -51,7 +51,14 @@ namespace NationalInstruments.NativeTarget.Runtime
         private static readonly Lazy<Type> _runtimeHostPanelType = new Lazy<Type>(() =>
         {
             Assembly assembly;
-            try { assembly = System.Reflection.Assembly.Load("NationalInstruments.LabVIEW.FrontPanelRuntime"); } catch (System.IO.FileNotFoundException) { assembly = null; }
+            try
+            {
+                assembly = System.Reflection.Assembly.Load("NationalInstruments.LabVIEW.FrontPanelRuntime");
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                assembly = null;
+            }
             return assembly?.GetType("NationalInstruments.PanelRuntime.FrontPanelRuntimeOwner");
         });
 
