@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Threading;
 using NationalInstruments.Composition.Hosting;
 using NationalInstruments.Core;
+using NationalInstruments.ExecutionFramework;
 using NationalInstruments.NativeTarget.Runtime;
 
 namespace RunVI
@@ -42,13 +43,34 @@ namespace RunVI
             Engine.LoadFunction<SetMainThreadPump>("LVStubSetMainThreadPump")(_pump);
         }
 
-        /// <summary>Creates an execution target on a new application context of the engine, initialized.</summary>
-        public static LocalNativeRuntimeExecutionTarget CreateTarget()
+        /// <summary>
+        /// Creates an execution target on a new application context of the engine, initialized; its
+        /// automatic error handling setting is the default the host's parts give. The target's own
+        /// handler shows each execution error the engine reports in a dialog; with
+        /// <paramref name="hostReportsErrors"/> the host takes them instead, and each reaches the
+        /// executable it happened in, whose ErrorReported event tells of it.
+        /// </summary>
+        /// <param name="hostReportsErrors">Whether the host takes the execution errors.</param>
+        /// <param name="hostParts">The host program's own exported parts, besides the library's.</param>
+        public static LocalNativeRuntimeExecutionTarget CreateTarget(bool hostReportsErrors = false, params Type[] hostParts)
         {
             var context = new NativeLVContext(Engine.LoadFunction<CreateContextDelegate>("LVStubCreateContext")());
-            var host = new CompositionHost(new TypeCatalog(LibraryTypes()));
-            var target = LocalNativeRuntimeExecutionTarget.CreateInstance(host, () => false);
-            target.Initialize(context);
+            var host = new CompositionHost(new TypeCatalog(LibraryTypes().Concat(hostParts)));
+            var target = LocalNativeRuntimeExecutionTarget.CreateInstance(host, host.IsAutomaticErrorHandlingEnabledByDefault);
+            if (hostReportsErrors)
+            {
+                GetExecutable getExecutable = id => target.TryGetNativeExecutable(id.ToManagedRuntimeId());
+                target.Initialize(context, getExecutable, (topLevel, source, sourceId, error, message) =>
+                {
+                    var sourceExecutable = getExecutable(source);
+                    sourceExecutable?.OnExecutionError(new NativeErrorReportedEventArgs(
+                        (ITopLevelExecutable)getExecutable(topLevel), (ITopLevelExecutable)sourceExecutable, sourceId, error, message));
+                }, null, null, false);
+            }
+            else
+            {
+                target.Initialize(context);
+            }
             return target;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using NationalInstruments.Core;
@@ -45,9 +46,11 @@ namespace RunVI
 
         private static int RunVI(ViDefinition vi, IEnumerable<string> controlValues)
         {
-            var target = EngineHost.CreateTarget();
+            // The target's dialog handler takes the helper there is when the target is initialized.
             NativeDialogSupport.SetNativeDialogHelper(new NativeDialogHelper(PlatformDispatcher.Current));
+            var target = EngineHost.CreateTarget(hostReportsErrors: true);
             var executable = EngineHost.OpenVI(target, vi);
+            executable.ErrorReported += (sender, e) => Console.WriteLine($"execution error: {e.ToString(CultureInfo.CurrentCulture)}");
 
             var dataspace = (NativeDataspace)executable.Dataspace;
             var states = new List<string>();

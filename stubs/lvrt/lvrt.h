@@ -81,4 +81,13 @@ MgErr lvrt_data_init(const void *tdr, void *data);  /* default data into raw mem
 void lvrt_data_deflate(const void *tdr, void *data); /* frees what the data owns, zeroes it */
 MgErr lvrt_data_copy(const void *tdr, const void *from, void *to); /* deep copy over valid data */
 
+/* Errors (errors.c). The table's description of a code, or NULL for a code it does not know. */
+const char *lvrt_error_description(int32_t code);
+/* The explanation of an error (status nonzero: an error, else a warning; no error for 0 and 0):
+ * the location (the source before its tag), the explanation, and the bold runs in it (starts and
+ * lengths in UTF-16 units, boldCount of each; NULL when there are none). All malloc blocks, the
+ * caller's; on failure (mFullErr) all NULL and 0. */
+MgErr lvrt_format_error(int status, int32_t code, const char *source, char **sourceOut, char **details,
+                        int32_t **boldStart, int32_t **boldLengths, int32_t *boldCount);
+
 #endif

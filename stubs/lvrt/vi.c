@@ -15,6 +15,31 @@
  *   step copy <from-index> <to-index>                    the diagram copies one data item to another
  *                                                        (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
+ *   step error <code> "<message>"                        the diagram reports an execution error through
+ *                                                        the context's report-execution-error callback
+ *                                                        (the VI is both top level and source, the source
+ *                                                        id is the step's number from 1) and goes on
+ *   step dialog one "<message>" "<ok>" "<title>"         the diagram asks for a one-button dialog
+ *   step dialog two "<message>" "<ok>" "<cancel>" "<title>" <default> [<item>]
+ *                                                        ... a two-button dialog (default: the button's
+ *                                                        code); the button chosen goes into the item
+ *   step dialog three "<message>" "<one>" "<two>" "<three>" "<title>" <default> <justification>
+ *                     <shortcut> <shortcut> <shortcut> <allow-close> [<item>]
+ *                                                        ... a three-button dialog: justification and
+ *                                                        allow-close are the codes the callback takes,
+ *                                                        a shortcut is none or [ctrl+][shift+]<key>
+ *   step dialog details error|warning <code> "<source>" <type> <user-error-type> [<item>]
+ *                                                        ... the details dialog, with the explanation
+ *                                                        of the error (errors.c) and the engine's titles
+ *                                                        Continue, Stop and OK; type and user error type
+ *                                                        are the codes the callback takes; whether the
+ *                                                        user chose stop goes into the item
+ *   step dialog begin [<item>]                           a modal dialog begins (the owner window goes
+ *   step dialog end                                      into the item) / ends
+ * A text in quotes may hold spaces but no quote; <item> is the index of a data item of a scalar type
+ * ("I8".."U64", "F32", "F64", "Bool") that takes the dialog's answer, as a run's copy marks it
+ * written. Each dialog goes through the callback the context registered with
+ * NCGSetNativeDialogHelperCallbacks, from the run's thread; without one it is skipped (logged).
  *
  * The dataspace is one block: the items in index order at offsets aligned for their types, default
  * data zeros (a string: a handle to an empty string). A run (NCGRunVirtualInstrument) goes
@@ -253,13 +278,32 @@ typedef struct {
     int written; /* by the diagram, since the item was last read */
 } Item;
 
-enum { kStepCopy, kStepWait };
+enum { kStepCopy, kStepWait, kStepError, kStepDialog };
+
+/* The dialogs of step dialog, in the order of the context's dialog callbacks. */
+enum { kDialogOne, kDialogTwo, kDialogThree, kDialogDetails, kDialogBegin, kDialogEnd };
 
 typedef struct {
     int kind;
     int32_t from, to;     /* copy: item indices, then item slots once loaded */
     long milliseconds;    /* wait */
+    int dialog;           /* dialog: which one */
+    char *texts[5];       /* error: the message; dialog: message, titles / the source */
+    int32_t numbers[9];   /* error: the code; dialog: default, justification, each shortcut's
+                             control and shift, allow-close / status, code, type, user error type */
+    char *keys[3];        /* dialog three: the shortcuts' keys */
+    int32_t answer;       /* dialog: the answer's item index, then its slot; -1 for none */
 } Step;
+
+static void free_step_texts(Step *step)
+{
+    for (int i = 0; i < 5; i++) {
+        free(step->texts[i]);
+    }
+    for (int i = 0; i < 3; i++) {
+        free(step->keys[i]);
+    }
+}
 
 typedef struct VI {
     struct VI *next;
@@ -288,6 +332,9 @@ static VIReference g_nextReference = 1;
 
 static void free_vi(VI *vi)
 {
+    for (int i = 0; i < vi->stepCount; i++) {
+        free_step_texts(&vi->steps[i]);
+    }
     for (int i = 0; i < vi->itemCount; i++) {
         if (vi->data) {
             lvrt_data_deflate(vi->items[i].type, vi->data + vi->items[i].offset);
@@ -362,6 +409,130 @@ static int parse_long(const char *text, long minimum, long maximum, long *value)
     return 1;
 }
 
+/* The next text of a line: "in quotes" (may hold spaces) or one word; NULL at its end or for an
+ * unclosed quote. */
+static char *next_text(char **cursor)
+{
+    char *start = *cursor + strspn(*cursor, " \t\r\n");
+    if (*start != '"') {
+        return next_word(cursor);
+    }
+    char *end = strchr(start + 1, '"');
+    if (!end) {
+        return NULL;
+    }
+    *end = '\0';
+    *cursor = end + 1;
+    return start + 1;
+}
+
+/* Reads `count` texts into step->texts from `first` on; 0 when one is missing or out of memory. */
+static int parse_texts(Step *step, int first, int count, char **cursor)
+{
+    for (int i = first; i < first + count; i++) {
+        char *text = next_text(cursor);
+        if (!text || !(step->texts[i] = strdup(text))) {
+            return 0;
+        }
+    }
+    return 1;
+}
+
+/* Reads `count` numbers into step->numbers from `first` on; 0 when one is missing. */
+static int parse_numbers(Step *step, int first, int count, char **cursor)
+{
+    long value;
+    for (int i = first; i < first + count; i++) {
+        if (!parse_long(next_word(cursor), INT32_MIN, INT32_MAX, &value)) {
+            return 0;
+        }
+        step->numbers[i] = (int32_t)value;
+    }
+    return 1;
+}
+
+/* A shortcut: none, or [ctrl+][shift+]<key>; control and shift go into numbers[2 + 2n], [3 + 2n]. */
+static int parse_shortcut(Step *step, int n, char **cursor)
+{
+    char *word = next_word(cursor);
+    if (!word) {
+        return 0;
+    }
+    if (!strcmp(word, "none")) {
+        word = "";
+    }
+    for (int more = 1; more;) {
+        more = 0;
+        if (!strncmp(word, "ctrl+", 5)) {
+            step->numbers[2 + 2 * n] = 1;
+            word += 5;
+            more = 1;
+        }
+        if (!strncmp(word, "shift+", 6)) {
+            step->numbers[3 + 2 * n] = 1;
+            word += 6;
+            more = 1;
+        }
+    }
+    return (step->keys[n] = strdup(word)) != NULL;
+}
+
+/* Reads a step error or step dialog (after the word step) into *step; 0 when it is malformed. */
+static int parse_error_or_dialog_step(Step *step, char **cursor)
+{
+    char *kind = next_word(cursor), *word;
+    long value;
+    step->answer = -1;
+    if (!strcmp(kind, "error")) {
+        step->kind = kStepError;
+        return parse_numbers(step, 0, 1, cursor) && parse_texts(step, 0, 1, cursor);
+    }
+    step->kind = kStepDialog;
+    char *dialog = next_word(cursor);
+    int ok = dialog != NULL;
+    if (ok && !strcmp(dialog, "one")) {
+        step->dialog = kDialogOne;
+        return parse_texts(step, 0, 3, cursor);
+    } else if (ok && !strcmp(dialog, "two")) {
+        step->dialog = kDialogTwo;
+        ok = parse_texts(step, 0, 4, cursor) && parse_numbers(step, 0, 1, cursor);
+    } else if (ok && !strcmp(dialog, "three")) {
+        step->dialog = kDialogThree;
+        ok = parse_texts(step, 0, 5, cursor) && parse_numbers(step, 0, 2, cursor) && parse_shortcut(step, 0, cursor) &&
+             parse_shortcut(step, 1, cursor) && parse_shortcut(step, 2, cursor) && parse_numbers(step, 8, 1, cursor);
+    } else if (ok && !strcmp(dialog, "details")) {
+        step->dialog = kDialogDetails;
+        word = next_word(cursor);
+        ok = word && (!strcmp(word, "error") || !strcmp(word, "warning"));
+        step->numbers[0] = ok && !strcmp(word, "error");
+        ok = ok && parse_numbers(step, 1, 1, cursor) && parse_texts(step, 0, 1, cursor) && parse_numbers(step, 2, 2, cursor);
+    } else if (ok && !strcmp(dialog, "begin")) {
+        step->dialog = kDialogBegin;
+    } else if (ok && !strcmp(dialog, "end")) {
+        step->dialog = kDialogEnd;
+        return 1;
+    } else {
+        ok = 0;
+    }
+    if (ok && (word = next_word(cursor))) { /* the answer's item */
+        ok = parse_long(word, 0, INT32_MAX, &value);
+        step->answer = (int32_t)value;
+    }
+    return ok;
+}
+
+/* Appends a step to the VI; 0 when out of memory. */
+static int add_step(VI *vi, const Step *step)
+{
+    Step *steps = realloc(vi->steps, (size_t)(vi->stepCount + 1) * sizeof *steps);
+    if (!steps) {
+        return 0;
+    }
+    vi->steps = steps;
+    vi->steps[vi->stepCount++] = *step;
+    return 1;
+}
+
 /* Reads one statement into the VI; 0 when it is malformed. */
 static int parse_line(VI *vi, char *line)
 {
@@ -393,6 +564,15 @@ static int parse_line(VI *vi, char *line)
             return 0;
         }
         vi->items[vi->itemCount++] = item;
+        return 1;
+    }
+    if (!strcmp(word, "step") && (!strncmp(cursor + strspn(cursor, " \t"), "error ", 6) ||
+                                  !strncmp(cursor + strspn(cursor, " \t"), "dialog ", 7))) {
+        Step step = { 0 };
+        if (!parse_error_or_dialog_step(&step, &cursor) || next_word(&cursor) || !add_step(vi, &step)) {
+            free_step_texts(&step);
+            return 0;
+        }
         return 1;
     }
     if (!strcmp(word, "step")) {
@@ -428,6 +608,25 @@ static int compare_items(const void *a, const void *b)
     return (x > y) - (x < y);
 }
 
+/* Whether data of the type is a scalar that can take a dialog's answer. */
+static int answer_type(const void *type)
+{
+    int32_t code = lvrt_tdr_code(type);
+    return (code >= iB && code <= fD && code != fX) || code == boolCode;
+}
+
+/* Resolves a dialog step's answer item to its slot; 0 (logged) when it is not a scalar item. */
+static int resolve_answer(VI *vi, Step *step, const char *path)
+{
+    int slot = step->answer < 0 ? -1 : item_slot(vi, step->answer);
+    if (step->answer >= 0 && (slot < 0 || !answer_type(vi->items[slot].type))) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: step dialog: item %d is not a data item of a scalar type", path, (int)step->answer);
+        return 0;
+    }
+    step->answer = slot;
+    return 1;
+}
+
 /* Lays the dataspace out, fills it with default data and resolves the steps' items; 0 on error. */
 static int build_dataspace(VI *vi, const char *path)
 {
@@ -447,6 +646,9 @@ static int build_dataspace(VI *vi, const char *path)
     }
     for (int i = 0; i < vi->stepCount; i++) {
         Step *step = &vi->steps[i];
+        if (step->kind == kStepDialog && !resolve_answer(vi, step, path)) {
+            return 0;
+        }
         if (step->kind != kStepCopy) {
             continue;
         }
@@ -792,6 +994,108 @@ static void copy_step(VI *vi, const Step *step)
     }
 }
 
+/* The report-execution-error callback and the dialog callbacks, as the library declares them. */
+typedef void (*ReportExecutionError)(MarshallableExecutableId topLevel, MarshallableExecutableId source, const char *sourceId,
+                                     MgErr code, const char *message);
+typedef void (*OneButtonDialog)(const char *message, const char *okTitle, const char *dialogTitle);
+typedef int32_t (*TwoButtonDialog)(const char *message, const char *okTitle, const char *cancelTitle, int32_t defaultButton,
+                                   const char *dialogTitle);
+typedef struct {
+    int32_t withControl;
+    int32_t withShift;
+    const char *key;
+} ShortcutKey;
+typedef struct {
+    ShortcutKey one, two, three;
+} Shortcuts;
+typedef int32_t (*ThreeButtonDialog)(const char *message, const char *oneTitle, const char *twoTitle, const char *threeTitle,
+                                     int32_t defaultButton, const char *dialogTitle, int32_t justification, Shortcuts shortcuts,
+                                     int32_t allowClose);
+typedef void (*DetailsDialog)(const int32_t *boldLengths, const int32_t *boldStarts, int32_t boldCount, const char *source,
+                              const char *details, int32_t typeOfDialog, int32_t errorOrWarning, const char *continueTitle,
+                              const char *stopTitle, const char *okTitle, int32_t userErrorType, int32_t *stopEventPropagated);
+typedef void (*BeginModalDialog)(void **ownerWindow);
+typedef void (*EndModalDialog)(void);
+
+/* Reports the step's execution error through the context's callback; no lock held. */
+static void error_step(VI *vi, const Step *step, int number)
+{
+    pthread_mutex_lock(&g_lock);
+    ReportExecutionError callback = (ReportExecutionError)vi->context->reportExecutionError;
+    pthread_mutex_unlock(&g_lock);
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    char sourceId[16];
+    snprintf(sourceId, sizeof sourceId, "%d", number);
+    if (callback) {
+        callback(id, id, sourceId, step->numbers[0], step->texts[0]);
+    } else {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: execution error %d not reported: no callback", vi->name, (int)step->numbers[0]);
+    }
+}
+
+/* Writes a dialog's answer into the step's item (converted to its type) and marks it written. */
+static void store_answer(VI *vi, const Step *step, int64_t answer)
+{
+    if (step->answer < 0) {
+        return;
+    }
+    Item *item = &vi->items[step->answer];
+    uint8_t *data = vi->data + item->offset;
+    pthread_mutex_lock(&vi->dataLock);
+    switch (lvrt_tdr_code(item->type)) {
+    case iB: case uB: *(int8_t *)data = (int8_t)answer; break;
+    case iW: case uW: *(int16_t *)data = (int16_t)answer; break;
+    case iL: case uL: *(int32_t *)data = (int32_t)answer; break;
+    case iQ: case uQ: *(int64_t *)data = answer; break;
+    case fS: *(float *)data = (float)answer; break;
+    case fD: *(double *)data = (double)answer; break;
+    default: *data = answer != 0; break; /* Bool */
+    }
+    item->written = 1;
+    pthread_mutex_unlock(&vi->dataLock);
+}
+
+/* Asks for the step's dialog through the context's callback and keeps the answer; no lock held. */
+static void dialog_step(VI *vi, const Step *step)
+{
+    pthread_mutex_lock(&g_lock);
+    Callback callback = vi->context->dialogs[step->dialog];
+    pthread_mutex_unlock(&g_lock);
+    if (!callback) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: dialog %d not asked for: no callback", vi->name, step->dialog);
+        return;
+    }
+    char *const *t = step->texts;
+    const int32_t *n = step->numbers;
+    if (step->dialog == kDialogOne) {
+        ((OneButtonDialog)callback)(t[0], t[1], t[2]);
+    } else if (step->dialog == kDialogTwo) {
+        store_answer(vi, step, ((TwoButtonDialog)callback)(t[0], t[1], t[2], n[0], t[3]));
+    } else if (step->dialog == kDialogThree) {
+        Shortcuts shortcuts = { { n[2], n[3], step->keys[0] }, { n[4], n[5], step->keys[1] }, { n[6], n[7], step->keys[2] } };
+        store_answer(vi, step, ((ThreeButtonDialog)callback)(t[0], t[1], t[2], t[3], n[0], t[4], n[1], shortcuts, n[8]));
+    } else if (step->dialog == kDialogDetails) {
+        char *source, *details;
+        int32_t *boldStart, *boldLengths, boldCount, stop = 0;
+        if (lvrt_format_error(n[0], n[1], t[0], &source, &details, &boldStart, &boldLengths, &boldCount) != mgNoErr) {
+            LVRT_LOG(kLogWarning, LOG_UID, "%s: details dialog: out of memory", vi->name);
+            return;
+        }
+        ((DetailsDialog)callback)(boldLengths, boldStart, boldCount, source, details, n[2], n[0], "Continue", "Stop", "OK", n[3], &stop);
+        free(source);
+        free(details);
+        free(boldStart);
+        free(boldLengths);
+        store_answer(vi, step, stop);
+    } else if (step->dialog == kDialogBegin) {
+        void *ownerWindow = NULL;
+        ((BeginModalDialog)callback)(&ownerWindow);
+        store_answer(vi, step, (int64_t)(intptr_t)ownerWindow);
+    } else {
+        ((EndModalDialog)callback)();
+    }
+}
+
 /* A run's thread: it holds a reference to the VI, taken over from NCGRunVirtualInstrument. */
 static void *execute(void *argument)
 {
@@ -815,6 +1119,10 @@ static void *execute(void *argument)
         }
         if (vi->steps[i].kind == kStepCopy) {
             copy_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepError) {
+            error_step(vi, &vi->steps[i], i + 1);
+        } else if (vi->steps[i].kind == kStepDialog) {
+            dialog_step(vi, &vi->steps[i]);
         } else {
             wait_step(vi, vi->steps[i].milliseconds);
         }
