@@ -46,8 +46,9 @@ namespace RunVI
 
         private static int RunVI(ViDefinition vi, IEnumerable<string> controlValues)
         {
-            // The target's dialog handler takes the helper there is when the target is initialized.
-            NativeDialogSupport.SetNativeDialogHelper(new NativeDialogHelper(PlatformDispatcher.Current));
+            // The target's dialog handler takes the helper there is when the target is initialized;
+            // dialogs show on the host's UI thread, which is the engine's main thread.
+            NativeDialogSupport.SetNativeDialogHelper(new NativeDialogHelper(NativeRuntimeExecutionLibrary.Instance.MainNativeThreadDispatcher));
             var target = EngineHost.CreateTarget(hostReportsErrors: true);
             var executable = EngineHost.OpenVI(target, vi);
             executable.ErrorReported += (sender, e) => Console.WriteLine($"execution error: {e.ToString(CultureInfo.CurrentCulture)}");

@@ -8,8 +8,9 @@
  * - GGetOneErrorCode hands back the description as a string handle (DSNewHandle: an int32 byte
  *   count followed by the text, no terminator) that the caller disposes with DSDisposeHandle;
  *   for an unknown code it answers 0 and NULL;
- * - NCGGetFormattedDescription hands back its texts and bold arrays as malloc blocks: the
- *   library's marshaler takes them over (it frees what it unmarshals, with free() under Mono);
+ * - NCGGetFormattedDescription hands back its texts and bold arrays as malloc blocks that the
+ *   library's marshaler takes over, as its out parameters declare (Mono's marshaler frees the
+ *   texts, with free(); it leaves the two arrays, eight bytes per bold run and explanation);
  * - a source may carry the engine's tags: the text before "<err>" or "<append>" (any case) is the
  *   location; text after "<err>" replaces the table's description, text after "<append>" follows
  *   it on a line of its own. */
