@@ -1,8 +1,8 @@
 /* Stand-in for the native runtime engine (lvrt): its execution part (call stacks, clones, events,
  * .NET and ActiveX references). It is not the real engine. VIs, their dataspaces, runs, contexts
  * and callback registration are in vi.c.
- * Not yet: each export here is a placeholder that answers "not supported" (or nothing) until a
- * later issue gives it its work (clones, call stacks, events, unflatten, .NET, ActiveX). */
+ * Not yet: each export here but NCGOccurEvent is a placeholder that answers "not supported" (or
+ * nothing) until a later issue gives it its work (clones, call stacks, unflatten, .NET, ActiveX). */
 #include "lvrt.h"
 
 typedef int64_t VIReference;
@@ -29,10 +29,20 @@ LVRT_EXPORT MgErr NCGUnflattenDataToTdrDataPointer(const uint8_t *rawData, uint3
                                                    uint32_t chartInfoTableEntryCount, TdrPointer type, void *destination)
 { (void)rawData; (void)rawDataSize; (void)flattenedTdrDataSize; (void)chartInfoTableEntryCount; (void)type; (void)destination; return mgNotSupported; }
 
+/* Delivers an event (type, instance, data) to the event structure that registered the oracle (vi.c);
+ * once a handle step of that VI has handled it, the engine calls eventComplete(eventData) from the
+ * VI's thread. The data stays the caller's. mgArgErr for an oracle that no running VI registered. */
 LVRT_EXPORT MgErr NCGOccurEvent(uint32_t eventOracleId, uint32_t eventSourceTypeId, uint32_t eventTypeId, uint32_t eventFlags,
                                 uint32_t timestamp, uint32_t eventSourceInstanceId, void *eventData, Callback eventComplete)
-{ (void)eventOracleId; (void)eventSourceTypeId; (void)eventTypeId; (void)eventFlags; (void)timestamp; (void)eventSourceInstanceId;
-  (void)eventData; (void)eventComplete; return mgNotSupported; }
+{
+    (void)eventSourceTypeId;
+    (void)eventFlags;
+    (void)timestamp;
+    if (!eventComplete) {
+        return mgArgErr;
+    }
+    return lvrt_occur_event(eventOracleId, eventTypeId, eventSourceInstanceId, eventData, (void (*)(void *))eventComplete);
+}
 
 LVRT_EXPORT MgErr NCGGetCookieForDotNetObject(NativeLVContext context, void *object, uint32_t *cookie)
 { (void)context; (void)object; *cookie = 0; return mgNotSupported; }

@@ -81,4 +81,8 @@ MgErr lvrt_data_init(const void *tdr, void *data);  /* default data into raw mem
 void lvrt_data_deflate(const void *tdr, void *data); /* frees what the data owns, zeroes it */
 MgErr lvrt_data_copy(const void *tdr, const void *from, void *to); /* deep copy over valid data */
 
+/* Events (vi.c): delivers an event to the running VI whose event structure registered the oracle,
+ * to be handled there and completed with complete(data); mgArgErr when no running VI did. */
+MgErr lvrt_occur_event(uint32_t oracle, uint32_t eventType, uint32_t instance, void *data, void (*complete)(void *));
+
 #endif

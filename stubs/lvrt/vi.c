@@ -15,6 +15,14 @@
  *   step copy <from-index> <to-index>                    the diagram copies one data item to another
  *                                                        (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
+ *   step register <event> <instance> <oracle>            the diagram's event structure registers oracle
+ *                                                        <oracle> for event type <event> (the native
+ *                                                        event code) of instance <instance>
+ *   step unregister <event> <instance> <oracle>          it unregisters that registration
+ *   step handle [discard]                                it handles the next event delivered to one of
+ *                                                        its oracles (waits for one; an abort ends the
+ *                                                        wait); with `discard` it sets the event data's
+ *                                                        Boolean `Discard?` field
  *
  * The dataspace is one block: the items in index order at offsets aligned for their types, default
  * data zeros (a string: a handle to an empty string). A run (NCGRunVirtualInstrument) goes
@@ -23,6 +31,13 @@
  * held. A run is refused with mgArgErr for a broken VI and with ncBusyErr while it runs.
  * NCGDoesBindingNeedUpdate is true for an item the diagram wrote, until the item is next read through
  * NCGReadFromVirtualInstrumentDataSpace.
+ * Events: a registration or unregistration calls the context's event-registered callback with the
+ * VI's id, source 1000 (the source of dynamic events), the event type, the instance and the oracle;
+ * registrations still standing when a run ends are unregistered so. NCGOccurEvent (execution.c)
+ * delivers an event to the running VI that registered its oracle, asking the context's
+ * get-event-source-data-type callback for the data type (event index: the event type without its
+ * filter and notify bits; source: the instance); a handle step takes it and calls the completion
+ * callback with the event data.
  * Locks: g_lock (contexts, the folder, the VI list and reference counts) is never held while calling
  * out; each VI has a data lock (its dataspace, held while the managed copiers run) and a state lock
  * (state, abort, reporting order). */
@@ -253,13 +268,31 @@ typedef struct {
     int written; /* by the diagram, since the item was last read */
 } Item;
 
-enum { kStepCopy, kStepWait };
+enum { kStepCopy, kStepWait, kStepRegister, kStepUnregister, kStepHandle };
 
 typedef struct {
     int kind;
     int32_t from, to;     /* copy: item indices, then item slots once loaded */
     long milliseconds;    /* wait */
+    uint32_t event, instance, oracle; /* register, unregister */
+    int discard;          /* handle */
 } Step;
+
+/* An oracle an event structure registered, and an event delivered to one, not yet handled. */
+typedef struct Registration {
+    struct Registration *next;
+    uint32_t event, instance, oracle;
+} Registration;
+
+typedef void (*EventCompleteCallback)(void *eventData);
+
+typedef struct Delivery {
+    struct Delivery *next;
+    uint32_t oracle;
+    void *data;
+    void *type;           /* a copy of the event data type, or NULL */
+    EventCompleteCallback complete;
+} Delivery;
 
 typedef struct VI {
     struct VI *next;
@@ -281,6 +314,8 @@ typedef struct VI {
     int abort;
     int reporting;             /* a run thread is reporting its states */
     int cheatingFlags;
+    Registration *registrations; /* stateLock: those of the run */
+    Delivery *deliveries;        /* stateLock: in the order they came */
 } VI;
 
 static VI *g_vis;
@@ -362,6 +397,20 @@ static int parse_long(const char *text, long minimum, long maximum, long *value)
     return 1;
 }
 
+/* Reads the <event> <instance> <oracle> of a register or unregister step; 0 when malformed. */
+static int parse_event(const char *event, const char *instance, char **cursor, Step *step)
+{
+    long values[3];
+    if (!parse_long(event, 0, UINT32_MAX, &values[0]) || !parse_long(instance, 0, UINT32_MAX, &values[1]) ||
+        !parse_long(next_word(cursor), 0, UINT32_MAX, &values[2])) {
+        return 0;
+    }
+    step->event = (uint32_t)values[0];
+    step->instance = (uint32_t)values[1];
+    step->oracle = (uint32_t)values[2];
+    return 1;
+}
+
 /* Reads one statement into the VI; 0 when it is malformed. */
 static int parse_line(VI *vi, char *line)
 {
@@ -405,6 +454,11 @@ static int parse_line(VI *vi, char *line)
         } else if (kind && !strcmp(kind, "wait") && parse_long(first, 0, INT32_MAX, &a) && !second) {
             step.kind = kStepWait;
             step.milliseconds = a;
+        } else if (kind && (!strcmp(kind, "register") || !strcmp(kind, "unregister")) && parse_event(first, second, &cursor, &step)) {
+            step.kind = !strcmp(kind, "register") ? kStepRegister : kStepUnregister;
+        } else if (kind && !strcmp(kind, "handle") && (!first || !strcmp(first, "discard")) && !second) {
+            step.kind = kStepHandle;
+            step.discard = first != NULL;
         } else {
             return 0;
         }
@@ -792,6 +846,186 @@ static void copy_step(VI *vi, const Step *step)
     }
 }
 
+/* ---------------------------------------------------------------------------------------------
+ * Events
+ * ------------------------------------------------------------------------------------------- */
+
+typedef void (*EventRegisteredCallback)(MarshallableExecutableId id, uint32_t sourceId, uint32_t eventType, uint32_t ddoId,
+                                        uint32_t eventOracleId, int32_t registered);
+typedef TdrPointer (*GetEventSourceDataTypeCallback)(MarshallableExecutableId id, uint32_t eventIndex, uint32_t sourceId);
+
+enum { kEventSourceId = 1000 };                 /* the source of dynamic events */
+#define EVENT_CODE_MASK 0x3FFFFFFFu             /* a native event code without its filter and notify bits */
+
+/* Tells the context's event-registered callback; no lock held. */
+static void tell_registration(VI *vi, uint32_t event, uint32_t instance, uint32_t oracle, int32_t registered)
+{
+    pthread_mutex_lock(&g_lock);
+    EventRegisteredCallback callback = (EventRegisteredCallback)vi->context->eventRegistered;
+    pthread_mutex_unlock(&g_lock);
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    if (callback) {
+        callback(id, kEventSourceId, event, instance, oracle, registered);
+    }
+    LVRT_LOG(kLogWarning, LOG_UID, "%s: event %" PRIu32 " instance %" PRIu32 ": oracle %" PRIu32 " %s", vi->name, event,
+             instance, oracle, registered ? "registered" : "unregistered");
+}
+
+static void register_step(VI *vi, const Step *step)
+{
+    Registration *registration = calloc(1, sizeof *registration);
+    if (!registration) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: event registration failed: out of memory", vi->name);
+        return;
+    }
+    registration->event = step->event;
+    registration->instance = step->instance;
+    registration->oracle = step->oracle;
+    pthread_mutex_lock(&vi->stateLock);
+    Registration **link = &vi->registrations;
+    while (*link) {
+        link = &(*link)->next;
+    }
+    *link = registration;
+    pthread_mutex_unlock(&vi->stateLock);
+    tell_registration(vi, step->event, step->instance, step->oracle, 1);
+}
+
+/* Drops the registration and the events delivered to its oracle that are not handled yet (their
+ * data is the library's), then tells the callback. */
+static void unregister_event(VI *vi, uint32_t event, uint32_t instance, uint32_t oracle)
+{
+    pthread_mutex_lock(&vi->stateLock);
+    Registration **link = &vi->registrations, *registration;
+    while (*link && ((*link)->event != event || (*link)->instance != instance || (*link)->oracle != oracle)) {
+        link = &(*link)->next;
+    }
+    if ((registration = *link)) {
+        *link = registration->next;
+    }
+    Delivery **delivery = &vi->deliveries, *dropped = NULL;
+    while (registration && *delivery) {
+        if ((*delivery)->oracle == oracle) {
+            Delivery *next = (*delivery)->next;
+            (*delivery)->next = dropped;
+            dropped = *delivery;
+            *delivery = next;
+        } else {
+            delivery = &(*delivery)->next;
+        }
+    }
+    pthread_mutex_unlock(&vi->stateLock);
+    while (dropped) {
+        Delivery *next = dropped->next;
+        lvrt_tdr_delete(dropped->type);
+        free(dropped);
+        dropped = next;
+    }
+    if (!registration) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: unregister: event %" PRIu32 " instance %" PRIu32 " oracle %" PRIu32 " not registered",
+                 vi->name, event, instance, oracle);
+        return;
+    }
+    free(registration);
+    tell_registration(vi, event, instance, oracle, 0);
+}
+
+/* Sets the Boolean element named "Discard?" of event data of a cluster type. */
+static void discard_event(VI *vi, const void *type, void *data)
+{
+    (void)data; /* not yet: clusters (issue 6) */
+    LVRT_LOG(kLogWarning, LOG_UID, "%s: the event data (type code %d) has no Discard? field", vi->name,
+             type ? (int)lvrt_tdr_code(type) : kVoid);
+}
+
+/* Takes the next event delivered to the VI's oracles (waits for one; an abort ends the wait), sets
+ * its Discard? field when asked, and calls its completion callback with its data. */
+static void handle_step(VI *vi, int discard)
+{
+    pthread_mutex_lock(&vi->stateLock);
+    while (!vi->abort && !vi->deliveries) {
+        pthread_cond_wait(&vi->wake, &vi->stateLock);
+    }
+    Delivery *delivery = vi->abort ? NULL : vi->deliveries;
+    if (delivery) {
+        vi->deliveries = delivery->next;
+    }
+    pthread_mutex_unlock(&vi->stateLock);
+    if (!delivery) {
+        return;
+    }
+    if (discard) {
+        discard_event(vi, delivery->type, delivery->data);
+    }
+    lvrt_tdr_delete(delivery->type);
+    delivery->complete(delivery->data);
+    free(delivery);
+}
+
+static int has_oracle(const VI *vi, uint32_t oracle)
+{
+    const Registration *registration = vi->registrations;
+    while (registration && registration->oracle != oracle) {
+        registration = registration->next;
+    }
+    return registration != NULL;
+}
+
+/* Delivers an event to the running VI that registered the oracle; mgArgErr when none did. */
+MgErr lvrt_occur_event(uint32_t oracle, uint32_t eventType, uint32_t instance, void *data, void (*complete)(void *))
+{
+    pthread_mutex_lock(&g_lock);
+    VI *vi = g_vis;
+    while (vi) {
+        pthread_mutex_lock(&vi->stateLock);
+        int found = has_oracle(vi, oracle);
+        pthread_mutex_unlock(&vi->stateLock);
+        if (found) {
+            break;
+        }
+        vi = vi->next;
+    }
+    GetEventSourceDataTypeCallback getType = NULL;
+    if (vi) {
+        vi->references++;
+        getType = (GetEventSourceDataTypeCallback)vi->context->getEventSourceDataType;
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!vi) {
+        LVRT_LOG(kLogWarning, LOG_UID, "NCGOccurEvent: no VI registered oracle %" PRIu32, oracle);
+        return mgArgErr;
+    }
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    TdrPointer type = getType ? getType(id, eventType & EVENT_CODE_MASK, instance) : NULL;
+    Delivery *delivery = calloc(1, sizeof *delivery);
+    MgErr err = delivery ? mgNoErr : mFullErr;
+    if (delivery) {
+        delivery->oracle = oracle;
+        delivery->data = data;
+        delivery->type = lvrt_tdr_valid(type) ? lvrt_tdr_copy(type) : NULL;
+        delivery->complete = complete;
+        pthread_mutex_lock(&vi->stateLock);
+        if (has_oracle(vi, oracle)) { /* still registered */
+            Delivery **link = &vi->deliveries;
+            while (*link) {
+                link = &(*link)->next;
+            }
+            *link = delivery;
+            delivery = NULL;
+            pthread_cond_broadcast(&vi->wake);
+        }
+        pthread_mutex_unlock(&vi->stateLock);
+    }
+    if (delivery) {
+        LVRT_LOG(kLogWarning, LOG_UID, "NCGOccurEvent: %s unregistered oracle %" PRIu32 " meanwhile", vi->name, oracle);
+        lvrt_tdr_delete(delivery->type);
+        free(delivery);
+        err = mgArgErr;
+    }
+    release_vi(vi);
+    return err;
+}
+
 /* A run's thread: it holds a reference to the VI, taken over from NCGRunVirtualInstrument. */
 static void *execute(void *argument)
 {
@@ -815,9 +1049,18 @@ static void *execute(void *argument)
         }
         if (vi->steps[i].kind == kStepCopy) {
             copy_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepRegister) {
+            register_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepUnregister) {
+            unregister_event(vi, vi->steps[i].event, vi->steps[i].instance, vi->steps[i].oracle);
+        } else if (vi->steps[i].kind == kStepHandle) {
+            handle_step(vi, vi->steps[i].discard);
         } else {
             wait_step(vi, vi->steps[i].milliseconds);
         }
+    }
+    while (vi->registrations) { /* only this thread changes them */
+        unregister_event(vi, vi->registrations->event, vi->registrations->instance, vi->registrations->oracle);
     }
     set_state(vi, viIdle);
     report(vi, viRunning, viIdle);

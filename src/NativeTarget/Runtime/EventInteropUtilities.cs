@@ -134,7 +134,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 			int eventListIndex = eventsAndClusters.IndexOf(eventType);
 
 			// Native events are 1-based
-			if (eventsOnly.Count <= dynamicEventIndex)
+			if (eventListIndex < 0)
 			{
 				throw new ArgumentException("The specified eventsAndClusters list does not contain this event");
 			}

@@ -992,7 +992,6 @@ namespace NationalInstruments.NativeTarget.Runtime
             try
             {
                 err = _occurEvent(eventOracleId, eventSourceTypeId, eventTypeId, eventFlags, timestamp, eventSourceInstanceId, eventData, eventComplete);
-                err = MgErr.mgNoErr;
             }
             catch (Exception currentException)
             {
