@@ -81,4 +81,28 @@ MgErr lvrt_data_init(const void *tdr, void *data);  /* default data into raw mem
 void lvrt_data_deflate(const void *tdr, void *data); /* frees what the data owns, zeroes it */
 MgErr lvrt_data_copy(const void *tdr, const void *from, void *to); /* deep copy over valid data */
 
+/* VIs (vi.c). One VI of a chain, laid out as the library's CallStackEntryData: the call site in the
+ * VI before it in the chain (NULL for the first), its runtime name, its clone number; the strings
+ * belong to the VIs and stay while they live. */
+typedef struct {
+    const char *callerIdentifier;
+    const char *viName;
+    int32_t cloneNumber;
+} LvrtCallStackEntry;
+
+/* A VI's chain, outermost first and the VI last, in a malloc'd array of *count (>= 1) entries: with
+ * creators 0 its callers at this moment, with creators 1 the call sites that made it a clone, back
+ * to the first VI that is not a clone. mgArgErr for an unknown VI. */
+MgErr lvrt_vi_chain(int64_t reference, int creators, LvrtCallStackEntry **entries, int32_t *count);
+
+/* The library's CloneVIInfo. */
+typedef struct {
+    int64_t viReference;
+    int32_t cloneNumber;
+} LvrtCloneInfo;
+
+/* The clones of the VI named so in a context, by clone number, in a malloc'd array (NULL when there
+ * are none). mgArgErr for what is not a context. */
+MgErr lvrt_vi_clones(const char *runtimeName, void *context, LvrtCloneInfo **clones, int32_t *count);
+
 #endif

@@ -4,8 +4,9 @@
  * The host's part: LVStubCreateContext() makes an application context (the NativeLVContext is that
  * pointer); LVStubSetVIFolder(folder) names the folder VIs are loaded from. NCGGetVIReference loads
  * the VI with runtime name N from the plain definition file <folder>/N, once per (runtime name,
- * clone number, context), and answers the same nonzero VIReference on every later call until the
- * VI is purged. The definition file, one statement a line:
+ * context), and answers the same nonzero VIReference on every later call until the VI is purged;
+ * with a clone number it answers that clone of the VI (made by a call, below), 0 when there is none.
+ * The definition file, one statement a line:
  *
  *   # comment lines and blank lines are ignored
  *   item <index> control|indicator <name> <type text>   a data item: its dataspace index (DcoIndex),
@@ -15,7 +16,20 @@
  *   step copy <from-index> <to-index>                    the diagram copies one data item to another
  *                                                        (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
+ *   reentrant                                            each call of this VI runs in a clone with its
+ *                                                        own clone number and dataspace
+ *   step call <runtime name>                             the diagram calls a subVI (loaded from the
+ *                                                        caller's folder in its context) and waits for
+ *                                                        its end before going on
  *
+ * Calls: the subVI runs on its caller's thread, through the same states reported the same way; a
+ * subVI that is broken or running already is not called (logged). An abort of the caller aborts
+ * the subVIs it is calling. While it runs, the subVI's caller chain is its call stack
+ * (lvrt_vi_chain); the call site is "step <n>", the call step's place among the caller's steps.
+ * A reentrant subVI is called in a clone of its own call site: the first call of a step makes it
+ * (clone numbers 1, 2, ... per VI and context, the dataspace loaded anew from the definition), the
+ * later calls of that step reuse it; a clone stays until it is purged, and its creator (the caller
+ * whose step made it, a clone itself or not) with it.
  * The dataspace is one block: the items in index order at offsets aligned for their types, default
  * data zeros (a string: a handle to an empty string). A run (NCGRunVirtualInstrument) goes
  * idle -> reserved -> running, performs the steps in order on its own thread, and goes back to idle;
@@ -253,12 +267,15 @@ typedef struct {
     int written; /* by the diagram, since the item was last read */
 } Item;
 
-enum { kStepCopy, kStepWait };
+enum { kStepCopy, kStepWait, kStepCall };
 
 typedef struct {
     int kind;
     int32_t from, to;     /* copy: item indices, then item slots once loaded */
     long milliseconds;    /* wait */
+    char *callee;         /* call: the subVI's runtime name */
+    char *site;           /* call: the call site's identifier */
+    VIReference clone;    /* call: this site's clone of a reentrant subVI, once made */
 } Step;
 
 typedef struct VI {
@@ -281,10 +298,19 @@ typedef struct VI {
     int abort;
     int reporting;             /* a run thread is reporting its states */
     int cheatingFlags;
+    int reentrant;
+    char *folder;              /* the folder it was loaded from */
+    struct VI *caller;         /* g_lock: while it is called, its caller and the call site */
+    const char *site;
+    struct VI *callee;         /* g_lock: the subVI it is calling */
+    struct VI *creator;        /* a clone: the VI whose call site made it (a reference held) */
+    const char *creatorSite;
 } VI;
 
 static VI *g_vis;
 static VIReference g_nextReference = 1;
+
+static void release_vi(VI *vi);
 
 static void free_vi(VI *vi)
 {
@@ -299,9 +325,17 @@ static void free_vi(VI *vi)
     pthread_mutex_destroy(&vi->stateLock);
     pthread_cond_destroy(&vi->wake);
     free(vi->items);
+    for (int i = 0; i < vi->stepCount; i++) {
+        free(vi->steps[i].callee);
+        free(vi->steps[i].site);
+    }
     free(vi->steps);
     free(vi->data);
     free(vi->name);
+    free(vi->folder);
+    if (vi->creator) {
+        release_vi(vi->creator);
+    }
     free(vi);
 }
 
@@ -374,6 +408,10 @@ static int parse_line(VI *vi, char *line)
         vi->broken = 1;
         return 1;
     }
+    if (!strcmp(word, "reentrant") && !next_word(&cursor)) {
+        vi->reentrant = 1;
+        return 1;
+    }
     if (!strcmp(word, "item")) {
         char *index = next_word(&cursor), *kind = next_word(&cursor), *name = next_word(&cursor);
         if (!parse_long(index, 0, INT32_MAX, &a) || !kind || (strcmp(kind, "control") && strcmp(kind, "indicator")) || !name) {
@@ -405,6 +443,16 @@ static int parse_line(VI *vi, char *line)
         } else if (kind && !strcmp(kind, "wait") && parse_long(first, 0, INT32_MAX, &a) && !second) {
             step.kind = kStepWait;
             step.milliseconds = a;
+        } else if (kind && !strcmp(kind, "call") && first && !second) {
+            step.kind = kStepCall;
+            step.callee = strdup(first);
+            step.site = malloc(32);
+            if (!step.callee || !step.site) {
+                free(step.callee);
+                free(step.site);
+                return 0;
+            }
+            snprintf(step.site, 32, "step %d", vi->stepCount + 1);
         } else {
             return 0;
         }
@@ -413,6 +461,8 @@ static int parse_line(VI *vi, char *line)
         }
         Step *steps = realloc(vi->steps, (size_t)(vi->stepCount + 1) * sizeof *steps);
         if (!steps) {
+            free(step.callee);
+            free(step.site);
             return 0;
         }
         vi->steps = steps;
@@ -492,7 +542,7 @@ static VI *load_vi(const char *path, const char *name, int32_t cloneNumber, Cont
     }
     free(line);
     fclose(file);
-    if (vi && (!ok || !build_dataspace(vi, path))) {
+    if (vi && (!ok || !build_dataspace(vi, path) || !(vi->folder = strndup(path, strlen(path) - strlen(name) - 1)))) {
         free_vi(vi);
         vi = NULL;
     }
@@ -534,22 +584,25 @@ static VI *find_vi(const char *name, int32_t cloneNumber, const Context *context
     return vi;
 }
 
-LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context)
+/* The VI's reference, the VI loaded from the folder `from` (NULL: the one the host named) when it is
+ * not yet; a clone is never loaded here. */
+static VIReference vi_reference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context, const char *from)
 {
     pthread_mutex_lock(&g_lock);
+    const char *folder = from ? from : g_folder;
     Context *c = find_context(context);
     VI *vi = c && runtimeName ? find_vi(runtimeName, cloneNumber, c) : NULL;
     VIReference reference = vi ? vi->reference : 0;
     char *path = NULL;
-    if (!reference && c && runtimeName && g_folder &&
-        (path = malloc(strlen(g_folder) + strlen(runtimeName) + 2))) {
-        sprintf(path, "%s/%s", g_folder, runtimeName);
+    if (!reference && !cloneNumber && c && runtimeName && folder &&
+        (path = malloc(strlen(folder) + strlen(runtimeName) + 2))) {
+        sprintf(path, "%s/%s", folder, runtimeName);
     }
     pthread_mutex_unlock(&g_lock);
     if (reference || !path) {
         if (!reference) {
             LVRT_LOG(kLogWarning, LOG_UID, "NCGGetVIReference %s: %s", runtimeName ? runtimeName : "(null)",
-                     !c ? "not a context" : "no VI folder set");
+                     !c ? "not a context" : cloneNumber ? "no such clone" : "no VI folder set");
         }
         return reference;
     }
@@ -574,6 +627,112 @@ LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t clone
         free_vi(loaded);
     }
     return reference;
+}
+
+LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context)
+{
+    return vi_reference(runtimeName, cloneNumber, context, NULL);
+}
+
+/* A new clone of a reentrant VI for a call site of `creator`, loaded from the VI's definition, with
+ * the next free clone number; acquired (besides the VI list's reference), or NULL (logged). */
+static VI *new_clone(VI *master, VI *creator, const char *site)
+{
+    char *path = malloc(strlen(master->folder) + strlen(master->name) + 2);
+    if (path) {
+        sprintf(path, "%s/%s", master->folder, master->name);
+    }
+    VI *clone = path ? load_vi(path, master->name, 0, master->context) : NULL;
+    free(path);
+    if (!clone) {
+        return NULL;
+    }
+    pthread_mutex_lock(&g_lock);
+    int32_t number = 1;
+    for (VI *vi = g_vis; vi; vi = vi->next) {
+        if (vi->context == master->context && vi->cloneNumber >= number && !strcmp(vi->name, master->name)) {
+            number = vi->cloneNumber + 1;
+        }
+    }
+    clone->cloneNumber = number;
+    clone->creator = creator;
+    creator->references++;
+    clone->creatorSite = site;
+    clone->reference = g_nextReference++;
+    clone->references = 2;
+    clone->next = g_vis;
+    g_vis = clone;
+    pthread_mutex_unlock(&g_lock);
+    return clone;
+}
+
+/* The next VI of a chain: the caller, or for a clone the VI whose call site made it; g_lock held. */
+static VI *chain_link(const VI *vi, int creators)
+{
+    return creators ? (vi->cloneNumber ? vi->creator : NULL) : vi->caller;
+}
+
+/* The VI's chain, outermost first and the VI last (lvrt.h); the strings are the VIs'. */
+MgErr lvrt_vi_chain(int64_t reference, int creators, LvrtCallStackEntry **entries, int32_t *count)
+{
+    *entries = NULL;
+    *count = 0;
+    pthread_mutex_lock(&g_lock);
+    VI *vi = g_vis;
+    while (vi && vi->reference != reference) {
+        vi = vi->next;
+    }
+    int32_t n = 0;
+    for (VI *link = vi; link; link = chain_link(link, creators)) {
+        n++;
+    }
+    LvrtCallStackEntry *chain = n ? malloc((size_t)n * sizeof *chain) : NULL;
+    if (chain) {
+        *count = n;
+        for (VI *link = vi; link; link = chain_link(link, creators)) {
+            chain[--n] = (LvrtCallStackEntry){ creators ? link->creatorSite : link->site, link->name, link->cloneNumber };
+        }
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!chain) {
+        return vi ? mFullErr : mgArgErr;
+    }
+    *entries = chain;
+    return mgNoErr;
+}
+
+static int compare_clones(const void *a, const void *b)
+{
+    int32_t x = ((const LvrtCloneInfo *)a)->cloneNumber, y = ((const LvrtCloneInfo *)b)->cloneNumber;
+    return (x > y) - (x < y);
+}
+
+/* The clones of a VI in a context, by clone number (lvrt.h). */
+MgErr lvrt_vi_clones(const char *runtimeName, void *context, LvrtCloneInfo **clones, int32_t *count)
+{
+    *clones = NULL;
+    *count = 0;
+    pthread_mutex_lock(&g_lock);
+    Context *c = find_context(context);
+    int32_t n = 0;
+    for (VI *vi = g_vis; c && runtimeName && vi; vi = vi->next) {
+        n += vi->context == c && vi->cloneNumber && !strcmp(vi->name, runtimeName);
+    }
+    LvrtCloneInfo *list = n ? malloc((size_t)n * sizeof *list) : NULL;
+    for (VI *vi = g_vis; list && vi; vi = vi->next) {
+        if (vi->context == c && vi->cloneNumber && !strcmp(vi->name, runtimeName)) {
+            list[(*count)++] = (LvrtCloneInfo){ vi->reference, vi->cloneNumber };
+        }
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!c || (n && !list)) {
+        return c ? mFullErr : mgArgErr;
+    }
+    if (n) {
+        qsort(list, (size_t)n, sizeof *list, compare_clones);
+    }
+    *clones = list;
+    return mgNoErr;
 }
 
 /* {name (stable while the VI lives), clone number, context}; all zero for an unknown VI. */
@@ -792,6 +951,83 @@ static void copy_step(VI *vi, const Step *step)
     }
 }
 
+/* Aborts the subVIs a VI is calling, all the way down. */
+static void abort_callees(VI *vi)
+{
+    pthread_mutex_lock(&g_lock);
+    for (VI *callee = vi->callee; callee; callee = callee->callee) {
+        pthread_mutex_lock(&callee->stateLock);
+        callee->abort = 1;
+        pthread_cond_broadcast(&callee->wake);
+        pthread_mutex_unlock(&callee->stateLock);
+    }
+    pthread_mutex_unlock(&g_lock);
+}
+
+/* The subVI a call step calls, acquired: for a reentrant subVI the clone of this call site (made at
+ * its first call), else the subVI itself, loaded from the caller's folder; NULL when it is none. */
+static VI *callee_of(VI *vi, Step *step)
+{
+    VI *callee = step->clone ? acquire_vi(step->clone) : NULL;
+    if (callee) {
+        return callee;
+    }
+    VI *master = acquire_vi(vi_reference(step->callee, 0, vi->context, vi->folder));
+    if (!master || !master->reentrant) {
+        return master;
+    }
+    callee = new_clone(master, vi, step->site);
+    release_vi(master);
+    if (callee) {
+        step->clone = callee->reference;
+    }
+    return callee;
+}
+
+static void *execute(void *argument);
+
+/* Runs the step's subVI on the caller's thread, linked to its caller while it runs. */
+static void call_step(VI *vi, Step *step)
+{
+    VI *callee = callee_of(vi, step);
+    if (!callee) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: %s: no subVI %s", vi->name, step->site, step->callee);
+        return;
+    }
+    pthread_mutex_lock(&callee->stateLock);
+    int refused = callee->broken || callee->state != viIdle;
+    if (!refused) {
+        callee->state = viReserved;
+        callee->abort = 0;
+    }
+    pthread_mutex_unlock(&callee->stateLock);
+    if (refused) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: %s: %s not called: %s", vi->name, step->site, step->callee,
+                 callee->broken ? "it is broken" : "it is running");
+        release_vi(callee);
+        return;
+    }
+    pthread_mutex_lock(&g_lock);
+    callee->caller = vi;
+    callee->site = step->site;
+    callee->references++; /* the run's, which execute releases */
+    vi->callee = callee;
+    pthread_mutex_unlock(&g_lock);
+    pthread_mutex_lock(&vi->stateLock);
+    int aborted = vi->abort;
+    pthread_mutex_unlock(&vi->stateLock);
+    if (aborted) { /* came before the link */
+        abort_callees(vi);
+    }
+    execute(callee);
+    pthread_mutex_lock(&g_lock);
+    callee->caller = NULL;
+    callee->site = NULL;
+    vi->callee = NULL;
+    pthread_mutex_unlock(&g_lock);
+    release_vi(callee);
+}
+
 /* A run's thread: it holds a reference to the VI, taken over from NCGRunVirtualInstrument. */
 static void *execute(void *argument)
 {
@@ -815,6 +1051,8 @@ static void *execute(void *argument)
         }
         if (vi->steps[i].kind == kStepCopy) {
             copy_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepCall) {
+            call_step(vi, &vi->steps[i]);
         } else {
             wait_step(vi, vi->steps[i].milliseconds);
         }
@@ -864,7 +1102,8 @@ LVRT_EXPORT MgErr NCGRunVirtualInstrument(VIReference reference)
     return mgNoErr;
 }
 
-/* Ends a run at once (a wait ends, the remaining steps are skipped); nothing to do when idle. */
+/* Ends a run at once (a wait ends, the remaining steps are skipped, the subVIs it is calling are
+ * aborted too); nothing to do when idle. */
 LVRT_EXPORT MgErr NCGAbortVirtualInstrument(VIReference reference)
 {
     VI *vi = acquire_vi(reference);
@@ -877,6 +1116,7 @@ LVRT_EXPORT MgErr NCGAbortVirtualInstrument(VIReference reference)
         pthread_cond_broadcast(&vi->wake);
     }
     pthread_mutex_unlock(&vi->stateLock);
+    abort_callees(vi);
     release_vi(vi);
     return mgNoErr;
 }
