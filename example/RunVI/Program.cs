@@ -83,6 +83,11 @@ namespace RunVI
             {
                 Console.WriteLine($"  {item.Name} = {dataspace.GetPropertyValue(item.Name)}");
             }
+            foreach (var subVI in vi.SubVIs)
+            {
+                var clones = NativeRuntimeExecutionLibrary.Instance.GetAllClones(subVI, target.LVContext).Select(clone => clone.CloneNumber);
+                Console.WriteLine($"{subVI} clones: {string.Join(", ", clones)}");
+            }
             target.Uninitialize();
             return result;
         }

@@ -31,6 +31,12 @@ namespace RunVI
                 .Select(words => new DataItem(int.Parse(words[1], CultureInfo.InvariantCulture), words[2] == "control", words[3], _clrTypes[words[4].Trim()]))
                 .OrderBy(item => item.Index)
                 .ToArray();
+            SubVIs = File.ReadAllLines(path)
+                .Select(line => line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                .Where(words => words.Length == 3 && words[0] == "step" && words[1] == "call")
+                .Select(words => words[2])
+                .Distinct()
+                .ToArray();
         }
 
         /// <summary>The VI's runtime name: its file name.</summary>
@@ -41,6 +47,9 @@ namespace RunVI
 
         /// <summary>The data items, by index.</summary>
         public IReadOnlyList<DataItem> Items { get; }
+
+        /// <summary>The runtime names of the subVIs its diagram calls (lines "step call &lt;runtime name&gt;").</summary>
+        public IReadOnlyList<string> SubVIs { get; }
 
         /// <summary>Data item names and their dataspace indices.</summary>
         public Dictionary<string, int> DataItemMap => Items.ToDictionary(item => item.Name, item => item.Index);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Threading.Tasks;
 using NationalInstruments.Core;
 using NationalInstruments.ExecutionFramework;
@@ -40,22 +38,24 @@ namespace NativeTarget.Tests
         private LocalNativeRuntimeExecutableFunction Open(string name) =>
             EngineHost.OpenVI(_target, new ViDefinition(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs", name)));
 
-        private VIReference Reference(string name, int cloneNumber = 0) => _library.GetVIReference(name, cloneNumber, _target.LVContext);
+        private VIReference Reference(string name) => _library.GetVIReference(name, 0, _target.LVContext);
+
+        private VIReference FirstClone(string name) => _library.GetAllClones(name, _target.LVContext).FirstOrDefault().VIReference;
 
         private NativeExecutableId Id(string name, int cloneNumber) => new NativeExecutableId(name, cloneNumber, _target.LVContext, string.Empty);
 
         /// <summary>
-        /// Starts the VI and waits until the engine runs the VI named `running` (that clone of it when
-        /// cloneNumber is given); the answer aborts the run and waits for its end.
+        /// Starts the VI and waits until the engine runs the VI that `running` names; the answer
+        /// aborts the run and waits for its end.
         /// </summary>
-        private Action RunUntil(LocalNativeRuntimeExecutableFunction top, string running, int cloneNumber = 0)
+        private Action RunUntil(LocalNativeRuntimeExecutableFunction top, Func<VIReference> running)
         {
             bool stopped = false;
             EventHandler<ExecutionStoppedEventArgs> onStopped = (sender, e) => stopped = true;
             top.ExecutionStopped += onStopped;
             _running.Add(top);
             top.StartRun();
-            Assert.True(EngineHost.WaitUntil(() => _library.GetExecutionState(Reference(running, cloneNumber)) == ExecutionState.viRunning, Patience));
+            Assert.True(EngineHost.WaitUntil(() => _library.GetExecutionState(running()) == ExecutionState.viRunning, Patience));
             return () =>
             {
                 top.Abort();
@@ -65,7 +65,7 @@ namespace NativeTarget.Tests
         }
 
         [Fact]
-        public void Clones_AreCreatedOnceFromTheirMasterWithTheEngineStateAndAnOwnDataspace_AndListed()
+        public async Task Clones_AreCreatedOnceFromTheirMasterWithTheEngineStateAndAnOwnDataspace_AndListed()
         {
             var top = Open("CloneTop.vi");
             var master = Open("CloneWork.vi");
@@ -73,20 +73,22 @@ namespace NativeTarget.Tests
             _target.ExecutableCreatedEventHandler += (sender, e) => { if (e.IsClone) { created++; } };
             Assert.Empty(_library.GetAllClones("CloneWork.vi", _target.LVContext));
 
-            var abort = RunUntil(top, "CloneWork.vi", 1);
+            var abort = RunUntil(top, () => FirstClone("CloneWork.vi"));
             var clones = _library.GetAllClones("CloneWork.vi", _target.LVContext).ToArray();
             Assert.Equal(1, clones.Single().CloneNumber);
-            Assert.Equal(Reference("CloneWork.vi", 1), clones.Single().VIReference);
-            Assert.Equal(VIReference.Null, Reference("CloneWork.vi", 2));
+            Assert.Equal(_library.GetVIReference("CloneWork.vi", 1, _target.LVContext), clones.Single().VIReference);
+            Assert.Equal(VIReference.Null, _library.GetVIReference("CloneWork.vi", 2, _target.LVContext));
 
-            var clone = Task.Run(() => _target.TryGetOrCreateNativeExecutableSynchronous(Id("CloneWork.vi", 1))).Result;
-            Assert.Same(clone, _target.GetOrCreateNativeExecutableAsync(Id("CloneWork.vi", 1)).Result);
-            Assert.Same(clone, Task.Run(() => _target.TryGetOrCreateNativeExecutableSynchronous(Id("CloneWork.vi", 1))).Result);
+            var clone = await Task.Run(() => _target.TryGetOrCreateNativeExecutableSynchronous(Id("CloneWork.vi", 1)));
+            Assert.Same(clone, await _target.GetOrCreateNativeExecutableAsync(Id("CloneWork.vi", 1)));
+            Assert.Same(clone, await Task.Run(() => _target.TryGetOrCreateNativeExecutableSynchronous(Id("CloneWork.vi", 1))));
             Assert.Equal(1, created);
             Assert.True(clone.CurrentState.IsRunning());
+            var states = new List<string>();
+            clone.ExecutionStateChangedFromExecutable += (sender, e) => { lock (states) { states.Add(e.NewState.ToString()); } };
             Assert.Equal(new[] { clone }, _target.GetCloneExecutables("CloneWork.vi", string.Empty));
-            Assert.Null(Task.Run(() => _target.TryGetOrCreateNativeExecutableSynchronous(Id("CloneNeverLoaded.vi", 1))).Result);
-            Assert.Null(_target.GetOrCreateNativeExecutableAsync(Id("CloneNeverLoaded.vi", 1)).Result);
+            Assert.Null(await Task.Run(() => _target.TryGetOrCreateNativeExecutableSynchronous(Id("CloneNeverLoaded.vi", 1))));
+            Assert.Null(await _target.GetOrCreateNativeExecutableAsync(Id("CloneNeverLoaded.vi", 1)));
 
             // The clone's dataspace is its own: a control written there reaches the clone's diagram
             // on its next call, and its indicator comes back with the master's type.
@@ -94,9 +96,9 @@ namespace NativeTarget.Tests
             Assert.NotSame(master.Dataspace, cloneDataspace);
             cloneDataspace.SetPropertyValue("In", 2.5);
             abort();
-            Assert.True(EngineHost.WaitUntil(() => !clone.CurrentState.IsRunning(), Patience));
+            Assert.True(EngineHost.WaitUntil(() => { lock (states) { return states.Count == 1; } }, Patience));
 
-            abort = RunUntil(top, "CloneWork.vi", 1);
+            abort = RunUntil(top, () => FirstClone("CloneWork.vi"));
             Assert.Single(_library.GetAllClones("CloneWork.vi", _target.LVContext));
             var outIndex = new DcoIndex(1);
             Assert.True(EngineHost.WaitUntil(() => cloneDataspace.DoesBindingNeedUpdate(outIndex), Patience));
@@ -106,33 +108,19 @@ namespace NativeTarget.Tests
             Assert.False(masterDataspace.DoesBindingNeedUpdate(outIndex));
             Assert.Equal(0.0, masterDataspace.GetPropertyValue("Out"));
             abort();
-        }
-
-        /// <summary>
-        /// A host panel. A class cannot implement IRuntimePanel under Mono, which has no WPF for its
-        /// PlatformVisual parameter, so the panel is a proxy that nothing here calls.
-        /// </summary>
-        private sealed class Panel : RealProxy
-        {
-            public Panel()
-                : base(typeof(IRuntimePanel))
-            {
-            }
-
-            public IRuntimePanel Instance => (IRuntimePanel)GetTransparentProxy();
-
-            public override IMessage Invoke(IMessage msg) => throw new NotSupportedException();
+            Assert.True(EngineHost.WaitUntil(() => { lock (states) { return states.Count == 4; } }, Patience));
+            Assert.Equal(new[] { "Idle", "Reserved", "Running", "Idle" }, states);
         }
 
         [Fact]
-        public void CallStack_OfARunningSubVIIsItsCallerChain_FollowedByTheClonePathAndTheCallerPanels()
+        public async Task CallStack_OfARunningSubVIIsItsCallerChain_FollowedByTheClonePathAndTheCallerPanels()
         {
             var top = Open("CallTop.vi");
             Open("CallMiddle.vi");
             var leaf = Open("CallLeaf.vi");
-            var abort = RunUntil(top, "CallLeaf.vi");
+            var abort = RunUntil(top, () => Reference("CallLeaf.vi"));
 
-            var stack = Task.Run(() => leaf.GetCallStack()).Result;
+            var stack = await Task.Run(() => leaf.GetCallStack());
             var middle = _target.TryGetNativeExecutable(Id("CallMiddle.vi", 1));
             Assert.NotNull(middle);
             Assert.Equal(new ITopLevelExecutable[] { top, middle, leaf }, stack.Select(e => e.CallStackFunction));
@@ -144,7 +132,9 @@ namespace NativeTarget.Tests
             Assert.Equal(new[] { null, "step 1" }, path.Select(e => e.CallerIdentifier));
             Assert.Equal(new[] { string.Empty, string.Empty }, path.Select(e => e.CompiledComponentName));
 
-            Console.WriteLine("before panels");
+            // The callers have no panels: under Mono, which has no WPF, no IRuntimePanel can be
+            // made, so the walk over the callers finds none.
+            Assert.Empty(await Task.Run(() => leaf.FindCallerPanels().ToArray()));
 
             abort();
             Assert.Same(leaf, leaf.GetCallStack().Single().CallStackFunction);
