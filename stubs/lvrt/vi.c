@@ -37,9 +37,10 @@
  * held. A run is refused with mgArgErr for a broken VI and with ncBusyErr while it runs.
  * NCGDoesBindingNeedUpdate is true for an item the diagram wrote, until the item is next read through
  * NCGReadFromVirtualInstrumentDataSpace.
- * Locks: g_lock (contexts, the folder, the VI list and reference counts) is never held while calling
- * out; each VI has a data lock (its dataspace, held while the managed copiers run) and a state lock
- * (state, abort, reporting order). */
+ * Locks: g_lock (contexts, the folder, the VI list and reference counts, the links between callers
+ * and subVIs) is never held while calling out; each VI has a data lock (its dataspace, held while the
+ * managed copiers run) and a state lock (state, abort, reporting order), which may be taken with
+ * g_lock held, never the other way round. */
 #include "lvrt.h"
 
 #include <errno.h>
