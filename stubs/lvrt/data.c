@@ -122,9 +122,16 @@ static void free_block(void *block)
     free(header);
 }
 
+/* The master pointer block of a handle: the pointer to the block first (a handle is a pointer to
+ * it), then what the engine knows of the array the handle holds, if it holds one. */
+typedef struct {
+    void *block;
+    LvrtArrayShape shape;
+} Master;
+
 LVRT_EXPORT UHandle DSNewHandle(size_t size)
 {
-    void **masterPointer = new_block(sizeof(void *), MASTER_BLOCK_MAGIC);
+    void **masterPointer = new_block(sizeof(Master), MASTER_BLOCK_MAGIC);
     void *block = masterPointer ? new_block(size, HANDLE_BLOCK_MAGIC) : NULL;
     if (!block) {
         if (masterPointer) {
@@ -221,6 +228,23 @@ LVRT_EXPORT MgErr DSDisposePointer(void *pointer)
     return mgNoErr;
 }
 
+int lvrt_handle_shape(UHandle handle, LvrtArrayShape *shape)
+{
+    if (!handle || !handle_header(handle, "lvrt_handle_shape") || ((Master *)handle)->shape.rank <= 0) {
+        memset(shape, 0, sizeof *shape);
+        return 0;
+    }
+    *shape = ((Master *)handle)->shape;
+    return 1;
+}
+
+void lvrt_handle_set_shape(UHandle handle, const LvrtArrayShape *shape)
+{
+    if (handle && handle_header(handle, "lvrt_handle_set_shape")) {
+        ((Master *)handle)->shape = *shape;
+    }
+}
+
 void *lvrt_new_data_buffer(size_t size)
 {
     void *block = new_block(size, BUFFER_BLOCK_MAGIC);
@@ -234,105 +258,315 @@ void *lvrt_new_data_buffer(size_t size)
  * Data
  * ------------------------------------------------------------------------------------------- */
 
+/* A list of `count` strings (see the top), or NULL. */
+static char **new_string_list(int32_t count)
+{
+    return DSNewPointer(((size_t)count + 1) * sizeof(char *));
+}
+
+/* Frees a list of strings of which the first `count` are filled. */
+static void free_string_list(char **list, int32_t count)
+{
+    for (int32_t i = 0; list && i < count; i++) {
+        DSDisposePointer(list[i]);
+    }
+    DSDisposePointer(list);
+}
+
+/* Copies the elements a sub-array views (sub-array data, types.c) into a new handle of data of
+ * the array type it views: element [i0, i1...] is the viewed array's element
+ * [first0 + i0*step0, first1 + i1*step1...]; mgArgErr when a viewed element is out of range. */
+static MgErr subarray_to_array(const void *subArrayType, const void *subArray, UHandle *arrayHandle)
+{
+    const void *arrayType = lvrt_tdr_viewed(subArrayType), *elementType = lvrt_tdr_element(arrayType, 0);
+    int32_t rank = lvrt_tdr_rank(subArrayType);
+    UHandle source = *(UHandle const *)subArray;
+    const int32_t *view = (const int32_t *)((const char *)subArray + sizeof(UHandle)); /* {first, count, step} each */
+    LvrtArrayShape shape;
+    size_t elementSize = lvrt_tdr_size(elementType), total = 1;
+    int32_t *sizes = calloc((size_t)rank, sizeof *sizes), *index = calloc((size_t)rank, sizeof *index);
+    *arrayHandle = NULL;
+    if (!sizes || !index) {
+        free(sizes);
+        free(index);
+        return mFullErr;
+    }
+    if (!lvrt_handle_shape(source, &shape)) {
+        shape.rank = rank;
+        shape.dataOffset = (int64_t)(((size_t)rank * sizeof(int32_t) + lvrt_tdr_alignment(elementType) - 1) /
+                                     lvrt_tdr_alignment(elementType) * lvrt_tdr_alignment(elementType));
+    }
+    MgErr err = shape.rank == rank ? mgNoErr : mgArgErr;
+    for (int32_t d = 0; err == mgNoErr && d < rank; d++) {
+        int32_t first = view[3 * d], count = view[3 * d + 1], step = view[3 * d + 2], dim = 0;
+        if (source) {
+            memcpy(&dim, (char *)*source + d * sizeof dim, sizeof dim);
+        }
+        int64_t last = (int64_t)first + (int64_t)(count - 1) * step;
+        if (count < 0 || (count > 0 && (first < 0 || first >= dim || last < 0 || last >= dim))) {
+            err = mgArgErr;
+        }
+        sizes[d] = count;
+        total *= count > 0 ? (size_t)count : 0;
+    }
+    UHandle array = err == mgNoErr ? lvrt_array_new(arrayType, sizes) : NULL;
+    if (err == mgNoErr && !array) {
+        err = mFullErr;
+    }
+    for (size_t i = 0; err == mgNoErr && i < total; i++) {
+        size_t from = 0;
+        for (int32_t d = 0; d < rank; d++) {
+            int32_t dim;
+            memcpy(&dim, (char *)*source + d * sizeof dim, sizeof dim);
+            from = from * (size_t)dim + (size_t)(view[3 * d] + index[d] * view[3 * d + 2]);
+        }
+        err = lvrt_data_copy(elementType, (char *)*source + shape.dataOffset + from * elementSize,
+                             (char *)*array + shape.dataOffset + i * elementSize);
+        for (int32_t d = rank - 1; d >= 0 && ++index[d] == sizes[d]; d--) {
+            index[d] = 0;
+        }
+    }
+    free(sizes);
+    free(index);
+    if (err != mgNoErr) {
+        lvrt_data_deflate(arrayType, &array);
+        return err;
+    }
+    *arrayHandle = array;
+    return mgNoErr;
+}
+
+/* The characters a sub-string (sub-string data, types.c) views, in a new string handle. */
+static MgErr substring_to_string(const void *subString, UHandle *stringHandle)
+{
+    UHandle source = *(UHandle const *)subString;
+    int32_t first, count, length = 0;
+    memcpy(&first, (const char *)subString + sizeof(UHandle), sizeof first);
+    memcpy(&count, (const char *)subString + sizeof(UHandle) + sizeof first, sizeof count);
+    if (source && DSGetHandleSize(source) >= sizeof length) {
+        memcpy(&length, *source, sizeof length);
+    }
+    *stringHandle = NULL;
+    if (first < 0 || count < 0 || (int64_t)first + count > length) {
+        return mgArgErr;
+    }
+    UHandle string = DSNewHandle(sizeof count + (size_t)count);
+    if (!string) {
+        return mFullErr;
+    }
+    memcpy(*string, &count, sizeof count);
+    if (count) {
+        memcpy((char *)*string + sizeof count, (char *)*source + sizeof length + first, (size_t)count);
+    }
+    *stringHandle = string;
+    return mgNoErr;
+}
+
+/* `handle` put in a new DSNewPointer block holding data of a handle's type, or NULL. */
+static void *data_holding(UHandle handle)
+{
+    void **block = handle ? DSNewPointer(sizeof handle) : NULL;
+    if (block) {
+        *block = handle;
+    } else {
+        DSDisposeHandle(handle);
+    }
+    return block;
+}
+
 /* The elements a sub-array views, copied into a new DSNewPointer block holding data of the
  * matching array type. */
 LVRT_EXPORT MgErr NCGCopyNativeSubArrayToArray(TdrPointer subArrayType, const void *subArray, void **copy)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)subArrayType;
-    (void)subArray;
+    UHandle array = NULL;
     *copy = NULL;
-    return mgNotSupported;
+    if (!lvrt_tdr_valid(subArrayType) || lvrt_tdr_code(subArrayType) != subArrayCode || !subArray) {
+        return mgArgErr;
+    }
+    MgErr err = subarray_to_array(subArrayType, subArray, &array);
+    if (err == mgNoErr && !(*copy = data_holding(array))) {
+        err = mFullErr;
+    }
+    return err;
 }
 
 /* The characters a sub-string views, copied into a new DSNewPointer block holding data of the
  * matching string type. */
 LVRT_EXPORT MgErr NCGCopyNativeSubStringToString(TdrPointer subStringType, const void *subString, void **copy)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)subStringType;
-    (void)subString;
+    UHandle string = NULL;
     *copy = NULL;
-    return mgNotSupported;
+    if (!lvrt_tdr_valid(subStringType) || lvrt_tdr_code(subStringType) != substringCode || !subString) {
+        return mgArgErr;
+    }
+    MgErr err = substring_to_string(subString, &string);
+    if (err == mgNoErr && !(*copy = data_holding(string))) {
+        err = mFullErr;
+    }
+    return err;
 }
 
 /* The elements a sub-array views, copied into a new array handle the caller disposes. */
 LVRT_EXPORT MgErr NCGConvertSubArrayToArray(TdrPointer subArrayType, const void *subArray, UHandle *arrayHandle)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)subArrayType;
-    (void)subArray;
     *arrayHandle = NULL;
-    return mgNotSupported;
+    if (!lvrt_tdr_valid(subArrayType) || lvrt_tdr_code(subArrayType) != subArrayCode || !subArray) {
+        return mgArgErr;
+    }
+    return subarray_to_array(subArrayType, subArray, arrayHandle);
 }
 
 /* The characters a sub-string views, copied into a new string handle the caller disposes. */
 LVRT_EXPORT MgErr NCGConvertSubStringToString(TdrPointer subStringType, const void *subString, UHandle *stringHandle)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)subStringType;
-    (void)subString;
     *stringHandle = NULL;
-    return mgNotSupported;
+    if (!lvrt_tdr_valid(subStringType) || lvrt_tdr_code(subStringType) != substringCode || !subString) {
+        return mgArgErr;
+    }
+    return substring_to_string(subString, stringHandle);
 }
 
 /* Current dimension sizes of the array held at `arrayData` (`*rank` int32 values in a DSNewPointer
- * block) and its sub-types (`*subTypeCount` new descriptors in a DSNewPointer block). */
+ * block) and its sub-types (`*subTypeCount` new descriptors in a DSNewPointer block: its element
+ * type, when the engine knows the array's type). mgArgErr when the place holds no array the
+ * engine knows of (NULL, or a handle that never held one). */
 LVRT_EXPORT MgErr NCGGetArrayInformation(const void *arrayData, int32_t *rank, int32_t **sizes, int32_t *subTypeCount,
     TdrPointer **subTypes)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)arrayData;
+    LvrtArrayShape shape;
+    UHandle handle = arrayData ? *(UHandle const *)arrayData : NULL;
     *rank = 0;
     *sizes = NULL;
     *subTypeCount = 0;
     *subTypes = NULL;
-    return mgNotSupported;
+    if (!lvrt_handle_shape(handle, &shape)) {
+        return mgArgErr;
+    }
+    int32_t *dims = DSNewPointer((size_t)shape.rank * sizeof *dims);
+    TdrPointer *types = shape.type ? DSNewPointer(sizeof *types) : NULL;
+    if (!dims || (shape.type && (!types || !(*types = lvrt_tdr_copy(lvrt_tdr_element(shape.type, 0)))))) {
+        DSDisposePointer(dims);
+        DSDisposePointer(types);
+        return mFullErr;
+    }
+    memcpy(dims, *handle, (size_t)shape.rank * sizeof *dims);
+    *rank = shape.rank;
+    *sizes = dims;
+    *subTypeCount = types ? 1 : 0;
+    *subTypes = types;
+    return mgNoErr;
 }
 
-/* Sets the dimension sizes of the array held at `arrayData` to dims[i].size. */
+/* Resizes the array held at `place` for elements of the given sizes and writes the sizes:
+ * allocates the handle when the place holds NULL (with the shape given), frees the elements
+ * dropped (when the array's type is known), zeroes the ones added (valid data). */
+static MgErr resize_array(UHandle *place, const int32_t *sizes, const LvrtArrayShape *given)
+{
+    LvrtArrayShape shape;
+    if (!lvrt_handle_shape(*place, &shape)) {
+        if (*place || !given) {
+            return mgArgErr;
+        }
+        shape = *given;
+    }
+    if (given && given->rank != shape.rank) {
+        return mgArgErr;
+    }
+    size_t count = 1, old = 0;
+    for (int32_t d = 0; d < shape.rank; d++) {
+        if (sizes[d] < 0) {
+            return mgArgErr;
+        }
+        count *= (size_t)sizes[d];
+    }
+    if (*place) {
+        old = 1;
+        for (int32_t d = 0; d < shape.rank; d++) {
+            int32_t dim;
+            memcpy(&dim, (char *)**place + d * sizeof dim, sizeof dim);
+            old *= dim > 0 ? (size_t)dim : 0;
+        }
+        for (size_t i = count; shape.type && i < old; i++) {
+            lvrt_data_deflate(lvrt_tdr_element(shape.type, 0), (char *)**place + shape.dataOffset + i * (size_t)shape.elementSize);
+        }
+    }
+    size_t size = (size_t)shape.dataOffset + count * (size_t)shape.elementSize;
+    if (!*place) {
+        if (!(*place = DSNewHandle(size))) {
+            return mFullErr;
+        }
+        lvrt_handle_set_shape(*place, &shape);
+    } else if (DSSetHandleSize(*place, size) != mgNoErr) {
+        return mFullErr;
+    } else if (count > old) {
+        memset((char *)**place + shape.dataOffset + old * (size_t)shape.elementSize, 0, (count - old) * (size_t)shape.elementSize);
+    }
+    memcpy(**place, sizes, (size_t)shape.rank * sizeof *sizes);
+    return mgNoErr;
+}
+
+/* Sets the dimension sizes of the array held at `arrayData` to dims[i].size, resizing it (new
+ * elements zeroed). */
 LVRT_EXPORT MgErr NCGSetArrayDim(void *arrayData, const DimInfo *dims, int32_t rank)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)arrayData;
-    (void)dims;
-    (void)rank;
-    return mgNotSupported;
+    int32_t *sizes = calloc((size_t)(rank > 0 ? rank : 1), sizeof *sizes);
+    LvrtArrayShape shape;
+    if (!arrayData || !sizes || !lvrt_handle_shape(*(UHandle *)arrayData, &shape) || shape.rank != rank) {
+        free(sizes);
+        return sizes ? mgArgErr : mFullErr;
+    }
+    for (int32_t d = 0; d < rank; d++) {
+        sizes[d] = dims[d].size;
+    }
+    MgErr err = resize_array(arrayData, sizes, NULL);
+    free(sizes);
+    return err;
 }
 
 /* Writes the dimension sizes dims[0..rank-1] of the array held at `arrayData` after its elements
- * were written; dimInfos (NULL: all variable) are the type's dimensions; rank 0 empties it. */
+ * were written; a fixed or bounded dimension (dimInfos, NULL: all variable) takes at most its
+ * size; rank 0 empties it (every dimension 0). The handle keeps room for the elements written. */
 LVRT_EXPORT MgErr NCGSetArrayDims(void *arrayData, const DimInfo *dimInfos, const int32_t *dims, int32_t rank)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)arrayData;
-    (void)dimInfos;
-    (void)dims;
-    (void)rank;
-    return mgNotSupported;
+    LvrtArrayShape shape;
+    if (!arrayData || !lvrt_handle_shape(*(UHandle *)arrayData, &shape) || (rank != 0 && rank != shape.rank)) {
+        return mgArgErr;
+    }
+    UHandle handle = *(UHandle *)arrayData;
+    for (int32_t d = 0; d < shape.rank; d++) {
+        int32_t size = rank ? dims[d] : 0;
+        if (dimInfos && dimInfos[d].arrayType != kArrayTypeVariable && size > dimInfos[d].size) {
+            size = dimInfos[d].size;
+        }
+        memcpy((char *)*handle + d * sizeof size, &size, sizeof size);
+    }
+    return mgNoErr;
 }
 
 /* Checks the data's dimension sizes dims[0..rank-1] against the type's fixed and bounded
  * dimensions (dimInfos, NULL: all variable) and makes the array held at `arrayData` large enough
  * for the elements (allocating the handle when the place holds NULL). sizeOfRankSizes: bytes the
  * sizes take; dataOffset: offset of the first element in the block; validOnly nonzero: data that
- * does not fit is mgArgErr, zero: it is cut to the dimension. reservedA/B: callers pass 0. */
+ * does not fit (other than a fixed size, larger than a bound) is mgArgErr, zero: it is written
+ * whole and cut to the dimension by NCGSetArrayDims. reservedA/B: callers pass 0. */
 LVRT_EXPORT MgErr NCGValidateArrayDims(void *arrayData, const int32_t *dims, const DimInfo *dimInfos, int32_t rank,
     int64_t sizeOfRankSizes, int64_t dataOffset, int32_t elementSize, int32_t reservedA, int32_t reservedB,
     int32_t validOnly)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)arrayData;
-    (void)dims;
-    (void)dimInfos;
-    (void)rank;
-    (void)sizeOfRankSizes;
-    (void)dataOffset;
-    (void)elementSize;
     (void)reservedA;
     (void)reservedB;
-    (void)validOnly;
-    return mgNotSupported;
+    if (!arrayData || rank <= 0 || sizeOfRankSizes != (int64_t)rank * (int64_t)sizeof(int32_t) || dataOffset < sizeOfRankSizes ||
+        elementSize < 0) {
+        return mgArgErr;
+    }
+    for (int32_t d = 0; validOnly && dimInfos && d < rank; d++) {
+        if ((dimInfos[d].arrayType == kArrayTypeFixed && dims[d] != dimInfos[d].size) ||
+            (dimInfos[d].arrayType == kArrayTypeBounded && dims[d] > dimInfos[d].size)) {
+            return mgArgErr;
+        }
+    }
+    LvrtArrayShape shape = { rank, elementSize, dataOffset, NULL };
+    return resize_array(arrayData, dims, &shape);
 }
 
 /* ---------------------------------------------------------------------------------------------
@@ -408,26 +642,66 @@ LVRT_EXPORT MgErr NCGAddAttributeToVariant(void *variant, const char *const *nam
  * Paths
  * ------------------------------------------------------------------------------------------- */
 
-/* Kind (NativePathType) and components (`*count` strings in a list, see the top) of path data. */
+/* Kind (NativePathType) and components (`*count` strings in a list, see the top) of path data:
+ * a handle to {int32 NativePathType; int32 count; count x {int32 bytes; uint8 utf8[bytes]}};
+ * a place holding NULL is not a path. */
 LVRT_EXPORT MgErr NCGReadNativePath(const void *pathData, int32_t *pathType, int32_t *count, char ***components)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)pathData;
+    UHandle handle = pathData ? *(UHandle const *)pathData : NULL;
+    size_t size = DSGetHandleSize(handle), at = 2 * sizeof(int32_t);
+    int32_t header[2] = { kNotAPath, 0 };
     *pathType = kNotAPath;
     *count = 0;
     *components = NULL;
-    return mgNotSupported;
+    if (handle && (size < at || (memcpy(header, *handle, sizeof header), header[1] < 0))) {
+        return mgArgErr;
+    }
+    char **list = new_string_list(header[1]);
+    if (!list) {
+        return mFullErr;
+    }
+    for (int32_t i = 0; i < header[1]; i++) {
+        int32_t length;
+        if (size - at < sizeof length || (memcpy(&length, (char *)*handle + at, sizeof length), length < 0) ||
+            size - at - sizeof length < (size_t)length || !(list[i] = DSNewPointer((size_t)length + 1))) {
+            free_string_list(list, i);
+            return mgArgErr;
+        }
+        memcpy(list[i], (char *)*handle + at + sizeof length, (size_t)length);
+        list[i][length] = '\0';
+        at += sizeof length + (size_t)length;
+    }
+    *pathType = header[0];
+    *count = header[1];
+    *components = list;
+    return mgNoErr;
 }
 
-/* Replaces path data with a path of the given kind and components. */
+/* Replaces path data with a path of the given kind and components (none for kNotAPath). */
 LVRT_EXPORT MgErr NCGWriteNativePath(void *pathData, int32_t pathType, const char *const *components, int32_t count)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)pathData;
-    (void)pathType;
-    (void)components;
-    (void)count;
-    return mgNotSupported;
+    if (!pathData || pathType < kAbsolutePath || pathType > kUncPath || count < 0 || (count && !components)) {
+        return mgArgErr;
+    }
+    size_t size = 2 * sizeof(int32_t);
+    for (int32_t i = 0; i < count; i++) {
+        size += sizeof(int32_t) + (components[i] ? strlen(components[i]) : 0);
+    }
+    UHandle *place = pathData;
+    if (!*place ? !(*place = DSNewHandle(size)) : DSSetHandleSize(*place, size) != mgNoErr) {
+        return mFullErr;
+    }
+    char *at = **place;
+    int32_t header[2] = { pathType, count };
+    memcpy(at, header, sizeof header);
+    at += sizeof header;
+    for (int32_t i = 0; i < count; i++) {
+        int32_t length = components[i] ? (int32_t)strlen(components[i]) : 0;
+        memcpy(at, &length, sizeof length);
+        memcpy(at + sizeof length, components[i] ? components[i] : "", (size_t)length);
+        at += sizeof length + (size_t)length;
+    }
+    return mgNoErr;
 }
 
 /* ---------------------------------------------------------------------------------------------

@@ -45,6 +45,19 @@ MgErr DSDisposeHandle(UHandle handle);
 void *DSNewPointer(size_t size);
 MgErr DSDisposePointer(void *pointer);
 
+/* What the engine knows of the array a handle holds (kept with the handle, data.c): its rank, the
+ * size of one element, the offset of the first element in the block (after the rank int32 sizes,
+ * aligned for the element) and, when known, the array's type (a descriptor that lives for good:
+ * lvrt_tdr_key). rank 0: the handle holds no array the engine knows of. */
+typedef struct {
+    int32_t rank;
+    int32_t elementSize;
+    int64_t dataOffset;
+    const void *type;
+} LvrtArrayShape;
+int lvrt_handle_shape(UHandle handle, LvrtArrayShape *shape); /* 0 (shape zeroed) when unknown */
+void lvrt_handle_set_shape(UHandle handle, const LvrtArrayShape *shape);
+
 /* A zeroed block for data of a type (NCGAllocateTdrDataBuffer): freed by DSDisposePointer, and also
  * by DSDisposeHandle, since the library frees such blocks either way. */
 void *lvrt_new_data_buffer(size_t size);
@@ -68,8 +81,11 @@ typedef struct {
 } DimInfo;
 
 /* Type descriptors (types.c). A TDR is an opaque heap object; these are the engine's own calls.
- * "data" is data as it sits in a dataspace: for strings, the place that holds the handle. */
+ * "data" is data as it sits in a dataspace: for strings, arrays and paths, the place that holds
+ * the handle. Layouts and the type text: types.c. */
 MgErr lvrt_tdr_from_json(const char *jsonText, const char *name, void **tdr);
+/* The same from `length` bytes of JSON type text (a flattened type), not NUL-terminated. */
+MgErr lvrt_tdr_from_json_bytes(const uint8_t *jsonText, size_t length, const char *name, void **tdr);
 void *lvrt_tdr_copy(const void *tdr);         /* NULL when out of memory */
 void lvrt_tdr_delete(void *tdr);
 int lvrt_tdr_valid(const void *tdr);
@@ -77,8 +93,28 @@ int32_t lvrt_tdr_code(const void *tdr);
 size_t lvrt_tdr_size(const void *tdr);
 size_t lvrt_tdr_alignment(const void *tdr);
 int lvrt_tdr_same(const void *a, const void *b); /* same type (names aside) */
+/* The parts of a type, borrowed (they live as long as `tdr`): */
+const char *lvrt_tdr_name(const void *tdr);          /* "" when unnamed; a cluster element's name */
+const char *lvrt_tdr_typedef_name(const void *tdr);  /* NULL when the type is no typedef */
+int32_t lvrt_tdr_element_count(const void *tdr);     /* cluster elements; 0 for other types */
+const void *lvrt_tdr_element(const void *tdr, int32_t index); /* cluster element `index`, the
+                                                      * element of an array / sub-array (index 0);
+                                                      * NULL otherwise */
+size_t lvrt_tdr_element_offset(const void *tdr, int32_t index); /* of cluster element `index` */
+int32_t lvrt_tdr_rank(const void *tdr);              /* arrays and sub-arrays; -1 otherwise */
+const DimInfo *lvrt_tdr_dims(const void *tdr);       /* an array's dimensions; NULL otherwise */
+const void *lvrt_tdr_viewed(const void *tdr);        /* the array type a sub-array views, the string
+                                                      * type a sub-string views; NULL otherwise */
+const void *lvrt_tdr_key(const void *tdr);           /* one descriptor per distinct type (names of
+                                                      * elements, enum strings, typedefs included,
+                                                      * the type's own name aside); lives for good */
 MgErr lvrt_data_init(const void *tdr, void *data);  /* default data into raw memory */
 void lvrt_data_deflate(const void *tdr, void *data); /* frees what the data owns, zeroes it */
 MgErr lvrt_data_copy(const void *tdr, const void *from, void *to); /* deep copy over valid data */
+/* Flattened data (format: types.c) of `size` bytes into raw memory `data`; on error the memory
+ * holds zeroed data and mgArgErr is returned. `*used` (may be NULL) gets the bytes read. */
+MgErr lvrt_data_unflatten(const void *tdr, const uint8_t *bytes, size_t size, void *data, size_t *used);
+/* Default array data of `rank` with the given sizes (shape tagged), elements default: a new handle. */
+UHandle lvrt_array_new(const void *arrayType, const int32_t *sizes);
 
 #endif

@@ -1,20 +1,56 @@
 /* Stand-in for the native runtime engine (lvrt): its type-descriptor part. It is not the real engine.
- * - type descriptors (TDRs) built from the JSON type text the managed type serialization writes.
- *   So far the text is a JSON string naming a scalar: "Void", "I8", "I16", "I32", "I64", "U8",
- *   "U16", "U32", "U64", "F32", "F64", "Bool" or "String" (white space around it is allowed);
- * - the exports of NativeDataLibrary that read TDRs, and deflate / deep copy of data of a type.
- * A TDR is a heap object {magic, kind, name}; its key is its kind's entry in the table below, so
- * equal types have equal keys however they were made. Layout of data: numbers in their natural
- * size and alignment, Bool one byte, String a pointer-sized handle (DSNewHandle) to a block
- * {int32 count; uint8 utf8[count]}.
- * Not yet (later issues): arrays, clusters, enums, fixed point, paths, variants, refnums,
- * measurement data, typedefs and flattened types; for those the exports answer as for a type that
- * is not of that kind, or "not supported" when they would have to build one.
+ * - type descriptors (TDRs) built from the JSON type text the managed type serialization
+ *   (JsonTypeSerializationTypeWalker) writes, and from flattened types (the same text as UTF-8);
+ * - the exports of NativeDataLibrary that read TDRs; default data, deflate, deep copy and
+ *   unflatten of data of a type (array dimensions, sub-arrays, sub-strings and paths: data.c).
+ *
+ * The JSON type text is a JSON string (white space around it is allowed); its content, once the
+ * JSON escapes are undone, is the type code:
+ *   type      := scalar | array | cluster | enum | fixed | typedef | subarray | "SubString"
+ *   scalar    := "Void" | "I8" | "I16" | "I32" | "I64" | "U8" | "U16" | "U32" | "U64" | "F32"
+ *                | "F64" | "CF32" | "CF64" | "Bool" | "String" | "Path" | "Timestamp"
+ *   array     := "[" dim ("," dim)* "]" type        one dim per dimension: "*" variable,
+ *                                                    N fixed size N, "<N" at most N
+ *   cluster   := "{" [name ":" type ("," name ":" type)*] "}"   elements in order, named
+ *   enum      := ("E8" | "E16" | "E32") "(" name ("," name)* ")"  strings of values 0, 1...
+ *   fixed     := ("FX" | "CFX") "(" ("s" | "u") "," wordLength "," integerWordLength [",o"] ")"
+ *                (CFX: complex; ",o": with an overflow status)
+ *   typedef   := "TD(" name "," type ")"             the type under a typedef name
+ *   subarray  := "Sub" array                         a view of an array of that type
+ *   name      := a quoted string with the JSON escapes (\" \\ \n \t \uXXXX...)
+ * e.g. "[*,*]F64", "{\"x\":I32,\"list\":[*]String}", "TD(\"Color\",E16(\"Red\",\"Green\"))".
+ * Later kinds take the same form: a code with its parts in parentheses (e.g. "Variant",
+ * "Waveform(F64)", "Refnum(...)", "Class(\"name\")"; tags as JsonSerializationHelper.SerializeTag
+ * writes them, T<tag>[:"class"]).
+ *
+ * A TDR is a heap object holding its parts (element types, names, enum strings, fixed-point
+ * info, rank and dimensions, typedef name); its key is a descriptor kept for good for each
+ * distinct type (lvrt_tdr_key), so equal types have equal keys however they were made.
+ * Layout of data (what the managed copiers read and write): numbers in their natural size and
+ * alignment (complex: real then imaginary), Bool and the enum codes their width (E8 one byte),
+ * fixed point a 64-bit word (complex: two), Timestamp 16 bytes {uint64 fraction; int64 seconds};
+ * String a pointer-sized handle (DSNewHandle) to {int32 count; uint8 utf8[count]}; Path a handle
+ * to {int32 NativePathType; int32 count; count x {int32 bytes; uint8 utf8[bytes]}} (default: not
+ * a path); array a handle to {int32 size[rank]; elements from the offset of 4*rank aligned for
+ * the element, in row-major order}, default: fixed dimensions at their size, others empty; cluster
+ * its elements at offsets aligned for each, its size rounded up to its largest alignment;
+ * sub-array (a view, owning nothing) {UHandle array; per dimension {int32 first; int32 count;
+ * int32 step}}, the elements array[first + i*step] of each dimension; sub-string {UHandle string;
+ * int32 first; int32 count} (bytes).
+ *
+ * Flattened data (NCGUnflattenDataToTdrDataPointer, lvrt_data_unflatten), little-endian with no
+ * padding: numbers, Bool, enums, fixed point and timestamps as laid out in memory; a string an
+ * int32 byte count then the UTF-8 bytes; a path int32 NativePathType, int32 count, then each
+ * component as a string; an array one int32 size per dimension, then the elements in row-major
+ * order; a cluster its elements in order. Sub-arrays and sub-strings are not flattened.
+ *
  * Conventions (see data.c): every TdrPointer handed back is a new descriptor the caller owns and
  * deletes with NCGDeleteNativeType; strings handed back are DSNewPointer UTF-8 blocks. */
 #include "lvrt.h"
 
 #include <ctype.h>
+#include <pthread.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -59,39 +95,61 @@ enum {
     kActiveXIUnknown = 3
 };
 
+enum { kNotAPathDefault = 2 }; /* NativePathType of default path data (data.c: kNotAPath) */
+
+/* Scalars of the type text: their type code, size and alignment of their data. */
 typedef struct {
-    const char *json;
+    const char *text;
     int32_t code;
     int32_t size;
     int32_t alignment;
-} Kind;
+    int32_t flavor;
+} Scalar;
 
-static const Kind g_kinds[] = {
-    { "Void", kVoid, 0, 1 },
-    { "I8", iB, 1, 1 },
-    { "I16", iW, 2, _Alignof(int16_t) },
-    { "I32", iL, 4, _Alignof(int32_t) },
-    { "I64", iQ, 8, _Alignof(int64_t) },
-    { "U8", uB, 1, 1 },
-    { "U16", uW, 2, _Alignof(uint16_t) },
-    { "U32", uL, 4, _Alignof(uint32_t) },
-    { "U64", uQ, 8, _Alignof(uint64_t) },
-    { "F32", fS, 4, _Alignof(float) },
-    { "F64", fD, 8, _Alignof(double) },
-    { "Bool", boolCode, 1, 1 },
-    { "String", stringCode, sizeof(void *), _Alignof(void *) },
+static const Scalar g_scalars[] = {
+    { "Void", kVoid, 0, 1, kNoMeasurementDataFlavor },
+    { "I8", iB, 1, 1, kNoMeasurementDataFlavor },
+    { "I16", iW, 2, _Alignof(int16_t), kNoMeasurementDataFlavor },
+    { "I32", iL, 4, _Alignof(int32_t), kNoMeasurementDataFlavor },
+    { "I64", iQ, 8, _Alignof(int64_t), kNoMeasurementDataFlavor },
+    { "U8", uB, 1, 1, kNoMeasurementDataFlavor },
+    { "U16", uW, 2, _Alignof(uint16_t), kNoMeasurementDataFlavor },
+    { "U32", uL, 4, _Alignof(uint32_t), kNoMeasurementDataFlavor },
+    { "U64", uQ, 8, _Alignof(uint64_t), kNoMeasurementDataFlavor },
+    { "F32", fS, 4, _Alignof(float), kNoMeasurementDataFlavor },
+    { "F64", fD, 8, _Alignof(double), kNoMeasurementDataFlavor },
+    { "CF32", cS, 2 * sizeof(float), _Alignof(float), kNoMeasurementDataFlavor },
+    { "CF64", cD, 2 * sizeof(double), _Alignof(double), kNoMeasurementDataFlavor },
+    { "Bool", boolCode, 1, 1, kNoMeasurementDataFlavor },
+    { "String", stringCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
+    { "Path", pathCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
+    { "Timestamp", measureDataCode, 16, _Alignof(int64_t), kTimestamp },
 };
 
 #define TDR_MAGIC 0x54445231u
 
-typedef struct {
+typedef struct Tdr {
     uint32_t magic;
-    const Kind *kind;
-    char *name;
+    int32_t code;
+    int32_t flavor;          /* MeasurementDataFlavor, -1 for other types */
+    const char *scalar;      /* a scalar's code in the type text, else NULL */
+    char *name;              /* "" when unnamed */
+    char *typedefName;       /* NULL: no typedef */
+    size_t size;
+    size_t alignment;
+    struct Tdr *element;     /* array: its element; sub-array: the array type; sub-string: String */
+    int32_t rank;            /* arrays and sub-arrays; -1 otherwise */
+    DimInfo *dims;           /* arrays: one per dimension */
+    int32_t count;           /* cluster elements, enum strings */
+    struct Tdr **fields;     /* cluster elements */
+    size_t *offsets;         /* cluster element offsets */
+    char **strings;          /* enum strings */
+    FixedPointInfo fxp;      /* fixed point and complex fixed point */
+    const struct Tdr *key;   /* lvrt_tdr_key, once asked */
 } Tdr;
 
 /* ---------------------------------------------------------------------------------------------
- * The engine's own calls
+ * Descriptors
  * ------------------------------------------------------------------------------------------- */
 
 int lvrt_tdr_valid(const void *tdr)
@@ -109,19 +167,462 @@ static const Tdr *tdr_of(const void *tdr, const char *function)
     return tdr;
 }
 
-static Tdr *new_tdr(const Kind *kind, const char *name)
+static Tdr *new_tdr(int32_t code)
 {
-    Tdr *tdr = malloc(sizeof *tdr);
-    char *copy = strdup(name ? name : "");
-    if (!tdr || !copy) {
+    Tdr *tdr = calloc(1, sizeof *tdr);
+    if (tdr && !(tdr->name = strdup(""))) {
         free(tdr);
-        free(copy);
+        tdr = NULL;
+    }
+    if (tdr) {
+        tdr->magic = TDR_MAGIC;
+        tdr->code = code;
+        tdr->flavor = kNoMeasurementDataFlavor;
+        tdr->rank = -1;
+        tdr->alignment = 1;
+    }
+    return tdr;
+}
+
+void lvrt_tdr_delete(void *tdr)
+{
+    Tdr *t = tdr;
+    if (!t) {
+        return;
+    }
+    t->magic = 0;
+    lvrt_tdr_delete(t->element);
+    for (int32_t i = 0; i < t->count; i++) {
+        if (t->fields) {
+            lvrt_tdr_delete(t->fields[i]);
+        }
+        if (t->strings) {
+            free(t->strings[i]);
+        }
+    }
+    free(t->fields);
+    free(t->offsets);
+    free(t->strings);
+    free(t->dims);
+    free(t->typedefName);
+    free(t->name);
+    free(t);
+}
+
+void *lvrt_tdr_copy(const void *tdr)
+{
+    const Tdr *t = tdr;
+    Tdr *copy = malloc(sizeof *copy);
+    if (!copy) {
         return NULL;
     }
-    tdr->magic = TDR_MAGIC;
-    tdr->kind = kind;
-    tdr->name = copy;
-    return tdr;
+    *copy = *t;
+    copy->name = NULL;
+    copy->typedefName = NULL;
+    copy->element = NULL;
+    copy->dims = NULL;
+    copy->fields = NULL;
+    copy->offsets = NULL;
+    copy->strings = NULL;
+    int ok = (copy->name = strdup(t->name)) != NULL;
+    ok = ok && (!t->typedefName || (copy->typedefName = strdup(t->typedefName)));
+    ok = ok && (!t->element || (copy->element = lvrt_tdr_copy(t->element)));
+    ok = ok && (!t->dims || (copy->dims = malloc((size_t)t->rank * sizeof *t->dims)));
+    if (ok && t->dims) {
+        memcpy(copy->dims, t->dims, (size_t)t->rank * sizeof *t->dims);
+    }
+    ok = ok && (!t->fields || ((copy->fields = calloc((size_t)t->count + 1, sizeof *copy->fields)) &&
+                               (copy->offsets = malloc(((size_t)t->count + 1) * sizeof *copy->offsets))));
+    ok = ok && (!t->strings || (copy->strings = calloc((size_t)t->count + 1, sizeof *copy->strings)));
+    for (int32_t i = 0; ok && i < t->count; i++) {
+        if (t->fields) {
+            ok = (copy->fields[i] = lvrt_tdr_copy(t->fields[i])) != NULL;
+            copy->offsets[i] = t->offsets[i];
+        }
+        if (ok && t->strings) {
+            ok = (copy->strings[i] = strdup(t->strings[i])) != NULL;
+        }
+    }
+    if (!ok) {
+        lvrt_tdr_delete(copy);
+        return NULL;
+    }
+    return copy;
+}
+
+int32_t lvrt_tdr_code(const void *tdr) { return ((const Tdr *)tdr)->code; }
+size_t lvrt_tdr_size(const void *tdr) { return ((const Tdr *)tdr)->size; }
+size_t lvrt_tdr_alignment(const void *tdr) { return ((const Tdr *)tdr)->alignment; }
+const char *lvrt_tdr_name(const void *tdr) { return ((const Tdr *)tdr)->name; }
+const char *lvrt_tdr_typedef_name(const void *tdr) { return ((const Tdr *)tdr)->typedefName; }
+int32_t lvrt_tdr_rank(const void *tdr) { return ((const Tdr *)tdr)->rank; }
+
+int32_t lvrt_tdr_element_count(const void *tdr)
+{
+    const Tdr *t = tdr;
+    return t->code == clusterCode ? t->count : 0;
+}
+
+const void *lvrt_tdr_element(const void *tdr, int32_t index)
+{
+    const Tdr *t = tdr;
+    if (t->code == clusterCode) {
+        return index >= 0 && index < t->count ? t->fields[index] : NULL;
+    }
+    if (index == 0 && t->code == arrayCode) {
+        return t->element;
+    }
+    return index == 0 && t->code == subArrayCode ? t->element->element : NULL;
+}
+
+size_t lvrt_tdr_element_offset(const void *tdr, int32_t index)
+{
+    const Tdr *t = tdr;
+    return t->code == clusterCode && index >= 0 && index < t->count ? t->offsets[index] : 0;
+}
+
+const DimInfo *lvrt_tdr_dims(const void *tdr)
+{
+    const Tdr *t = tdr;
+    return t->code == arrayCode ? t->dims : NULL;
+}
+
+const void *lvrt_tdr_viewed(const void *tdr)
+{
+    const Tdr *t = tdr;
+    return t->code == subArrayCode || t->code == substringCode ? t->element : NULL;
+}
+
+/* ---------------------------------------------------------------------------------------------
+ * The type text
+ * ------------------------------------------------------------------------------------------- */
+
+/* Appends the UTF-8 bytes of a code point. */
+static char *put_utf8(char *out, unsigned long c)
+{
+    if (c < 0x80) {
+        *out++ = (char)c;
+    } else if (c < 0x800) {
+        *out++ = (char)(0xC0 | (c >> 6));
+        *out++ = (char)(0x80 | (c & 0x3F));
+    } else if (c < 0x10000) {
+        *out++ = (char)(0xE0 | (c >> 12));
+        *out++ = (char)(0x80 | ((c >> 6) & 0x3F));
+        *out++ = (char)(0x80 | (c & 0x3F));
+    } else {
+        *out++ = (char)(0xF0 | (c >> 18));
+        *out++ = (char)(0x80 | ((c >> 12) & 0x3F));
+        *out++ = (char)(0x80 | ((c >> 6) & 0x3F));
+        *out++ = (char)(0x80 | (c & 0x3F));
+    }
+    return out;
+}
+
+static int hex4(const char *p, unsigned long *value)
+{
+    *value = 0;
+    for (int i = 0; i < 4; i++) {
+        int c = (unsigned char)p[i];
+        if (!isxdigit(c)) {
+            return 0;
+        }
+        *value = *value * 16 + (unsigned long)(isdigit(c) ? c - '0' : tolower(c) - 'a' + 10);
+    }
+    return 1;
+}
+
+/* A quoted string with JSON escapes at *p (moved past it), undone into a new malloc'd string;
+ * NULL when malformed. */
+static char *parse_quoted(const char **p)
+{
+    const char *in = *p;
+    if (*in != '"') {
+        return NULL;
+    }
+    char *text = malloc(strlen(in) + 1), *out = text;
+    if (!text) {
+        return NULL;
+    }
+    for (in++; *in && *in != '"'; in++) {
+        if (*in != '\\') {
+            *out++ = *in;
+            continue;
+        }
+        unsigned long c, low;
+        switch (*++in) {
+        case '"': case '\\': case '/': *out++ = *in; break;
+        case 'b': *out++ = '\b'; break;
+        case 'f': *out++ = '\f'; break;
+        case 'n': *out++ = '\n'; break;
+        case 'r': *out++ = '\r'; break;
+        case 't': *out++ = '\t'; break;
+        case 'u':
+            if (!hex4(in + 1, &c)) {
+                free(text);
+                return NULL;
+            }
+            in += 4;
+            if (c >= 0xD800 && c < 0xDC00 && in[1] == '\\' && in[2] == 'u' && hex4(in + 3, &low) && low >= 0xDC00 && low < 0xE000) {
+                c = 0x10000 + ((c - 0xD800) << 10) + (low - 0xDC00);
+                in += 6;
+            }
+            out = put_utf8(out, c);
+            break;
+        default:
+            free(text);
+            return NULL;
+        }
+    }
+    if (*in != '"') {
+        free(text);
+        return NULL;
+    }
+    *out = '\0';
+    *p = in + 1;
+    return text;
+}
+
+static int parse_int(const char **p, long *value)
+{
+    if (!isdigit((unsigned char)**p)) {
+        return 0;
+    }
+    char *end;
+    *value = strtol(*p, &end, 10);
+    *p = end;
+    return *value >= 0 && *value <= INT32_MAX;
+}
+
+static int take(const char **p, char c)
+{
+    if (**p != c) {
+        return 0;
+    }
+    (*p)++;
+    return 1;
+}
+
+static size_t align_up(size_t offset, size_t alignment)
+{
+    return (offset + alignment - 1) / alignment * alignment;
+}
+
+/* Offset of the first element in an array's block. */
+static size_t array_data_offset(const Tdr *array)
+{
+    return align_up(sizeof(int32_t) * (size_t)array->rank, array->element->alignment);
+}
+
+static Tdr *parse_type(const char **p);
+
+/* "[" dims "]" type, for arrays and the arrays sub-arrays view. */
+static Tdr *parse_array(const char **p)
+{
+    Tdr *t = new_tdr(arrayCode);
+    if (!t || !take(p, '[')) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->rank = 0;
+    do {
+        DimInfo dim = { kArrayTypeVariable, 0 };
+        long size;
+        if (take(p, '*')) {
+        } else if (take(p, '<') && parse_int(p, &size)) {
+            dim.arrayType = kArrayTypeBounded;
+            dim.size = (int32_t)size;
+        } else if (parse_int(p, &size)) {
+            dim.arrayType = kArrayTypeFixed;
+            dim.size = (int32_t)size;
+        } else {
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        DimInfo *dims = realloc(t->dims, (size_t)(t->rank + 1) * sizeof *dims);
+        if (!dims) {
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        t->dims = dims;
+        t->dims[t->rank++] = dim;
+    } while (take(p, ','));
+    if (!take(p, ']') || !(t->element = parse_type(p))) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->size = sizeof(void *);
+    t->alignment = _Alignof(void *);
+    return t;
+}
+
+/* "{" [name ":" type ("," name ":" type)*] "}" */
+static Tdr *parse_cluster(const char **p)
+{
+    Tdr *t = new_tdr(clusterCode);
+    if (!t || !take(p, '{') || !(t->fields = calloc(1, sizeof *t->fields)) || !(t->offsets = calloc(1, sizeof *t->offsets))) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    if (take(p, '}')) {
+        return t;
+    }
+    do {
+        char *name = parse_quoted(p);
+        Tdr *field = name && take(p, ':') ? parse_type(p) : NULL;
+        Tdr **fields = field ? realloc(t->fields, (size_t)(t->count + 1) * sizeof *fields) : NULL;
+        if (fields) {
+            t->fields = fields;
+        }
+        size_t *offsets = fields ? realloc(t->offsets, (size_t)(t->count + 1) * sizeof *offsets) : NULL;
+        if (offsets) {
+            t->offsets = offsets;
+        }
+        if (!offsets) {
+            free(name);
+            lvrt_tdr_delete(field);
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        free(field->name);
+        field->name = name;
+        size_t offset = align_up(t->count ? t->offsets[t->count - 1] + t->fields[t->count - 1]->size : 0, field->alignment);
+        t->fields[t->count] = field;
+        t->offsets[t->count++] = offset;
+        if (field->alignment > t->alignment) {
+            t->alignment = field->alignment;
+        }
+    } while (take(p, ','));
+    if (!take(p, '}')) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->size = align_up(t->offsets[t->count - 1] + t->fields[t->count - 1]->size, t->alignment);
+    return t;
+}
+
+/* "(" name ("," name)* ")" after E8, E16, E32. */
+static Tdr *parse_enum(const char **p, int32_t code, size_t size)
+{
+    Tdr *t = new_tdr(code);
+    if (!t || !take(p, '(')) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->size = t->alignment = size;
+    do {
+        char *name = parse_quoted(p);
+        char **strings = name ? realloc(t->strings, (size_t)(t->count + 1) * sizeof *strings) : NULL;
+        if (!strings) {
+            free(name);
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        t->strings = strings;
+        t->strings[t->count++] = name;
+    } while (take(p, ','));
+    if (!take(p, ')')) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    return t;
+}
+
+/* "(" s|u "," wordLength "," integerWordLength [",o"] ")" after FX and CFX. */
+static Tdr *parse_fixed_point(const char **p, int32_t code)
+{
+    Tdr *t = new_tdr(code);
+    long wordLength, integerWordLength;
+    char sign = take(p, '(') ? **p : 0;
+    if (!t || (sign != 's' && sign != 'u') || !take(p, sign) || !take(p, ',') || !parse_int(p, &wordLength) ||
+        !take(p, ',') || !parse_int(p, &integerWordLength) || wordLength < 1 || wordLength > 64 || integerWordLength > wordLength) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->fxp.isSigned = sign == 's';
+    t->fxp.leftBits = (uint32_t)integerWordLength;
+    t->fxp.rightBits = (uint32_t)(wordLength - integerWordLength);
+    t->fxp.includeOverflow = take(p, ',') && take(p, 'o');
+    if (!take(p, ')')) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->size = code == cfpCode ? 2 * sizeof(uint64_t) : sizeof(uint64_t);
+    t->alignment = _Alignof(uint64_t);
+    return t;
+}
+
+static Tdr *parse_type(const char **p)
+{
+    if (**p == '[') {
+        return parse_array(p);
+    }
+    if (**p == '{') {
+        return parse_cluster(p);
+    }
+    const char *start = *p;
+    while (isalnum((unsigned char)**p)) {
+        (*p)++;
+    }
+    size_t length = (size_t)(*p - start);
+#define IS(word) (length == strlen(word) && !memcmp(start, word, length))
+    if (IS("Sub") && **p == '[') {
+        Tdr *t = new_tdr(subArrayCode);
+        if (t && !(t->element = parse_array(p))) {
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        if (t) {
+            t->rank = t->element->rank;
+            t->size = sizeof(void *) + 3 * sizeof(int32_t) * (size_t)t->rank;
+            t->alignment = _Alignof(void *);
+        }
+        return t;
+    }
+    if (IS("SubString")) {
+        Tdr *t = new_tdr(substringCode);
+        if (t && (t->element = new_tdr(stringCode))) {
+            t->element->scalar = "String";
+            t->element->size = sizeof(void *);
+            t->element->alignment = _Alignof(void *);
+            t->size = sizeof(void *) + 2 * sizeof(int32_t);
+            t->alignment = _Alignof(void *);
+            return t;
+        }
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    if (IS("E8") || IS("E16") || IS("E32")) {
+        return parse_enum(p, IS("E8") ? eB : IS("E16") ? eW : eL, IS("E8") ? 1 : IS("E16") ? 2 : 4);
+    }
+    if (IS("FX") || IS("CFX")) {
+        return parse_fixed_point(p, IS("FX") ? fxpCode : cfpCode);
+    }
+    if (IS("TD")) {
+        char *name = take(p, '(') ? parse_quoted(p) : NULL;
+        Tdr *t = name && take(p, ',') ? parse_type(p) : NULL;
+        if (!t || !take(p, ')')) {
+            free(name);
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        free(t->typedefName);
+        t->typedefName = name;
+        return t;
+    }
+    for (size_t i = 0; i < sizeof g_scalars / sizeof g_scalars[0]; i++) {
+        if (IS(g_scalars[i].text)) {
+            Tdr *t = new_tdr(g_scalars[i].code);
+            if (t) {
+                t->scalar = g_scalars[i].text;
+                t->size = (size_t)g_scalars[i].size;
+                t->alignment = (size_t)g_scalars[i].alignment;
+                t->flavor = g_scalars[i].flavor;
+            }
+            return t;
+        }
+    }
+#undef IS
+    return NULL;
 }
 
 MgErr lvrt_tdr_from_json(const char *jsonText, const char *name, void **tdr)
@@ -130,71 +631,201 @@ MgErr lvrt_tdr_from_json(const char *jsonText, const char *name, void **tdr)
     if (!jsonText) {
         return mgArgErr;
     }
-    const char *start = jsonText;
-    while (isspace((unsigned char)*start)) {
-        start++;
+    const char *p = jsonText;
+    while (isspace((unsigned char)*p)) {
+        p++;
     }
-    const char *end = *start == '"' ? strchr(start + 1, '"') : NULL;
-    const char *rest = end ? end + 1 : NULL;
-    while (rest && isspace((unsigned char)*rest)) {
-        rest++;
+    char *content = parse_quoted(&p);
+    while (content && isspace((unsigned char)*p)) {
+        p++;
     }
-    if (!end || *rest) {
+    const char *cursor = content;
+    Tdr *t = content && !*p ? parse_type(&cursor) : NULL;
+    char *copy = t && !*cursor ? strdup(name ? name : "") : NULL;
+    free(content);
+    if (!copy) {
         LVRT_LOG(kLogWarning, 402, "type text not understood: %s", jsonText);
+        lvrt_tdr_delete(t);
         return mgArgErr;
     }
-    size_t length = (size_t)(end - start - 1);
-    for (size_t i = 0; i < sizeof g_kinds / sizeof g_kinds[0]; i++) {
-        if (strlen(g_kinds[i].json) == length && !memcmp(g_kinds[i].json, start + 1, length)) {
-            *tdr = new_tdr(&g_kinds[i], name);
-            return *tdr ? mgNoErr : mFullErr;
-        }
-    }
-    LVRT_LOG(kLogWarning, 403, "type not known: %s", jsonText);
-    return mgArgErr;
-}
-
-void *lvrt_tdr_copy(const void *tdr)
-{
-    const Tdr *t = tdr;
-    return new_tdr(t->kind, t->name);
-}
-
-void lvrt_tdr_delete(void *tdr)
-{
-    Tdr *t = tdr;
-    if (t) {
-        t->magic = 0;
-        free(t->name);
-        free(t);
-    }
-}
-
-int32_t lvrt_tdr_code(const void *tdr) { return ((const Tdr *)tdr)->kind->code; }
-size_t lvrt_tdr_size(const void *tdr) { return (size_t)((const Tdr *)tdr)->kind->size; }
-size_t lvrt_tdr_alignment(const void *tdr) { return (size_t)((const Tdr *)tdr)->kind->alignment; }
-int lvrt_tdr_same(const void *a, const void *b) { return ((const Tdr *)a)->kind == ((const Tdr *)b)->kind; }
-
-MgErr lvrt_data_init(const void *tdr, void *data)
-{
-    memset(data, 0, lvrt_tdr_size(tdr));
-    if (lvrt_tdr_code(tdr) == stringCode) {
-        UHandle handle = DSNewHandle(sizeof(int32_t)); /* count 0 */
-        if (!handle) {
-            return mFullErr;
-        }
-        *(UHandle *)data = handle;
-    }
+    free(t->name);
+    t->name = copy;
+    *tdr = t;
     return mgNoErr;
 }
 
-void lvrt_data_deflate(const void *tdr, void *data)
+MgErr lvrt_tdr_from_json_bytes(const uint8_t *jsonText, size_t length, const char *name, void **tdr)
 {
-    if (lvrt_tdr_code(tdr) == stringCode) {
-        DSDisposeHandle(*(UHandle *)data);
+    char *text = malloc(length + 1);
+    *tdr = NULL;
+    if (!text) {
+        return mFullErr;
     }
-    memset(data, 0, lvrt_tdr_size(tdr));
+    memcpy(text, jsonText, length);
+    text[length] = '\0';
+    MgErr err = strlen(text) == length ? lvrt_tdr_from_json(text, name, tdr) : mgArgErr;
+    free(text);
+    return err;
 }
+
+/* A growing text for the canonical form of a type. */
+typedef struct {
+    char *text;
+    size_t length, capacity;
+    int failed;
+} Text;
+
+static void put(Text *out, const char *text, size_t length)
+{
+    if (out->failed) {
+        return;
+    }
+    if (out->length + length + 1 > out->capacity) {
+        size_t capacity = (out->length + length + 1) * 2;
+        char *grown = realloc(out->text, capacity);
+        if (!grown) {
+            out->failed = 1;
+            return;
+        }
+        out->text = grown;
+        out->capacity = capacity;
+    }
+    memcpy(out->text + out->length, text, length);
+    out->length += length;
+    out->text[out->length] = '\0';
+}
+
+static void puts_(Text *out, const char *text) { put(out, text, strlen(text)); }
+
+static void put_quoted(Text *out, const char *text)
+{
+    puts_(out, "\"");
+    for (; *text; text++) {
+        char escape[8];
+        if (*text == '"' || *text == '\\') {
+            snprintf(escape, sizeof escape, "\\%c", *text);
+        } else if ((unsigned char)*text < ' ') {
+            snprintf(escape, sizeof escape, "\\u%04x", (unsigned)(unsigned char)*text);
+        } else {
+            snprintf(escape, sizeof escape, "%c", *text);
+        }
+        puts_(out, escape);
+    }
+    puts_(out, "\"");
+}
+
+/* The type code of a type (its own name aside), as the grammar at the top writes it. */
+static void write_type(Text *out, const Tdr *t)
+{
+    char number[48];
+    if (t->typedefName) {
+        puts_(out, "TD(");
+        put_quoted(out, t->typedefName);
+        puts_(out, ",");
+    }
+    switch (t->code) {
+    case arrayCode:
+        for (int32_t i = 0; i < t->rank; i++) {
+            const DimInfo *d = &t->dims[i];
+            snprintf(number, sizeof number, "%s%s%d", i ? "," : "[", d->arrayType == kArrayTypeBounded ? "<" : "", (int)d->size);
+            puts_(out, d->arrayType == kArrayTypeVariable ? (i ? ",*" : "[*") : number);
+        }
+        puts_(out, "]");
+        write_type(out, t->element);
+        break;
+    case subArrayCode:
+        puts_(out, "Sub");
+        write_type(out, t->element);
+        break;
+    case substringCode:
+        puts_(out, "SubString");
+        break;
+    case clusterCode:
+        puts_(out, "{");
+        for (int32_t i = 0; i < t->count; i++) {
+            puts_(out, i ? "," : "");
+            put_quoted(out, t->fields[i]->name);
+            puts_(out, ":");
+            write_type(out, t->fields[i]);
+        }
+        puts_(out, "}");
+        break;
+    case eB: case eW: case eL:
+        puts_(out, t->code == eB ? "E8(" : t->code == eW ? "E16(" : "E32(");
+        for (int32_t i = 0; i < t->count; i++) {
+            puts_(out, i ? "," : "");
+            put_quoted(out, t->strings[i]);
+        }
+        puts_(out, ")");
+        break;
+    case fxpCode: case cfpCode:
+        snprintf(number, sizeof number, "%s(%c,%u,%u%s)", t->code == fxpCode ? "FX" : "CFX", t->fxp.isSigned ? 's' : 'u',
+                 (unsigned)(t->fxp.leftBits + t->fxp.rightBits), (unsigned)t->fxp.leftBits, t->fxp.includeOverflow ? ",o" : "");
+        puts_(out, number);
+        break;
+    default:
+        puts_(out, t->scalar ? t->scalar : "Void");
+        break;
+    }
+    if (t->typedefName) {
+        puts_(out, ")");
+    }
+}
+
+/* The types met so far, each once, kept for good: the keys. */
+typedef struct Interned {
+    struct Interned *next;
+    char *text;
+    Tdr *tdr;
+} Interned;
+
+static pthread_mutex_t g_internLock = PTHREAD_MUTEX_INITIALIZER;
+static Interned *g_interned;
+
+const void *lvrt_tdr_key(const void *tdr)
+{
+    Tdr *t = (Tdr *)tdr;
+    if (t->key) {
+        return t->key;
+    }
+    Text text = { 0 };
+    write_type(&text, t);
+    if (text.failed || !text.text) {
+        free(text.text);
+        return NULL;
+    }
+    pthread_mutex_lock(&g_internLock);
+    Interned *entry = g_interned;
+    while (entry && strcmp(entry->text, text.text)) {
+        entry = entry->next;
+    }
+    if (!entry && (entry = calloc(1, sizeof *entry)) && (entry->tdr = lvrt_tdr_copy(t))) {
+        free(entry->tdr->name);
+        entry->tdr->name = strdup("");
+        entry->tdr->key = entry->tdr;
+        entry->text = text.text;
+        text.text = NULL;
+        entry->next = g_interned;
+        g_interned = entry;
+    } else if (entry && !entry->tdr) {
+        free(entry);
+        entry = NULL;
+    }
+    pthread_mutex_unlock(&g_internLock);
+    free(text.text);
+    t->key = entry ? entry->tdr : NULL;
+    return t->key;
+}
+
+int lvrt_tdr_same(const void *a, const void *b)
+{
+    const void *key = lvrt_tdr_key(a);
+    return key && key == lvrt_tdr_key(b);
+}
+
+/* ---------------------------------------------------------------------------------------------
+ * Data
+ * ------------------------------------------------------------------------------------------- */
 
 /* Bytes of text a string handle holds (its count, kept within the handle). */
 static int32_t string_count(UHandle handle)
@@ -208,37 +839,314 @@ static int32_t string_count(UHandle handle)
     return count < 0 ? 0 : (size_t)count > size - sizeof count ? (int32_t)(size - sizeof count) : count;
 }
 
+/* Number of elements the array handle holds (its sizes, kept within the handle). */
+static size_t array_count(const Tdr *array, UHandle handle)
+{
+    size_t size = DSGetHandleSize(handle), offset = array_data_offset(array), count = 1;
+    if (!handle || size < offset) {
+        return 0;
+    }
+    for (int32_t i = 0; i < array->rank; i++) {
+        int32_t dim;
+        memcpy(&dim, (char *)*handle + i * sizeof dim, sizeof dim);
+        count *= dim > 0 ? (size_t)dim : 0;
+    }
+    size_t room = array->element->size ? (size - offset) / array->element->size : count;
+    return count < room ? count : room;
+}
+
+static void tag_array(const Tdr *array, UHandle handle)
+{
+    LvrtArrayShape shape = { array->rank, (int32_t)array->element->size, (int64_t)array_data_offset(array), lvrt_tdr_key(array) };
+    lvrt_handle_set_shape(handle, &shape);
+}
+
+UHandle lvrt_array_new(const void *arrayType, const int32_t *sizes)
+{
+    const Tdr *array = arrayType;
+    size_t count = 1, offset = array_data_offset(array);
+    for (int32_t i = 0; i < array->rank; i++) {
+        count *= sizes[i] > 0 ? (size_t)sizes[i] : 0;
+    }
+    UHandle handle = DSNewHandle(offset + count * array->element->size);
+    if (!handle) {
+        return NULL;
+    }
+    memcpy(*handle, sizes, (size_t)array->rank * sizeof *sizes);
+    tag_array(array, handle);
+    for (size_t i = 0; i < count; i++) {
+        if (lvrt_data_init(array->element, (char *)*handle + offset + i * array->element->size) != mgNoErr) {
+            lvrt_data_deflate(array, &handle);
+            return NULL;
+        }
+    }
+    return handle;
+}
+
+MgErr lvrt_data_init(const void *tdr, void *data)
+{
+    const Tdr *t = tdr;
+    memset(data, 0, t->size);
+    switch (t->code) {
+    case stringCode:
+        return (*(UHandle *)data = DSNewHandle(sizeof(int32_t))) ? mgNoErr : mFullErr; /* count 0 */
+    case pathCode: {
+        UHandle handle = DSNewHandle(2 * sizeof(int32_t)); /* not a path, no components */
+        if (!handle) {
+            return mFullErr;
+        }
+        int32_t type = kNotAPathDefault;
+        memcpy(*handle, &type, sizeof type);
+        *(UHandle *)data = handle;
+        return mgNoErr;
+    }
+    case arrayCode: {
+        int32_t *sizes = calloc((size_t)t->rank, sizeof *sizes);
+        for (int32_t i = 0; sizes && i < t->rank; i++) {
+            sizes[i] = t->dims[i].arrayType == kArrayTypeFixed ? t->dims[i].size : 0;
+        }
+        *(UHandle *)data = sizes ? lvrt_array_new(t, sizes) : NULL;
+        free(sizes);
+        return *(UHandle *)data ? mgNoErr : mFullErr;
+    }
+    case clusterCode:
+        for (int32_t i = 0; i < t->count; i++) {
+            if (lvrt_data_init(t->fields[i], (char *)data + t->offsets[i]) != mgNoErr) {
+                lvrt_data_deflate(t, data);
+                return mFullErr;
+            }
+        }
+        return mgNoErr;
+    default:
+        return mgNoErr;
+    }
+}
+
+void lvrt_data_deflate(const void *tdr, void *data)
+{
+    const Tdr *t = tdr;
+    switch (t->code) {
+    case stringCode:
+    case pathCode:
+        DSDisposeHandle(*(UHandle *)data);
+        break;
+    case arrayCode: {
+        UHandle handle = *(UHandle *)data;
+        size_t count = array_count(t, handle), offset = array_data_offset(t);
+        for (size_t i = 0; i < count; i++) {
+            lvrt_data_deflate(t->element, (char *)*handle + offset + i * t->element->size);
+        }
+        DSDisposeHandle(handle);
+        break;
+    }
+    case clusterCode:
+        for (int32_t i = 0; i < t->count; i++) {
+            lvrt_data_deflate(t->fields[i], (char *)data + t->offsets[i]);
+        }
+        break;
+    default:
+        break;
+    }
+    memset(data, 0, t->size);
+}
+
+/* A new handle with the bytes of `handle` (NULL for NULL), or NULL with *err set. */
+static UHandle copy_handle(UHandle handle, size_t size, MgErr *err)
+{
+    if (!handle) {
+        return NULL;
+    }
+    UHandle copy = DSNewHandle(size);
+    if (!copy) {
+        *err = mFullErr;
+        return NULL;
+    }
+    memcpy(*copy, *handle, size);
+    return copy;
+}
+
+/* Deep copy of data into raw memory; on error `to` holds zeroed data. */
+static MgErr clone_data(const Tdr *t, const void *from, void *to)
+{
+    MgErr err = mgNoErr;
+    memset(to, 0, t->size);
+    switch (t->code) {
+    case stringCode: {
+        UHandle source = *(UHandle const *)from;
+        int32_t count = source ? string_count(source) : 0;
+        *(UHandle *)to = copy_handle(source, sizeof count + (size_t)count, &err);
+        if (*(UHandle *)to) {
+            memcpy(**(UHandle *)to, &count, sizeof count);
+        }
+        return err;
+    }
+    case pathCode: {
+        UHandle source = *(UHandle const *)from;
+        *(UHandle *)to = copy_handle(source, DSGetHandleSize(source), &err);
+        return err;
+    }
+    case arrayCode: {
+        UHandle source = *(UHandle const *)from;
+        size_t count = array_count(t, source), offset = array_data_offset(t);
+        UHandle copy = copy_handle(source, source ? offset + count * t->element->size : 0, &err);
+        if (!copy) {
+            return err;
+        }
+        memset((char *)*copy + offset, 0, count * t->element->size);
+        tag_array(t, copy);
+        *(UHandle *)to = copy;
+        for (size_t i = 0; err == mgNoErr && i < count; i++) {
+            err = clone_data(t->element, (char *)*source + offset + i * t->element->size, (char *)*copy + offset + i * t->element->size);
+        }
+        break;
+    }
+    case clusterCode:
+        for (int32_t i = 0; err == mgNoErr && i < t->count; i++) {
+            err = clone_data(t->fields[i], (const char *)from + t->offsets[i], (char *)to + t->offsets[i]);
+        }
+        break;
+    default:
+        memcpy(to, from, t->size); /* numbers, and the views of sub-arrays and sub-strings */
+        return mgNoErr;
+    }
+    if (err != mgNoErr) {
+        lvrt_data_deflate(t, to);
+    }
+    return err;
+}
+
 MgErr lvrt_data_copy(const void *tdr, const void *from, void *to)
 {
+    const Tdr *t = tdr;
     if (from == to) {
         return mgNoErr;
     }
-    if (lvrt_tdr_code(tdr) != stringCode) {
-        memcpy(to, from, lvrt_tdr_size(tdr));
-        return mgNoErr;
-    }
-    UHandle source = *(UHandle const *)from, *target = (UHandle *)to;
-    if (!source) {
-        DSDisposeHandle(*target);
-        *target = NULL;
-        return mgNoErr;
-    }
-    if (source == *target) {
-        return mgNoErr;
-    }
-    int32_t count = string_count(source);
-    size_t size = sizeof count + (size_t)count;
-    if (!*target) {
-        *target = DSNewHandle(size);
-        if (!*target) {
-            return mFullErr;
-        }
-    } else if (DSSetHandleSize(*target, size) != mgNoErr) {
+    void *copy = malloc(t->size ? t->size : 1);
+    if (!copy) {
         return mFullErr;
     }
-    memcpy(**target, *source, size); /* count, then the text */
-    memcpy(**target, &count, sizeof count);
-    return mgNoErr;
+    MgErr err = clone_data(t, from, copy);
+    if (err == mgNoErr) {
+        lvrt_data_deflate(t, to);
+        memcpy(to, copy, t->size);
+    }
+    free(copy);
+    return err;
+}
+
+/* Reads `size` bytes of flattened data, or fails. */
+static int read_bytes(const uint8_t **p, const uint8_t *end, void *to, size_t size)
+{
+    if ((size_t)(end - *p) < size) {
+        return 0;
+    }
+    memcpy(to, *p, size);
+    *p += size;
+    return 1;
+}
+
+static int read_count(const uint8_t **p, const uint8_t *end, int32_t *count)
+{
+    return read_bytes(p, end, count, sizeof *count) && *count >= 0;
+}
+
+/* Flattened data into zeroed memory; on error what was built stays for the caller to deflate. */
+static MgErr unflatten(const Tdr *t, const uint8_t **p, const uint8_t *end, void *data)
+{
+    int32_t count;
+    switch (t->code) {
+    case stringCode: {
+        if (!read_count(p, end, &count) || (size_t)(end - *p) < (size_t)count) {
+            return mgArgErr;
+        }
+        UHandle handle = DSNewHandle(sizeof count + (size_t)count);
+        if (!handle) {
+            return mFullErr;
+        }
+        *(UHandle *)data = handle;
+        memcpy(*handle, &count, sizeof count);
+        return read_bytes(p, end, (char *)*handle + sizeof count, (size_t)count) ? mgNoErr : mgArgErr;
+    }
+    case pathCode: {
+        const uint8_t *start = *p;
+        int32_t type, length;
+        if (!read_bytes(p, end, &type, sizeof type) || type < 0 || type > 3 || !read_count(p, end, &count)) {
+            return mgArgErr;
+        }
+        for (int32_t i = 0; i < count; i++) {
+            if (!read_count(p, end, &length) || (size_t)(end - *p) < (size_t)length) {
+                return mgArgErr;
+            }
+            *p += length;
+        }
+        UHandle handle = DSNewHandle((size_t)(*p - start)); /* the same layout as in memory */
+        if (!handle) {
+            return mFullErr;
+        }
+        memcpy(*handle, start, (size_t)(*p - start));
+        *(UHandle *)data = handle;
+        return mgNoErr;
+    }
+    case arrayCode: {
+        int32_t *sizes = calloc((size_t)t->rank, sizeof *sizes);
+        size_t elements = 1, offset = array_data_offset(t);
+        for (int32_t i = 0; sizes && i < t->rank; i++) {
+            if (!read_count(p, end, &sizes[i])) {
+                free(sizes);
+                return mgArgErr;
+            }
+            elements *= (size_t)sizes[i];
+        }
+        if (!sizes || (t->element->size && elements > (size_t)(end - *p))) {
+            free(sizes);
+            return sizes ? mgArgErr : mFullErr;
+        }
+        UHandle handle = DSNewHandle(offset + elements * t->element->size);
+        if (handle) {
+            memcpy(*handle, sizes, (size_t)t->rank * sizeof *sizes);
+            tag_array(t, handle);
+            *(UHandle *)data = handle;
+        }
+        free(sizes);
+        if (!handle) {
+            return mFullErr;
+        }
+        for (size_t i = 0; i < elements; i++) {
+            MgErr err = unflatten(t->element, p, end, (char *)*handle + offset + i * t->element->size);
+            if (err != mgNoErr) {
+                return err; /* the elements not reached are zeroed data */
+            }
+        }
+        return mgNoErr;
+    }
+    case clusterCode:
+        for (int32_t i = 0; i < t->count; i++) {
+            MgErr err = unflatten(t->fields[i], p, end, (char *)data + t->offsets[i]);
+            if (err != mgNoErr) {
+                return err;
+            }
+        }
+        return mgNoErr;
+    case subArrayCode:
+    case substringCode:
+        return mgArgErr;
+    default:
+        return read_bytes(p, end, data, t->size) ? mgNoErr : mgArgErr;
+    }
+}
+
+MgErr lvrt_data_unflatten(const void *tdr, const uint8_t *bytes, size_t size, void *data, size_t *used)
+{
+    const uint8_t *p = bytes;
+    memset(data, 0, lvrt_tdr_size(tdr));
+    MgErr err = unflatten(tdr, &p, bytes + size, data);
+    if (err != mgNoErr) {
+        lvrt_data_deflate(tdr, data);
+    }
+    if (used) {
+        *used = (size_t)(p - bytes);
+    }
+    return err;
 }
 
 /* A DSNewPointer copy of `text` for the managed side, or NULL. */
@@ -250,6 +1158,13 @@ static char *new_string(const char *text)
         memcpy(copy, text, size);
     }
     return copy;
+}
+
+/* Hands back a new descriptor equal to `tdr` (NULL: mgArgErr). */
+static MgErr hand_copy(const Tdr *tdr, TdrPointer *copy)
+{
+    *copy = tdr ? lvrt_tdr_copy(tdr) : NULL;
+    return !tdr ? mgArgErr : *copy ? mgNoErr : mFullErr;
 }
 
 /* ---------------------------------------------------------------------------------------------
@@ -266,21 +1181,21 @@ LVRT_EXPORT MgErr NCGCreateNativeDataTypeFromJsonFlatTDR(const char *jsonFlatTdr
 LVRT_EXPORT int32_t NCGGetNativeDataTypeTypeCode(TdrPointer tdr)
 {
     const Tdr *t = tdr_of(tdr, "NCGGetNativeDataTypeTypeCode");
-    return t ? t->kind->code : kVoid;
+    return t ? t->code : kVoid;
 }
 
-/* MeasurementDataFlavor of a measurement data type; -1 for other types. */
+/* MeasurementDataFlavor of a measurement data type (Timestamp); -1 for other types. */
 LVRT_EXPORT int32_t NCGGetMeasurementDataFlavor(TdrPointer tdr)
 {
-    (void)tdr_of(tdr, "NCGGetMeasurementDataFlavor");
-    return kNoMeasurementDataFlavor;
+    const Tdr *t = tdr_of(tdr, "NCGGetMeasurementDataFlavor");
+    return t ? t->flavor : kNoMeasurementDataFlavor;
 }
 
 /* Rank of an array or sub-array type; -1 for other types. */
 LVRT_EXPORT int32_t NCGGetNativeDataTypeArrayRank(TdrPointer tdr)
 {
-    (void)tdr_of(tdr, "NCGGetNativeDataTypeArrayRank");
-    return -1;
+    const Tdr *t = tdr_of(tdr, "NCGGetNativeDataTypeArrayRank");
+    return t ? t->rank : -1;
 }
 
 /* Name of a type (of a cluster element: the element's name); "" when unnamed. */
@@ -291,35 +1206,35 @@ LVRT_EXPORT MgErr NCGGetNativeDataTypeName(TdrPointer tdr, char **name)
     return !t ? mgArgErr : *name ? mgNoErr : mFullErr;
 }
 
-/* Key equal for identical types (typedef information included), even allocated separately. */
+/* Key equal for identical types (element names, enum strings and typedef information included,
+ * the type's own name aside), even allocated separately. */
 LVRT_EXPORT void *NCGGetNativeDataTypeKey(TdrPointer tdr)
 {
     const Tdr *t = tdr_of(tdr, "NCGGetNativeDataTypeKey");
-    return t ? (void *)t->kind : NULL;
+    return t ? (void *)lvrt_tdr_key(t) : NULL;
 }
 
-/* Bytes data of a type takes in place (a handle's size for strings and arrays). */
+/* Bytes data of a type takes in place (a handle's size for strings, paths and arrays). */
 LVRT_EXPORT int32_t NCGGetNativeDataSize(TdrPointer tdr)
 {
     const Tdr *t = tdr_of(tdr, "NCGGetNativeDataSize");
-    return t ? t->kind->size : 0;
+    return t ? (int32_t)t->size : 0;
 }
 
 /* New descriptor of the element type of an array or sub-array (index 0) or of cluster element
- * `index`; mgArgErr for other types and for an index out of range. */
+ * `index` (from 0, named with the element's name); mgArgErr for other types and for an index out
+ * of range. */
 LVRT_EXPORT MgErr NCGGetNativeDataTypeElementType(TdrPointer tdr, uint32_t index, TdrPointer *elementType)
 {
-    (void)tdr_of(tdr, "NCGGetNativeDataTypeElementType");
-    (void)index;
-    *elementType = NULL;
-    return mgArgErr;
+    const Tdr *t = tdr_of(tdr, "NCGGetNativeDataTypeElementType");
+    return hand_copy(t && index <= INT32_MAX ? lvrt_tdr_element(t, (int32_t)index) : NULL, elementType);
 }
 
 /* Number of elements of a cluster type; 0 for other types. */
 LVRT_EXPORT uint32_t NCGGetNativeDataTypeNumberOfElements(TdrPointer tdr)
 {
-    (void)tdr_of(tdr, "NCGGetNativeDataTypeNumberOfElements");
-    return 0;
+    const Tdr *t = tdr_of(tdr, "NCGGetNativeDataTypeNumberOfElements");
+    return t ? (uint32_t)lvrt_tdr_element_count(t) : 0;
 }
 
 /* `offset` rounded up to the alignment of data of the type; -1 for what is not a descriptor. */
@@ -329,8 +1244,7 @@ LVRT_EXPORT int64_t NCGGetNativeDataSpaceAlignmentOffset(TdrPointer tdr, int64_t
     if (!t || offset < 0) {
         return -1;
     }
-    int64_t alignment = t->kind->alignment;
-    return (offset + alignment - 1) / alignment * alignment;
+    return (int64_t)align_up((size_t)offset, t->alignment);
 }
 
 /* Nonzero when data of the type is flattened through an external deep copy. */
@@ -343,9 +1257,7 @@ LVRT_EXPORT int32_t NCGIsDataValueReferenceExternal(TdrPointer tdr)
 /* New descriptor equal to `tdr`. */
 LVRT_EXPORT MgErr NCGCopyNativeDataType(TdrPointer tdr, TdrPointer *copy)
 {
-    const Tdr *t = tdr_of(tdr, "NCGCopyNativeDataType");
-    *copy = t ? lvrt_tdr_copy(t) : NULL;
-    return !t ? mgArgErr : *copy ? mgNoErr : mFullErr;
+    return hand_copy(tdr_of(tdr, "NCGCopyNativeDataType"), copy);
 }
 
 /* Deletes a descriptor handed out by this part; NULL is ignored. */
@@ -364,26 +1276,42 @@ LVRT_EXPORT MgErr NCGDeleteNativeType(TdrPointer tdr)
 /* New descriptor of the array type a sub-array type views; mgArgErr for other types. */
 LVRT_EXPORT MgErr NCGGetArrayTypeFromSubArrayType(TdrPointer subArrayType, TdrPointer *arrayType)
 {
-    (void)tdr_of(subArrayType, "NCGGetArrayTypeFromSubArrayType");
-    *arrayType = NULL;
-    return mgArgErr;
+    const Tdr *t = tdr_of(subArrayType, "NCGGetArrayTypeFromSubArrayType");
+    return hand_copy(t && t->code == subArrayCode ? t->element : NULL, arrayType);
 }
 
 /* New descriptor of the string type a sub-string type views; mgArgErr for other types. */
 LVRT_EXPORT MgErr NCGGetStringTypeFromSubStringType(TdrPointer subStringType, TdrPointer *stringType)
 {
-    (void)tdr_of(subStringType, "NCGGetStringTypeFromSubStringType");
-    *stringType = NULL;
-    return mgArgErr;
+    const Tdr *t = tdr_of(subStringType, "NCGGetStringTypeFromSubStringType");
+    return hand_copy(t && t->code == substringCode ? t->element : NULL, stringType);
 }
 
-/* Names of an enum type's values in value order; mgArgErr for other types. */
+/* Names of an enum type's values in value order (a list, see data.c); mgArgErr for other types. */
 LVRT_EXPORT MgErr NCGGetEnumInfo(TdrPointer tdr, int32_t *count, char ***names)
 {
-    (void)tdr_of(tdr, "NCGGetEnumInfo");
+    const Tdr *t = tdr_of(tdr, "NCGGetEnumInfo");
     *count = 0;
     *names = NULL;
-    return mgArgErr;
+    if (!t || (t->code != eB && t->code != eW && t->code != eL)) {
+        return mgArgErr;
+    }
+    char **list = DSNewPointer(((size_t)t->count + 1) * sizeof *list);
+    for (int32_t i = 0; list && i < t->count; i++) {
+        if (!(list[i] = new_string(t->strings[i]))) {
+            for (int32_t j = 0; j < i; j++) {
+                DSDisposePointer(list[j]);
+            }
+            DSDisposePointer(list);
+            list = NULL;
+        }
+    }
+    if (!list) {
+        return mFullErr;
+    }
+    *count = t->count;
+    *names = list;
+    return mgNoErr;
 }
 
 /* RefnumFlavor of a refnum type; -1 for other types. */
@@ -396,15 +1324,15 @@ LVRT_EXPORT int32_t NCGGetRefnumFlavor(TdrPointer tdr)
 /* Nonzero when the type is a typedef. */
 LVRT_EXPORT int32_t NCGHasTypedef(TdrPointer tdr)
 {
-    (void)tdr_of(tdr, "NCGHasTypedef");
-    return 0;
+    const Tdr *t = tdr_of(tdr, "NCGHasTypedef");
+    return t && t->typedefName;
 }
 
 /* Name of the type's typedef; "" when it has none. */
 LVRT_EXPORT MgErr NCGGetTypedefName(TdrPointer tdr, char **name)
 {
     const Tdr *t = tdr_of(tdr, "NCGGetTypedefName");
-    *name = t ? new_string("") : NULL;
+    *name = t ? new_string(t->typedefName ? t->typedefName : "") : NULL;
     return !t ? mgArgErr : *name ? mgNoErr : mFullErr;
 }
 
@@ -423,43 +1351,47 @@ LVRT_EXPORT int32_t NCGGetExternalDataTypeKind(TdrPointer tdr)
     return kUnknownExternalDataType;
 }
 
-/* Representation of a fixed-point or complex fixed-point type; mgArgErr for other types. */
+/* Representation of a fixed-point or complex fixed-point type: leftBits the integer word length,
+ * rightBits the word length less it; mgArgErr for other types. */
 LVRT_EXPORT MgErr NCGGetFixedPointInfo(TdrPointer tdr, FixedPointInfo *info)
 {
-    (void)tdr_of(tdr, "NCGGetFixedPointInfo");
+    const Tdr *t = tdr_of(tdr, "NCGGetFixedPointInfo");
     memset(info, 0, sizeof *info);
-    return mgArgErr;
+    if (!t || (t->code != fxpCode && t->code != cfpCode)) {
+        return mgArgErr;
+    }
+    *info = t->fxp;
+    return mgNoErr;
 }
 
 /* Fills dims[0..rank-1] for an array type of that rank and gives a new descriptor of its element
  * type; mgArgErr for other types and when `rank` is not the type's rank. */
 LVRT_EXPORT MgErr NCGGetArrayInfo(TdrPointer arrayType, int32_t rank, DimInfo *dims, TdrPointer *elementType)
 {
-    (void)tdr_of(arrayType, "NCGGetArrayInfo");
-    (void)rank;
-    (void)dims;
-    *elementType = NULL;
-    return mgArgErr;
+    const Tdr *t = tdr_of(arrayType, "NCGGetArrayInfo");
+    if (!t || t->code != arrayCode || rank != t->rank) {
+        *elementType = NULL;
+        return mgArgErr;
+    }
+    memcpy(dims, t->dims, (size_t)rank * sizeof *dims);
+    return hand_copy(t->element, elementType);
 }
 
-/* New descriptor built from a flattened type of `flattenedTypeSize` bytes. */
+/* New descriptor built from a flattened type of `flattenedTypeSize` bytes: the UTF-8 bytes of the
+ * JSON type text. */
 LVRT_EXPORT MgErr NCGUnflattenNativeDataType(NativeLVContext context, const uint8_t *flattenedType, uint32_t flattenedTypeSize,
     TdrPointer *tdr)
 {
-    /* not yet: later issue (flattened types) */
     (void)context;
-    (void)flattenedType;
-    (void)flattenedTypeSize;
-    *tdr = NULL;
-    return mgNotSupported;
+    return lvrt_tdr_from_json_bytes(flattenedType, flattenedTypeSize, "", tdr);
 }
 
 /* ---------------------------------------------------------------------------------------------
  * Data of a type
  * ------------------------------------------------------------------------------------------- */
 
-/* Frees what data of the type owns (a string's handle) and leaves it zeroed; the memory the data
- * sits in stays. */
+/* Frees what data of the type owns (handles of strings, paths and arrays, at every depth) and
+ * leaves it zeroed; the memory the data sits in stays. */
 LVRT_EXPORT MgErr NCGDeflateNativeData(TdrPointer tdr, void *data)
 {
     if (!tdr_of(tdr, "NCGDeflateNativeData") || !data) {
@@ -480,7 +1412,7 @@ LVRT_EXPORT MgErr NCGCopyNativeData(TdrPointer tdr, const void *data, void **cop
     if (!block) {
         return mFullErr;
     }
-    MgErr err = lvrt_data_copy(tdr, data, block);
+    MgErr err = clone_data(tdr, data, block);
     if (err != mgNoErr) {
         DSDisposePointer(block);
         return err;
@@ -489,8 +1421,9 @@ LVRT_EXPORT MgErr NCGCopyNativeData(TdrPointer tdr, const void *data, void **cop
     return mgNoErr;
 }
 
-/* A zeroed block for data of the type (the chart flag does not matter yet). The library frees it
- * with DSDisposePointer (NativeDataBuffer) or, for event data, with DSDisposeHandle: both work. */
+/* A zeroed block for data of the type (the chart flag does not matter yet): zeroed data is valid
+ * data (NULL handles hold nothing). The library frees it with DSDisposePointer (NativeDataBuffer)
+ * or, for event data, with DSDisposeHandle: both work. */
 LVRT_EXPORT void *NCGAllocateTdrDataBuffer(TdrPointer tdr, uint8_t isChart)
 {
     (void)isChart;

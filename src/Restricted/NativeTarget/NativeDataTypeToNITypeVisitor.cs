@@ -157,7 +157,7 @@ namespace NationalInstruments.Restricted.NativeTarget
         {
             var fpi = NativeRuntimeExecutionLibrary.Instance.GetFixedPointInfo(nativeDataType);
             // Bit counts are narrowed to short; values outside the short range would wrap.
-            NIType res = PFTypes.Factory.MakeFixedPoint(fpi.IsSigned, (short)fpi.LeftBits, (short)fpi.RightBits);
+            NIType res = PFTypes.Factory.MakeFixedPoint(fpi.IsSigned, (short)(fpi.LeftBits + fpi.RightBits), (short)fpi.LeftBits);
             if (fpi.IncludeOverflow)
             {
                 // This sets the undocumented CG flag that not all overflow types
@@ -170,7 +170,7 @@ namespace NationalInstruments.Restricted.NativeTarget
         private static NIType ToNITypeFromComplexFixedPoint(NativeDataType nativeDataType)
         {
             var fpi = NativeRuntimeExecutionLibrary.Instance.GetFixedPointInfo(nativeDataType);
-            return PFTypes.Factory.MakeComplexFixedPoint(fpi.IsSigned, (short)fpi.LeftBits, (short)fpi.RightBits);
+            return PFTypes.Factory.MakeComplexFixedPoint(fpi.IsSigned, (short)(fpi.LeftBits + fpi.RightBits), (short)fpi.LeftBits);
         }
 
         private NIType ToNITypeFromCluster(NativeDataType nativeDataType)

@@ -192,6 +192,31 @@ namespace NationalInstruments.DataTypes
             return type;
         }
 
+        /// <summary>A fixed-size array's size per dimension; null for an array whose sizes are not fixed.</summary>
+        public int[] GetArrayFixedSizes() =>
+            Require(NITypeKind.Array)._numbers.Length > 1 ? _numbers.Skip(1).Select(n => (int)n).ToArray() : null;
+
+        /// <summary>An enum's backing integer type.</summary>
+        public NIType GetEnumBackingType() => Require(NITypeKind.Enum).Inner;
+
+        /// <summary>True for a fixed-point type (not complex).</summary>
+        public bool IsFixedPoint() => Kind == NITypeKind.FixedPoint;
+
+        /// <summary>True for a complex fixed-point type.</summary>
+        public bool IsComplexFixedPoint() => Kind == NITypeKind.ComplexFixedPoint;
+
+        /// <summary>Whether a fixed-point (or complex fixed-point) type is signed.</summary>
+        public bool IsFixedPointSigned() => RequireFixedPoint()._numbers[0] != 0;
+
+        /// <summary>A fixed-point (or complex fixed-point) type's word length in bits.</summary>
+        public int GetFixedPointWordLength() => (int)RequireFixedPoint()._numbers[1];
+
+        /// <summary>A fixed-point (or complex fixed-point) type's integer word length in bits.</summary>
+        public int GetFixedPointIntegerWordLength() => (int)RequireFixedPoint()._numbers[2];
+
+        /// <summary>Whether a fixed-point (or complex fixed-point) type carries an overflow state.</summary>
+        public bool HasFixedPointOverflowState() => RequireFixedPoint()._numbers[3] != 0;
+
         /// <summary>A typedef's name; empty for a type that is not a typedef.</summary>
         public string GetTypedefName() => Kind == NITypeKind.Typedef ? Text : string.Empty;
 
@@ -369,6 +394,8 @@ namespace NationalInstruments.DataTypes
             }
             return Name == null ? text : Name + ": " + text;
         }
+
+        private NIType RequireFixedPoint() => Kind == NITypeKind.ComplexFixedPoint ? this : Require(NITypeKind.FixedPoint);
 
         private NIType Require(NITypeKind kind)
         {

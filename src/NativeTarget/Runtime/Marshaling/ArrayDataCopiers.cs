@@ -46,7 +46,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     marshaler.InteropLibrary.GetArrayInformation((IntPtr)buffer, out sizes, out subTypes);
                     // Sizes are read from the buffer on every call, since the native dimensions
                     // can differ between calls.
-                    long dataStart = (long)buffer + dataOffset;
+                    long dataStart = (long)**(byte***)buffer + dataOffset;
                     if (canFastCopy)
                     {
                         bool success;
@@ -357,7 +357,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     }
                     else
                     {
-                        var backingArray = ReusableData.UnwrapTo<Array>(data);
+                        var backingArray = data as Array ?? ReusableData.UnwrapTo<Array>(data);
                         if (TryCopyValidatedFixedSizedArray(backingArray, buffer))
                         {
                             successfulFastArrayCopy = true;
@@ -415,7 +415,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     if (unpackedData != null)
                     {
                         // This only works if our data is an array. Else, we will raise an exception.
-                        Array arrayData = ReusableData.UnwrapTo<Array>(unpackedData);
+                        Array arrayData = unpackedData as Array ?? ReusableData.UnwrapTo<Array>(unpackedData);
                         // dims are not set for array segments.
                         if (!dataIsArraySegment)
                         {
@@ -430,9 +430,9 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                         // Without fixed dimensions, default (variable) dim info is supplied for
                         // each rank.
                         var newDimInfos = dimInfos ?? Enumerable.Repeat(new NativeDataLibrary.DimInfo(), rank).ToArray();
-                        byte* currentElement = (byte*)buffer + newSizeOfRankSizes;
 
                         marshaler.InteropLibrary.ValidateArrayDims((IntPtr)buffer, unpackedData, newDimInfos, newSizeOfRankSizes, newDataOffset, elementSize, 0, 0, null);
+                        byte* currentElement = **(byte***)buffer + newDataOffset;
 
                         var index = new int[rank];
                         // If any dimension is zero, no elements are copied and only the dims are
@@ -500,7 +500,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 // helper only ever returns true.
                 marshaler.InteropLibrary.ValidateArrayDims((IntPtr)targetBuffer, arrayData, dimInfos, sizeOfRankSizes, dataOffset, elementSize, 0, 0, validOnly);
 
-                var dataStart = (byte*)targetBuffer + sizeOfRankSizes + dataOffset;
+                var dataStart = **(byte***)targetBuffer + dataOffset;
                 marshaler.InteropLibrary.CopyArrayData((IntPtr)dataStart, arrayData, fastCopyType);
 
                 // The main benefit we get out of the fast copy is that we will not have to

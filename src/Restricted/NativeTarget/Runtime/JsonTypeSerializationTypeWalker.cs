@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using NationalInstruments.DataTypes;
 using NationalInstruments.NativeTarget.Runtime;
 
@@ -7,7 +9,10 @@ namespace NationalInstruments.Restricted.NativeTarget.Runtime
 {
     /// <summary>
     /// Writes the runtime's JSON type text for an NIType: a type code meant to stand inside a JSON
-    /// string (quoted when asked), e.g. "I32" or "String".
+    /// string (quoted when asked), e.g. "I32", "[*,*]F64", "{\"x\":I32,\"list\":[*]String}",
+    /// "E16(\"Red\",\"Green\")", "FX(s,16,4)" or "TD(\"Color\",E16(...))". Names inside the code are
+    /// quoted and escaped twice (JsonSerializationHelper.EscapeStringLiteralTwiceForJsonSerialization),
+    /// so the whole text stays one JSON string. The grammar is in the engine stand-in (types.c).
     /// </summary>
     internal static class JsonTypeSerializationTypeWalker
     {
@@ -24,8 +29,23 @@ namespace NationalInstruments.Restricted.NativeTarget.Runtime
             new KeyValuePair<NIType, string>(PFTypes.UInt64, "U64"),
             new KeyValuePair<NIType, string>(PFTypes.Single, "F32"),
             new KeyValuePair<NIType, string>(PFTypes.Double, "F64"),
+            new KeyValuePair<NIType, string>(PFTypes.ComplexSingle, "CF32"),
+            new KeyValuePair<NIType, string>(PFTypes.ComplexDouble, "CF64"),
             new KeyValuePair<NIType, string>(PFTypes.Boolean, "Bool"),
             new KeyValuePair<NIType, string>(PFTypes.String, "String"),
+            new KeyValuePair<NIType, string>(PFTypes.Path, "Path"),
+            new KeyValuePair<NIType, string>(PFTypes.Timestamp, "Timestamp"),
+        };
+
+        /// <summary>The enum code for each backing integer type.</summary>
+        private static readonly KeyValuePair<NIType, string>[] _enumCodes =
+        {
+            new KeyValuePair<NIType, string>(PFTypes.Int8, "E8"),
+            new KeyValuePair<NIType, string>(PFTypes.UInt8, "E8"),
+            new KeyValuePair<NIType, string>(PFTypes.Int16, "E16"),
+            new KeyValuePair<NIType, string>(PFTypes.UInt16, "E16"),
+            new KeyValuePair<NIType, string>(PFTypes.Int32, "E32"),
+            new KeyValuePair<NIType, string>(PFTypes.UInt32, "E32"),
         };
 
         /// <summary>
@@ -46,6 +66,38 @@ namespace NationalInstruments.Restricted.NativeTarget.Runtime
 
         private static string Walk(NIType type)
         {
+            // The type's own name is not part of its type text (the runtime is given it apart).
+            type = type.GetDataType();
+            if (type.IsTypedef())
+            {
+                return "TD(" + Name(type.GetTypedefName()) + "," + Walk(type.GetUnderlyingTypeIfTypeDefinition()) + ")";
+            }
+            if (type.IsArray())
+            {
+                var sizes = type.GetArrayFixedSizes();
+                var dimensions = sizes?.Select(size => size.ToString(CultureInfo.InvariantCulture)) ?? Enumerable.Repeat("*", type.GetArrayRank());
+                return "[" + string.Join(JsonSerializationHelper.Comma, dimensions) + "]" + Walk(type.GetElementType());
+            }
+            if (type.IsCluster())
+            {
+                return "{" + string.Join(JsonSerializationHelper.Comma,
+                    type.GetFields().Select(field => Name(field.GetName()) + JsonSerializationHelper.Colon + Walk(field))) + "}";
+            }
+            if (type.IsEnum())
+            {
+                var backingType = type.GetEnumBackingType();
+                var code = _enumCodes.FirstOrDefault(entry => entry.Key.Equals(backingType)).Value;
+                if (code != null)
+                {
+                    return code + "(" + string.Join(JsonSerializationHelper.Comma, type.GetEnumNames().Select(Name)) + ")";
+                }
+            }
+            if (type.IsFixedPoint() || type.IsComplexFixedPoint())
+            {
+                return string.Format(CultureInfo.InvariantCulture, "{0}({1},{2},{3}{4})", type.IsFixedPoint() ? "FX" : "CFX",
+                    type.IsFixedPointSigned() ? "s" : "u", type.GetFixedPointWordLength(), type.GetFixedPointIntegerWordLength(),
+                    type.HasFixedPointOverflowState() ? ",o" : string.Empty);
+            }
             foreach (var scalar in _scalarCodes)
             {
                 if (scalar.Key.Equals(type))
@@ -54,6 +106,12 @@ namespace NationalInstruments.Restricted.NativeTarget.Runtime
                 }
             }
             throw new NotSupportedException("No runtime type text for " + type);
+        }
+
+        /// <summary>A name (of a cluster element, enum value or typedef) as it stands in the type text.</summary>
+        private static string Name(string name)
+        {
+            return JsonSerializationHelper.EscapeStringLiteralTwiceForJsonSerialization(name);
         }
     }
 }
