@@ -3,10 +3,14 @@
  *   DSNewPointer, DSDisposePointer), done for real: a handle points to a master pointer that
  *   points to the block, and every block (the master pointer too) has a header in front of it
  *   that keeps its size and what it is;
- * - the exports that NativeDataLibrary binds for data of arrays, sub-arrays and sub-strings,
- *   variants, paths, refnums, class data and ActiveX variants. Not yet: each of those is a
- *   placeholder that answers "not supported" (or nothing) until a later issue gives it its work.
- *   Type descriptors and deflate / copy of data are in types.c.
+ * - the exports that NativeDataLibrary binds for data of arrays (dimensions), sub-arrays and
+ *   sub-strings, paths (layouts: types.c), and for variants, refnums, class data and ActiveX
+ *   variants. Not yet: each of the latter is a placeholder that answers "not supported" (or
+ *   nothing) until a later issue gives it its work. Type descriptors and default data, deflate,
+ *   copy and unflatten of data are in types.c.
+ * - a handle's master pointer block also keeps the shape of the array the handle holds
+ *   (LvrtArrayShape: rank, element size and offset, its type when known), so that the array
+ *   exports, which are given only the place that holds the handle, know its rank.
  *
  * Conventions of those exports (the managed side relies on them):
  * - every TdrPointer handed back is a new descriptor that the caller owns and deletes with

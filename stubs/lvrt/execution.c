@@ -2,7 +2,8 @@
  * .NET and ActiveX references). It is not the real engine. VIs, their dataspaces, runs, contexts
  * and callback registration are in vi.c.
  * Not yet: each export here is a placeholder that answers "not supported" (or nothing) until a
- * later issue gives it its work (clones, call stacks, events, unflatten, .NET, ActiveX). */
+ * later issue gives it its work (clones, call stacks, events, .NET, ActiveX). Unflattening data
+ * works (format: types.c). */
 #include "lvrt.h"
 
 typedef int64_t VIReference;
@@ -25,9 +26,28 @@ LVRT_EXPORT void *NCGGetVIReferenceAppDomain(VIReference vi) { (void)vi; return 
 LVRT_EXPORT MgErr NCGReleaseClassReference(const char *className, NativeLVContext context)
 { (void)className; (void)context; return mgNotSupported; }
 
+/* Unflattens data of the type (flattened data: types.c) from the first flattenedTdrDataSize of the
+ * rawDataSize bytes (the library passes the byte count for both) into `destination`, raw memory of
+ * the type's size (a new data buffer), which then holds data the caller deflates; the data must
+ * take exactly those bytes. chartInfoTableEntryCount: no chart history here, callers pass 0. */
 LVRT_EXPORT MgErr NCGUnflattenDataToTdrDataPointer(const uint8_t *rawData, uint32_t rawDataSize, uint32_t flattenedTdrDataSize,
                                                    uint32_t chartInfoTableEntryCount, TdrPointer type, void *destination)
-{ (void)rawData; (void)rawDataSize; (void)flattenedTdrDataSize; (void)chartInfoTableEntryCount; (void)type; (void)destination; return mgNotSupported; }
+{
+    size_t used = 0;
+    (void)chartInfoTableEntryCount;
+    if (!lvrt_tdr_valid(type) || !destination || (!rawData && rawDataSize) || flattenedTdrDataSize > rawDataSize) {
+        return mgArgErr;
+    }
+    MgErr err = lvrt_data_unflatten(type, rawData, flattenedTdrDataSize, destination, &used);
+    if (err == mgNoErr && used != flattenedTdrDataSize) {
+        lvrt_data_deflate(type, destination);
+        err = mgArgErr;
+    }
+    if (err != mgNoErr) {
+        LVRT_LOG(kLogWarning, 403, "NCGUnflattenDataToTdrDataPointer: flattened data does not fit its type");
+    }
+    return err;
+}
 
 LVRT_EXPORT MgErr NCGOccurEvent(uint32_t eventOracleId, uint32_t eventSourceTypeId, uint32_t eventTypeId, uint32_t eventFlags,
                                 uint32_t timestamp, uint32_t eventSourceInstanceId, void *eventData, Callback eventComplete)
