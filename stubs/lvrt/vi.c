@@ -10,14 +10,15 @@
  *   # comment lines and blank lines are ignored
  *   item <index> control|indicator <name> <type text>   a data item: its dataspace index (DcoIndex),
  *                                                        its name (one word) and its JSON type text,
- *                                                        the rest of the line, e.g. "F64"
+ *                                                        the rest of the line, e.g. "F64" or
+ *                                                        "{\"x\":I32,\"list\":[*]String}" (types.c)
  *   broken                                               the VI is broken and cannot run
- *   step copy <from-index> <to-index>                    the diagram copies one data item to another
- *                                                        (same type) and marks it written
+ *   step copy <from-index> <to-index>                    the diagram deep-copies one data item to
+ *                                                        another (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
  *
- * The dataspace is one block: the items in index order at offsets aligned for their types, default
- * data zeros (a string: a handle to an empty string). A run (NCGRunVirtualInstrument) goes
+ * The dataspace is one block: the items in index order at offsets aligned for their types, with
+ * default data (lvrt_data_init: zeros, an empty string, an empty or fixed-size array...). A run (NCGRunVirtualInstrument) goes
  * idle -> reserved -> running, performs the steps in order on its own thread, and goes back to idle;
  * the context's execution state callback hears each change from that thread, with no engine lock
  * held. A run is refused with mgArgErr for a broken VI and with ncBusyErr while it runs.
