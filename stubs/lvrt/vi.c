@@ -11,10 +11,11 @@
  *   # comment lines and blank lines are ignored
  *   item <index> control|indicator <name> <type text>   a data item: its dataspace index (DcoIndex),
  *                                                        its name (one word) and its JSON type text,
- *                                                        the rest of the line, e.g. "F64"
+ *                                                        the rest of the line, e.g. "F64" or
+ *                                                        "{\"x\":I32,\"list\":[*]String}" (types.c)
  *   broken                                               the VI is broken and cannot run
- *   step copy <from-index> <to-index>                    the diagram copies one data item to another
- *                                                        (same type) and marks it written
+ *   step copy <from-index> <to-index>                    the diagram deep-copies one data item to
+ *                                                        another (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
  *   step panel <to-index>                                the engine asks the context's get-VI-panel
  *                                                        callback for this VI's panel reference and
@@ -62,9 +63,9 @@
  * (clone numbers 1, 2, ... per VI and context, the dataspace loaded anew from the definition), the
  * later calls of that step reuse it; a clone stays until it is purged, and its creator (the caller
  * whose step made it, a clone itself or not) with it.
- * The dataspace is one block: the items in index order at offsets aligned for their types, default
- * data zeros (a string: a handle to an empty string). A run (NCGRunVirtualInstrument) goes
- * idle -> reserved -> running, performs the steps in order on its own thread, and goes back to idle;
+ * The dataspace is one block: the items in index order at offsets aligned for their types, with
+ * default data (lvrt_data_init: zeros, an empty string, an empty or fixed-size array...). A run
+ * (NCGRunVirtualInstrument) goes idle -> reserved -> running, performs the steps in order on its own thread, and goes back to idle;
  * the context's execution state callback hears each change from that thread, with no engine lock
  * held. A run is refused with mgArgErr for a broken VI and with ncBusyErr while it runs.
  * NCGDoesBindingNeedUpdate is true for an item the diagram wrote, until the item is next read through
