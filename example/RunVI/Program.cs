@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using NationalInstruments.Core;
@@ -45,9 +46,12 @@ namespace RunVI
 
         private static int RunVI(ViDefinition vi, IEnumerable<string> controlValues)
         {
-            var target = EngineHost.CreateTarget();
-            NativeDialogSupport.SetNativeDialogHelper(new NativeDialogHelper(PlatformDispatcher.Current));
+            // The target's dialog handler takes the helper there is when the target is initialized;
+            // dialogs show on the host's UI thread, which is the engine's main thread.
+            NativeDialogSupport.SetNativeDialogHelper(new NativeDialogHelper(NativeRuntimeExecutionLibrary.Instance.MainNativeThreadDispatcher));
+            var target = EngineHost.CreateTarget(hostReportsErrors: true);
             var executable = EngineHost.OpenVI(target, vi);
+            executable.ErrorReported += (sender, e) => Console.WriteLine($"execution error: {e.ToString(CultureInfo.CurrentCulture)}");
 
             var dataspace = (NativeDataspace)executable.Dataspace;
             var states = new List<string>();
@@ -82,6 +86,11 @@ namespace RunVI
             foreach (var item in vi.Items.Where(i => !i.IsControl))
             {
                 Console.WriteLine($"  {item.Name} = {dataspace.GetPropertyValue(item.Name)}");
+            }
+            foreach (var subVI in vi.SubVIs)
+            {
+                var clones = NativeRuntimeExecutionLibrary.Instance.GetAllClones(subVI, target.LVContext).Select(clone => clone.CloneNumber);
+                Console.WriteLine($"{subVI} clones: {string.Join(", ", clones)}");
             }
             target.Uninitialize();
             return result;

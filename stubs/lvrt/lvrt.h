@@ -45,6 +45,19 @@ MgErr DSDisposeHandle(UHandle handle);
 void *DSNewPointer(size_t size);
 MgErr DSDisposePointer(void *pointer);
 
+/* What the engine knows of the array a handle holds (kept with the handle, data.c): its rank, the
+ * size of one element, the offset of the first element in the block (after the rank int32 sizes,
+ * aligned for the element) and, when known, the array's type (a descriptor that lives for good:
+ * lvrt_tdr_key). rank 0: the handle holds no array the engine knows of. */
+typedef struct {
+    int32_t rank;
+    int32_t elementSize;
+    int64_t dataOffset;
+    const void *type;
+} LvrtArrayShape;
+int lvrt_handle_shape(UHandle handle, LvrtArrayShape *shape); /* 0 (shape zeroed) when unknown */
+void lvrt_handle_set_shape(UHandle handle, const LvrtArrayShape *shape);
+
 /* A zeroed block for data of a type (NCGAllocateTdrDataBuffer): freed by DSDisposePointer, and also
  * by DSDisposeHandle, since the library frees such blocks either way. */
 void *lvrt_new_data_buffer(size_t size);
@@ -68,8 +81,11 @@ typedef struct {
 } DimInfo;
 
 /* Type descriptors (types.c). A TDR is an opaque heap object; these are the engine's own calls.
- * "data" is data as it sits in a dataspace: for strings, the place that holds the handle. */
+ * "data" is data as it sits in a dataspace: for strings, arrays and paths, the place that holds
+ * the handle. Layouts and the type text: types.c. */
 MgErr lvrt_tdr_from_json(const char *jsonText, const char *name, void **tdr);
+/* The same from `length` bytes of JSON type text (a flattened type), not NUL-terminated. */
+MgErr lvrt_tdr_from_json_bytes(const uint8_t *jsonText, size_t length, const char *name, void **tdr);
 void *lvrt_tdr_copy(const void *tdr);         /* NULL when out of memory */
 void lvrt_tdr_delete(void *tdr);
 int lvrt_tdr_valid(const void *tdr);
@@ -77,9 +93,62 @@ int32_t lvrt_tdr_code(const void *tdr);
 size_t lvrt_tdr_size(const void *tdr);
 size_t lvrt_tdr_alignment(const void *tdr);
 int lvrt_tdr_same(const void *a, const void *b); /* same type (names aside) */
+/* The parts of a type, borrowed (they live as long as `tdr`): */
+const char *lvrt_tdr_name(const void *tdr);          /* "" when unnamed; a cluster element's name */
+const char *lvrt_tdr_typedef_name(const void *tdr);  /* NULL when the type is no typedef */
+int32_t lvrt_tdr_element_count(const void *tdr);     /* cluster elements; 0 for other types */
+const void *lvrt_tdr_element(const void *tdr, int32_t index); /* cluster element `index`, the
+                                                      * element of an array / sub-array (index 0);
+                                                      * NULL otherwise */
+size_t lvrt_tdr_element_offset(const void *tdr, int32_t index); /* of cluster element `index` */
+int32_t lvrt_tdr_rank(const void *tdr);              /* arrays and sub-arrays; -1 otherwise */
+const DimInfo *lvrt_tdr_dims(const void *tdr);       /* an array's dimensions; NULL otherwise */
+const void *lvrt_tdr_viewed(const void *tdr);        /* the array type a sub-array views, the string
+                                                      * type a sub-string views; NULL otherwise */
+const void *lvrt_tdr_key(const void *tdr);           /* one descriptor per distinct type (names of
+                                                      * elements, enum strings, typedefs included,
+                                                      * the type's own name aside); lives for good */
 MgErr lvrt_data_init(const void *tdr, void *data);  /* default data into raw memory */
 void lvrt_data_deflate(const void *tdr, void *data); /* frees what the data owns, zeroes it */
 MgErr lvrt_data_copy(const void *tdr, const void *from, void *to); /* deep copy over valid data */
+/* Flattened data (format: types.c) of `size` bytes into raw memory `data`; on error the memory
+ * holds zeroed data and mgArgErr is returned. `*used` (may be NULL) gets the bytes read. */
+MgErr lvrt_data_unflatten(const void *tdr, const uint8_t *bytes, size_t size, void *data, size_t *used);
+/* Default array data of `rank` with the given sizes (shape tagged), elements default: a new handle. */
+UHandle lvrt_array_new(const void *arrayType, const int32_t *sizes);
+
+/* Errors (errors.c). The table's description of a code, or NULL for a code it does not know. */
+const char *lvrt_error_description(int32_t code);
+/* The explanation of an error (status nonzero: an error, else a warning; no error for 0 and 0):
+ * the location (the source before its tag), the explanation, and the bold runs in it (starts and
+ * lengths in UTF-16 units, boldCount of each; NULL when there are none). All malloc blocks, the
+ * caller's; on failure (mFullErr) all NULL and 0. */
+MgErr lvrt_format_error(int status, int32_t code, const char *source, char **sourceOut, char **details,
+                        int32_t **boldStart, int32_t **boldLengths, int32_t *boldCount);
+
+/* VIs (vi.c). One VI of a chain, laid out as the library's CallStackEntryData: the call site in the
+ * VI before it in the chain (NULL for the first), its runtime name, its clone number; the strings
+ * belong to the VIs and stay while they live. */
+typedef struct {
+    const char *callerIdentifier;
+    const char *viName;
+    int32_t cloneNumber;
+} LvrtCallStackEntry;
+
+/* A VI's chain, outermost first and the VI last, in a malloc'd array of *count (>= 1) entries: with
+ * creators 0 its callers at this moment, with creators 1 the call sites that made it a clone, back
+ * to the first VI that is not a clone. mgArgErr for an unknown VI. */
+MgErr lvrt_vi_chain(int64_t reference, int creators, LvrtCallStackEntry **entries, int32_t *count);
+
+/* The library's CloneVIInfo. */
+typedef struct {
+    int64_t viReference;
+    int32_t cloneNumber;
+} LvrtCloneInfo;
+
+/* The clones of the VI named so in a context, by clone number, in a malloc'd array (NULL when there
+ * are none). mgArgErr for what is not a context. */
+MgErr lvrt_vi_clones(const char *runtimeName, void *context, LvrtCloneInfo **clones, int32_t *count);
 
 /* Events (vi.c): delivers an event to the running VI whose event structure registered the oracle,
  * to be handled there and completed with complete(data); mgArgErr when no running VI did. */
