@@ -478,7 +478,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                         _occurredEventData.Add(tdrEventBuffer, newEventData);
                         eventInfo.OccurredEvents.Add(newEventData);
                         // Get the local variables that we'll need for outside the event registration lock
-                        oracleIds = eventInfo.OracleId;
+                        oracleIds = eventInfo.OracleId.ToList();
                         completeTask = newEventData.EventCompleteTask.Task;
                         nativeEventCode = eventInfo.NativeEventCode;
                         useDynamicOccur = newEventData.EventDiscardField != -1;
