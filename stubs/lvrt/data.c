@@ -4,8 +4,9 @@
  *   points to the block, and every block (the master pointer too) has a header in front of it
  *   that keeps its size and what it is;
  * - the exports that NativeDataLibrary binds for data of arrays, sub-arrays and sub-strings,
- *   variants, paths, refnums, class data and ActiveX variants. Not yet: each of those is a
- *   placeholder that answers "not supported" (or nothing) until a later issue gives it its work.
+ *   variants, paths, refnums, class data and ActiveX variants (done: ActiveX variants, see their
+ *   section). Not yet: each of the others is a placeholder that answers "not supported" (or
+ *   nothing) until a later issue gives it its work.
  *   Type descriptors and deflate / copy of data are in types.c.
  *
  * Conventions of those exports (the managed side relies on them):
@@ -498,20 +499,129 @@ LVRT_EXPORT MgErr NCGReleaseClassDataCookie(uint32_t cookie)
  * ActiveX variants
  * ------------------------------------------------------------------------------------------- */
 
-/* Type and a copy (the caller's) of the ActiveX variant held by external data. */
-LVRT_EXPORT MgErr NCGGetActiveXVariantInformation(const void *externalData, ActiveXVariantInformation *info)
+/* ActiveX variants as external data. The data is a pointer-sized slot: NULL for an empty variant
+ * (default data), else an engine block (DSNewPointer) holding the variant type given by the library
+ * and the engine's own copy of the native VARIANT. A VARIANT is copied by its own VT: a BSTR (its
+ * byte count in the 4 bytes before it, UTF-16 text, two zero bytes) is copied into a new malloc
+ * block; numbers, booleans, empty and null, and interface pointers are copied as they are (the
+ * stand-in makes no COM calls, so takes no reference on an object); what points to further memory
+ * (VT_ARRAY, VT_BYREF, VT_VARIANT, VT_RECORD) is not supported. A VARIANT handed back keeps the
+ * BSTR copy it holds: the library frees only the VARIANT block. */
+
+enum {
+    VT_EMPTY = 0, VT_BSTR = 8, VT_VARIANT = 12, VT_RECORD = 36, VT_ARRAY = 0x2000, VT_BYREF = 0x4000
+};
+
+/* Marshaling.NativeVariantStructure */
+typedef struct {
+    uint16_t vt;
+    uint16_t reserved[3];
+    void *data[2];
+} Variant;
+
+typedef struct {
+    int32_t activeXVariantType;
+    Variant variant;
+} ExternalVariant;
+
+/* Copies a VARIANT into `to` (raw memory). */
+static MgErr variant_copy(const Variant *from, Variant *to)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)externalData;
-    memset(info, 0, sizeof *info);
-    return mgNotSupported;
+    if ((from->vt & (VT_ARRAY | VT_BYREF)) || from->vt == VT_VARIANT || from->vt == VT_RECORD) {
+        LVRT_LOG(kLogWarning, 309, "ActiveX variant of VT 0x%x: not supported", from->vt);
+        return mgNotSupported;
+    }
+    *to = *from;
+    if (from->vt == VT_BSTR && from->data[0]) {
+        const uint8_t *text = from->data[0];
+        uint32_t bytes;
+        memcpy(&bytes, text - 4, sizeof bytes);
+        uint8_t *copy = malloc(4 + (size_t)bytes + 2);
+        if (!copy) {
+            return mFullErr;
+        }
+        memcpy(copy, text - 4, 4 + (size_t)bytes);
+        copy[4 + bytes] = copy[5 + bytes] = 0;
+        to->data[0] = copy + 4;
+    }
+    return mgNoErr;
 }
 
-/* Makes external data hold a copy of the given ActiveX variant. */
+static void variant_clear(Variant *variant)
+{
+    if (variant->vt == VT_BSTR && variant->data[0]) {
+        free((uint8_t *)variant->data[0] - 4);
+    }
+    memset(variant, 0, sizeof *variant);
+}
+
+/* A new engine block holding a copy of the variant, or NULL (*error set). */
+static ExternalVariant *new_external_variant(int32_t activeXVariantType, const Variant *variant, MgErr *error)
+{
+    ExternalVariant *held = DSNewPointer(sizeof *held);
+    *error = held ? variant_copy(variant, &held->variant) : mFullErr;
+    if (*error) {
+        DSDisposePointer(held);
+        return NULL;
+    }
+    held->activeXVariantType = activeXVariantType;
+    return held;
+}
+
+void lvrt_activex_variant_deflate(void *data)
+{
+    ExternalVariant **slot = data;
+    if (*slot) {
+        variant_clear(&(*slot)->variant);
+        DSDisposePointer(*slot);
+        *slot = NULL;
+    }
+}
+
+MgErr lvrt_activex_variant_copy(const void *from, void *to)
+{
+    const ExternalVariant *source = *(ExternalVariant *const *)from;
+    MgErr error = mgNoErr;
+    ExternalVariant *copy = source ? new_external_variant(source->activeXVariantType, &source->variant, &error) : NULL;
+    if (error) {
+        return error;
+    }
+    lvrt_activex_variant_deflate(to);
+    *(ExternalVariant **)to = copy;
+    return mgNoErr;
+}
+
+/* Type and a copy (the caller's, from malloc) of the ActiveX variant held by external data. */
+LVRT_EXPORT MgErr NCGGetActiveXVariantInformation(const void *externalData, ActiveXVariantInformation *info)
+{
+    memset(info, 0, sizeof *info);
+    if (!externalData) {
+        return mgArgErr;
+    }
+    const ExternalVariant *held = *(ExternalVariant *const *)externalData;
+    Variant *copy = calloc(1, sizeof *copy);
+    MgErr error = !copy ? mFullErr : held ? variant_copy(&held->variant, copy) : mgNoErr;
+    if (error) {
+        free(copy);
+        return error;
+    }
+    info->activeXVariantType = held ? held->activeXVariantType : VT_EMPTY;
+    info->variantDataPointer = copy;
+    return mgNoErr;
+}
+
+/* Makes external data hold a copy of the given ActiveX variant; the given VARIANT stays the caller's. */
 LVRT_EXPORT MgErr NCGSetActiveXVariantInformation(void *externalData, const ActiveXVariantInformation *info)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)externalData;
-    (void)info;
-    return mgNotSupported;
+    if (!externalData || !info->variantDataPointer) {
+        return mgArgErr;
+    }
+    MgErr error;
+    ExternalVariant *held = new_external_variant(info->activeXVariantType, info->variantDataPointer, &error);
+    if (!held) {
+        return error;
+    }
+    lvrt_activex_variant_deflate(externalData);
+    *(ExternalVariant **)externalData = held;
+    return mgNoErr;
 }

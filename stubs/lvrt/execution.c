@@ -2,8 +2,28 @@
  * .NET and ActiveX references). It is not the real engine. VIs, their dataspaces, runs, contexts
  * and callback registration are in vi.c.
  * Not yet: each export here is a placeholder that answers "not supported" (or nothing) until a
- * later issue gives it its work (clones, call stacks, events, unflatten, .NET, ActiveX). */
+ * later issue gives it its work (clones, call stacks, events, unflatten).
+ *
+ * .NET and ActiveX references:
+ * - a cookie table: NCGGetCookieForDotNetObject stores the handle it is given (the library's
+ *   GCHandle of the object, which stays the library's: the stand-in never frees it) with its
+ *   context under a new nonzero cookie, NCGGetDotNetObjectForCookie gives it back for that context,
+ *   DNReleaseCookie drops it; an unknown cookie gives mgArgErr;
+ * - NCGGetVIReferenceAppDomain answers the AppDomain handle registered for the VI's context with
+ *   NCGSetDotNetAppDomain (vi.c), NULL for an unknown VI or a context with none;
+ * - NCGReleaseClassReference releases the context's reference to the class of that runtime name,
+ *   which the stand-in loads as it loads a VI (NCGGetVIReference): the class is purged; mgArgErr
+ *   when it is not loaded in the context;
+ * - a refnum table for ActiveX objects: NCGGetActiveXRefnum makes a new nonzero refnum for an
+ *   interface pointer (kept as given: the stand-in makes no COM calls, so takes no reference on the
+ *   object), NCGGetIUnknownPointerForActiveXRefnum gives the pointer back, NCGReleaseActiveXRefnum
+ *   drops it; an unknown refnum gives mgArgErr. */
 #include "lvrt.h"
+
+#include <pthread.h>
+#include <stdlib.h>
+
+#define LOG_UID 12
 
 typedef int64_t VIReference;
 typedef void *NativeLVContext;
@@ -21,9 +41,21 @@ LVRT_EXPORT MgErr NCGGetCloneFullCallStack(VIReference vi, void **entries, int32
 LVRT_EXPORT MgErr NCGGetAllClones(const char *runtimeName, NativeLVContext context, void **clones, int32_t *count)
 { (void)runtimeName; (void)context; *clones = 0; *count = 0; return mgNotSupported; }
 
-LVRT_EXPORT void *NCGGetVIReferenceAppDomain(VIReference vi) { (void)vi; return 0; }
+/* The AppDomain handle registered for the context of the VI; NULL when there is none. */
+LVRT_EXPORT void *NCGGetVIReferenceAppDomain(VIReference vi) { return lvrt_vi_app_domain(vi); }
+
+/* Releases the context's reference to the class of that runtime name: the class is purged. */
 LVRT_EXPORT MgErr NCGReleaseClassReference(const char *className, NativeLVContext context)
-{ (void)className; (void)context; return mgNotSupported; }
+{
+    VIReference reference = className ? lvrt_find_vi_reference(className, 0, context) : 0;
+    LVRT_LOG(kLogWarning, LOG_UID, "NCGReleaseClassReference %s: %s", className ? className : "(null)",
+             reference ? "class reference released" : "not loaded in the context");
+    if (!reference) {
+        return mgArgErr;
+    }
+    NCGPurge(reference);
+    return mgNoErr;
+}
 
 LVRT_EXPORT MgErr NCGUnflattenDataToTdrDataPointer(const uint8_t *rawData, uint32_t rawDataSize, uint32_t flattenedTdrDataSize,
                                                    uint32_t chartInfoTableEntryCount, TdrPointer type, void *destination)
@@ -34,14 +66,121 @@ LVRT_EXPORT MgErr NCGOccurEvent(uint32_t eventOracleId, uint32_t eventSourceType
 { (void)eventOracleId; (void)eventSourceTypeId; (void)eventTypeId; (void)eventFlags; (void)timestamp; (void)eventSourceInstanceId;
   (void)eventData; (void)eventComplete; return mgNotSupported; }
 
-LVRT_EXPORT MgErr NCGGetCookieForDotNetObject(NativeLVContext context, void *object, uint32_t *cookie)
-{ (void)context; (void)object; *cookie = 0; return mgNotSupported; }
-LVRT_EXPORT MgErr NCGGetDotNetObjectForCookie(NativeLVContext context, uint32_t cookie, void **object)
-{ (void)context; (void)cookie; *object = 0; return mgNotSupported; }
-LVRT_EXPORT MgErr DNReleaseCookie(uint32_t cookie) { (void)cookie; return mgNotSupported; }
+/* ---------------------------------------------------------------------------------------------
+ * .NET cookies and ActiveX refnums
+ * ------------------------------------------------------------------------------------------- */
 
-LVRT_EXPORT MgErr NCGGetActiveXRefnum(void *iUnknown, TdrPointer type, int32_t *refnum, int isControl)
-{ (void)iUnknown; (void)type; (void)refnum; (void)isControl; return mgNotSupported; }
-LVRT_EXPORT MgErr NCGReleaseActiveXRefnum(int32_t refnum) { (void)refnum; return mgNotSupported; }
+/* An entry of the cookie table or of the refnum table. */
+typedef struct Entry {
+    struct Entry *next;
+    uint32_t key;           /* cookie or refnum */
+    NativeLVContext context; /* cookies: the context that registered the object */
+    void *pointer;          /* the object's handle or the interface pointer */
+} Entry;
+
+typedef struct {
+    Entry *entries;
+    uint32_t next;  /* the key the next entry gets */
+} Table;
+
+static pthread_mutex_t g_tableLock = PTHREAD_MUTEX_INITIALIZER;
+static Table g_cookies = { NULL, 1 };
+static Table g_refnums = { NULL, 0x1000 };
+
+/* Adds an entry under a new nonzero key; 0 when out of memory. */
+static uint32_t table_add(Table *table, NativeLVContext context, void *pointer)
+{
+    Entry *entry = calloc(1, sizeof *entry);
+    if (!entry) {
+        return 0;
+    }
+    entry->context = context;
+    entry->pointer = pointer;
+    pthread_mutex_lock(&g_tableLock);
+    if (table->next == 0) {
+        table->next = 1;
+    }
+    entry->key = table->next++;
+    entry->next = table->entries;
+    table->entries = entry;
+    pthread_mutex_unlock(&g_tableLock);
+    return entry->key;
+}
+
+/* The pointer under a key (for a context when `context` is not NULL); 0 when there is none. */
+static int table_find(Table *table, uint32_t key, NativeLVContext context, void **pointer)
+{
+    pthread_mutex_lock(&g_tableLock);
+    Entry *entry = table->entries;
+    while (entry && (entry->key != key || (context && entry->context != context))) {
+        entry = entry->next;
+    }
+    *pointer = entry ? entry->pointer : NULL;
+    pthread_mutex_unlock(&g_tableLock);
+    return entry != NULL;
+}
+
+/* Drops the entry under a key; 0 when there is none. */
+static int table_remove(Table *table, uint32_t key)
+{
+    pthread_mutex_lock(&g_tableLock);
+    Entry **link = &table->entries;
+    while (*link && (*link)->key != key) {
+        link = &(*link)->next;
+    }
+    Entry *entry = *link;
+    if (entry) {
+        *link = entry->next;
+    }
+    pthread_mutex_unlock(&g_tableLock);
+    free(entry);
+    return entry != NULL;
+}
+
+/* Stores the handle of a .NET object for the context under a new cookie. */
+LVRT_EXPORT MgErr NCGGetCookieForDotNetObject(NativeLVContext context, void *object, uint32_t *cookie)
+{
+    *cookie = object ? table_add(&g_cookies, context, object) : 0;
+    return !object ? mgArgErr : *cookie ? mgNoErr : mFullErr;
+}
+
+/* The handle of the .NET object stored for the context under the cookie. */
+LVRT_EXPORT MgErr NCGGetDotNetObjectForCookie(NativeLVContext context, uint32_t cookie, void **object)
+{
+    return table_find(&g_cookies, cookie, context, object) ? mgNoErr : mgArgErr;
+}
+
+/* Drops the .NET object stored under the cookie. */
+LVRT_EXPORT MgErr DNReleaseCookie(uint32_t cookie)
+{
+    return table_remove(&g_cookies, cookie) ? mgNoErr : mgArgErr;
+}
+
+/* Makes a new refnum for an ActiveX object's interface pointer, given the refnum's type (a control's
+ * refnum or not: isControl is a four-byte BOOL; the stand-in makes both alike). */
+LVRT_EXPORT MgErr NCGGetActiveXRefnum(void *iUnknown, TdrPointer type, int32_t *refnum, int32_t isControl)
+{
+    (void)isControl;
+    if (!iUnknown || !lvrt_tdr_valid(type)) {
+        LVRT_LOG(kLogWarning, LOG_UID, "NCGGetActiveXRefnum: %s", !iUnknown ? "no interface pointer" : "not a type descriptor");
+        return mgArgErr;
+    }
+    uint32_t key = table_add(&g_refnums, NULL, iUnknown);
+    if (!key) {
+        return mFullErr;
+    }
+    *refnum = (int32_t)key;
+    return mgNoErr;
+}
+
+/* Releases an ActiveX refnum. */
+LVRT_EXPORT MgErr NCGReleaseActiveXRefnum(int32_t refnum)
+{
+    return table_remove(&g_refnums, (uint32_t)refnum) ? mgNoErr : mgArgErr;
+}
+
+/* The interface pointer an ActiveX refnum was made for. */
 LVRT_EXPORT MgErr NCGGetIUnknownPointerForActiveXRefnum(int32_t refnum, void **iUnknown)
-{ (void)refnum; *iUnknown = 0; return mgNotSupported; }
+{
+    return table_find(&g_refnums, (uint32_t)refnum, NULL, iUnknown) ? mgNoErr : mgArgErr;
+}

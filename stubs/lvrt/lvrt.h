@@ -81,4 +81,15 @@ MgErr lvrt_data_init(const void *tdr, void *data);  /* default data into raw mem
 void lvrt_data_deflate(const void *tdr, void *data); /* frees what the data owns, zeroes it */
 MgErr lvrt_data_copy(const void *tdr, const void *from, void *to); /* deep copy over valid data */
 
+/* ActiveX variant external data (data.c): a pointer-sized slot, NULL (zeros) for an empty
+ * variant; deflate frees what it holds and zeroes it, copy is a deep copy over valid data. */
+void lvrt_activex_variant_deflate(void *data);
+MgErr lvrt_activex_variant_copy(const void *from, void *to);
+
+/* VIs (vi.c): the reference of the VI loaded for (name, clone, context) without loading it, 0 if
+ * none; the AppDomain registered for the context of a VI, NULL if none; NCGPurge forgets a VI. */
+int64_t lvrt_find_vi_reference(const char *name, int32_t cloneNumber, void *context);
+void *lvrt_vi_app_domain(int64_t reference);
+void NCGPurge(int64_t reference);
+
 #endif

@@ -534,6 +534,30 @@ static VI *find_vi(const char *name, int32_t cloneNumber, const Context *context
     return vi;
 }
 
+/* The reference of the VI already loaded for (name, clone, context), without loading it; 0 if none. */
+VIReference lvrt_find_vi_reference(const char *name, int32_t cloneNumber, NativeLVContext context)
+{
+    pthread_mutex_lock(&g_lock);
+    Context *c = find_context(context);
+    VI *vi = c ? find_vi(name, cloneNumber, c) : NULL;
+    VIReference reference = vi ? vi->reference : 0;
+    pthread_mutex_unlock(&g_lock);
+    return reference;
+}
+
+/* The AppDomain registered for the context of the VI (NCGSetDotNetAppDomain); NULL if none. */
+void *lvrt_vi_app_domain(VIReference reference)
+{
+    pthread_mutex_lock(&g_lock);
+    VI *vi = g_vis;
+    while (vi && vi->reference != reference) {
+        vi = vi->next;
+    }
+    void *appDomain = vi ? vi->context->appDomain : NULL;
+    pthread_mutex_unlock(&g_lock);
+    return appDomain;
+}
+
 LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context)
 {
     pthread_mutex_lock(&g_lock);
