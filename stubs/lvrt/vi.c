@@ -4,28 +4,76 @@
  * The host's part: LVStubCreateContext() makes an application context (the NativeLVContext is that
  * pointer); LVStubSetVIFolder(folder) names the folder VIs are loaded from. NCGGetVIReference loads
  * the VI with runtime name N from the plain definition file <folder>/N, once per (runtime name,
- * clone number, context), and answers the same nonzero VIReference on every later call until the
- * VI is purged. The definition file, one statement a line:
+ * context), and answers the same nonzero VIReference on every later call until the VI is purged;
+ * with a clone number it answers that clone of the VI (made by a call, below), 0 when there is none.
+ * The definition file, one statement a line:
  *
  *   # comment lines and blank lines are ignored
  *   item <index> control|indicator <name> <type text>   a data item: its dataspace index (DcoIndex),
  *                                                        its name (one word) and its JSON type text,
- *                                                        the rest of the line, e.g. "F64"
+ *                                                        the rest of the line, e.g. "F64" or
+ *                                                        "{\"x\":I32,\"list\":[*]String}" (types.c)
  *   broken                                               the VI is broken and cannot run
- *   step copy <from-index> <to-index>                    the diagram copies one data item to another
- *                                                        (same type) and marks it written
+ *   step copy <from-index> <to-index>                    the diagram deep-copies one data item to
+ *                                                        another (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
+ *   step panel <to-index>                                the engine asks the context's get-VI-panel
+ *                                                        callback for this VI's panel reference and
+ *                                                        writes it into the item (a "U64"), marked written
+ *   step testset added|removed                           the engine sends the context's added-to (with
+ *                                                        the VI reference and id) or removed-from (with
+ *                                                        the id) test-set callback for this VI; nothing
+ *                                                        when none is registered (logged)
+ *   step error <code> "<message>"                        the diagram reports an execution error through
+ *                                                        the context's report-execution-error callback
+ *                                                        (the VI is both top level and source, the source
+ *                                                        id is the step's number from 1) and goes on
+ *   step dialog one "<message>" "<ok>" "<title>"         the diagram asks for a one-button dialog
+ *   step dialog two "<message>" "<ok>" "<cancel>" "<title>" <default> [<item>]
+ *                                                        ... a two-button dialog (default: the button's
+ *                                                        code); the button chosen goes into the item
+ *   step dialog three "<message>" "<one>" "<two>" "<three>" "<title>" <default> <justification>
+ *                     <shortcut> <shortcut> <shortcut> <allow-close> [<item>]
+ *                                                        ... a three-button dialog: justification and
+ *                                                        allow-close are the codes the callback takes,
+ *                                                        a shortcut is none or [ctrl+][shift+]<key>
+ *   step dialog details error|warning <code> "<source>" <type> <user-error-type> [<item>]
+ *                                                        ... the details dialog, with the explanation
+ *                                                        of the error (errors.c) and the engine's titles
+ *                                                        Continue, Stop and OK; type and user error type
+ *                                                        are the codes the callback takes; whether the
+ *                                                        user chose stop goes into the item
+ *   step dialog begin [<item>]                           a modal dialog begins (the owner window goes
+ *   step dialog end                                      into the item) / ends
+ * A text in quotes may hold spaces but no quote; <item> is the index of a data item of a scalar type
+ * ("I8".."U64", "F32", "F64", "Bool") that takes the dialog's answer, as a run's copy marks it
+ * written. Each dialog goes through the callback the context registered with
+ * NCGSetNativeDialogHelperCallbacks, from the run's thread; without one it is skipped (logged).
+ *   reentrant                                            each call of this VI runs in a clone with its
+ *                                                        own clone number and dataspace
+ *   step call <runtime name>                             the diagram calls a subVI (loaded from the
+ *                                                        caller's folder in its context) and waits for
+ *                                                        its end before going on
  *
- * The dataspace is one block: the items in index order at offsets aligned for their types, default
- * data zeros (a string: a handle to an empty string). A run (NCGRunVirtualInstrument) goes
- * idle -> reserved -> running, performs the steps in order on its own thread, and goes back to idle;
+ * Calls: the subVI runs on its caller's thread, through the same states reported the same way; a
+ * subVI that is broken or running already is not called (logged). An abort of the caller aborts
+ * the subVIs it is calling. While it runs, the subVI's caller chain is its call stack
+ * (lvrt_vi_chain); the call site is "step <n>", the call step's place among the caller's steps.
+ * A reentrant subVI is called in a clone of its own call site: the first call of a step makes it
+ * (clone numbers 1, 2, ... per VI and context, the dataspace loaded anew from the definition), the
+ * later calls of that step reuse it; a clone stays until it is purged, and its creator (the caller
+ * whose step made it, a clone itself or not) with it.
+ * The dataspace is one block: the items in index order at offsets aligned for their types, with
+ * default data (lvrt_data_init: zeros, an empty string, an empty or fixed-size array...). A run
+ * (NCGRunVirtualInstrument) goes idle -> reserved -> running, performs the steps in order on its own thread, and goes back to idle;
  * the context's execution state callback hears each change from that thread, with no engine lock
  * held. A run is refused with mgArgErr for a broken VI and with ncBusyErr while it runs.
  * NCGDoesBindingNeedUpdate is true for an item the diagram wrote, until the item is next read through
  * NCGReadFromVirtualInstrumentDataSpace.
- * Locks: g_lock (contexts, the folder, the VI list and reference counts) is never held while calling
- * out; each VI has a data lock (its dataspace, held while the managed copiers run) and a state lock
- * (state, abort, reporting order). */
+ * Locks: g_lock (contexts, the folder, the VI list and reference counts, the links between callers
+ * and subVIs) is never held while calling out; each VI has a data lock (its dataspace, held while the
+ * managed copiers run) and a state lock (state, abort, reporting order), which may be taken with
+ * g_lock held, never the other way round. */
 #include "lvrt.h"
 
 #include <errno.h>
@@ -253,13 +301,36 @@ typedef struct {
     int written; /* by the diagram, since the item was last read */
 } Item;
 
-enum { kStepCopy, kStepWait };
+enum { kStepCopy, kStepWait, kStepError, kStepDialog, kStepCall };
+enum { kStepPanel = 1300, kStepTestSetAdded, kStepTestSetRemoved }; /* panels and test sets */
+
+/* The dialogs of step dialog, in the order of the context's dialog callbacks. */
+enum { kDialogOne, kDialogTwo, kDialogThree, kDialogDetails, kDialogBegin, kDialogEnd };
 
 typedef struct {
     int kind;
     int32_t from, to;     /* copy: item indices, then item slots once loaded */
     long milliseconds;    /* wait */
+    int dialog;           /* dialog: which one */
+    char *texts[5];       /* error: the message; dialog: message, titles / the source */
+    int32_t numbers[9];   /* error: the code; dialog: default, justification, each shortcut's
+                             control and shift, allow-close / status, code, type, user error type */
+    char *keys[3];        /* dialog three: the shortcuts' keys */
+    int32_t answer;       /* dialog: the answer's item index, then its slot; -1 for none */
+    char *callee;         /* call: the subVI's runtime name */
+    char *site;           /* call: the call site's identifier */
+    VIReference clone;    /* call: this site's clone of a reentrant subVI, once made */
 } Step;
+
+static void free_step_texts(Step *step)
+{
+    for (int i = 0; i < 5; i++) {
+        free(step->texts[i]);
+    }
+    for (int i = 0; i < 3; i++) {
+        free(step->keys[i]);
+    }
+}
 
 typedef struct VI {
     struct VI *next;
@@ -281,13 +352,25 @@ typedef struct VI {
     int abort;
     int reporting;             /* a run thread is reporting its states */
     int cheatingFlags;
+    int reentrant;
+    char *folder;              /* the folder it was loaded from */
+    struct VI *caller;         /* g_lock: while it is called, its caller and the call site */
+    const char *site;
+    struct VI *callee;         /* g_lock: the subVI it is calling */
+    struct VI *creator;        /* a clone: the VI whose call site made it (a reference held) */
+    const char *creatorSite;
 } VI;
 
 static VI *g_vis;
 static VIReference g_nextReference = 1;
 
+static void release_vi(VI *vi);
+
 static void free_vi(VI *vi)
 {
+    for (int i = 0; i < vi->stepCount; i++) {
+        free_step_texts(&vi->steps[i]);
+    }
     for (int i = 0; i < vi->itemCount; i++) {
         if (vi->data) {
             lvrt_data_deflate(vi->items[i].type, vi->data + vi->items[i].offset);
@@ -299,9 +382,17 @@ static void free_vi(VI *vi)
     pthread_mutex_destroy(&vi->stateLock);
     pthread_cond_destroy(&vi->wake);
     free(vi->items);
+    for (int i = 0; i < vi->stepCount; i++) {
+        free(vi->steps[i].callee);
+        free(vi->steps[i].site);
+    }
     free(vi->steps);
     free(vi->data);
     free(vi->name);
+    free(vi->folder);
+    if (vi->creator) {
+        release_vi(vi->creator);
+    }
     free(vi);
 }
 
@@ -362,6 +453,130 @@ static int parse_long(const char *text, long minimum, long maximum, long *value)
     return 1;
 }
 
+/* The next text of a line: "in quotes" (may hold spaces) or one word; NULL at its end or for an
+ * unclosed quote. */
+static char *next_text(char **cursor)
+{
+    char *start = *cursor + strspn(*cursor, " \t\r\n");
+    if (*start != '"') {
+        return next_word(cursor);
+    }
+    char *end = strchr(start + 1, '"');
+    if (!end) {
+        return NULL;
+    }
+    *end = '\0';
+    *cursor = end + 1;
+    return start + 1;
+}
+
+/* Reads `count` texts into step->texts from `first` on; 0 when one is missing or out of memory. */
+static int parse_texts(Step *step, int first, int count, char **cursor)
+{
+    for (int i = first; i < first + count; i++) {
+        char *text = next_text(cursor);
+        if (!text || !(step->texts[i] = strdup(text))) {
+            return 0;
+        }
+    }
+    return 1;
+}
+
+/* Reads `count` numbers into step->numbers from `first` on; 0 when one is missing. */
+static int parse_numbers(Step *step, int first, int count, char **cursor)
+{
+    long value;
+    for (int i = first; i < first + count; i++) {
+        if (!parse_long(next_word(cursor), INT32_MIN, INT32_MAX, &value)) {
+            return 0;
+        }
+        step->numbers[i] = (int32_t)value;
+    }
+    return 1;
+}
+
+/* A shortcut: none, or [ctrl+][shift+]<key>; control and shift go into numbers[2 + 2n], [3 + 2n]. */
+static int parse_shortcut(Step *step, int n, char **cursor)
+{
+    char *word = next_word(cursor);
+    if (!word) {
+        return 0;
+    }
+    if (!strcmp(word, "none")) {
+        word = "";
+    }
+    for (int more = 1; more;) {
+        more = 0;
+        if (!strncmp(word, "ctrl+", 5)) {
+            step->numbers[2 + 2 * n] = 1;
+            word += 5;
+            more = 1;
+        }
+        if (!strncmp(word, "shift+", 6)) {
+            step->numbers[3 + 2 * n] = 1;
+            word += 6;
+            more = 1;
+        }
+    }
+    return (step->keys[n] = strdup(word)) != NULL;
+}
+
+/* Reads a step error or step dialog (after the word step) into *step; 0 when it is malformed. */
+static int parse_error_or_dialog_step(Step *step, char **cursor)
+{
+    char *kind = next_word(cursor), *word;
+    long value;
+    step->answer = -1;
+    if (!strcmp(kind, "error")) {
+        step->kind = kStepError;
+        return parse_numbers(step, 0, 1, cursor) && parse_texts(step, 0, 1, cursor);
+    }
+    step->kind = kStepDialog;
+    char *dialog = next_word(cursor);
+    int ok = dialog != NULL;
+    if (ok && !strcmp(dialog, "one")) {
+        step->dialog = kDialogOne;
+        return parse_texts(step, 0, 3, cursor);
+    } else if (ok && !strcmp(dialog, "two")) {
+        step->dialog = kDialogTwo;
+        ok = parse_texts(step, 0, 4, cursor) && parse_numbers(step, 0, 1, cursor);
+    } else if (ok && !strcmp(dialog, "three")) {
+        step->dialog = kDialogThree;
+        ok = parse_texts(step, 0, 5, cursor) && parse_numbers(step, 0, 2, cursor) && parse_shortcut(step, 0, cursor) &&
+             parse_shortcut(step, 1, cursor) && parse_shortcut(step, 2, cursor) && parse_numbers(step, 8, 1, cursor);
+    } else if (ok && !strcmp(dialog, "details")) {
+        step->dialog = kDialogDetails;
+        word = next_word(cursor);
+        ok = word && (!strcmp(word, "error") || !strcmp(word, "warning"));
+        step->numbers[0] = ok && !strcmp(word, "error");
+        ok = ok && parse_numbers(step, 1, 1, cursor) && parse_texts(step, 0, 1, cursor) && parse_numbers(step, 2, 2, cursor);
+    } else if (ok && !strcmp(dialog, "begin")) {
+        step->dialog = kDialogBegin;
+    } else if (ok && !strcmp(dialog, "end")) {
+        step->dialog = kDialogEnd;
+        return 1;
+    } else {
+        ok = 0;
+    }
+    if (ok && (word = next_word(cursor))) { /* the answer's item */
+        ok = parse_long(word, 0, INT32_MAX, &value);
+        step->answer = (int32_t)value;
+    }
+    return ok;
+}
+
+/* Appends a step to the VI; 0 when out of memory. */
+static int add_step(VI *vi, const Step *step)
+{
+    Step *steps = realloc(vi->steps, (size_t)(vi->stepCount + 1) * sizeof *steps);
+    if (!steps) {
+        return 0;
+    }
+    vi->steps = steps;
+    vi->steps[vi->stepCount++] = *step;
+    return 1;
+}
+
 /* Reads one statement into the VI; 0 when it is malformed. */
 static int parse_line(VI *vi, char *line)
 {
@@ -372,6 +587,10 @@ static int parse_line(VI *vi, char *line)
     }
     if (!strcmp(word, "broken") && !next_word(&cursor)) {
         vi->broken = 1;
+        return 1;
+    }
+    if (!strcmp(word, "reentrant") && !next_word(&cursor)) {
+        vi->reentrant = 1;
         return 1;
     }
     if (!strcmp(word, "item")) {
@@ -395,6 +614,15 @@ static int parse_line(VI *vi, char *line)
         vi->items[vi->itemCount++] = item;
         return 1;
     }
+    if (!strcmp(word, "step") && (!strncmp(cursor + strspn(cursor, " \t"), "error ", 6) ||
+                                  !strncmp(cursor + strspn(cursor, " \t"), "dialog ", 7))) {
+        Step step = { 0 };
+        if (!parse_error_or_dialog_step(&step, &cursor) || next_word(&cursor) || !add_step(vi, &step)) {
+            free_step_texts(&step);
+            return 0;
+        }
+        return 1;
+    }
     if (!strcmp(word, "step")) {
         Step step = { 0 };
         char *kind = next_word(&cursor), *first = next_word(&cursor), *second = next_word(&cursor);
@@ -405,6 +633,21 @@ static int parse_line(VI *vi, char *line)
         } else if (kind && !strcmp(kind, "wait") && parse_long(first, 0, INT32_MAX, &a) && !second) {
             step.kind = kStepWait;
             step.milliseconds = a;
+        } else if (kind && !strcmp(kind, "panel") && parse_long(first, 0, INT32_MAX, &a) && !second) {
+            step.kind = kStepPanel;
+            step.to = (int32_t)a;
+        } else if (kind && !strcmp(kind, "testset") && first && (!strcmp(first, "added") || !strcmp(first, "removed")) && !second) {
+            step.kind = !strcmp(first, "added") ? kStepTestSetAdded : kStepTestSetRemoved;
+        } else if (kind && !strcmp(kind, "call") && first && !second) {
+            step.kind = kStepCall;
+            step.callee = strdup(first);
+            step.site = malloc(32);
+            if (!step.callee || !step.site) {
+                free(step.callee);
+                free(step.site);
+                return 0;
+            }
+            snprintf(step.site, 32, "step %d", vi->stepCount + 1);
         } else {
             return 0;
         }
@@ -413,6 +656,8 @@ static int parse_line(VI *vi, char *line)
         }
         Step *steps = realloc(vi->steps, (size_t)(vi->stepCount + 1) * sizeof *steps);
         if (!steps) {
+            free(step.callee);
+            free(step.site);
             return 0;
         }
         vi->steps = steps;
@@ -426,6 +671,25 @@ static int compare_items(const void *a, const void *b)
 {
     int32_t x = ((const Item *)a)->index, y = ((const Item *)b)->index;
     return (x > y) - (x < y);
+}
+
+/* Whether data of the type is a scalar that can take a dialog's answer. */
+static int answer_type(const void *type)
+{
+    int32_t code = lvrt_tdr_code(type);
+    return (code >= iB && code <= fD && code != fX) || code == boolCode;
+}
+
+/* Resolves a dialog step's answer item to its slot; 0 (logged) when it is not a scalar item. */
+static int resolve_answer(VI *vi, Step *step, const char *path)
+{
+    int slot = step->answer < 0 ? -1 : item_slot(vi, step->answer);
+    if (step->answer >= 0 && (slot < 0 || !answer_type(vi->items[slot].type))) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: step dialog: item %d is not a data item of a scalar type", path, (int)step->answer);
+        return 0;
+    }
+    step->answer = slot;
+    return 1;
 }
 
 /* Lays the dataspace out, fills it with default data and resolves the steps' items; 0 on error. */
@@ -447,6 +711,9 @@ static int build_dataspace(VI *vi, const char *path)
     }
     for (int i = 0; i < vi->stepCount; i++) {
         Step *step = &vi->steps[i];
+        if (step->kind == kStepDialog && !resolve_answer(vi, step, path)) {
+            return 0;
+        }
         if (step->kind != kStepCopy) {
             continue;
         }
@@ -492,7 +759,7 @@ static VI *load_vi(const char *path, const char *name, int32_t cloneNumber, Cont
     }
     free(line);
     fclose(file);
-    if (vi && (!ok || !build_dataspace(vi, path))) {
+    if (vi && (!ok || !build_dataspace(vi, path) || !(vi->folder = strndup(path, strlen(path) - strlen(name) - 1)))) {
         free_vi(vi);
         vi = NULL;
     }
@@ -558,22 +825,25 @@ void *lvrt_vi_app_domain(VIReference reference)
     return appDomain;
 }
 
-LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context)
+/* The VI's reference, the VI loaded from the folder `from` (NULL: the one the host named) when it is
+ * not yet; a clone is never loaded here. */
+static VIReference vi_reference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context, const char *from)
 {
     pthread_mutex_lock(&g_lock);
+    const char *folder = from ? from : g_folder;
     Context *c = find_context(context);
     VI *vi = c && runtimeName ? find_vi(runtimeName, cloneNumber, c) : NULL;
     VIReference reference = vi ? vi->reference : 0;
     char *path = NULL;
-    if (!reference && c && runtimeName && g_folder &&
-        (path = malloc(strlen(g_folder) + strlen(runtimeName) + 2))) {
-        sprintf(path, "%s/%s", g_folder, runtimeName);
+    if (!reference && !cloneNumber && c && runtimeName && folder &&
+        (path = malloc(strlen(folder) + strlen(runtimeName) + 2))) {
+        sprintf(path, "%s/%s", folder, runtimeName);
     }
     pthread_mutex_unlock(&g_lock);
     if (reference || !path) {
         if (!reference) {
             LVRT_LOG(kLogWarning, LOG_UID, "NCGGetVIReference %s: %s", runtimeName ? runtimeName : "(null)",
-                     !c ? "not a context" : "no VI folder set");
+                     !c ? "not a context" : cloneNumber ? "no such clone" : "no VI folder set");
         }
         return reference;
     }
@@ -598,6 +868,112 @@ LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t clone
         free_vi(loaded);
     }
     return reference;
+}
+
+LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context)
+{
+    return vi_reference(runtimeName, cloneNumber, context, NULL);
+}
+
+/* A new clone of a reentrant VI for a call site of `creator`, loaded from the VI's definition, with
+ * the next free clone number; acquired (besides the VI list's reference), or NULL (logged). */
+static VI *new_clone(VI *master, VI *creator, const char *site)
+{
+    char *path = malloc(strlen(master->folder) + strlen(master->name) + 2);
+    if (path) {
+        sprintf(path, "%s/%s", master->folder, master->name);
+    }
+    VI *clone = path ? load_vi(path, master->name, 0, master->context) : NULL;
+    free(path);
+    if (!clone) {
+        return NULL;
+    }
+    pthread_mutex_lock(&g_lock);
+    int32_t number = 1;
+    for (VI *vi = g_vis; vi; vi = vi->next) {
+        if (vi->context == master->context && vi->cloneNumber >= number && !strcmp(vi->name, master->name)) {
+            number = vi->cloneNumber + 1;
+        }
+    }
+    clone->cloneNumber = number;
+    clone->creator = creator;
+    creator->references++;
+    clone->creatorSite = site;
+    clone->reference = g_nextReference++;
+    clone->references = 2;
+    clone->next = g_vis;
+    g_vis = clone;
+    pthread_mutex_unlock(&g_lock);
+    return clone;
+}
+
+/* The next VI of a chain: the caller, or for a clone the VI whose call site made it; g_lock held. */
+static VI *chain_link(const VI *vi, int creators)
+{
+    return creators ? (vi->cloneNumber ? vi->creator : NULL) : vi->caller;
+}
+
+/* The VI's chain, outermost first and the VI last (lvrt.h); the strings are the VIs'. */
+MgErr lvrt_vi_chain(int64_t reference, int creators, LvrtCallStackEntry **entries, int32_t *count)
+{
+    *entries = NULL;
+    *count = 0;
+    pthread_mutex_lock(&g_lock);
+    VI *vi = g_vis;
+    while (vi && vi->reference != reference) {
+        vi = vi->next;
+    }
+    int32_t n = 0;
+    for (VI *link = vi; link; link = chain_link(link, creators)) {
+        n++;
+    }
+    LvrtCallStackEntry *chain = n ? malloc((size_t)n * sizeof *chain) : NULL;
+    if (chain) {
+        *count = n;
+        for (VI *link = vi; link; link = chain_link(link, creators)) {
+            chain[--n] = (LvrtCallStackEntry){ creators ? link->creatorSite : link->site, link->name, link->cloneNumber };
+        }
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!chain) {
+        return vi ? mFullErr : mgArgErr;
+    }
+    *entries = chain;
+    return mgNoErr;
+}
+
+static int compare_clones(const void *a, const void *b)
+{
+    int32_t x = ((const LvrtCloneInfo *)a)->cloneNumber, y = ((const LvrtCloneInfo *)b)->cloneNumber;
+    return (x > y) - (x < y);
+}
+
+/* The clones of a VI in a context, by clone number (lvrt.h). */
+MgErr lvrt_vi_clones(const char *runtimeName, void *context, LvrtCloneInfo **clones, int32_t *count)
+{
+    *clones = NULL;
+    *count = 0;
+    pthread_mutex_lock(&g_lock);
+    Context *c = find_context(context);
+    int32_t n = 0;
+    for (VI *vi = g_vis; c && runtimeName && vi; vi = vi->next) {
+        n += vi->context == c && vi->cloneNumber && !strcmp(vi->name, runtimeName);
+    }
+    LvrtCloneInfo *list = n ? malloc((size_t)n * sizeof *list) : NULL;
+    for (VI *vi = g_vis; list && vi; vi = vi->next) {
+        if (vi->context == c && vi->cloneNumber && !strcmp(vi->name, runtimeName)) {
+            list[(*count)++] = (LvrtCloneInfo){ vi->reference, vi->cloneNumber };
+        }
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!c || (n && !list)) {
+        return c ? mFullErr : mgArgErr;
+    }
+    if (n) {
+        qsort(list, (size_t)n, sizeof *list, compare_clones);
+    }
+    *clones = list;
+    return mgNoErr;
 }
 
 /* {name (stable while the VI lives), clone number, context}; all zero for an unknown VI. */
@@ -816,6 +1192,235 @@ static void copy_step(VI *vi, const Step *step)
     }
 }
 
+/* NativeRuntimeExecutionLibrary.GetVIPanelReferenceCallback; PanelReference wraps one pointer. */
+typedef struct {
+    void *value;
+} PanelReference;
+typedef PanelReference (*GetVIPanelReferenceCallback)(VIReference reference);
+
+/* Asks the context's get-VI-panel callback for the VI's panel reference (none without one) and
+ * writes it into the step's item, which must be a U64. */
+static void panel_step(VI *vi, const Step *step)
+{
+    int slot = item_slot(vi, step->to);
+    if (slot < 0 || lvrt_tdr_code(vi->items[slot].type) != uQ) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: step panel %d: no such U64 item", vi->name, (int)step->to);
+        return;
+    }
+    pthread_mutex_lock(&g_lock);
+    GetVIPanelReferenceCallback callback = (GetVIPanelReferenceCallback)vi->context->getVIPanel;
+    pthread_mutex_unlock(&g_lock);
+    PanelReference panel = { NULL };
+    if (callback) {
+        panel = callback(vi->reference);
+    }
+    Item *item = &vi->items[slot];
+    pthread_mutex_lock(&vi->dataLock);
+    *(uint64_t *)(vi->data + item->offset) = (uintptr_t)panel.value;
+    item->written = 1;
+    pthread_mutex_unlock(&vi->dataLock);
+}
+
+/* The report-execution-error callback and the dialog callbacks, as the library declares them. */
+typedef void (*ReportExecutionError)(MarshallableExecutableId topLevel, MarshallableExecutableId source, const char *sourceId,
+                                     MgErr code, const char *message);
+typedef void (*OneButtonDialog)(const char *message, const char *okTitle, const char *dialogTitle);
+typedef int32_t (*TwoButtonDialog)(const char *message, const char *okTitle, const char *cancelTitle, int32_t defaultButton,
+                                   const char *dialogTitle);
+typedef struct {
+    int32_t withControl;
+    int32_t withShift;
+    const char *key;
+} ShortcutKey;
+typedef struct {
+    ShortcutKey one, two, three;
+} Shortcuts;
+typedef int32_t (*ThreeButtonDialog)(const char *message, const char *oneTitle, const char *twoTitle, const char *threeTitle,
+                                     int32_t defaultButton, const char *dialogTitle, int32_t justification, Shortcuts shortcuts,
+                                     int32_t allowClose);
+typedef void (*DetailsDialog)(const int32_t *boldLengths, const int32_t *boldStarts, int32_t boldCount, const char *source,
+                              const char *details, int32_t typeOfDialog, int32_t errorOrWarning, const char *continueTitle,
+                              const char *stopTitle, const char *okTitle, int32_t userErrorType, int32_t *stopEventPropagated);
+typedef void (*BeginModalDialog)(void **ownerWindow);
+typedef void (*EndModalDialog)(void);
+
+/* Reports the step's execution error through the context's callback; no lock held. */
+static void error_step(VI *vi, const Step *step, int number)
+{
+    pthread_mutex_lock(&g_lock);
+    ReportExecutionError callback = (ReportExecutionError)vi->context->reportExecutionError;
+    pthread_mutex_unlock(&g_lock);
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    char sourceId[16];
+    snprintf(sourceId, sizeof sourceId, "%d", number);
+    if (callback) {
+        callback(id, id, sourceId, step->numbers[0], step->texts[0]);
+    } else {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: execution error %d not reported: no callback", vi->name, (int)step->numbers[0]);
+    }
+}
+
+/* Writes a dialog's answer into the step's item (converted to its type) and marks it written. */
+static void store_answer(VI *vi, const Step *step, int64_t answer)
+{
+    if (step->answer < 0) {
+        return;
+    }
+    Item *item = &vi->items[step->answer];
+    uint8_t *data = vi->data + item->offset;
+    pthread_mutex_lock(&vi->dataLock);
+    switch (lvrt_tdr_code(item->type)) {
+    case iB: case uB: *(int8_t *)data = (int8_t)answer; break;
+    case iW: case uW: *(int16_t *)data = (int16_t)answer; break;
+    case iL: case uL: *(int32_t *)data = (int32_t)answer; break;
+    case iQ: case uQ: *(int64_t *)data = answer; break;
+    case fS: *(float *)data = (float)answer; break;
+    case fD: *(double *)data = (double)answer; break;
+    default: *data = answer != 0; break; /* Bool */
+    }
+    item->written = 1;
+    pthread_mutex_unlock(&vi->dataLock);
+}
+
+/* AddedToTestSetCallback and RemovedFromTestSetCallback. */
+typedef void (*AddedToTestSetCallback)(VIReference reference, MarshallableExecutableId id);
+typedef void (*RemovedFromTestSetCallback)(MarshallableExecutableId id);
+
+/* Sends the context's added-to or removed-from test-set callback for the VI, if registered. */
+static void test_set_step(VI *vi, int kind)
+{
+    pthread_mutex_lock(&g_lock);
+    Callback callback = kind == kStepTestSetAdded ? vi->context->lifetimeAdded : vi->context->lifetimeRemoved;
+    pthread_mutex_unlock(&g_lock);
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    if (!callback) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: no %s test set callback registered", vi->name,
+                 kind == kStepTestSetAdded ? "added-to" : "removed-from");
+    } else if (kind == kStepTestSetAdded) {
+        ((AddedToTestSetCallback)callback)(vi->reference, id);
+    } else {
+        ((RemovedFromTestSetCallback)callback)(id);
+    }
+}
+
+/* Asks for the step's dialog through the context's callback and keeps the answer; no lock held. */
+static void dialog_step(VI *vi, const Step *step)
+{
+    pthread_mutex_lock(&g_lock);
+    Callback callback = vi->context->dialogs[step->dialog];
+    pthread_mutex_unlock(&g_lock);
+    if (!callback) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: dialog %d not asked for: no callback", vi->name, step->dialog);
+        return;
+    }
+    char *const *t = step->texts;
+    const int32_t *n = step->numbers;
+    if (step->dialog == kDialogOne) {
+        ((OneButtonDialog)callback)(t[0], t[1], t[2]);
+    } else if (step->dialog == kDialogTwo) {
+        store_answer(vi, step, ((TwoButtonDialog)callback)(t[0], t[1], t[2], n[0], t[3]));
+    } else if (step->dialog == kDialogThree) {
+        Shortcuts shortcuts = { { n[2], n[3], step->keys[0] }, { n[4], n[5], step->keys[1] }, { n[6], n[7], step->keys[2] } };
+        store_answer(vi, step, ((ThreeButtonDialog)callback)(t[0], t[1], t[2], t[3], n[0], t[4], n[1], shortcuts, n[8]));
+    } else if (step->dialog == kDialogDetails) {
+        char *source, *details;
+        int32_t *boldStart, *boldLengths, boldCount, stop = 0;
+        if (lvrt_format_error(n[0], n[1], t[0], &source, &details, &boldStart, &boldLengths, &boldCount) != mgNoErr) {
+            LVRT_LOG(kLogWarning, LOG_UID, "%s: details dialog: out of memory", vi->name);
+            return;
+        }
+        ((DetailsDialog)callback)(boldLengths, boldStart, boldCount, source, details, n[2], n[0], "Continue", "Stop", "OK", n[3], &stop);
+        free(source);
+        free(details);
+        free(boldStart);
+        free(boldLengths);
+        store_answer(vi, step, stop);
+    } else if (step->dialog == kDialogBegin) {
+        void *ownerWindow = NULL;
+        ((BeginModalDialog)callback)(&ownerWindow);
+        store_answer(vi, step, (int64_t)(intptr_t)ownerWindow);
+    } else {
+        ((EndModalDialog)callback)();
+    }
+}
+
+/* Aborts the subVIs a VI is calling, all the way down. */
+static void abort_callees(VI *vi)
+{
+    pthread_mutex_lock(&g_lock);
+    for (VI *callee = vi->callee; callee; callee = callee->callee) {
+        pthread_mutex_lock(&callee->stateLock);
+        callee->abort = 1;
+        pthread_cond_broadcast(&callee->wake);
+        pthread_mutex_unlock(&callee->stateLock);
+    }
+    pthread_mutex_unlock(&g_lock);
+}
+
+/* The subVI a call step calls, acquired: for a reentrant subVI the clone of this call site (made at
+ * its first call), else the subVI itself, loaded from the caller's folder; NULL when it is none. */
+static VI *callee_of(VI *vi, Step *step)
+{
+    VI *callee = step->clone ? acquire_vi(step->clone) : NULL;
+    if (callee) {
+        return callee;
+    }
+    VI *master = acquire_vi(vi_reference(step->callee, 0, vi->context, vi->folder));
+    if (!master || !master->reentrant) {
+        return master;
+    }
+    callee = new_clone(master, vi, step->site);
+    release_vi(master);
+    if (callee) {
+        step->clone = callee->reference;
+    }
+    return callee;
+}
+
+static void *execute(void *argument);
+
+/* Runs the step's subVI on the caller's thread, linked to its caller while it runs. */
+static void call_step(VI *vi, Step *step)
+{
+    VI *callee = callee_of(vi, step);
+    if (!callee) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: %s: no subVI %s", vi->name, step->site, step->callee);
+        return;
+    }
+    pthread_mutex_lock(&callee->stateLock);
+    int refused = callee->broken || callee->state != viIdle;
+    if (!refused) {
+        callee->state = viReserved;
+        callee->abort = 0;
+    }
+    pthread_mutex_unlock(&callee->stateLock);
+    if (refused) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: %s: %s not called: %s", vi->name, step->site, step->callee,
+                 callee->broken ? "it is broken" : "it is running");
+        release_vi(callee);
+        return;
+    }
+    pthread_mutex_lock(&g_lock);
+    callee->caller = vi;
+    callee->site = step->site;
+    callee->references++; /* the run's, which execute releases */
+    vi->callee = callee;
+    pthread_mutex_unlock(&g_lock);
+    pthread_mutex_lock(&vi->stateLock);
+    int aborted = vi->abort;
+    pthread_mutex_unlock(&vi->stateLock);
+    if (aborted) { /* came before the link */
+        abort_callees(vi);
+    }
+    execute(callee);
+    pthread_mutex_lock(&g_lock);
+    callee->caller = NULL;
+    callee->site = NULL;
+    vi->callee = NULL;
+    pthread_mutex_unlock(&g_lock);
+    release_vi(callee);
+}
+
 /* A run's thread: it holds a reference to the VI, taken over from NCGRunVirtualInstrument. */
 static void *execute(void *argument)
 {
@@ -839,6 +1444,16 @@ static void *execute(void *argument)
         }
         if (vi->steps[i].kind == kStepCopy) {
             copy_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepPanel) {
+            panel_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepTestSetAdded || vi->steps[i].kind == kStepTestSetRemoved) {
+            test_set_step(vi, vi->steps[i].kind);
+        } else if (vi->steps[i].kind == kStepError) {
+            error_step(vi, &vi->steps[i], i + 1);
+        } else if (vi->steps[i].kind == kStepDialog) {
+            dialog_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepCall) {
+            call_step(vi, &vi->steps[i]);
         } else {
             wait_step(vi, vi->steps[i].milliseconds);
         }
@@ -888,7 +1503,8 @@ LVRT_EXPORT MgErr NCGRunVirtualInstrument(VIReference reference)
     return mgNoErr;
 }
 
-/* Ends a run at once (a wait ends, the remaining steps are skipped); nothing to do when idle. */
+/* Ends a run at once (a wait ends, the remaining steps are skipped, the subVIs it is calling are
+ * aborted too); nothing to do when idle. */
 LVRT_EXPORT MgErr NCGAbortVirtualInstrument(VIReference reference)
 {
     VI *vi = acquire_vi(reference);
@@ -901,6 +1517,7 @@ LVRT_EXPORT MgErr NCGAbortVirtualInstrument(VIReference reference)
         pthread_cond_broadcast(&vi->wake);
     }
     pthread_mutex_unlock(&vi->stateLock);
+    abort_callees(vi);
     release_vi(vi);
     return mgNoErr;
 }
