@@ -9,6 +9,7 @@
  *   type      := scalar | array | cluster | enum | fixed | typedef | subarray | "SubString"
  *   scalar    := "Void" | "I8" | "I16" | "I32" | "I64" | "U8" | "U16" | "U32" | "U64" | "F32"
  *                | "F64" | "CF32" | "CF64" | "Bool" | "String" | "Path" | "Timestamp"
+ *                | "ActiveXVariant"                 external data: an ActiveX variant
  *   array     := "[" dim ("," dim)* "]" type        one dim per dimension: "*" variable,
  *                                                    N fixed size N, "<N" at most N
  *   cluster   := "{" [name ":" type ("," name ":" type)*] "}"   elements in order, named
@@ -34,6 +35,7 @@
  * a path); array a handle to {int32 size[rank]; elements from the offset of 4*rank aligned for
  * the element, in row-major order}, default: fixed dimensions at their size, others empty; cluster
  * its elements at offsets aligned for each, its size rounded up to its largest alignment;
+ * ActiveXVariant a pointer-sized slot (data.c: NULL for an empty variant, else the engine's block);
  * sub-array (a view, owning nothing) {UHandle array; per dimension {int32 first; int32 count;
  * int32 step}}, the elements array[first + i*step] of each dimension; sub-string {UHandle string;
  * int32 first; int32 count} (bytes).
@@ -42,7 +44,8 @@
  * padding: numbers, Bool, enums, fixed point and timestamps as laid out in memory; a string an
  * int32 byte count then the UTF-8 bytes; a path int32 NativePathType, int32 count, then each
  * component as a string; an array one int32 size per dimension, then the elements in row-major
- * order; a cluster its elements in order. Sub-arrays and sub-strings are not flattened.
+ * order; a cluster its elements in order. Sub-arrays, sub-strings and ActiveX variants are not
+ * flattened.
  *
  * Conventions (see data.c): every TdrPointer handed back is a new descriptor the caller owns and
  * deletes with NCGDeleteNativeType; strings handed back are DSNewPointer UTF-8 blocks. */
@@ -124,6 +127,7 @@ static const Scalar g_scalars[] = {
     { "String", stringCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
     { "Path", pathCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
     { "Timestamp", measureDataCode, 16, _Alignof(int64_t), kTimestamp },
+    { "ActiveXVariant", extDataCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
 };
 
 #define TDR_MAGIC 0x54445231u
@@ -944,6 +948,9 @@ void lvrt_data_deflate(const void *tdr, void *data)
             lvrt_data_deflate(t->fields[i], (char *)data + t->offsets[i]);
         }
         break;
+    case extDataCode:
+        lvrt_activex_variant_deflate(data);
+        break;
     default:
         break;
     }
@@ -1005,6 +1012,8 @@ static MgErr clone_data(const Tdr *t, const void *from, void *to)
             err = clone_data(t->fields[i], (const char *)from + t->offsets[i], (char *)to + t->offsets[i]);
         }
         break;
+    case extDataCode:
+        return lvrt_activex_variant_copy(from, to);
     default:
         memcpy(to, from, t->size); /* numbers, and the views of sub-arrays and sub-strings */
         return mgNoErr;
@@ -1129,6 +1138,7 @@ static MgErr unflatten(const Tdr *t, const uint8_t **p, const uint8_t *end, void
         return mgNoErr;
     case subArrayCode:
     case substringCode:
+    case extDataCode:
         return mgArgErr;
     default:
         return read_bytes(p, end, data, t->size) ? mgNoErr : mgArgErr;
@@ -1344,11 +1354,12 @@ LVRT_EXPORT MgErr NCGGetNativeDataTypeAssemblyQualifiedName(TdrPointer tdr, char
     return !t ? mgArgErr : *name ? mgNoErr : mFullErr;
 }
 
-/* ExternalDataTypeKind of an external data type; kUnknownExternalDataType for other types. */
+/* ExternalDataTypeKind of an external data type (the ActiveX variant is the only one);
+ * kUnknownExternalDataType for other types. */
 LVRT_EXPORT int32_t NCGGetExternalDataTypeKind(TdrPointer tdr)
 {
-    (void)tdr_of(tdr, "NCGGetExternalDataTypeKind");
-    return kUnknownExternalDataType;
+    const Tdr *t = tdr_of(tdr, "NCGGetExternalDataTypeKind");
+    return t && t->code == extDataCode ? kActiveXVariant : kUnknownExternalDataType;
 }
 
 /* Representation of a fixed-point or complex fixed-point type: leftBits the integer word length,

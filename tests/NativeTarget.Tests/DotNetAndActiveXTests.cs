@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
 using NationalInstruments.ExecutionFramework;
@@ -118,6 +119,74 @@ namespace NativeTarget.Tests
         }
 
         [Fact]
+        public void NativeBuffer_AValueCopiedToEngineMemoryForAFlattenedTypeComesBack()
+        {
+            var executable = EngineHost.OpenVI(_target, Definition("DotNetObjects.vi"));
+            string type = Convert.ToBase64String(Encoding.UTF8.GetBytes("\"[*]String\""));
+            var value = new[] { "a", "h\u00e9llo", string.Empty };
+
+            IntPtr wrapper = executable.CopyToNativeBuffer(type, value);
+            IntPtr buffer = Marshal.ReadIntPtr(wrapper, IntPtr.Size);
+            try
+            {
+                Assert.Equal(IntPtr.Size, Marshal.ReadInt64(wrapper));
+                Assert.Equal(value, executable.UnflattenToManagedData(type, buffer));
+            }
+            finally
+            {
+                using (var nativeType = _library.UnflattenNativeDataType(_target.LVContext, Encoding.UTF8.GetBytes("\"[*]String\"")))
+                {
+                    _library.DeflateNativeData(nativeType, buffer);
+                }
+                _library.DSDisposePointer(buffer);
+                _library.DSDisposePointer(wrapper);
+            }
+        }
+
+        [Fact]
+        public void ActiveXVariants_CrossBothWaysThroughTheExternalDataCopiers()
+        {
+            var serializer = _target.Host.GetSharedExportedValue<IJsonTypeSerialization>();
+            var marshal = new NativeMarshal(_library, serializer, _target.LVContext);
+            using (var type = NativeDataType.FromNIType(NativeTargetTypes.ActiveXVariant, serializer, _library))
+            {
+                Assert.Equal(ExternalDataTypeKind.ActiveXVariant, type.ExternalDataTypeKind());
+                Assert.Equal(NativeTargetTypes.ActiveXVariant, marshal.GetNIType(type));
+                IntPtr buffer = _library.AllocateTdrDataBuffer(type, false);
+                IntPtr copy = IntPtr.Zero;
+                try
+                {
+                    Assert.Equal(NIActiveXVariant.EmptyNIActiveXVariant, marshal.Read(buffer, type));
+                    foreach (var value in new[]
+                    {
+                        new NIActiveXVariant(42, VarEnum.VT_I4), new NIActiveXVariant("h\u00e9llo", VarEnum.VT_BSTR),
+                        new NIActiveXVariant(2.5, VarEnum.VT_R8), new NIActiveXVariant(true, VarEnum.VT_BOOL),
+                        new NIActiveXVariant((sbyte)-3, VarEnum.VT_I1), new NIActiveXVariant(ulong.MaxValue, VarEnum.VT_UI8),
+                    })
+                    {
+                        marshal.Write(buffer, type, value);
+                        Assert.Equal(value, marshal.Read(buffer, type));
+                    }
+
+                    _library.CopyNativeData(type, buffer, out copy);
+                    marshal.Write(buffer, type, null);
+                    Assert.Equal(NIActiveXVariant.EmptyNIActiveXVariant, marshal.Read(buffer, type));
+                    Assert.Equal(new NIActiveXVariant(ulong.MaxValue, VarEnum.VT_UI8), marshal.Read(copy, type));
+                }
+                finally
+                {
+                    _library.DeflateNativeData(type, buffer);
+                    _library.DSDisposePointer(buffer);
+                    if (copy != IntPtr.Zero)
+                    {
+                        _library.DeflateNativeData(type, copy);
+                        _library.DSDisposePointer(copy);
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void ActiveXRefnum_GivesItsPointerBackUntilReleased_AndAnUnknownRefnumThrowsTheEnginesError()
         {
             var control = new object();
@@ -125,6 +194,7 @@ namespace NativeTarget.Tests
             var serializer = _target.Host.GetSharedExportedValue<IJsonTypeSerialization>();
             try
             {
+                // The stand-in keeps no type with a refnum: any type the library makes will do.
                 using (var refnumType = NativeDataType.FromNIType(PFTypes.Int32, serializer, _library))
                 {
                     int refnum = _library.GetActiveXControlRefnum(iUnknown, refnumType);

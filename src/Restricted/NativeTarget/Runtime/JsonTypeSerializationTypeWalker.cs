@@ -35,6 +35,7 @@ namespace NationalInstruments.Restricted.NativeTarget.Runtime
             new KeyValuePair<NIType, string>(PFTypes.String, "String"),
             new KeyValuePair<NIType, string>(PFTypes.Path, "Path"),
             new KeyValuePair<NIType, string>(PFTypes.Timestamp, "Timestamp"),
+            new KeyValuePair<NIType, string>(NativeTargetTypes.ActiveXVariant, "ActiveXVariant"),
         };
 
         /// <summary>The enum code for each backing integer type.</summary>
