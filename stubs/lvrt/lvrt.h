@@ -150,6 +150,17 @@ typedef struct {
  * are none). mgArgErr for what is not a context. */
 MgErr lvrt_vi_clones(const char *runtimeName, void *context, LvrtCloneInfo **clones, int32_t *count);
 
+/* ActiveX variant external data (data.c): a pointer-sized slot, NULL (zeros) for an empty
+ * variant; deflate frees what it holds and zeroes it, copy is a deep copy over valid data. */
+void lvrt_activex_variant_deflate(void *data);
+MgErr lvrt_activex_variant_copy(const void *from, void *to);
+
+/* VIs (vi.c): the reference of the VI loaded for (name, clone, context) without loading it, 0 if
+ * none; the AppDomain registered for the context of a VI, NULL if none; NCGPurge forgets a VI. */
+int64_t lvrt_find_vi_reference(const char *name, int32_t cloneNumber, void *context);
+void *lvrt_vi_app_domain(int64_t reference);
+void NCGPurge(int64_t reference);
+
 /* Events (vi.c): delivers an event to the running VI whose event structure registered the oracle,
  * to be handled there and completed with complete(data); mgArgErr when no running VI did. */
 MgErr lvrt_occur_event(uint32_t oracle, uint32_t eventType, uint32_t instance, void *data, void (*complete)(void *));
