@@ -6,8 +6,8 @@
  * Marshal.FreeCoTaskMem, and the P/Invoke marshaler frees each call-stack array (an out LPArray)
  * with the COM task allocator, and under Mono both are free(). The names and call sites that the
  * entries point to stay the engine's: the library frees none of them.
- * Not yet: each other export here is a placeholder that answers "not supported" (or nothing) until
- * a later issue gives it its work (events). Unflattening data works (format: types.c).
+ * Unflattening data works (format: types.c); NCGOccurEvent delivers events to the VIs that
+ * registered for them (vi.c).
  *
  * .NET and ActiveX references:
  * - a cookie table: NCGGetCookieForDotNetObject stores the handle it is given (the library's
@@ -134,10 +134,20 @@ LVRT_EXPORT MgErr NCGUnflattenDataToTdrDataPointer(const uint8_t *rawData, uint3
     return err;
 }
 
+/* Delivers an event (type, instance, data) to the event structure that registered the oracle (vi.c);
+ * once a handle step of that VI has handled it, the engine calls eventComplete(eventData) from the
+ * VI's thread. The data stays the caller's. mgArgErr for an oracle that no running VI registered. */
 LVRT_EXPORT MgErr NCGOccurEvent(uint32_t eventOracleId, uint32_t eventSourceTypeId, uint32_t eventTypeId, uint32_t eventFlags,
                                 uint32_t timestamp, uint32_t eventSourceInstanceId, void *eventData, Callback eventComplete)
-{ (void)eventOracleId; (void)eventSourceTypeId; (void)eventTypeId; (void)eventFlags; (void)timestamp; (void)eventSourceInstanceId;
-  (void)eventData; (void)eventComplete; return mgNotSupported; }
+{
+    (void)eventSourceTypeId;
+    (void)eventFlags;
+    (void)timestamp;
+    if (!eventComplete) {
+        return mgArgErr;
+    }
+    return lvrt_occur_event(eventOracleId, eventTypeId, eventSourceInstanceId, eventData, (void (*)(void *))eventComplete);
+}
 
 /* ---------------------------------------------------------------------------------------------
  * .NET cookies and ActiveX refnums

@@ -161,4 +161,8 @@ int64_t lvrt_find_vi_reference(const char *name, int32_t cloneNumber, void *cont
 void *lvrt_vi_app_domain(int64_t reference);
 void NCGPurge(int64_t reference);
 
+/* Events (vi.c): delivers an event to the running VI whose event structure registered the oracle,
+ * to be handled there and completed with complete(data); mgArgErr when no running VI did. */
+MgErr lvrt_occur_event(uint32_t oracle, uint32_t eventType, uint32_t instance, void *data, void (*complete)(void *));
+
 #endif

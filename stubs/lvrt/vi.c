@@ -17,6 +17,14 @@
  *   step copy <from-index> <to-index>                    the diagram deep-copies one data item to
  *                                                        another (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
+ *   step register <event> <instance> <oracle>            the diagram's event structure registers oracle
+ *                                                        <oracle> for event type <event> (the native
+ *                                                        event code) of instance <instance>
+ *   step unregister <event> <instance> <oracle>          it unregisters that registration
+ *   step handle [discard]                                it handles the next event delivered to one of
+ *                                                        its oracles (waits for one; an abort ends the
+ *                                                        wait); with `discard` it sets the event data's
+ *                                                        Boolean `Discard?` field
  *   step panel <to-index>                                the engine asks the context's get-VI-panel
  *                                                        callback for this VI's panel reference and
  *                                                        writes it into the item (a "U64"), marked written
@@ -70,6 +78,13 @@
  * held. A run is refused with mgArgErr for a broken VI and with ncBusyErr while it runs.
  * NCGDoesBindingNeedUpdate is true for an item the diagram wrote, until the item is next read through
  * NCGReadFromVirtualInstrumentDataSpace.
+ * Events: a registration or unregistration calls the context's event-registered callback with the
+ * VI's id, source 1000 (the source of dynamic events), the event type, the instance and the oracle;
+ * registrations still standing when a run ends are unregistered so. NCGOccurEvent (execution.c)
+ * delivers an event to the running VI that registered its oracle, asking the context's
+ * get-event-source-data-type callback for the data type (event index: the event type without its
+ * filter and notify bits; source: the instance); a handle step takes it and calls the completion
+ * callback with the event data.
  * Locks: g_lock (contexts, the folder, the VI list and reference counts, the links between callers
  * and subVIs) is never held while calling out; each VI has a data lock (its dataspace, held while the
  * managed copiers run) and a state lock (state, abort, reporting order), which may be taken with
@@ -306,11 +321,14 @@ enum { kStepPanel = 1300, kStepTestSetAdded, kStepTestSetRemoved }; /* panels an
 
 /* The dialogs of step dialog, in the order of the context's dialog callbacks. */
 enum { kDialogOne, kDialogTwo, kDialogThree, kDialogDetails, kDialogBegin, kDialogEnd };
+enum { kStepRegister = 1000, kStepUnregister, kStepHandle }; /* events */
 
 typedef struct {
     int kind;
     int32_t from, to;     /* copy: item indices, then item slots once loaded */
     long milliseconds;    /* wait */
+    uint32_t event, instance, oracle; /* register, unregister */
+    int discard;          /* handle */
     int dialog;           /* dialog: which one */
     char *texts[5];       /* error: the message; dialog: message, titles / the source */
     int32_t numbers[9];   /* error: the code; dialog: default, justification, each shortcut's
@@ -332,6 +350,22 @@ static void free_step_texts(Step *step)
     }
 }
 
+/* An oracle an event structure registered, and an event delivered to one, not yet handled. */
+typedef struct Registration {
+    struct Registration *next;
+    uint32_t event, instance, oracle;
+} Registration;
+
+typedef void (*EventCompleteCallback)(void *eventData);
+
+typedef struct Delivery {
+    struct Delivery *next;
+    uint32_t oracle;
+    void *data;
+    void *type;           /* a copy of the event data type, or NULL */
+    EventCompleteCallback complete;
+} Delivery;
+
 typedef struct VI {
     struct VI *next;
     VIReference reference;
@@ -352,6 +386,8 @@ typedef struct VI {
     int abort;
     int reporting;             /* a run thread is reporting its states */
     int cheatingFlags;
+    Registration *registrations; /* stateLock: those of the run */
+    Delivery *deliveries;        /* stateLock: in the order they came */
     int reentrant;
     char *folder;              /* the folder it was loaded from */
     struct VI *caller;         /* g_lock: while it is called, its caller and the call site */
@@ -450,6 +486,20 @@ static int parse_long(const char *text, long minimum, long maximum, long *value)
         return 0;
     }
     *value = parsed;
+    return 1;
+}
+
+/* Reads the <event> <instance> <oracle> of a register or unregister step; 0 when malformed. */
+static int parse_event(const char *event, const char *instance, char **cursor, Step *step)
+{
+    long values[3];
+    if (!parse_long(event, 0, UINT32_MAX, &values[0]) || !parse_long(instance, 0, UINT32_MAX, &values[1]) ||
+        !parse_long(next_word(cursor), 0, UINT32_MAX, &values[2])) {
+        return 0;
+    }
+    step->event = (uint32_t)values[0];
+    step->instance = (uint32_t)values[1];
+    step->oracle = (uint32_t)values[2];
     return 1;
 }
 
@@ -633,6 +683,11 @@ static int parse_line(VI *vi, char *line)
         } else if (kind && !strcmp(kind, "wait") && parse_long(first, 0, INT32_MAX, &a) && !second) {
             step.kind = kStepWait;
             step.milliseconds = a;
+        } else if (kind && (!strcmp(kind, "register") || !strcmp(kind, "unregister")) && parse_event(first, second, &cursor, &step)) {
+            step.kind = !strcmp(kind, "register") ? kStepRegister : kStepUnregister;
+        } else if (kind && !strcmp(kind, "handle") && (!first || !strcmp(first, "discard")) && !second) {
+            step.kind = kStepHandle;
+            step.discard = first != NULL;
         } else if (kind && !strcmp(kind, "panel") && parse_long(first, 0, INT32_MAX, &a) && !second) {
             step.kind = kStepPanel;
             step.to = (int32_t)a;
@@ -1192,6 +1247,192 @@ static void copy_step(VI *vi, const Step *step)
     }
 }
 
+/* ---------------------------------------------------------------------------------------------
+ * Events
+ * ------------------------------------------------------------------------------------------- */
+
+typedef void (*EventRegisteredCallback)(MarshallableExecutableId id, uint32_t sourceId, uint32_t eventType, uint32_t ddoId,
+                                        uint32_t eventOracleId, int32_t registered);
+typedef TdrPointer (*GetEventSourceDataTypeCallback)(MarshallableExecutableId id, uint32_t eventIndex, uint32_t sourceId);
+
+enum { kEventSourceId = 1000 };                 /* the source of dynamic events */
+#define EVENT_CODE_MASK 0x3FFFFFFFu             /* a native event code without its filter and notify bits */
+
+/* Tells the context's event-registered callback; no lock held. */
+static void tell_registration(VI *vi, uint32_t event, uint32_t instance, uint32_t oracle, int32_t registered)
+{
+    pthread_mutex_lock(&g_lock);
+    EventRegisteredCallback callback = (EventRegisteredCallback)vi->context->eventRegistered;
+    pthread_mutex_unlock(&g_lock);
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    if (callback) {
+        callback(id, kEventSourceId, event, instance, oracle, registered);
+    }
+    LVRT_LOG(kLogWarning, LOG_UID, "%s: event %" PRIu32 " instance %" PRIu32 ": oracle %" PRIu32 " %s", vi->name, event,
+             instance, oracle, registered ? "registered" : "unregistered");
+}
+
+static void register_step(VI *vi, const Step *step)
+{
+    Registration *registration = calloc(1, sizeof *registration);
+    if (!registration) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: event registration failed: out of memory", vi->name);
+        return;
+    }
+    registration->event = step->event;
+    registration->instance = step->instance;
+    registration->oracle = step->oracle;
+    pthread_mutex_lock(&vi->stateLock);
+    Registration **link = &vi->registrations;
+    while (*link) {
+        link = &(*link)->next;
+    }
+    *link = registration;
+    pthread_mutex_unlock(&vi->stateLock);
+    tell_registration(vi, step->event, step->instance, step->oracle, 1);
+}
+
+/* Drops the registration and the events delivered to its oracle that are not handled yet (their
+ * data is the library's), then tells the callback. */
+static void unregister_event(VI *vi, uint32_t event, uint32_t instance, uint32_t oracle)
+{
+    pthread_mutex_lock(&vi->stateLock);
+    Registration **link = &vi->registrations, *registration;
+    while (*link && ((*link)->event != event || (*link)->instance != instance || (*link)->oracle != oracle)) {
+        link = &(*link)->next;
+    }
+    if ((registration = *link)) {
+        *link = registration->next;
+    }
+    Delivery **delivery = &vi->deliveries, *dropped = NULL;
+    while (registration && *delivery) {
+        if ((*delivery)->oracle == oracle) {
+            Delivery *next = (*delivery)->next;
+            (*delivery)->next = dropped;
+            dropped = *delivery;
+            *delivery = next;
+        } else {
+            delivery = &(*delivery)->next;
+        }
+    }
+    pthread_mutex_unlock(&vi->stateLock);
+    while (dropped) {
+        Delivery *next = dropped->next;
+        lvrt_tdr_delete(dropped->type);
+        free(dropped);
+        dropped = next;
+    }
+    if (!registration) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: unregister: event %" PRIu32 " instance %" PRIu32 " oracle %" PRIu32 " not registered",
+                 vi->name, event, instance, oracle);
+        return;
+    }
+    free(registration);
+    tell_registration(vi, event, instance, oracle, 0);
+}
+
+/* Sets the Boolean element named "Discard?" of event data of a cluster type. */
+static void discard_event(VI *vi, const void *type, void *data)
+{
+    int32_t count = type && lvrt_tdr_code(type) == clusterCode ? lvrt_tdr_element_count(type) : 0;
+    for (int32_t i = 0; i < count; i++) {
+        const void *element = lvrt_tdr_element(type, i);
+        if (lvrt_tdr_code(element) == boolCode && !strcmp(lvrt_tdr_name(element), "Discard?")) {
+            *((uint8_t *)data + lvrt_tdr_element_offset(type, i)) = 1;
+            return;
+        }
+    }
+    LVRT_LOG(kLogWarning, LOG_UID, "%s: the event data has no Discard? field", vi->name);
+}
+
+/* Takes the next event delivered to the VI's oracles (waits for one; an abort ends the wait), sets
+ * its Discard? field when asked, and calls its completion callback with its data. */
+static void handle_step(VI *vi, int discard)
+{
+    pthread_mutex_lock(&vi->stateLock);
+    while (!vi->abort && !vi->deliveries) {
+        pthread_cond_wait(&vi->wake, &vi->stateLock);
+    }
+    Delivery *delivery = vi->abort ? NULL : vi->deliveries;
+    if (delivery) {
+        vi->deliveries = delivery->next;
+    }
+    pthread_mutex_unlock(&vi->stateLock);
+    if (!delivery) {
+        return;
+    }
+    if (discard) {
+        discard_event(vi, delivery->type, delivery->data);
+    }
+    lvrt_tdr_delete(delivery->type);
+    delivery->complete(delivery->data);
+    free(delivery);
+}
+
+static int has_oracle(const VI *vi, uint32_t oracle)
+{
+    const Registration *registration = vi->registrations;
+    while (registration && registration->oracle != oracle) {
+        registration = registration->next;
+    }
+    return registration != NULL;
+}
+
+/* Delivers an event to the running VI that registered the oracle; mgArgErr when none did. */
+MgErr lvrt_occur_event(uint32_t oracle, uint32_t eventType, uint32_t instance, void *data, void (*complete)(void *))
+{
+    pthread_mutex_lock(&g_lock);
+    VI *vi = g_vis;
+    while (vi) {
+        pthread_mutex_lock(&vi->stateLock);
+        int found = has_oracle(vi, oracle);
+        pthread_mutex_unlock(&vi->stateLock);
+        if (found) {
+            break;
+        }
+        vi = vi->next;
+    }
+    GetEventSourceDataTypeCallback getType = NULL;
+    if (vi) {
+        vi->references++;
+        getType = (GetEventSourceDataTypeCallback)vi->context->getEventSourceDataType;
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!vi) {
+        LVRT_LOG(kLogWarning, LOG_UID, "NCGOccurEvent: no VI registered oracle %" PRIu32, oracle);
+        return mgArgErr;
+    }
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    TdrPointer type = getType ? getType(id, eventType & EVENT_CODE_MASK, instance) : NULL;
+    Delivery *delivery = calloc(1, sizeof *delivery);
+    MgErr err = delivery ? mgNoErr : mFullErr;
+    if (delivery) {
+        delivery->oracle = oracle;
+        delivery->data = data;
+        delivery->type = lvrt_tdr_valid(type) ? lvrt_tdr_copy(type) : NULL;
+        delivery->complete = complete;
+        pthread_mutex_lock(&vi->stateLock);
+        if (has_oracle(vi, oracle)) { /* still registered */
+            Delivery **link = &vi->deliveries;
+            while (*link) {
+                link = &(*link)->next;
+            }
+            *link = delivery;
+            delivery = NULL;
+            pthread_cond_broadcast(&vi->wake);
+        }
+        pthread_mutex_unlock(&vi->stateLock);
+    }
+    if (delivery) {
+        LVRT_LOG(kLogWarning, LOG_UID, "NCGOccurEvent: %s unregistered oracle %" PRIu32 " meanwhile", vi->name, oracle);
+        lvrt_tdr_delete(delivery->type);
+        free(delivery);
+        err = mgArgErr;
+    }
+    release_vi(vi);
+    return err;
+}
+
 /* NativeRuntimeExecutionLibrary.GetVIPanelReferenceCallback; PanelReference wraps one pointer. */
 typedef struct {
     void *value;
@@ -1444,6 +1685,12 @@ static void *execute(void *argument)
         }
         if (vi->steps[i].kind == kStepCopy) {
             copy_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepRegister) {
+            register_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepUnregister) {
+            unregister_event(vi, vi->steps[i].event, vi->steps[i].instance, vi->steps[i].oracle);
+        } else if (vi->steps[i].kind == kStepHandle) {
+            handle_step(vi, vi->steps[i].discard);
         } else if (vi->steps[i].kind == kStepPanel) {
             panel_step(vi, &vi->steps[i]);
         } else if (vi->steps[i].kind == kStepTestSetAdded || vi->steps[i].kind == kStepTestSetRemoved) {
@@ -1457,6 +1704,9 @@ static void *execute(void *argument)
         } else {
             wait_step(vi, vi->steps[i].milliseconds);
         }
+    }
+    while (vi->registrations) { /* only this thread changes them */
+        unregister_event(vi, vi->registrations->event, vi->registrations->instance, vi->registrations->oracle);
     }
     set_state(vi, viIdle);
     report(vi, viRunning, viIdle);
