@@ -4,10 +4,11 @@
  *   points to the block, and every block (the master pointer too) has a header in front of it
  *   that keeps its size and what it is;
  * - the exports that NativeDataLibrary binds for data of arrays (dimensions), sub-arrays and
- *   sub-strings, paths (layouts: types.c), and for variants, refnums, class data and ActiveX
- *   variants. Not yet: each of the latter is a placeholder that answers "not supported" (or
- *   nothing) until a later issue gives it its work. Type descriptors and default data, deflate,
- *   copy and unflatten of data are in types.c.
+ *   sub-strings, paths (layouts: types.c), variants with attributes, tag refnums and their names,
+ *   class data and its cookies (the objects their data points to: their sections below), and
+ *   for ActiveX variants (not yet: placeholders that answer "not supported" until a later issue
+ *   gives them their work). Type descriptors and default data, deflate, copy and unflatten of
+ *   data are in types.c.
  * - a handle's master pointer block also keeps the shape of the array the handle holds
  *   (LvrtArrayShape: rank, element size and offset, its type when known), so that the array
  *   exports, which are given only the place that holds the handle, know its rank.
@@ -25,6 +26,7 @@
  * - on error, out parameters are set to NULL/0 and nothing is handed over. */
 #include "lvrt.h"
 
+#include <pthread.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -577,35 +579,183 @@ LVRT_EXPORT MgErr NCGValidateArrayDims(void *arrayData, const int32_t *dims, con
  * Variants
  * ------------------------------------------------------------------------------------------- */
 
+/* Variant data is a pointer to a VariantObject (NULL: empty, no attributes). Attribute values are
+ * variant data in DSNewPointer blocks of their own (as NCGCreateVariant makes them). */
+#define VARIANT_MAGIC 0x56415231u
+typedef struct {
+    uint32_t magic;
+    void *type;      /* the type of the data it holds (a TDR; Void when it holds none) */
+    void *data;      /* malloc block of data of that type; NULL for Void */
+    int32_t count;   /* attributes */
+    char **names;    /* malloc strings */
+    void **values;   /* variant data blocks (DSNewPointer) */
+} VariantObject;
+
+static VariantObject *variant_of(void *variantData)
+{
+    VariantObject *object = variantData ? *(VariantObject **)variantData : NULL;
+    return object && object->magic == VARIANT_MAGIC ? object : NULL;
+}
+
+/* Frees a variant data block (an attribute value) and the object it points to. */
+static void free_variant_block(void *block)
+{
+    if (block) {
+        lvrt_variant_free(*(void **)block);
+        DSDisposePointer(block);
+    }
+}
+
+void lvrt_variant_free(void *variant)
+{
+    VariantObject *object = variant;
+    if (!object) {
+        return;
+    }
+    if (object->data) {
+        lvrt_data_deflate(object->type, object->data);
+    }
+    free(object->data);
+    lvrt_tdr_delete(object->type);
+    for (int32_t i = 0; i < object->count; i++) {
+        free(object->names[i]);
+        free_variant_block(object->values[i]);
+    }
+    free(object->names);
+    free(object->values);
+    object->magic = 0;
+    free(object);
+}
+
+/* A new variant object holding default data of the type it takes over (NULL on error, type deleted). */
+static VariantObject *new_variant(void *type)
+{
+    VariantObject *object = type ? calloc(1, sizeof *object) : NULL;
+    size_t size = type ? lvrt_tdr_size(type) : 0;
+    if (object) {
+        object->magic = VARIANT_MAGIC;
+        object->type = type;
+        if (lvrt_tdr_code(type) != kVoid && (!(object->data = calloc(1, size ? size : 1)) || lvrt_data_init(type, object->data) != mgNoErr)) {
+            free(object->data);
+            object->data = NULL;
+            lvrt_variant_free(object);
+            return NULL;
+        }
+        return object;
+    }
+    lvrt_tdr_delete(type);
+    return NULL;
+}
+
+/* Adds (or replaces) an attribute, taking over the value block. */
+static MgErr add_attribute(VariantObject *object, const char *name, void *value)
+{
+    for (int32_t i = 0; i < object->count; i++) {
+        if (!strcmp(object->names[i], name)) {
+            free_variant_block(object->values[i]);
+            object->values[i] = value;
+            return mgNoErr;
+        }
+    }
+    char *copy = strdup(name);
+    char **names = copy ? realloc(object->names, ((size_t)object->count + 1) * sizeof *names) : NULL;
+    if (names) {
+        object->names = names;
+    }
+    void **values = names ? realloc(object->values, ((size_t)object->count + 1) * sizeof *values) : NULL;
+    if (!values) {
+        free(copy);
+        return mFullErr;
+    }
+    object->values = values;
+    object->names[object->count] = copy;
+    object->values[object->count++] = value;
+    return mgNoErr;
+}
+
+/* A new variant data block holding a copy of the variant data at `from`, or NULL. */
+static void *copy_variant_block(const void *from)
+{
+    void **block = DSNewPointer(sizeof(void *));
+    if (block && lvrt_variant_copy(*(void *const *)from, block) != mgNoErr) {
+        DSDisposePointer(block);
+        block = NULL;
+    }
+    return block;
+}
+
+MgErr lvrt_variant_copy(const void *variant, void **copy)
+{
+    const VariantObject *from = variant;
+    *copy = NULL;
+    if (!from) {
+        return mgNoErr;
+    }
+    void *type = lvrt_tdr_copy(from->type);
+    VariantObject *object = new_variant(type);
+    MgErr err = object ? mgNoErr : mFullErr;
+    if (err == mgNoErr && object->data) {
+        err = lvrt_data_copy(object->type, from->data, object->data);
+    }
+    for (int32_t i = 0; err == mgNoErr && i < from->count; i++) {
+        void *value = copy_variant_block(from->values[i]);
+        err = value ? add_attribute(object, from->names[i], value) : mFullErr;
+        if (err != mgNoErr) {
+            free_variant_block(value);
+        }
+    }
+    if (err != mgNoErr) {
+        lvrt_variant_free(object);
+        return err;
+    }
+    *copy = object;
+    return mgNoErr;
+}
+
 /* New descriptor of the type of the data the variant holds (void when empty) and a pointer to
- * that data inside the variant. */
+ * that data inside the variant (NULL for void). */
 LVRT_EXPORT MgErr NCGGetInnerTypeAndDataPtrOfVariant(void *variant, TdrPointer *innerType, void **dataPointer)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)variant;
+    VariantObject *object = variant_of(variant);
     *innerType = NULL;
     *dataPointer = NULL;
-    return mgNotSupported;
+    if (!variant) {
+        return mgArgErr;
+    }
+    MgErr err = object ? ((*innerType = lvrt_tdr_copy(object->type)) ? mgNoErr : mFullErr) : lvrt_tdr_from_json("\"Void\"", "", innerType);
+    if (err == mgNoErr && object) {
+        *dataPointer = object->data;
+    }
+    return err;
 }
 
 /* Makes the variant hold the default data of the type given as JSON type text, dropping what it
  * held (attributes included). */
 LVRT_EXPORT MgErr NCGSetVariantInnerTypeAndInflateDefaultData(void *variant, NativeLVContext context, const char *jsonInnerType)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)variant;
     (void)context;
-    (void)jsonInnerType;
-    return mgNotSupported;
+    void *type;
+    if (!variant) {
+        return mgArgErr;
+    }
+    MgErr err = lvrt_tdr_from_json(jsonInnerType, "", &type);
+    VariantObject *object = err == mgNoErr ? new_variant(type) : NULL;
+    if (err == mgNoErr && !object) {
+        err = mFullErr;
+    }
+    if (err == mgNoErr) {
+        lvrt_variant_free(*(void **)variant);
+        *(void **)variant = object;
+    }
+    return err;
 }
 
 /* A new empty variant (a DSNewPointer block laid out as variant data), to become an attribute
  * value through NCGAddAttributeToVariant. */
 LVRT_EXPORT MgErr NCGCreateVariant(void **variant)
 {
-    /* not yet: later issue (type descriptors/data) */
-    *variant = NULL;
-    return mgNotSupported;
+    *variant = DSNewPointer(sizeof(void *)); /* NULL: empty */
+    return *variant ? mgNoErr : mFullErr;
 }
 
 /* The variant's attributes: `*count` names in a list (see the top) and, in a DSNewPointer block of
@@ -613,33 +763,71 @@ LVRT_EXPORT MgErr NCGCreateVariant(void **variant)
  * NCGDeallocateCopiedAttributes. */
 LVRT_EXPORT MgErr NCGGetNamesAndValuePtrsOfVariantAttributes(void *variant, int32_t *count, char ***names, void ***values)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)variant;
+    VariantObject *object = variant_of(variant);
+    int32_t n = object ? object->count : 0;
+    char **list = new_string_list(n);
+    void **copies = DSNewPointer(((size_t)n + 1) * sizeof *copies);
     *count = 0;
     *names = NULL;
     *values = NULL;
-    return mgNotSupported;
+    int32_t i = 0;
+    while (list && copies && i < n && (list[i] = DSNewPointer(strlen(object->names[i]) + 1)) &&
+           (copies[i] = copy_variant_block(object->values[i]))) {
+        strcpy(list[i], object->names[i]);
+        i++;
+    }
+    if (!variant || !list || !copies || i < n) {
+        if (list && copies && i < n) {
+            DSDisposePointer(list[i]);
+        }
+        free_string_list(list, i);
+        for (int32_t j = 0; copies && j < i; j++) {
+            free_variant_block(copies[j]);
+        }
+        DSDisposePointer(copies);
+        return variant ? mFullErr : mgArgErr;
+    }
+    *count = n;
+    *names = list;
+    *values = copies;
+    return mgNoErr;
 }
 
-/* Frees the attribute value copies from NCGGetNamesAndValuePtrsOfVariantAttributes. */
+/* Frees the attribute value copies from NCGGetNamesAndValuePtrsOfVariantAttributes (the block of
+ * pointers is the caller's). */
 LVRT_EXPORT MgErr NCGDeallocateCopiedAttributes(void *const *values, int32_t count)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)values;
-    (void)count;
-    return mgNotSupported;
+    for (int32_t i = 0; values && i < count; i++) {
+        free_variant_block(values[i]);
+    }
+    return count < 0 || (count && !values) ? mgArgErr : mgNoErr;
 }
 
 /* Gives the variant the named attributes: copies the names, takes over the values (from
- * NCGCreateVariant); an attribute of the same name is replaced. */
+ * NCGCreateVariant); an attribute of the same name is replaced. An empty variant becomes one
+ * holding void. */
 LVRT_EXPORT MgErr NCGAddAttributeToVariant(void *variant, const char *const *names, void *const *values, int32_t count)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)variant;
-    (void)names;
-    (void)values;
-    (void)count;
-    return mgNotSupported;
+    if (!variant || count < 0 || (count && (!names || !values))) {
+        return mgArgErr;
+    }
+    VariantObject *object = variant_of(variant);
+    if (!object) {
+        void *type;
+        if (lvrt_tdr_from_json("\"Void\"", "", &type) != mgNoErr || !(object = new_variant(type))) {
+            return mFullErr;
+        }
+        *(void **)variant = object;
+    }
+    MgErr err = mgNoErr;
+    for (int32_t i = 0; i < count; i++) {
+        if (err == mgNoErr && names[i]) {
+            err = add_attribute(object, names[i], values[i]);
+        } else {
+            free_variant_block(values[i]);
+        }
+    }
+    return err;
 }
 
 /* ---------------------------------------------------------------------------------------------
@@ -712,64 +900,213 @@ LVRT_EXPORT MgErr NCGWriteNativePath(void *pathData, int32_t pathType, const cha
  * Refnums
  * ------------------------------------------------------------------------------------------- */
 
+/* Data of a tag refnum (kGenClassTagRefnumKind, kGenClassTagFlattenRefnumKind) is a pointer to a
+ * RefnumObject (NULL: none, no name); other refnums are a uint32 number. */
+#define REFNUM_MAGIC 0x52464e31u
+typedef struct {
+    uint32_t magic;
+    int32_t kind;
+    UHandle name;    /* int32 byte count, then the UTF-8 bytes */
+} RefnumObject;
+
+void lvrt_refnum_free(void *refnum)
+{
+    RefnumObject *object = refnum;
+    if (object) {
+        DSDisposeHandle(object->name);
+        object->magic = 0;
+        free(object);
+    }
+}
+
+/* A new refnum object of the kind named with `length` bytes of `name`, or NULL. */
+static RefnumObject *new_refnum(int32_t kind, const char *name, int32_t length)
+{
+    RefnumObject *object = calloc(1, sizeof *object);
+    if (object && !(object->name = DSNewHandle(sizeof length + (size_t)length))) {
+        free(object);
+        return NULL;
+    }
+    if (object) {
+        object->magic = REFNUM_MAGIC;
+        object->kind = kind;
+        memcpy(*object->name, &length, sizeof length);
+        memcpy((char *)*object->name + sizeof length, name, (size_t)length);
+    }
+    return object;
+}
+
+MgErr lvrt_refnum_copy(const void *refnum, void **copy)
+{
+    const RefnumObject *from = refnum;
+    int32_t length = 0;
+    if (from) {
+        memcpy(&length, *from->name, sizeof length);
+    }
+    *copy = from ? new_refnum(from->kind, (const char *)*from->name + sizeof length, length) : NULL;
+    return !from || *copy ? mgNoErr : mFullErr;
+}
+
 /* A new refnum object of the kind (kGenClassTagRefnumKind or kGenClassTagFlattenRefnumKind)
  * named `name`; the refnum data it is stored in owns it. */
 LVRT_EXPORT MgErr NCGCreateRefnum(const char *name, int32_t kind, void **refnum)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)name;
-    (void)kind;
     *refnum = NULL;
-    return mgNotSupported;
+    if (!name || (kind != kGenClassTagRefnumKind && kind != kGenClassTagFlattenRefnumKind)) {
+        return mgArgErr;
+    }
+    *refnum = new_refnum(kind, name, (int32_t)strlen(name));
+    return *refnum ? mgNoErr : mFullErr;
 }
 
-/* The name handle (owned by the refnum object) of the refnum object held by refnum data. */
+/* The name handle (owned by the refnum object) of the refnum object held by refnum data; NULL
+ * for data that holds none. */
 LVRT_EXPORT MgErr NCGExtractNameFromRefObj(const void *refnumData, UHandle *nameHandle)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)refnumData;
+    const RefnumObject *object = refnumData ? *(RefnumObject *const *)refnumData : NULL;
     *nameHandle = NULL;
-    return mgNotSupported;
+    if (!refnumData || (object && object->magic != REFNUM_MAGIC)) {
+        return mgArgErr;
+    }
+    *nameHandle = object ? object->name : NULL;
+    return mgNoErr;
 }
 
 /* ---------------------------------------------------------------------------------------------
  * Class data
  * ------------------------------------------------------------------------------------------- */
 
+/* Class data is a pointer to a ClassObject: an object of the class it names (the default object
+ * of its type's class, lvrt_tdr_class_name). Cookies keep copies of class data. */
+#define CLASS_MAGIC 0x434c5331u
+typedef struct {
+    uint32_t magic;
+    char *className;
+} ClassObject;
+
+MgErr lvrt_class_new(const char *className, void **object)
+{
+    ClassObject *created = calloc(1, sizeof *created);
+    if (created && !(created->className = strdup(className ? className : ""))) {
+        free(created);
+        created = NULL;
+    }
+    if (created) {
+        created->magic = CLASS_MAGIC;
+    }
+    *object = created;
+    return created ? mgNoErr : mFullErr;
+}
+
+void lvrt_class_free(void *object)
+{
+    ClassObject *instance = object;
+    if (instance) {
+        free(instance->className);
+        instance->magic = 0;
+        free(instance);
+    }
+}
+
+MgErr lvrt_class_copy(const void *object, void **copy)
+{
+    *copy = NULL;
+    return object ? lvrt_class_new(((const ClassObject *)object)->className, copy) : mgNoErr;
+}
+
+typedef struct Cookie {
+    struct Cookie *next;
+    uint32_t cookie;
+    void *object;    /* the kept copy (a ClassObject, or NULL) */
+} Cookie;
+
+static pthread_mutex_t g_cookieLock = PTHREAD_MUTEX_INITIALIZER;
+static Cookie *g_cookies;
+static uint32_t g_lastCookie;
+
+/* The entry of a cookie (the lock held), or NULL. */
+static Cookie *find_cookie(uint32_t cookie)
+{
+    Cookie *entry = g_cookies;
+    while (entry && entry->cookie != cookie) {
+        entry = entry->next;
+    }
+    return entry;
+}
+
 /* Keeps a copy of class data under a new cookie (never 0). */
 LVRT_EXPORT MgErr NCGAllocateCookieForClassDataItem(const void *classData, uint32_t *cookie)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)classData;
+    const ClassObject *object = classData ? *(ClassObject *const *)classData : NULL;
+    Cookie *entry = calloc(1, sizeof *entry);
     *cookie = 0;
-    return mgNotSupported;
+    if (!classData || (object && object->magic != CLASS_MAGIC) || !entry || lvrt_class_copy(object, &entry->object) != mgNoErr) {
+        free(entry);
+        return classData && (!object || object->magic == CLASS_MAGIC) ? mFullErr : mgArgErr;
+    }
+    pthread_mutex_lock(&g_cookieLock);
+    do {
+        entry->cookie = ++g_lastCookie;
+    } while (!entry->cookie || find_cookie(entry->cookie));
+    entry->next = g_cookies;
+    g_cookies = entry;
+    *cookie = entry->cookie;
+    pthread_mutex_unlock(&g_cookieLock);
+    return mgNoErr;
 }
 
-/* Writes a copy of the class data kept under the cookie into class data of the type. */
+/* Writes a copy of the class data kept under the cookie into class data of the type (freeing the
+ * object it held). */
 LVRT_EXPORT MgErr NCGMarshalClassDataItem(uint32_t cookie, TdrPointer tdr, void *classData)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)cookie;
-    (void)tdr;
-    (void)classData;
-    return mgNotSupported;
+    if (!classData || !lvrt_tdr_valid(tdr) || !lvrt_tdr_class_name(tdr)) {
+        return mgArgErr;
+    }
+    void *copy = NULL;
+    pthread_mutex_lock(&g_cookieLock);
+    Cookie *entry = find_cookie(cookie);
+    MgErr err = entry ? lvrt_class_copy(entry->object, &copy) : mgArgErr;
+    pthread_mutex_unlock(&g_cookieLock);
+    if (err == mgNoErr) {
+        lvrt_class_free(*(void **)classData);
+        *(void **)classData = copy;
+    }
+    return err;
 }
 
 /* Qualified name of the class of the data kept under the cookie. */
 LVRT_EXPORT MgErr NCGGetClassNameFromCookie(uint32_t cookie, char **className)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)cookie;
     *className = NULL;
-    return mgNotSupported;
+    pthread_mutex_lock(&g_cookieLock);
+    Cookie *entry = find_cookie(cookie);
+    const char *name = entry && entry->object ? ((ClassObject *)entry->object)->className : "";
+    if (entry && (*className = DSNewPointer(strlen(name) + 1))) {
+        strcpy(*className, name);
+    }
+    pthread_mutex_unlock(&g_cookieLock);
+    return !entry ? mgArgErr : *className ? mgNoErr : mFullErr;
 }
 
 /* Frees the class data kept under the cookie. */
 LVRT_EXPORT MgErr NCGReleaseClassDataCookie(uint32_t cookie)
 {
-    /* not yet: later issue (type descriptors/data) */
-    (void)cookie;
-    return mgNotSupported;
+    pthread_mutex_lock(&g_cookieLock);
+    Cookie **link = &g_cookies;
+    while (*link && (*link)->cookie != cookie) {
+        link = &(*link)->next;
+    }
+    Cookie *entry = *link;
+    if (entry) {
+        *link = entry->next;
+    }
+    pthread_mutex_unlock(&g_cookieLock);
+    if (!entry) {
+        return mgArgErr;
+    }
+    lvrt_class_free(entry->object);
+    free(entry);
+    return mgNoErr;
 }
 
 /* ---------------------------------------------------------------------------------------------

@@ -114,8 +114,20 @@ MgErr lvrt_data_copy(const void *tdr, const void *from, void *to); /* deep copy 
 /* Flattened data (format: types.c) of `size` bytes into raw memory `data`; on error the memory
  * holds zeroed data and mgArgErr is returned. `*used` (may be NULL) gets the bytes read. */
 MgErr lvrt_data_unflatten(const void *tdr, const uint8_t *bytes, size_t size, void *data, size_t *used);
+int32_t lvrt_tdr_refnum_flavor(const void *tdr);     /* RefnumFlavor of a refnum type; -1 otherwise */
+const char *lvrt_tdr_class_name(const void *tdr);    /* of class data's type; NULL otherwise */
 /* Default array data of `rank` with the given sizes (shape tagged), elements default: a new handle. */
 UHandle lvrt_array_new(const void *arrayType, const int32_t *sizes);
+
+/* The objects that data of variants, tag refnums and classes points to (data.c; layouts there): each
+ * free takes NULL too; each copy (NULL for NULL) and new sets *copy / *object, NULL on error. */
+void lvrt_variant_free(void *variant);
+MgErr lvrt_variant_copy(const void *variant, void **copy);
+void lvrt_refnum_free(void *refnum);
+MgErr lvrt_refnum_copy(const void *refnum, void **copy);
+MgErr lvrt_class_new(const char *className, void **object);
+void lvrt_class_free(void *object);
+MgErr lvrt_class_copy(const void *object, void **copy);
 
 /* Errors (errors.c). The table's description of a code, or NULL for a code it does not know. */
 const char *lvrt_error_description(int32_t code);

@@ -124,7 +124,38 @@ static const Scalar g_scalars[] = {
     { "String", stringCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
     { "Path", pathCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
     { "Timestamp", measureDataCode, 16, _Alignof(int64_t), kTimestamp },
+    { "Variant", lvVariantCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
 };
+
+/* Measurement data other than timestamps: its code in the type text and its flavor. Its data is
+ * laid out as a cluster (MEASURE_CLUSTERS, %s: the sample type), the type's element 0. */
+static const struct {
+    const char *text;
+    int32_t flavor;
+    const char *sample;
+} g_measures[] = {
+    { "Waveform(I8)", kUniformInt8Waveform, "I8" },
+    { "Waveform(I16)", kUniformInt16Waveform, "I16" },
+    { "Waveform(I32)", kUniformInt32Waveform, "I32" },
+    { "Waveform(I64)", kUniformInt64Waveform, "I64" },
+    { "Waveform(U8)", kUniformUInt8Waveform, "U8" },
+    { "Waveform(U16)", kUniformUInt16Waveform, "U16" },
+    { "Waveform(U32)", kUniformUInt32Waveform, "U32" },
+    { "Waveform(U64)", kUniformUInt64Waveform, "U64" },
+    { "Waveform(F32)", kUniformFloat32Waveform, "F32" },
+    { "Waveform(F64)", kUniformFloat64Waveform, "F64" },
+    { "Waveform(CF32)", kUniformComplex64Waveform, "CF32" },
+    { "Waveform(CF64)", kUniformComplex128Waveform, "CF64" },
+    { "DigitalTable", kDigitalTable, NULL },
+    { "DigitalWaveform", kDigitalWaveform, NULL },
+};
+#define ERROR_CLUSTER "TD(\"Error Cluster\",{\"status\":Bool,\"code\":I32,\"source\":String})"
+#define WAVEFORM_CLUSTER "{\"t0\":Timestamp,\"dt\":F64,\"Y\":%s%s,\"error\":" ERROR_CLUSTER ",\"attributes\":Variant}"
+#define DIGITAL_TABLE_CLUSTER "{\"transitions\":[*]U32,\"data\":[*,*]U8}"
+
+/* RefnumFlavor values whose data is a pointer to an object the data owns (data.c); the data of
+ * other refnums is a uint32 refnum number. */
+enum { kTagRefnumFlavor = 20, kTagFlattenRefnumFlavor = 21, kClassRefnumFlavor = 23 };
 
 #define TDR_MAGIC 0x54445231u
 
@@ -132,7 +163,8 @@ typedef struct Tdr {
     uint32_t magic;
     int32_t code;
     int32_t flavor;          /* MeasurementDataFlavor, -1 for other types */
-    const char *scalar;      /* a scalar's code in the type text, else NULL */
+    int32_t refnum;          /* refnums: RefnumFlavor; tags: the tag number; -1 otherwise */
+    const char *scalar;      /* a scalar's or measurement data's code in the type text, else NULL */
     char *name;              /* "" when unnamed */
     char *typedefName;       /* NULL: no typedef */
     size_t size;
@@ -140,10 +172,11 @@ typedef struct Tdr {
     struct Tdr *element;     /* array: its element; sub-array: the array type; sub-string: String */
     int32_t rank;            /* arrays and sub-arrays; -1 otherwise */
     DimInfo *dims;           /* arrays: one per dimension */
-    int32_t count;           /* cluster elements, enum strings */
+    int32_t count;           /* cluster elements, enum strings, names of a refnum, class or tag */
     struct Tdr **fields;     /* cluster elements */
     size_t *offsets;         /* cluster element offsets */
-    char **strings;          /* enum strings */
+    char **strings;          /* enum strings; a refnum's type name, class name and details; a
+                              * class's name; a tag's class name */
     FixedPointInfo fxp;      /* fixed point and complex fixed point */
     const struct Tdr *key;   /* lvrt_tdr_key, once asked */
 } Tdr;
@@ -178,6 +211,7 @@ static Tdr *new_tdr(int32_t code)
         tdr->magic = TDR_MAGIC;
         tdr->code = code;
         tdr->flavor = kNoMeasurementDataFlavor;
+        tdr->refnum = kNoRefnumFlavor;
         tdr->rank = -1;
         tdr->alignment = 1;
     }
@@ -256,6 +290,13 @@ size_t lvrt_tdr_alignment(const void *tdr) { return ((const Tdr *)tdr)->alignmen
 const char *lvrt_tdr_name(const void *tdr) { return ((const Tdr *)tdr)->name; }
 const char *lvrt_tdr_typedef_name(const void *tdr) { return ((const Tdr *)tdr)->typedefName; }
 int32_t lvrt_tdr_rank(const void *tdr) { return ((const Tdr *)tdr)->rank; }
+int32_t lvrt_tdr_refnum_flavor(const void *tdr) { return ((const Tdr *)tdr)->code == refNumCode ? ((const Tdr *)tdr)->refnum : kNoRefnumFlavor; }
+
+const char *lvrt_tdr_class_name(const void *tdr)
+{
+    const Tdr *t = tdr;
+    return t->code == refNumCode && t->refnum == kClassRefnumFlavor ? t->strings[0] : NULL;
+}
 
 int32_t lvrt_tdr_element_count(const void *tdr)
 {
@@ -269,8 +310,8 @@ const void *lvrt_tdr_element(const void *tdr, int32_t index)
     if (t->code == clusterCode) {
         return index >= 0 && index < t->count ? t->fields[index] : NULL;
     }
-    if (index == 0 && t->code == arrayCode) {
-        return t->element;
+    if (index == 0 && (t->code == arrayCode || t->code == measureDataCode)) {
+        return t->element; /* measurement data: the cluster it is laid out as (timestamps: none) */
     }
     return index == 0 && t->code == subArrayCode ? t->element->element : NULL;
 }
@@ -551,8 +592,72 @@ static Tdr *parse_fixed_point(const char **p, int32_t code)
     return t;
 }
 
+/* Measurement data `g_measures[index]`: its data laid out as its cluster. */
+static Tdr *new_measure(size_t index)
+{
+    char text[512];
+    const char *sample = g_measures[index].sample;
+    if (sample) {
+        snprintf(text, sizeof text, WAVEFORM_CLUSTER, "[*]", sample);
+    } else if (g_measures[index].flavor == kDigitalWaveform) {
+        snprintf(text, sizeof text, WAVEFORM_CLUSTER, "", "DigitalTable");
+    } else {
+        snprintf(text, sizeof text, "%s", DIGITAL_TABLE_CLUSTER);
+    }
+    const char *cursor = text;
+    Tdr *t = new_tdr(measureDataCode);
+    if (!t || !(t->element = parse_type(&cursor))) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->flavor = g_measures[index].flavor;
+    t->scalar = g_measures[index].text;
+    t->size = t->element->size;
+    t->alignment = t->element->alignment;
+    return t;
+}
+
+/* Up to `most` ("," name) into t->strings (t->count of them), then ")". */
+static int parse_names(const char **p, Tdr *t, int32_t most)
+{
+    if (!(t->strings = calloc((size_t)most + 1, sizeof *t->strings))) {
+        return 0;
+    }
+    while (t->count < most && take(p, ',')) {
+        if (!(t->strings[t->count] = parse_quoted(p))) {
+            return 0;
+        }
+        t->count++;
+    }
+    return take(p, ')');
+}
+
+/* "(" kind ("," name){0,3} ")" after Refnum: the RefnumFlavor, then the type name, the class name
+ * and further details (a VI refnum's connector pane) as the refnum helper gave them. */
+static Tdr *parse_refnum(const char **p)
+{
+    Tdr *t = new_tdr(refNumCode);
+    long kind;
+    if (!t || !take(p, '(') || !parse_int(p, &kind) || !parse_names(p, t, 3)) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->refnum = (int32_t)kind;
+    int owned = kind == kTagRefnumFlavor || kind == kTagFlattenRefnumFlavor;
+    t->size = owned ? sizeof(void *) : sizeof(uint32_t);
+    t->alignment = owned ? _Alignof(void *) : _Alignof(uint32_t);
+    return t;
+}
+
 static Tdr *parse_type(const char **p)
 {
+    for (size_t i = 0; i < sizeof g_measures / sizeof g_measures[0]; i++) {
+        size_t n = strlen(g_measures[i].text);
+        if (!strncmp(*p, g_measures[i].text, n) && !isalnum((unsigned char)(*p)[n])) {
+            *p += n;
+            return new_measure(i);
+        }
+    }
     if (**p == '[') {
         return parse_array(p);
     }
@@ -585,6 +690,33 @@ static Tdr *parse_type(const char **p)
             t->element->size = sizeof(void *);
             t->element->alignment = _Alignof(void *);
             t->size = sizeof(void *) + 2 * sizeof(int32_t);
+            t->alignment = _Alignof(void *);
+            return t;
+        }
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    if (IS("Refnum")) {
+        return parse_refnum(p);
+    }
+    if (IS("Class")) {
+        Tdr *t = new_tdr(refNumCode);
+        if (!t || !take(p, '(') || !(t->strings = calloc(2, sizeof *t->strings)) || !(t->strings[0] = parse_quoted(p)) ||
+            (t->count = 1, !take(p, ')'))) {
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        t->refnum = kClassRefnumFlavor;
+        t->size = sizeof(void *);
+        t->alignment = _Alignof(void *);
+        return t;
+    }
+    if (length > 1 && *start == 'T' && strspn(start + 1, "0123456789") == length - 1) {
+        Tdr *t = new_tdr(tagCode);
+        if (t && (t->strings = calloc(2, sizeof *t->strings)) && (!take(p, ':') || (t->strings[0] = parse_quoted(p)))) {
+            t->count = t->strings[0] ? 1 : 0;
+            t->refnum = (int32_t)strtol(start + 1, NULL, 10);
+            t->size = sizeof(void *);
             t->alignment = _Alignof(void *);
             return t;
         }
@@ -650,6 +782,10 @@ MgErr lvrt_tdr_from_json(const char *jsonText, const char *name, void **tdr)
     }
     free(t->name);
     t->name = copy;
+    if (t->code == refNumCode && t->refnum == kClassRefnumFlavor && !*t->strings[0] && (copy = strdup(t->name))) {
+        free(t->strings[0]); /* a class the text does not name is the class the type is named for */
+        t->strings[0] = copy;
+    }
     *tdr = t;
     return mgNoErr;
 }
@@ -762,6 +898,27 @@ static void write_type(Text *out, const Tdr *t)
         snprintf(number, sizeof number, "%s(%c,%u,%u%s)", t->code == fxpCode ? "FX" : "CFX", t->fxp.isSigned ? 's' : 'u',
                  (unsigned)(t->fxp.leftBits + t->fxp.rightBits), (unsigned)t->fxp.leftBits, t->fxp.includeOverflow ? ",o" : "");
         puts_(out, number);
+        break;
+    case refNumCode:
+        if (t->refnum == kClassRefnumFlavor) {
+            puts_(out, "Class(");
+            put_quoted(out, t->strings[0]);
+        } else {
+            snprintf(number, sizeof number, "Refnum(%d", (int)t->refnum);
+            puts_(out, number);
+            for (int32_t i = 0; i < t->count; i++) {
+                puts_(out, ",");
+                put_quoted(out, t->strings[i]);
+            }
+        }
+        puts_(out, ")");
+        break;
+    case tagCode:
+        snprintf(number, sizeof number, "T%d%s", (int)t->refnum, t->count ? ":" : "");
+        puts_(out, number);
+        if (t->count) {
+            put_quoted(out, t->strings[0]);
+        }
         break;
     default:
         puts_(out, t->scalar ? t->scalar : "Void");
@@ -917,8 +1074,14 @@ MgErr lvrt_data_init(const void *tdr, void *data)
             }
         }
         return mgNoErr;
+    case measureDataCode:
+        return t->element ? lvrt_data_init(t->element, data) : mgNoErr;
+    case tagCode:
+        return (*(UHandle *)data = DSNewHandle(sizeof(int32_t))) ? mgNoErr : mFullErr; /* no name */
+    case refNumCode: /* a class's default object; other refnums: none (NULL or 0) */
+        return t->refnum == kClassRefnumFlavor ? lvrt_class_new(t->strings[0], (void **)data) : mgNoErr;
     default:
-        return mgNoErr;
+        return mgNoErr; /* numbers; a variant: NULL, empty */
     }
 }
 
@@ -928,7 +1091,23 @@ void lvrt_data_deflate(const void *tdr, void *data)
     switch (t->code) {
     case stringCode:
     case pathCode:
+    case tagCode:
         DSDisposeHandle(*(UHandle *)data);
+        break;
+    case measureDataCode:
+        if (t->element) {
+            lvrt_data_deflate(t->element, data);
+        }
+        break;
+    case lvVariantCode:
+        lvrt_variant_free(*(void **)data);
+        break;
+    case refNumCode:
+        if (t->refnum == kClassRefnumFlavor) {
+            lvrt_class_free(*(void **)data);
+        } else if (t->refnum == kTagRefnumFlavor || t->refnum == kTagFlattenRefnumFlavor) {
+            lvrt_refnum_free(*(void **)data);
+        }
         break;
     case arrayCode: {
         UHandle handle = *(UHandle *)data;
@@ -971,6 +1150,7 @@ static MgErr clone_data(const Tdr *t, const void *from, void *to)
     MgErr err = mgNoErr;
     memset(to, 0, t->size);
     switch (t->code) {
+    case tagCode:
     case stringCode: {
         UHandle source = *(UHandle const *)from;
         int32_t count = source ? string_count(source) : 0;
@@ -1005,6 +1185,24 @@ static MgErr clone_data(const Tdr *t, const void *from, void *to)
             err = clone_data(t->fields[i], (const char *)from + t->offsets[i], (char *)to + t->offsets[i]);
         }
         break;
+    case measureDataCode:
+        if (!t->element) {
+            memcpy(to, from, t->size); /* a timestamp */
+            return mgNoErr;
+        }
+        err = clone_data(t->element, from, to);
+        break;
+    case lvVariantCode:
+        return lvrt_variant_copy(*(void *const *)from, (void **)to);
+    case refNumCode:
+        if (t->refnum == kClassRefnumFlavor) {
+            return lvrt_class_copy(*(void *const *)from, (void **)to);
+        }
+        if (t->refnum == kTagRefnumFlavor || t->refnum == kTagFlattenRefnumFlavor) {
+            return lvrt_refnum_copy(*(void *const *)from, (void **)to);
+        }
+        memcpy(to, from, t->size);
+        return mgNoErr;
     default:
         memcpy(to, from, t->size); /* numbers, and the views of sub-arrays and sub-strings */
         return mgNoErr;
@@ -1055,6 +1253,7 @@ static MgErr unflatten(const Tdr *t, const uint8_t **p, const uint8_t *end, void
 {
     int32_t count;
     switch (t->code) {
+    case tagCode:
     case stringCode: {
         if (!read_count(p, end, &count) || (size_t)(end - *p) < (size_t)count) {
             return mgArgErr;
@@ -1127,8 +1326,16 @@ static MgErr unflatten(const Tdr *t, const uint8_t **p, const uint8_t *end, void
             }
         }
         return mgNoErr;
+    case measureDataCode:
+        return t->element ? unflatten(t->element, p, end, data) : read_bytes(p, end, data, t->size) ? mgNoErr : mgArgErr;
+    case refNumCode:
+        if (t->size == sizeof(uint32_t)) {
+            return read_bytes(p, end, data, t->size) ? mgNoErr : mgArgErr;
+        }
+        return mgArgErr;
     case subArrayCode:
     case substringCode:
+    case lvVariantCode:
         return mgArgErr;
     default:
         return read_bytes(p, end, data, t->size) ? mgNoErr : mgArgErr;
@@ -1184,7 +1391,8 @@ LVRT_EXPORT int32_t NCGGetNativeDataTypeTypeCode(TdrPointer tdr)
     return t ? t->code : kVoid;
 }
 
-/* MeasurementDataFlavor of a measurement data type (Timestamp); -1 for other types. */
+/* MeasurementDataFlavor of a measurement data type (timestamps, waveforms, digital data); -1 for
+ * other types. */
 LVRT_EXPORT int32_t NCGGetMeasurementDataFlavor(TdrPointer tdr)
 {
     const Tdr *t = tdr_of(tdr, "NCGGetMeasurementDataFlavor");
@@ -1314,11 +1522,11 @@ LVRT_EXPORT MgErr NCGGetEnumInfo(TdrPointer tdr, int32_t *count, char ***names)
     return mgNoErr;
 }
 
-/* RefnumFlavor of a refnum type; -1 for other types. */
+/* RefnumFlavor of a refnum type (of class data: UDClassInstRefnumKind); -1 for other types. */
 LVRT_EXPORT int32_t NCGGetRefnumFlavor(TdrPointer tdr)
 {
-    (void)tdr_of(tdr, "NCGGetRefnumFlavor");
-    return kNoRefnumFlavor;
+    const Tdr *t = tdr_of(tdr, "NCGGetRefnumFlavor");
+    return t ? lvrt_tdr_refnum_flavor(t) : kNoRefnumFlavor;
 }
 
 /* Nonzero when the type is a typedef. */
@@ -1421,11 +1629,15 @@ LVRT_EXPORT MgErr NCGCopyNativeData(TdrPointer tdr, const void *data, void **cop
     return mgNoErr;
 }
 
-/* A zeroed block for data of the type (the chart flag does not matter yet): zeroed data is valid
- * data (NULL handles hold nothing). The library frees it with DSDisposePointer (NativeDataBuffer)
- * or, for event data, with DSDisposeHandle: both work. */
+/* A block holding default data of the type (the chart flag does not matter yet); zeroed data,
+ * should default data not be made, is valid data too (NULL handles hold nothing). The library frees
+ * it with DSDisposePointer (NativeDataBuffer) or, for event data, with DSDisposeHandle: both work. */
 LVRT_EXPORT void *NCGAllocateTdrDataBuffer(TdrPointer tdr, uint8_t isChart)
 {
     (void)isChart;
-    return tdr_of(tdr, "NCGAllocateTdrDataBuffer") ? lvrt_new_data_buffer(lvrt_tdr_size(tdr)) : NULL;
+    void *block = tdr_of(tdr, "NCGAllocateTdrDataBuffer") ? lvrt_new_data_buffer(lvrt_tdr_size(tdr)) : NULL;
+    if (block && lvrt_data_init(tdr, block) != mgNoErr) {
+        memset(block, 0, lvrt_tdr_size(tdr));
+    }
+    return block;
 }

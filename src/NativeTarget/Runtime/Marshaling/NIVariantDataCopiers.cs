@@ -107,7 +107,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 marshaler.InteropLibrary.SetVariantInnerTypeAndInflateDefaultData((IntPtr) buffer, context,
                     innerType, serializer, NativeDataType.RuntimeTypeInfo);
                 // If NIVariant doesn't contain any data, we're done
-                if (variant.IsEmptyVariant())
+                if (variant == null || variant.IsEmptyVariant())
                 {
                     // Empty variants stop after the type is set, so no inner data or attributes
                     // are written.
