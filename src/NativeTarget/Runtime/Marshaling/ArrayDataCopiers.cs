@@ -332,9 +332,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             return (buffer, data) =>
             {
                 bool successfulFastArrayCopy = false;
-                // Only string array segments are detected here; segments of other types go the
-                // ordinary way.
-                bool dataIsArraySegment = data is ArraySegment<string>;
+                bool dataIsArraySegment = data != null && data.GetType().IsGenericType && data.GetType().GetGenericTypeDefinition() == typeof(ArraySegment<>);
 
                 // Fast copy of arrays only works if we know all the fixed dimension sizes ahead of time.
                 if (fastCopyType != null && dimInfos != null)
@@ -398,7 +396,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                         
                         if (list != null && list.Count != 0)
                         {
-                            var newArray = ((object[])list).Skip(offset).Take((int)count).ToArray();
+                            var newArray = list.Cast<object>().Skip(offset).Take((int)count).ToArray();
                             unpackedData = newArray;
                             dims = new[] { newArray.Length };
                         }
@@ -476,12 +474,8 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     }
                     else
                     {
-                        // This case is just to set the inner type.
-                        // Since the dimension sizes is all 0, scalarCopier will not attempt to do a copy.
+                        // Null data sets zero dimensions.
                         marshaler.InteropLibrary.SetArrayDims((IntPtr)buffer, dimInfos, dims);
-                        // Null data still sets zero dimensions and gives the scalar writer a
-                        // chance to set the element's inner type.
-                        scalarCopier((byte*)buffer + sizeOfRankSizes, null);
                     }               
                 }
             };
