@@ -233,5 +233,69 @@ namespace NativeTarget.Tests
                 Assert.Equal(VIRefnumType, _marshal.GetNIType(vi));
             }
         }
+
+        [Fact]
+        public void ClassData_AloneAndInAnArray_CrossAsCookiesOfTheirClass()
+        {
+            string ClassName(object holder) => ((IDataValueDisplayProvider)holder).GetDisplayString(ClassType, 200, out bool condensed);
+            var parentType = PFTypes.Factory.DefineUserDefinedClass("Shapes.lvlib:Shape.lvclass").CreateType();
+            using (var circle = Native(ClassType))
+            using (var shape = Native(parentType))
+            using (var shapes = Native(parentType.MakeArray(1)))
+            {
+                IntPtr circleData = _library.AllocateTdrDataBuffer(circle, false), shapeData = _library.AllocateTdrDataBuffer(shape, false);
+                IntPtr arrayData = _library.AllocateTdrDataBuffer(shapes, false);
+                try
+                {
+                    // The default object of each class; a circle written where a shape goes stays a circle.
+                    var readCircle = _marshal.Read(circleData, circle);
+                    Assert.Equal("Shapes.lvlib:Circle.lvclass", ClassName(readCircle));
+                    Assert.Equal("Shapes.lvlib:Shape.lvclass", ClassName(_marshal.Read(shapeData, shape)));
+                    _marshal.Write(shapeData, shape, readCircle);
+                    Assert.Equal("Shapes.lvlib:Circle.lvclass", ClassName(_marshal.Read(shapeData, shape)));
+
+                    _marshal.Write(arrayData, shapes, new[] { readCircle, _marshal.Read(shapeData, shape), readCircle });
+                    var read = ((Array)_marshal.Read(arrayData, shapes)).Cast<object>().Select(ClassName);
+                    Assert.Equal(new[] { "Shapes.lvlib:Circle.lvclass", "Shapes.lvlib:Circle.lvclass", "Shapes.lvlib:Circle.lvclass" }, read);
+                }
+                finally
+                {
+                    foreach (var (type, data) in new[] { (circle, circleData), (shape, shapeData), (shapes, arrayData) })
+                    {
+                        _library.DeflateNativeData(type, data);
+                        _library.DSDisposePointer(data);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void WritingThroughANativeDataWrapper_GivesTheSameEngineDataAsAPlainValue()
+        {
+            var waveform = Waveform(new[] { 0.5, -1.5, 2.5 }, 0.125, ("NI.ChannelName", "ai3"));
+            var samples = new[,] { { 1, 2 }, { 3, 4 } };
+            object ThroughAWrapper(string featureSwitch, NIType type, object value)
+            {
+                AppContext.SetSwitch(featureSwitch, true);
+                try
+                {
+                    var wrapped = new NativeMarshal(_library, _serializer, _target.LVContext);
+                    // A waveform travels as the one element of the wrapped array, an array as the array itself.
+                    NativeDataWrapperArrayHelper.Create(value as Array ?? new[] { value }).TryGetWriteLockedDataView(Patience, out IWriteLockedDataView view);
+                    using (view)
+                    {
+                        return RoundTrips(type, wrapped, view)[0];
+                    }
+                }
+                finally
+                {
+                    AppContext.SetSwitch(featureSwitch, false);
+                }
+            }
+            Assert.Equal(RoundTrip(PFTypes.DoubleAnalogWaveform, waveform),
+                ThroughAWrapper("NationalInstruments.DataValues.NativeDataWrapper.EnableWaveforms", PFTypes.DoubleAnalogWaveform, waveform));
+            Assert.Equal(RoundTrip(PFTypes.Int32.MakeArray(2), samples),
+                ThroughAWrapper("NationalInstruments.DataValues.NativeDataWrapper.EnableArrays", PFTypes.Int32.MakeArray(2), samples));
+        }
     }
 }
