@@ -119,6 +119,12 @@ const char *lvrt_tdr_class_name(const void *tdr);    /* of class data's type; NU
 /* Default array data of `rank` with the given sizes (shape tagged), elements default: a new handle. */
 UHandle lvrt_array_new(const void *arrayType, const int32_t *sizes);
 
+/* Appends an entry of `rank` dimensions (sizes) to chart history data of the type (History(...),
+ * layout: types.c): a 1-D entry's `count` values go into the ring after the entries it got last, a
+ * 2-D or 3-D entry replaces the array; values are converted to the entry type. mgArgErr when the
+ * type is no chart history or the values do not fit. */
+MgErr lvrt_chart_append(const void *tdr, void *data, int32_t rank, const int32_t *sizes, const double *values, int32_t count);
+
 /* The objects that data of variants, tag refnums and classes points to (data.c; layouts there): each
  * free takes NULL too; each copy (NULL for NULL) and new sets *copy / *object, NULL on error. */
 void lvrt_variant_free(void *variant);

@@ -179,7 +179,15 @@ typedef struct Tdr {
                               * class's name; a tag's class name */
     FixedPointInfo fxp;      /* fixed point and complex fixed point */
     const struct Tdr *key;   /* lvrt_tdr_key, once asked */
+    int32_t chart;           /* 1: a chart history (its record: kChart*), 2: the type of its entries */
+    int32_t capacity;        /* a chart history: entries its ring keeps */
+    size_t chartOffsets[4];  /* a chart history: where its record keeps what kChart* names */
 } Tdr;
+
+/* The parts of a chart history's record (data), at chartOffsets: the rank of the last entry, the
+ * offset of its first element in the array block, the record (its new-entry count at +4, insert
+ * index at +8) and the pointer to the array block. */
+enum { kChartRank, kChartFirstElement, kChartRecord, kChartArray };
 
 /* ---------------------------------------------------------------------------------------------
  * Descriptors
@@ -307,6 +315,9 @@ int32_t lvrt_tdr_element_count(const void *tdr)
 const void *lvrt_tdr_element(const void *tdr, int32_t index)
 {
     const Tdr *t = tdr;
+    if (t->chart) { /* a chart history's parts; of its entry type: 3, the array of its entries */
+        return t->chart == 1 ? (index >= 0 && index < t->count ? t->fields[index] : NULL) : index == 3 ? t->element : NULL;
+    }
     if (t->code == clusterCode) {
         return index >= 0 && index < t->count ? t->fields[index] : NULL;
     }
@@ -649,6 +660,48 @@ static Tdr *parse_refnum(const char **p)
     return t;
 }
 
+/* "(" number type "," capacity ")" after History: a chart history whose ring keeps `capacity`
+ * entries. Its parts, as HistoryBufferDataCopiers walks them: 0 its entry type (element 3: the
+ * array of entries), 1 U8, 2 to 4 I32; its record laid out as that walk computes it. */
+static Tdr *parse_chart(const char **p)
+{
+    Tdr *t = new_tdr(clusterCode), *entry = NULL, *array = NULL;
+    long capacity;
+    char text[32];
+    if (!t || !take(p, '(') || !(entry = parse_type(p)) || !entry->scalar || entry->code < iB || entry->code > fD || entry->code == fX ||
+        !take(p, ',') || !parse_int(p, &capacity) || capacity < 1 || !take(p, ')') ||
+        (snprintf(text, sizeof text, "[*]%s", entry->scalar), !(array = parse_type(&(const char *){ text }))) ||
+        !(t->fields = calloc(5, sizeof *t->fields)) || !(t->offsets = calloc(5, sizeof *t->offsets))) {
+        lvrt_tdr_delete(entry);
+        lvrt_tdr_delete(array);
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    entry->chart = 2;
+    entry->element = array;
+    t->fields[t->count++] = entry;
+    const char *parts[] = { "U8", "I32", "I32", "I32" };
+    for (int i = 0; i < 4; i++) {
+        const char *cursor = parts[i];
+        if (!(t->fields[t->count] = parse_type(&cursor))) {
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        t->count++;
+    }
+    t->chart = 1;
+    t->capacity = (int32_t)capacity;
+    size_t elementSize = align_up(entry->size, 1);
+    t->chartOffsets[kChartRank] = align_up(elementSize + 4, 4);
+    t->chartOffsets[kChartFirstElement] = align_up(t->chartOffsets[kChartRank] + 2, 4);
+    size_t rights = align_up(t->chartOffsets[kChartFirstElement] + 2, 4);
+    t->chartOffsets[kChartRecord] = align_up(rights + 4, array->alignment);
+    t->chartOffsets[kChartArray] = align_up(t->chartOffsets[kChartRecord] + 12, array->alignment);
+    t->size = t->chartOffsets[kChartArray] + sizeof(void *);
+    t->alignment = _Alignof(void *);
+    return t;
+}
+
 static Tdr *parse_type(const char **p)
 {
     for (size_t i = 0; i < sizeof g_measures / sizeof g_measures[0]; i++) {
@@ -698,6 +751,9 @@ static Tdr *parse_type(const char **p)
     }
     if (IS("Refnum")) {
         return parse_refnum(p);
+    }
+    if (IS("History")) {
+        return parse_chart(p);
     }
     if (IS("Class")) {
         Tdr *t = new_tdr(refNumCode);
@@ -854,6 +910,11 @@ static void put_quoted(Text *out, const char *text)
 static void write_type(Text *out, const Tdr *t)
 {
     char number[48];
+    if (t->chart == 1) {
+        snprintf(number, sizeof number, "History(%s,%d)", t->fields[0]->scalar, (int)t->capacity);
+        puts_(out, number);
+        return;
+    }
     if (t->typedefName) {
         puts_(out, "TD(");
         put_quoted(out, t->typedefName);
@@ -1040,10 +1101,91 @@ UHandle lvrt_array_new(const void *arrayType, const int32_t *sizes)
     return handle;
 }
 
+/* A chart history's array block: malloc'd behind a header that keeps its size. */
+static void *new_chart_block(size_t size)
+{
+    max_align_t *header = calloc(1, sizeof *header + size);
+    if (!header) {
+        return NULL;
+    }
+    *(size_t *)header = size;
+    return header + 1;
+}
+
+static void free_chart_block(void *block)
+{
+    free(block ? (max_align_t *)block - 1 : NULL);
+}
+
+/* An int32 of a chart history's record (kChartRank, kChartFirstElement, kChartRecord + 4 or 8). */
+static int32_t *chart_int(const Tdr *t, const void *data, int part, size_t plus)
+{
+    return (int32_t *)((char *)data + t->chartOffsets[part] + plus);
+}
+
+static void **chart_array(const Tdr *t, const void *data)
+{
+    return (void **)((char *)data + t->chartOffsets[kChartArray]);
+}
+
+MgErr lvrt_chart_append(const void *tdr, void *data, int32_t rank, const int32_t *sizes, const double *values, int32_t count)
+{
+    const Tdr *t = tdr, *entry = t->chart == 1 ? t->fields[0] : NULL;
+    size_t total = 1, header = 0;
+    for (int32_t d = 0; entry && d < rank; d++) {
+        total *= sizes[d] > 0 ? (size_t)sizes[d] : 0;
+    }
+    if (!entry || rank < 1 || total != (size_t)count || (rank == 1 && count > t->capacity)) {
+        return mgArgErr;
+    }
+    int32_t *newCount = chart_int(t, data, kChartRecord, 4), *insert = chart_int(t, data, kChartRecord, 8);
+    void **array = chart_array(t, data);
+    int32_t start = 0;
+    if (rank == 1 && *chart_int(t, data, kChartRank, 0) == 1 && *array) {
+        start = (*insert + *newCount) % t->capacity; /* after the entries the ring got last */
+    } else {
+        header = rank == 1 ? 0 : align_up((size_t)rank * sizeof(uint64_t), entry->alignment);
+        void *block = new_chart_block(header + (rank == 1 ? (size_t)t->capacity : total) * entry->size);
+        if (!block) {
+            return mFullErr;
+        }
+        for (int32_t d = 0; rank > 1 && d < rank; d++) {
+            ((uint64_t *)block)[d] = (uint64_t)sizes[d];
+        }
+        free_chart_block(*array);
+        *array = block;
+    }
+    for (int32_t i = 0; i < count; i++) {
+        char *at = (char *)*array + header + (size_t)((rank == 1 ? (start + i) % t->capacity : i)) * entry->size;
+        double v = values[i];
+        switch (entry->code) {
+        case iB: *(int8_t *)at = (int8_t)v; break;
+        case iW: *(int16_t *)at = (int16_t)v; break;
+        case iL: *(int32_t *)at = (int32_t)v; break;
+        case iQ: *(int64_t *)at = (int64_t)v; break;
+        case uB: *(uint8_t *)at = (uint8_t)v; break;
+        case uW: *(uint16_t *)at = (uint16_t)v; break;
+        case uL: *(uint32_t *)at = (uint32_t)v; break;
+        case uQ: *(uint64_t *)at = (uint64_t)v; break;
+        case fS: *(float *)at = (float)v; break;
+        default: *(double *)at = v; break;
+        }
+    }
+    *chart_int(t, data, kChartRank, 0) = rank;
+    *chart_int(t, data, kChartFirstElement, 0) = (int32_t)header;
+    *insert = start;
+    *newCount = rank == 1 ? count : rank == 2 ? sizes[0] : sizes[1]; /* the rows the entry adds */
+    return mgNoErr;
+}
+
 MgErr lvrt_data_init(const void *tdr, void *data)
 {
     const Tdr *t = tdr;
     memset(data, 0, t->size);
+    if (t->chart == 1) { /* an empty ring of 1-D entries */
+        *chart_int(t, data, kChartRank, 0) = 1;
+        return (*chart_array(t, data) = new_chart_block((size_t)t->capacity * t->fields[0]->size)) ? mgNoErr : mFullErr;
+    }
     switch (t->code) {
     case stringCode:
         return (*(UHandle *)data = DSNewHandle(sizeof(int32_t))) ? mgNoErr : mFullErr; /* count 0 */
@@ -1088,6 +1230,11 @@ MgErr lvrt_data_init(const void *tdr, void *data)
 void lvrt_data_deflate(const void *tdr, void *data)
 {
     const Tdr *t = tdr;
+    if (t->chart == 1) {
+        free_chart_block(*chart_array(t, data));
+        memset(data, 0, t->size);
+        return;
+    }
     switch (t->code) {
     case stringCode:
     case pathCode:
@@ -1149,6 +1296,15 @@ static MgErr clone_data(const Tdr *t, const void *from, void *to)
 {
     MgErr err = mgNoErr;
     memset(to, 0, t->size);
+    if (t->chart == 1) {
+        void *block = *chart_array(t, from);
+        size_t size = block ? *(size_t *)((max_align_t *)block - 1) : 0;
+        memcpy(to, from, t->size);
+        if (block && (*chart_array(t, to) = new_chart_block(size))) {
+            memcpy(*chart_array(t, to), block, size);
+        }
+        return !block || *chart_array(t, to) ? mgNoErr : mFullErr;
+    }
     switch (t->code) {
     case tagCode:
     case stringCode: {
@@ -1252,6 +1408,9 @@ static int read_count(const uint8_t **p, const uint8_t *end, int32_t *count)
 static MgErr unflatten(const Tdr *t, const uint8_t **p, const uint8_t *end, void *data)
 {
     int32_t count;
+    if (t->chart) {
+        return mgArgErr; /* chart histories are not flattened */
+    }
     switch (t->code) {
     case tagCode:
     case stringCode: {

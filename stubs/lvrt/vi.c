@@ -303,6 +303,7 @@ typedef struct {
 
 enum { kStepCopy, kStepWait, kStepError, kStepDialog, kStepCall };
 enum { kStepPanel = 1300, kStepTestSetAdded, kStepTestSetRemoved }; /* panels and test sets */
+enum { kStepChart = 1700 }; /* chart histories */
 
 /* The dialogs of step dialog, in the order of the context's dialog callbacks. */
 enum { kDialogOne, kDialogTwo, kDialogThree, kDialogDetails, kDialogBegin, kDialogEnd };
@@ -638,6 +639,14 @@ static int parse_line(VI *vi, char *line)
             step.to = (int32_t)a;
         } else if (kind && !strcmp(kind, "testset") && first && (!strcmp(first, "added") || !strcmp(first, "removed")) && !second) {
             step.kind = !strcmp(first, "added") ? kStepTestSetAdded : kStepTestSetRemoved;
+        } else if (kind && !strcmp(kind, "chart") && parse_long(first, 0, INT32_MAX, &a) && second) {
+            char *values = next_word(&cursor);
+            step.kind = kStepChart;
+            step.to = (int32_t)a;
+            if (!values || !(step.texts[0] = strdup(second)) || !(step.texts[1] = strdup(values))) {
+                free_step_texts(&step);
+                return 0;
+            }
         } else if (kind && !strcmp(kind, "call") && first && !second) {
             step.kind = kStepCall;
             step.callee = strdup(first);
@@ -712,6 +721,10 @@ static int build_dataspace(VI *vi, const char *path)
     for (int i = 0; i < vi->stepCount; i++) {
         Step *step = &vi->steps[i];
         if (step->kind == kStepDialog && !resolve_answer(vi, step, path)) {
+            return 0;
+        }
+        if (step->kind == kStepChart && (step->to = item_slot(vi, step->to)) < 0) {
+            LVRT_LOG(kLogWarning, LOG_UID, "%s: step chart: no such item", path);
             return 0;
         }
         if (step->kind != kStepCopy) {
@@ -1168,6 +1181,33 @@ static void copy_step(VI *vi, const Step *step)
     }
 }
 
+/* Appends the step's entry (sizes "N" or "AxB[xC]", values "v,v,...") to its chart history item. */
+static void chart_step(VI *vi, const Step *step)
+{
+    Item *to = &vi->items[step->to];
+    int32_t sizes[3], rank = 0, count = 0;
+    double *values = malloc((strlen(step->texts[1]) / 2 + 1) * sizeof *values);
+    char *end = step->texts[0];
+    do {
+        char *at = end + (rank ? 1 : 0);
+        sizes[rank++] = (int32_t)strtol(at, &end, 10);
+    } while (rank < 3 && *end == 'x');
+    for (char *at = step->texts[1]; values && *at; at = *end == ',' ? end + 1 : end) {
+        values[count++] = strtod(at, &end);
+        if (end == at) {
+            break;
+        }
+    }
+    pthread_mutex_lock(&vi->dataLock);
+    MgErr err = values && !*end ? lvrt_chart_append(to->type, vi->data + to->offset, rank, sizes, values, count) : mgArgErr;
+    to->written = 1;
+    pthread_mutex_unlock(&vi->dataLock);
+    free(values);
+    if (err != mgNoErr) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: chart %d: not an entry for a chart history of its type (%d)", vi->name, (int)to->index, (int)err);
+    }
+}
+
 /* NativeRuntimeExecutionLibrary.GetVIPanelReferenceCallback; PanelReference wraps one pointer. */
 typedef struct {
     void *value;
@@ -1430,6 +1470,8 @@ static void *execute(void *argument)
             dialog_step(vi, &vi->steps[i]);
         } else if (vi->steps[i].kind == kStepCall) {
             call_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepChart) {
+            chart_step(vi, &vi->steps[i]);
         } else {
             wait_step(vi, vi->steps[i].milliseconds);
         }

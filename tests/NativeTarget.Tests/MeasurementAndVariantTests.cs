@@ -297,5 +297,67 @@ namespace NativeTarget.Tests
             Assert.Equal(RoundTrip(PFTypes.Int32.MakeArray(2), samples),
                 ThroughAWrapper("NationalInstruments.DataValues.NativeDataWrapper.EnableArrays", PFTypes.Int32.MakeArray(2), samples));
         }
+
+        [Fact]
+        public void WaveformsAndChartHistories_GoThroughAVIsDataspace()
+        {
+            var names = new[] { "Signal", "Lines", "Error", "SignalOut", "LinesOut", "ErrorOut", "Strip", "Fresh", "Intensity", "Volume" };
+            var clrTypes = new[]
+            {
+                typeof(AnalogWaveform<double>), typeof(DigitalWaveform), typeof(ICluster), typeof(AnalogWaveform<double>), typeof(DigitalWaveform), typeof(ICluster),
+                typeof(HistoryBuffer<double>), typeof(HistoryBuffer<int>), typeof(HistoryBuffer2D<double>), typeof(HistoryBuffer2D<short>),
+            };
+            var map = names.Select((name, index) => new { name, index }).ToDictionary(item => item.name, item => item.index);
+            var storages = clrTypes.Select(type => (INativeDataItemStorage)new BasicNativeDataItemStorage(type)).ToArray();
+            EngineHost.Engine.LoadFunction<SetVIFolder>("LVStubSetVIFolder")(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs"));
+            var reference = _library.GetVIReference("WaveformCharts.vi", 0, _target.LVContext);
+            var executable = _target.GetOrCreateRuntimeVI(reference, "WaveformCharts.vi", null, map, storages, _library.MainNativeThreadDispatcher);
+            var dataspace = (NativeDataspace)executable.Dataspace;
+            bool stopped = false;
+            executable.ExecutionStopped += (sender, e) => stopped = true;
+
+            var signal = Waveform(new[] { 0.25, 0.5, 0.75 }, 0.001, ("NI.ChannelName", "Dev2/ai1"));
+            var lines = Digital(new[,] { { DigitalState.ForceUp, DigitalState.CompareLow } }, new uint[] { 0 }, true);
+            var error = new DynamicCluster(new[] { "status", "code", "source" }, new object[] { false, 56, "TCP Read" });
+            var strip = new HistoryBuffer<double>(6);
+            strip.Append(new[] { -1.0, -2.0 }, 2);
+            dataspace.SetPropertyValue("Signal", signal);
+            dataspace.SetPropertyValue("Lines", lines);
+            dataspace.SetPropertyValue("Error", error);
+            dataspace.SetPropertyValue("Strip", strip);
+
+            var changed = new HashSet<string>();
+            dataspace.PropertyChanged += (sender, e) => { lock (changed) { changed.Add(e.PropertyName); } };
+            executable.StartRun();
+            Assert.True(EngineHost.WaitUntil(() => stopped, Patience));
+            Assert.True(EngineHost.WaitUntil(() => { lock (changed) { return names.Skip(3).All(changed.Contains); } }, Patience));
+
+            Assert.Equal(signal, dataspace.GetPropertyValue("SignalOut"));
+            Assert.Equal(lines, dataspace.GetPropertyValue("LinesOut"));
+            Assert.Equal(new object[] { false, 56, "TCP Read" }, ((ICluster)dataspace.GetPropertyValue("ErrorOut")).Cast<object>());
+            // Into the buffer the item holds, and into buffers the copier makes.
+            Assert.Equal(new[] { -1.0, -2.0, 1.5, 2.5, 3.5 }, (HistoryBuffer<double>)dataspace.GetPropertyValue("Strip"));
+            Assert.Equal(new[] { -7, 8 }, (HistoryBuffer<int>)dataspace.GetPropertyValue("Fresh"));
+            Assert.Equal(new double[,] { { 1, 2, 3 }, { 4, 5, 6 } }, Rows((HistoryBuffer2D<double>)dataspace.GetPropertyValue("Intensity")));
+            var volume = Rows((HistoryBuffer2D<short>)dataspace.GetPropertyValue("Volume"));
+            Assert.Equal(new[] { 3, 8 }, new[] { volume.GetLength(0), volume.GetLength(1) });
+            Assert.Equal(Enumerable.Range(1, 24).Select(i => (short)i), volume.Cast<short>());
+        }
+
+        private static T[,] Rows<T>(I2DHistoryBuffer<T> buffer)
+        {
+            var rows = new T[buffer.Count, buffer.Width];
+            for (int i = 0; i < buffer.Count; ++i)
+            {
+                for (int j = 0; j < buffer.Width; ++j)
+                {
+                    rows[i, j] = buffer[i, j];
+                }
+            }
+            return rows;
+        }
+
+        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        private delegate void SetVIFolder([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)] string folder);
     }
 }

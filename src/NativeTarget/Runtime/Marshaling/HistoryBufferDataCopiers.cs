@@ -180,23 +180,22 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                             // Moves past the dimension-size header so later reads start at the
                             // first element rather than at the sizes.
                             arrayHandle = IntPtr.Add(arrayHandle, firstElementOffset);
+                            src = arrayHandle + insertIndex * offsets.ElementSize;
 
                             // The arrayHandle, that was previously pointing to dimensionSizes[0], now points to the first element
                             // So take the elementSize to get the proper Size of the first dimension
                             int eachDimensionSize = offsets.ElementSize;
-                            int totalSize = 0;
+                            int totalSize = eachDimensionSize;
 
                             for (int i=0; i < newNumberOfDimensions; i++)
                             {
-                                totalSize += eachDimensionSize;
+                                totalSize *= (int)dimensionSizes[i];
                             }
-                            // totalSize is just element size times the number of dimensions, for
-                            // example 8 * 2 = 16; divided by width 4 and then by 8 it gives 0, and
-                            // integer division rounds down.
+                            // totalSize is the byte size of all elements, for example 8 * 2 * 3 =
+                            // 48; divided by width 3 and then by 8 it gives the 2 rows.
                             numberOfNewElements = (totalSize / newDataWidth) / offsets.ElementSize;
                         }
-                        // The creator receives the null buffer and reads its Capacity, so this
-                        // call needs a non-null argument.
+                        // The creator receives the null buffer and makes one of the default length.
                         historyBuffer = newBuffer(historyBuffer);
                     }
 
@@ -461,17 +460,20 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         }
 
         /// <summary>
-        /// Only the capacity of the passed buffer is kept; its contents are not copied.
+        /// Only the capacity of the passed buffer is kept; its contents are not copied. Without
+        /// a buffer, the new one keeps the default history length.
         /// </summary>
         private static object New1DHistoryBuffer<T>(object historyBuffer)
         {
-            return new HistoryBuffer<T>(((HistoryBuffer<T>)historyBuffer).Capacity);
+            return new HistoryBuffer<T>(((HistoryBuffer<T>)historyBuffer)?.Capacity ?? DefaultHistoryLength);
         }
 
         private static object New2DHistoryBuffer<T>(object historyBuffer)
         {
-            return new HistoryBuffer2D<T>(((HistoryBuffer2D<T>)historyBuffer).Capacity);
+            return new HistoryBuffer2D<T>(((HistoryBuffer2D<T>)historyBuffer)?.Capacity ?? DefaultHistoryLength);
         }
+
+        private const int DefaultHistoryLength = 1024;
         #endregion
 
         #region Offset Methods
