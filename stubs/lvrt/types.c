@@ -7,8 +7,9 @@
  * The JSON type text is a JSON string (white space around it is allowed); its content, once the
  * JSON escapes are undone, is the type code:
  *   type      := scalar | array | cluster | enum | fixed | typedef | subarray | "SubString"
+ *                | measure | refnum | class | tag | chart
  *   scalar    := "Void" | "I8" | "I16" | "I32" | "I64" | "U8" | "U16" | "U32" | "U64" | "F32"
- *                | "F64" | "CF32" | "CF64" | "Bool" | "String" | "Path" | "Timestamp"
+ *                | "F64" | "CF32" | "CF64" | "Bool" | "String" | "Path" | "Timestamp" | "Variant"
  *   array     := "[" dim ("," dim)* "]" type        one dim per dimension: "*" variable,
  *                                                    N fixed size N, "<N" at most N
  *   cluster   := "{" [name ":" type ("," name ":" type)*] "}"   elements in order, named
@@ -17,11 +18,19 @@
  *                (CFX: complex; ",o": with an overflow status)
  *   typedef   := "TD(" name "," type ")"             the type under a typedef name
  *   subarray  := "Sub" array                         a view of an array of that type
+ *   measure   := "Waveform(" sample ")" | "DigitalWaveform" | "DigitalTable"
+ *                sample: I8..U64, F32, F64, CF32, CF64 (analog and complex waveforms)
+ *   refnum    := "Refnum(" kind ["," name ["," name ["," name]]] ")"   kind: the RefnumFlavor (the
+ *                number of the refnum helper's RefnumKind), then its type name, class name and
+ *                details (a VI refnum's connector pane) as the helper gave them
+ *   class     := "Class(" name ")"                   class data (RefnumFlavor UDClassInstRefnumKind);
+ *                the class a type is named for when the name is ""
+ *   tag       := "T" number [":" name]               a tag (JsonSerializationHelper.SerializeTag)
+ *   chart     := "History(" number-scalar "," capacity ")"   a chart history (HistoryBufferDataCopiers)
  *   name      := a quoted string with the JSON escapes (\" \\ \n \t \uXXXX...)
  * e.g. "[*,*]F64", "{\"x\":I32,\"list\":[*]String}", "TD(\"Color\",E16(\"Red\",\"Green\"))".
- * Later kinds take the same form: a code with its parts in parentheses (e.g. "Variant",
- * "Waveform(F64)", "Refnum(...)", "Class(\"name\")"; tags as JsonSerializationHelper.SerializeTag
- * writes them, T<tag>[:"class"]).
+ * "Waveform(CF64)", "Refnum(20,\"Tag\",\"Shared Variable\")", "Class(\"Shapes.lvlib:Circle.lvclass\")",
+ * "T1:\"Foo\"", "History(F64,1024)".
  *
  * A TDR is a heap object holding its parts (element types, names, enum strings, fixed-point
  * info, rank and dimensions, typedef name); its key is a descriptor kept for good for each
@@ -37,12 +46,26 @@
  * sub-array (a view, owning nothing) {UHandle array; per dimension {int32 first; int32 count;
  * int32 step}}, the elements array[first + i*step] of each dimension; sub-string {UHandle string;
  * int32 first; int32 count} (bytes).
+ * Measurement data other than timestamps is laid out as the cluster that is its element 0: a waveform
+ * {"t0":Timestamp,"dt":F64,"Y":[*]sample (DigitalWaveform: DigitalTable),"error":the error cluster
+ * TD("Error Cluster",{"status":Bool,"code":I32,"source":String}),"attributes":Variant}; a digital
+ * table {"transitions":[*]U32,"data":[*,*]U8}. A Variant is a pointer to a variant object (NULL:
+ * empty; data.c), a tag refnum (flavors 20, 21) a pointer to a refnum object that names it (NULL:
+ * none), class data a pointer to a class object (default: one of its type's class), any other refnum
+ * a uint32 number; a tag a string handle (its name). A chart history is a record laid out as
+ * HistoryBufferDataCopiers computes it from the type's parts (kChart*): the rank of the last entry,
+ * the offset of its first element, the count of new entries and the insert index, and a pointer to
+ * a block holding a 1-D ring of `capacity` entries, or, after a 2-D or 3-D entry, its uint64
+ * sizes then its elements in rows (2-D: sizes[0] rows of sizes[1]; 3-D: sizes[1] rows of
+ * sizes[0]*sizes[2]).
  *
  * Flattened data (NCGUnflattenDataToTdrDataPointer, lvrt_data_unflatten), little-endian with no
  * padding: numbers, Bool, enums, fixed point and timestamps as laid out in memory; a string an
  * int32 byte count then the UTF-8 bytes; a path int32 NativePathType, int32 count, then each
  * component as a string; an array one int32 size per dimension, then the elements in row-major
- * order; a cluster its elements in order. Sub-arrays and sub-strings are not flattened.
+ * order; a cluster its elements in order; measurement data as its cluster; a tag as a string, a
+ * numbered refnum its uint32. Sub-arrays, sub-strings, variants, refnum objects, class data and chart
+ * histories are not flattened.
  *
  * Conventions (see data.c): every TdrPointer handed back is a new descriptor the caller owns and
  * deletes with NCGDeleteNativeType; strings handed back are DSNewPointer UTF-8 blocks. */

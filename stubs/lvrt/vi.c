@@ -54,6 +54,10 @@
  *   step call <runtime name>                             the diagram calls a subVI (loaded from the
  *                                                        caller's folder in its context) and waits for
  *                                                        its end before going on
+ *   step chart <to-index> <sizes> <v,v,...>              the diagram adds an entry to a chart history
+ *                                                        item ("History(...)"): sizes N (1-D: N values
+ *                                                        into the ring) or AxB / AxBxC (2-D, 3-D), the
+ *                                                        values in order (lvrt_chart_append)
  *
  * Calls: the subVI runs on its caller's thread, through the same states reported the same way; a
  * subVI that is broken or running already is not called (logged). An abort of the caller aborts
