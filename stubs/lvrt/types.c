@@ -7,8 +7,9 @@
  * The JSON type text is a JSON string (white space around it is allowed); its content, once the
  * JSON escapes are undone, is the type code:
  *   type      := scalar | array | cluster | enum | fixed | typedef | subarray | "SubString"
+ *                | measure | refnum | class | tag | chart
  *   scalar    := "Void" | "I8" | "I16" | "I32" | "I64" | "U8" | "U16" | "U32" | "U64" | "F32"
- *                | "F64" | "CF32" | "CF64" | "Bool" | "String" | "Path" | "Timestamp"
+ *                | "F64" | "CF32" | "CF64" | "Bool" | "String" | "Path" | "Timestamp" | "Variant"
  *                | "ActiveXVariant"                 external data: an ActiveX variant
  *   array     := "[" dim ("," dim)* "]" type        one dim per dimension: "*" variable,
  *                                                    N fixed size N, "<N" at most N
@@ -18,11 +19,19 @@
  *                (CFX: complex; ",o": with an overflow status)
  *   typedef   := "TD(" name "," type ")"             the type under a typedef name
  *   subarray  := "Sub" array                         a view of an array of that type
+ *   measure   := "Waveform(" sample ")" | "DigitalWaveform" | "DigitalTable"
+ *                sample: I8..U64, F32, F64, CF32, CF64 (analog and complex waveforms)
+ *   refnum    := "Refnum(" kind ["," name ["," name ["," name]]] ")"   kind: the RefnumFlavor (the
+ *                number of the refnum helper's RefnumKind), then its type name, class name and
+ *                details (a VI refnum's connector pane) as the helper gave them
+ *   class     := "Class(" name ")"                   class data (RefnumFlavor UDClassInstRefnumKind);
+ *                the class a type is named for when the name is ""
+ *   tag       := "T" number [":" name]               a tag (JsonSerializationHelper.SerializeTag)
+ *   chart     := "History(" number-scalar "," capacity ")"   a chart history (HistoryBufferDataCopiers)
  *   name      := a quoted string with the JSON escapes (\" \\ \n \t \uXXXX...)
  * e.g. "[*,*]F64", "{\"x\":I32,\"list\":[*]String}", "TD(\"Color\",E16(\"Red\",\"Green\"))".
- * Later kinds take the same form: a code with its parts in parentheses (e.g. "Variant",
- * "Waveform(F64)", "Refnum(...)", "Class(\"name\")"; tags as JsonSerializationHelper.SerializeTag
- * writes them, T<tag>[:"class"]).
+ * "Waveform(CF64)", "Refnum(20,\"Tag\",\"Shared Variable\")", "Class(\"Shapes.lvlib:Circle.lvclass\")",
+ * "T1:\"Foo\"", "History(F64,1024)".
  *
  * A TDR is a heap object holding its parts (element types, names, enum strings, fixed-point
  * info, rank and dimensions, typedef name); its key is a descriptor kept for good for each
@@ -39,13 +48,26 @@
  * sub-array (a view, owning nothing) {UHandle array; per dimension {int32 first; int32 count;
  * int32 step}}, the elements array[first + i*step] of each dimension; sub-string {UHandle string;
  * int32 first; int32 count} (bytes).
+ * Measurement data other than timestamps is laid out as the cluster that is its element 0: a waveform
+ * {"t0":Timestamp,"dt":F64,"Y":[*]sample (DigitalWaveform: DigitalTable),"error":the error cluster
+ * TD("Error Cluster",{"status":Bool,"code":I32,"source":String}),"attributes":Variant}; a digital
+ * table {"transitions":[*]U32,"data":[*,*]U8}. A Variant is a pointer to a variant object (NULL:
+ * empty; data.c), a tag refnum (flavors 20, 21) a pointer to a refnum object that names it (NULL:
+ * none), class data a pointer to a class object (default: one of its type's class), any other refnum
+ * a uint32 number; a tag a string handle (its name). A chart history is a record laid out as
+ * HistoryBufferDataCopiers computes it from the type's parts (kChart*): the rank of the last entry,
+ * the offset of its first element, the count of new entries and the insert index, and a pointer to
+ * a block holding a 1-D ring of `capacity` entries, or, after a 2-D or 3-D entry, its uint64
+ * sizes then its elements in rows (2-D: sizes[0] rows of sizes[1]; 3-D: sizes[1] rows of
+ * sizes[0]*sizes[2]).
  *
  * Flattened data (NCGUnflattenDataToTdrDataPointer, lvrt_data_unflatten), little-endian with no
  * padding: numbers, Bool, enums, fixed point and timestamps as laid out in memory; a string an
  * int32 byte count then the UTF-8 bytes; a path int32 NativePathType, int32 count, then each
  * component as a string; an array one int32 size per dimension, then the elements in row-major
- * order; a cluster its elements in order. Sub-arrays, sub-strings and ActiveX variants are not
- * flattened.
+ * order; a cluster its elements in order; measurement data as its cluster; a tag as a string, a
+ * numbered refnum its uint32. Sub-arrays, sub-strings, variants, refnum objects, class data, chart histories
+ * and ActiveX variants are not flattened.
  *
  * Conventions (see data.c): every TdrPointer handed back is a new descriptor the caller owns and
  * deletes with NCGDeleteNativeType; strings handed back are DSNewPointer UTF-8 blocks. */
@@ -128,7 +150,38 @@ static const Scalar g_scalars[] = {
     { "Path", pathCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
     { "Timestamp", measureDataCode, 16, _Alignof(int64_t), kTimestamp },
     { "ActiveXVariant", extDataCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
+    { "Variant", lvVariantCode, sizeof(void *), _Alignof(void *), kNoMeasurementDataFlavor },
 };
+
+/* Measurement data other than timestamps: its code in the type text and its flavor. Its data is
+ * laid out as a cluster (MEASURE_CLUSTERS, %s: the sample type), the type's element 0. */
+static const struct {
+    const char *text;
+    int32_t flavor;
+    const char *sample;
+} g_measures[] = {
+    { "Waveform(I8)", kUniformInt8Waveform, "I8" },
+    { "Waveform(I16)", kUniformInt16Waveform, "I16" },
+    { "Waveform(I32)", kUniformInt32Waveform, "I32" },
+    { "Waveform(I64)", kUniformInt64Waveform, "I64" },
+    { "Waveform(U8)", kUniformUInt8Waveform, "U8" },
+    { "Waveform(U16)", kUniformUInt16Waveform, "U16" },
+    { "Waveform(U32)", kUniformUInt32Waveform, "U32" },
+    { "Waveform(U64)", kUniformUInt64Waveform, "U64" },
+    { "Waveform(F32)", kUniformFloat32Waveform, "F32" },
+    { "Waveform(F64)", kUniformFloat64Waveform, "F64" },
+    { "Waveform(CF32)", kUniformComplex64Waveform, "CF32" },
+    { "Waveform(CF64)", kUniformComplex128Waveform, "CF64" },
+    { "DigitalTable", kDigitalTable, NULL },
+    { "DigitalWaveform", kDigitalWaveform, NULL },
+};
+#define ERROR_CLUSTER "TD(\"Error Cluster\",{\"status\":Bool,\"code\":I32,\"source\":String})"
+#define WAVEFORM_CLUSTER "{\"t0\":Timestamp,\"dt\":F64,\"Y\":%s%s,\"error\":" ERROR_CLUSTER ",\"attributes\":Variant}"
+#define DIGITAL_TABLE_CLUSTER "{\"transitions\":[*]U32,\"data\":[*,*]U8}"
+
+/* RefnumFlavor values whose data is a pointer to an object the data owns (data.c); the data of
+ * other refnums is a uint32 refnum number. */
+enum { kTagRefnumFlavor = 20, kTagFlattenRefnumFlavor = 21, kClassRefnumFlavor = 23 };
 
 #define TDR_MAGIC 0x54445231u
 
@@ -136,7 +189,8 @@ typedef struct Tdr {
     uint32_t magic;
     int32_t code;
     int32_t flavor;          /* MeasurementDataFlavor, -1 for other types */
-    const char *scalar;      /* a scalar's code in the type text, else NULL */
+    int32_t refnum;          /* refnums: RefnumFlavor; tags: the tag number; -1 otherwise */
+    const char *scalar;      /* a scalar's or measurement data's code in the type text, else NULL */
     char *name;              /* "" when unnamed */
     char *typedefName;       /* NULL: no typedef */
     size_t size;
@@ -144,13 +198,22 @@ typedef struct Tdr {
     struct Tdr *element;     /* array: its element; sub-array: the array type; sub-string: String */
     int32_t rank;            /* arrays and sub-arrays; -1 otherwise */
     DimInfo *dims;           /* arrays: one per dimension */
-    int32_t count;           /* cluster elements, enum strings */
+    int32_t count;           /* cluster elements, enum strings, names of a refnum, class or tag */
     struct Tdr **fields;     /* cluster elements */
     size_t *offsets;         /* cluster element offsets */
-    char **strings;          /* enum strings */
+    char **strings;          /* enum strings; a refnum's type name, class name and details; a
+                              * class's name; a tag's class name */
     FixedPointInfo fxp;      /* fixed point and complex fixed point */
     const struct Tdr *key;   /* lvrt_tdr_key, once asked */
+    int32_t chart;           /* 1: a chart history (its record: kChart*), 2: the type of its entries */
+    int32_t capacity;        /* a chart history: entries its ring keeps */
+    size_t chartOffsets[4];  /* a chart history: where its record keeps what kChart* names */
 } Tdr;
+
+/* The parts of a chart history's record (data), at chartOffsets: the rank of the last entry, the
+ * offset of its first element in the array block, the record (its new-entry count at +4, insert
+ * index at +8) and the pointer to the array block. */
+enum { kChartRank, kChartFirstElement, kChartRecord, kChartArray };
 
 /* ---------------------------------------------------------------------------------------------
  * Descriptors
@@ -182,6 +245,7 @@ static Tdr *new_tdr(int32_t code)
         tdr->magic = TDR_MAGIC;
         tdr->code = code;
         tdr->flavor = kNoMeasurementDataFlavor;
+        tdr->refnum = kNoRefnumFlavor;
         tdr->rank = -1;
         tdr->alignment = 1;
     }
@@ -260,6 +324,13 @@ size_t lvrt_tdr_alignment(const void *tdr) { return ((const Tdr *)tdr)->alignmen
 const char *lvrt_tdr_name(const void *tdr) { return ((const Tdr *)tdr)->name; }
 const char *lvrt_tdr_typedef_name(const void *tdr) { return ((const Tdr *)tdr)->typedefName; }
 int32_t lvrt_tdr_rank(const void *tdr) { return ((const Tdr *)tdr)->rank; }
+int32_t lvrt_tdr_refnum_flavor(const void *tdr) { return ((const Tdr *)tdr)->code == refNumCode ? ((const Tdr *)tdr)->refnum : kNoRefnumFlavor; }
+
+const char *lvrt_tdr_class_name(const void *tdr)
+{
+    const Tdr *t = tdr;
+    return t->code == refNumCode && t->refnum == kClassRefnumFlavor ? t->strings[0] : NULL;
+}
 
 int32_t lvrt_tdr_element_count(const void *tdr)
 {
@@ -270,11 +341,14 @@ int32_t lvrt_tdr_element_count(const void *tdr)
 const void *lvrt_tdr_element(const void *tdr, int32_t index)
 {
     const Tdr *t = tdr;
+    if (t->chart) { /* a chart history's parts; of its entry type: 3, the array of its entries */
+        return t->chart == 1 ? (index >= 0 && index < t->count ? t->fields[index] : NULL) : index == 3 ? t->element : NULL;
+    }
     if (t->code == clusterCode) {
         return index >= 0 && index < t->count ? t->fields[index] : NULL;
     }
-    if (index == 0 && t->code == arrayCode) {
-        return t->element;
+    if (index == 0 && (t->code == arrayCode || t->code == measureDataCode)) {
+        return t->element; /* measurement data: the cluster it is laid out as (timestamps: none) */
     }
     return index == 0 && t->code == subArrayCode ? t->element->element : NULL;
 }
@@ -555,8 +629,114 @@ static Tdr *parse_fixed_point(const char **p, int32_t code)
     return t;
 }
 
+/* Measurement data `g_measures[index]`: its data laid out as its cluster. */
+static Tdr *new_measure(size_t index)
+{
+    char text[512];
+    const char *sample = g_measures[index].sample;
+    if (sample) {
+        snprintf(text, sizeof text, WAVEFORM_CLUSTER, "[*]", sample);
+    } else if (g_measures[index].flavor == kDigitalWaveform) {
+        snprintf(text, sizeof text, WAVEFORM_CLUSTER, "", "DigitalTable");
+    } else {
+        snprintf(text, sizeof text, "%s", DIGITAL_TABLE_CLUSTER);
+    }
+    const char *cursor = text;
+    Tdr *t = new_tdr(measureDataCode);
+    if (!t || !(t->element = parse_type(&cursor))) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->flavor = g_measures[index].flavor;
+    t->scalar = g_measures[index].text;
+    t->size = t->element->size;
+    t->alignment = t->element->alignment;
+    return t;
+}
+
+/* Up to `most` ("," name) into t->strings (t->count of them), then ")". */
+static int parse_names(const char **p, Tdr *t, int32_t most)
+{
+    if (!(t->strings = calloc((size_t)most + 1, sizeof *t->strings))) {
+        return 0;
+    }
+    while (t->count < most && take(p, ',')) {
+        if (!(t->strings[t->count] = parse_quoted(p))) {
+            return 0;
+        }
+        t->count++;
+    }
+    return take(p, ')');
+}
+
+/* "(" kind ("," name){0,3} ")" after Refnum: the RefnumFlavor, then the type name, the class name
+ * and further details (a VI refnum's connector pane) as the refnum helper gave them. */
+static Tdr *parse_refnum(const char **p)
+{
+    Tdr *t = new_tdr(refNumCode);
+    long kind;
+    if (!t || !take(p, '(') || !parse_int(p, &kind) || !parse_names(p, t, 3)) {
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    t->refnum = (int32_t)kind;
+    int owned = kind == kTagRefnumFlavor || kind == kTagFlattenRefnumFlavor;
+    t->size = owned ? sizeof(void *) : sizeof(uint32_t);
+    t->alignment = owned ? _Alignof(void *) : _Alignof(uint32_t);
+    return t;
+}
+
+/* "(" number type "," capacity ")" after History: a chart history whose ring keeps `capacity`
+ * entries. Its parts, as HistoryBufferDataCopiers walks them: 0 its entry type (element 3: the
+ * array of entries), 1 U8, 2 to 4 I32; its record laid out as that walk computes it. */
+static Tdr *parse_chart(const char **p)
+{
+    Tdr *t = new_tdr(clusterCode), *entry = NULL, *array = NULL;
+    long capacity;
+    char text[32];
+    if (!t || !take(p, '(') || !(entry = parse_type(p)) || !entry->scalar || entry->code < iB || entry->code > fD || entry->code == fX ||
+        !take(p, ',') || !parse_int(p, &capacity) || capacity < 1 || !take(p, ')') ||
+        (snprintf(text, sizeof text, "[*]%s", entry->scalar), !(array = parse_type(&(const char *){ text }))) ||
+        !(t->fields = calloc(5, sizeof *t->fields)) || !(t->offsets = calloc(5, sizeof *t->offsets))) {
+        lvrt_tdr_delete(entry);
+        lvrt_tdr_delete(array);
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    entry->chart = 2;
+    entry->element = array;
+    t->fields[t->count++] = entry;
+    const char *parts[] = { "U8", "I32", "I32", "I32" };
+    for (int i = 0; i < 4; i++) {
+        const char *cursor = parts[i];
+        if (!(t->fields[t->count] = parse_type(&cursor))) {
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        t->count++;
+    }
+    t->chart = 1;
+    t->capacity = (int32_t)capacity;
+    size_t elementSize = align_up(entry->size, 1);
+    t->chartOffsets[kChartRank] = align_up(elementSize + 4, 4);
+    t->chartOffsets[kChartFirstElement] = align_up(t->chartOffsets[kChartRank] + 2, 4);
+    size_t rights = align_up(t->chartOffsets[kChartFirstElement] + 2, 4);
+    t->chartOffsets[kChartRecord] = align_up(rights + 4, array->alignment);
+    t->chartOffsets[kChartArray] = align_up(t->chartOffsets[kChartRecord] + 12, array->alignment);
+    t->size = t->chartOffsets[kChartArray] + sizeof(void *);
+    t->alignment = _Alignof(void *);
+    return t;
+}
+
 static Tdr *parse_type(const char **p)
 {
+    for (size_t i = 0; i < sizeof g_measures / sizeof g_measures[0]; i++) {
+        size_t n = strlen(g_measures[i].text);
+        if (!strncmp(*p, g_measures[i].text, n) && !isalnum((unsigned char)(*p)[n])) {
+            *p += n;
+            return new_measure(i);
+        }
+    }
     if (**p == '[') {
         return parse_array(p);
     }
@@ -589,6 +769,36 @@ static Tdr *parse_type(const char **p)
             t->element->size = sizeof(void *);
             t->element->alignment = _Alignof(void *);
             t->size = sizeof(void *) + 2 * sizeof(int32_t);
+            t->alignment = _Alignof(void *);
+            return t;
+        }
+        lvrt_tdr_delete(t);
+        return NULL;
+    }
+    if (IS("Refnum")) {
+        return parse_refnum(p);
+    }
+    if (IS("History")) {
+        return parse_chart(p);
+    }
+    if (IS("Class")) {
+        Tdr *t = new_tdr(refNumCode);
+        if (!t || !take(p, '(') || !(t->strings = calloc(2, sizeof *t->strings)) || !(t->strings[0] = parse_quoted(p)) ||
+            (t->count = 1, !take(p, ')'))) {
+            lvrt_tdr_delete(t);
+            return NULL;
+        }
+        t->refnum = kClassRefnumFlavor;
+        t->size = sizeof(void *);
+        t->alignment = _Alignof(void *);
+        return t;
+    }
+    if (length > 1 && *start == 'T' && strspn(start + 1, "0123456789") == length - 1) {
+        Tdr *t = new_tdr(tagCode);
+        if (t && (t->strings = calloc(2, sizeof *t->strings)) && (!take(p, ':') || (t->strings[0] = parse_quoted(p)))) {
+            t->count = t->strings[0] ? 1 : 0;
+            t->refnum = (int32_t)strtol(start + 1, NULL, 10);
+            t->size = sizeof(void *);
             t->alignment = _Alignof(void *);
             return t;
         }
@@ -654,6 +864,10 @@ MgErr lvrt_tdr_from_json(const char *jsonText, const char *name, void **tdr)
     }
     free(t->name);
     t->name = copy;
+    if (t->code == refNumCode && t->refnum == kClassRefnumFlavor && !*t->strings[0] && (copy = strdup(t->name))) {
+        free(t->strings[0]); /* a class the text does not name is the class the type is named for */
+        t->strings[0] = copy;
+    }
     *tdr = t;
     return mgNoErr;
 }
@@ -722,6 +936,11 @@ static void put_quoted(Text *out, const char *text)
 static void write_type(Text *out, const Tdr *t)
 {
     char number[48];
+    if (t->chart == 1) {
+        snprintf(number, sizeof number, "History(%s,%d)", t->fields[0]->scalar, (int)t->capacity);
+        puts_(out, number);
+        return;
+    }
     if (t->typedefName) {
         puts_(out, "TD(");
         put_quoted(out, t->typedefName);
@@ -766,6 +985,27 @@ static void write_type(Text *out, const Tdr *t)
         snprintf(number, sizeof number, "%s(%c,%u,%u%s)", t->code == fxpCode ? "FX" : "CFX", t->fxp.isSigned ? 's' : 'u',
                  (unsigned)(t->fxp.leftBits + t->fxp.rightBits), (unsigned)t->fxp.leftBits, t->fxp.includeOverflow ? ",o" : "");
         puts_(out, number);
+        break;
+    case refNumCode:
+        if (t->refnum == kClassRefnumFlavor) {
+            puts_(out, "Class(");
+            put_quoted(out, t->strings[0]);
+        } else {
+            snprintf(number, sizeof number, "Refnum(%d", (int)t->refnum);
+            puts_(out, number);
+            for (int32_t i = 0; i < t->count; i++) {
+                puts_(out, ",");
+                put_quoted(out, t->strings[i]);
+            }
+        }
+        puts_(out, ")");
+        break;
+    case tagCode:
+        snprintf(number, sizeof number, "T%d%s", (int)t->refnum, t->count ? ":" : "");
+        puts_(out, number);
+        if (t->count) {
+            put_quoted(out, t->strings[0]);
+        }
         break;
     default:
         puts_(out, t->scalar ? t->scalar : "Void");
@@ -887,10 +1127,91 @@ UHandle lvrt_array_new(const void *arrayType, const int32_t *sizes)
     return handle;
 }
 
+/* A chart history's array block: malloc'd behind a header that keeps its size. */
+static void *new_chart_block(size_t size)
+{
+    max_align_t *header = calloc(1, sizeof *header + size);
+    if (!header) {
+        return NULL;
+    }
+    *(size_t *)header = size;
+    return header + 1;
+}
+
+static void free_chart_block(void *block)
+{
+    free(block ? (max_align_t *)block - 1 : NULL);
+}
+
+/* An int32 of a chart history's record (kChartRank, kChartFirstElement, kChartRecord + 4 or 8). */
+static int32_t *chart_int(const Tdr *t, const void *data, int part, size_t plus)
+{
+    return (int32_t *)((char *)data + t->chartOffsets[part] + plus);
+}
+
+static void **chart_array(const Tdr *t, const void *data)
+{
+    return (void **)((char *)data + t->chartOffsets[kChartArray]);
+}
+
+MgErr lvrt_chart_append(const void *tdr, void *data, int32_t rank, const int32_t *sizes, const double *values, int32_t count)
+{
+    const Tdr *t = tdr, *entry = t->chart == 1 ? t->fields[0] : NULL;
+    size_t total = 1, header = 0;
+    for (int32_t d = 0; entry && d < rank; d++) {
+        total *= sizes[d] > 0 ? (size_t)sizes[d] : 0;
+    }
+    if (!entry || rank < 1 || total != (size_t)count || (rank == 1 && count > t->capacity)) {
+        return mgArgErr;
+    }
+    int32_t *newCount = chart_int(t, data, kChartRecord, 4), *insert = chart_int(t, data, kChartRecord, 8);
+    void **array = chart_array(t, data);
+    int32_t start = 0;
+    if (rank == 1 && *chart_int(t, data, kChartRank, 0) == 1 && *array) {
+        start = (*insert + *newCount) % t->capacity; /* after the entries the ring got last */
+    } else {
+        header = rank == 1 ? 0 : align_up((size_t)rank * sizeof(uint64_t), entry->alignment);
+        void *block = new_chart_block(header + (rank == 1 ? (size_t)t->capacity : total) * entry->size);
+        if (!block) {
+            return mFullErr;
+        }
+        for (int32_t d = 0; rank > 1 && d < rank; d++) {
+            ((uint64_t *)block)[d] = (uint64_t)sizes[d];
+        }
+        free_chart_block(*array);
+        *array = block;
+    }
+    for (int32_t i = 0; i < count; i++) {
+        char *at = (char *)*array + header + (size_t)((rank == 1 ? (start + i) % t->capacity : i)) * entry->size;
+        double v = values[i];
+        switch (entry->code) {
+        case iB: *(int8_t *)at = (int8_t)v; break;
+        case iW: *(int16_t *)at = (int16_t)v; break;
+        case iL: *(int32_t *)at = (int32_t)v; break;
+        case iQ: *(int64_t *)at = (int64_t)v; break;
+        case uB: *(uint8_t *)at = (uint8_t)v; break;
+        case uW: *(uint16_t *)at = (uint16_t)v; break;
+        case uL: *(uint32_t *)at = (uint32_t)v; break;
+        case uQ: *(uint64_t *)at = (uint64_t)v; break;
+        case fS: *(float *)at = (float)v; break;
+        default: *(double *)at = v; break;
+        }
+    }
+    *chart_int(t, data, kChartRank, 0) = rank;
+    *chart_int(t, data, kChartFirstElement, 0) = (int32_t)header;
+    *insert = start;
+    *newCount = rank == 1 ? count : rank == 2 ? sizes[0] : sizes[1]; /* the rows the entry adds */
+    return mgNoErr;
+}
+
 MgErr lvrt_data_init(const void *tdr, void *data)
 {
     const Tdr *t = tdr;
     memset(data, 0, t->size);
+    if (t->chart == 1) { /* an empty ring of 1-D entries */
+        *chart_int(t, data, kChartRank, 0) = 1;
+        return (*chart_array(t, data) = new_chart_block((size_t)t->capacity * t->fields[0]->size)) ? mgNoErr : mFullErr;
+    }
     switch (t->code) {
     case stringCode:
         return (*(UHandle *)data = DSNewHandle(sizeof(int32_t))) ? mgNoErr : mFullErr; /* count 0 */
@@ -921,18 +1242,45 @@ MgErr lvrt_data_init(const void *tdr, void *data)
             }
         }
         return mgNoErr;
+    case measureDataCode:
+        return t->element ? lvrt_data_init(t->element, data) : mgNoErr;
+    case tagCode:
+        return (*(UHandle *)data = DSNewHandle(sizeof(int32_t))) ? mgNoErr : mFullErr; /* no name */
+    case refNumCode: /* a class's default object; other refnums: none (NULL or 0) */
+        return t->refnum == kClassRefnumFlavor ? lvrt_class_new(t->strings[0], (void **)data) : mgNoErr;
     default:
-        return mgNoErr;
+        return mgNoErr; /* numbers; a variant: NULL, empty */
     }
 }
 
 void lvrt_data_deflate(const void *tdr, void *data)
 {
     const Tdr *t = tdr;
+    if (t->chart == 1) {
+        free_chart_block(*chart_array(t, data));
+        memset(data, 0, t->size);
+        return;
+    }
     switch (t->code) {
     case stringCode:
     case pathCode:
+    case tagCode:
         DSDisposeHandle(*(UHandle *)data);
+        break;
+    case measureDataCode:
+        if (t->element) {
+            lvrt_data_deflate(t->element, data);
+        }
+        break;
+    case lvVariantCode:
+        lvrt_variant_free(*(void **)data);
+        break;
+    case refNumCode:
+        if (t->refnum == kClassRefnumFlavor) {
+            lvrt_class_free(*(void **)data);
+        } else if (t->refnum == kTagRefnumFlavor || t->refnum == kTagFlattenRefnumFlavor) {
+            lvrt_refnum_free(*(void **)data);
+        }
         break;
     case arrayCode: {
         UHandle handle = *(UHandle *)data;
@@ -977,7 +1325,17 @@ static MgErr clone_data(const Tdr *t, const void *from, void *to)
 {
     MgErr err = mgNoErr;
     memset(to, 0, t->size);
+    if (t->chart == 1) {
+        void *block = *chart_array(t, from);
+        size_t size = block ? *(size_t *)((max_align_t *)block - 1) : 0;
+        memcpy(to, from, t->size);
+        if (block && (*chart_array(t, to) = new_chart_block(size))) {
+            memcpy(*chart_array(t, to), block, size);
+        }
+        return !block || *chart_array(t, to) ? mgNoErr : mFullErr;
+    }
     switch (t->code) {
+    case tagCode:
     case stringCode: {
         UHandle source = *(UHandle const *)from;
         int32_t count = source ? string_count(source) : 0;
@@ -1014,6 +1372,24 @@ static MgErr clone_data(const Tdr *t, const void *from, void *to)
         break;
     case extDataCode:
         return lvrt_activex_variant_copy(from, to);
+    case measureDataCode:
+        if (!t->element) {
+            memcpy(to, from, t->size); /* a timestamp */
+            return mgNoErr;
+        }
+        err = clone_data(t->element, from, to);
+        break;
+    case lvVariantCode:
+        return lvrt_variant_copy(*(void *const *)from, (void **)to);
+    case refNumCode:
+        if (t->refnum == kClassRefnumFlavor) {
+            return lvrt_class_copy(*(void *const *)from, (void **)to);
+        }
+        if (t->refnum == kTagRefnumFlavor || t->refnum == kTagFlattenRefnumFlavor) {
+            return lvrt_refnum_copy(*(void *const *)from, (void **)to);
+        }
+        memcpy(to, from, t->size);
+        return mgNoErr;
     default:
         memcpy(to, from, t->size); /* numbers, and the views of sub-arrays and sub-strings */
         return mgNoErr;
@@ -1063,7 +1439,11 @@ static int read_count(const uint8_t **p, const uint8_t *end, int32_t *count)
 static MgErr unflatten(const Tdr *t, const uint8_t **p, const uint8_t *end, void *data)
 {
     int32_t count;
+    if (t->chart) {
+        return mgArgErr; /* chart histories are not flattened */
+    }
     switch (t->code) {
+    case tagCode:
     case stringCode: {
         if (!read_count(p, end, &count) || (size_t)(end - *p) < (size_t)count) {
             return mgArgErr;
@@ -1136,9 +1516,17 @@ static MgErr unflatten(const Tdr *t, const uint8_t **p, const uint8_t *end, void
             }
         }
         return mgNoErr;
+    case measureDataCode:
+        return t->element ? unflatten(t->element, p, end, data) : read_bytes(p, end, data, t->size) ? mgNoErr : mgArgErr;
+    case refNumCode:
+        if (t->size == sizeof(uint32_t)) {
+            return read_bytes(p, end, data, t->size) ? mgNoErr : mgArgErr;
+        }
+        return mgArgErr;
     case subArrayCode:
     case substringCode:
     case extDataCode:
+    case lvVariantCode:
         return mgArgErr;
     default:
         return read_bytes(p, end, data, t->size) ? mgNoErr : mgArgErr;
@@ -1194,7 +1582,8 @@ LVRT_EXPORT int32_t NCGGetNativeDataTypeTypeCode(TdrPointer tdr)
     return t ? t->code : kVoid;
 }
 
-/* MeasurementDataFlavor of a measurement data type (Timestamp); -1 for other types. */
+/* MeasurementDataFlavor of a measurement data type (timestamps, waveforms, digital data); -1 for
+ * other types. */
 LVRT_EXPORT int32_t NCGGetMeasurementDataFlavor(TdrPointer tdr)
 {
     const Tdr *t = tdr_of(tdr, "NCGGetMeasurementDataFlavor");
@@ -1324,11 +1713,11 @@ LVRT_EXPORT MgErr NCGGetEnumInfo(TdrPointer tdr, int32_t *count, char ***names)
     return mgNoErr;
 }
 
-/* RefnumFlavor of a refnum type; -1 for other types. */
+/* RefnumFlavor of a refnum type (of class data: UDClassInstRefnumKind); -1 for other types. */
 LVRT_EXPORT int32_t NCGGetRefnumFlavor(TdrPointer tdr)
 {
-    (void)tdr_of(tdr, "NCGGetRefnumFlavor");
-    return kNoRefnumFlavor;
+    const Tdr *t = tdr_of(tdr, "NCGGetRefnumFlavor");
+    return t ? lvrt_tdr_refnum_flavor(t) : kNoRefnumFlavor;
 }
 
 /* Nonzero when the type is a typedef. */
@@ -1432,11 +1821,15 @@ LVRT_EXPORT MgErr NCGCopyNativeData(TdrPointer tdr, const void *data, void **cop
     return mgNoErr;
 }
 
-/* A zeroed block for data of the type (the chart flag does not matter yet): zeroed data is valid
- * data (NULL handles hold nothing). The library frees it with DSDisposePointer (NativeDataBuffer)
- * or, for event data, with DSDisposeHandle: both work. */
+/* A block holding default data of the type (the chart flag does not matter yet); zeroed data,
+ * should default data not be made, is valid data too (NULL handles hold nothing). The library frees
+ * it with DSDisposePointer (NativeDataBuffer) or, for event data, with DSDisposeHandle: both work. */
 LVRT_EXPORT void *NCGAllocateTdrDataBuffer(TdrPointer tdr, uint8_t isChart)
 {
     (void)isChart;
-    return tdr_of(tdr, "NCGAllocateTdrDataBuffer") ? lvrt_new_data_buffer(lvrt_tdr_size(tdr)) : NULL;
+    void *block = tdr_of(tdr, "NCGAllocateTdrDataBuffer") ? lvrt_new_data_buffer(lvrt_tdr_size(tdr)) : NULL;
+    if (block && lvrt_data_init(tdr, block) != mgNoErr) {
+        memset(block, 0, lvrt_tdr_size(tdr));
+    }
+    return block;
 }
