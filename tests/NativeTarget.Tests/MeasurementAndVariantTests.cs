@@ -325,6 +325,9 @@ namespace NativeTarget.Tests
             dataspace.SetPropertyValue("Lines", lines);
             dataspace.SetPropertyValue("Error", error);
             dataspace.SetPropertyValue("Strip", strip);
+            var intensity = new HistoryBuffer2D<double>(3);
+            intensity.Append(new double[,] { { -1, -2, -3 } }, 1);
+            dataspace.SetPropertyValue("Intensity", intensity);
 
             var changed = new HashSet<string>();
             dataspace.PropertyChanged += (sender, e) => { lock (changed) { changed.Add(e.PropertyName); } };
@@ -338,7 +341,7 @@ namespace NativeTarget.Tests
             // Into the buffer the item holds, and into buffers the copier makes.
             Assert.Equal(new[] { -1.0, -2.0, 1.5, 2.5, 3.5 }, (HistoryBuffer<double>)dataspace.GetPropertyValue("Strip"));
             Assert.Equal(new[] { -7, 8 }, (HistoryBuffer<int>)dataspace.GetPropertyValue("Fresh"));
-            Assert.Equal(new double[,] { { 1, 2, 3 }, { 4, 5, 6 } }, Rows((HistoryBuffer2D<double>)dataspace.GetPropertyValue("Intensity")));
+            Assert.Equal(new double[,] { { -1, -2, -3 }, { 1, 2, 3 }, { 4, 5, 6 } }, Rows((HistoryBuffer2D<double>)dataspace.GetPropertyValue("Intensity")));
             var volume = Rows((HistoryBuffer2D<short>)dataspace.GetPropertyValue("Volume"));
             Assert.Equal(new[] { 3, 8 }, new[] { volume.GetLength(0), volume.GetLength(1) });
             Assert.Equal(Enumerable.Range(1, 24).Select(i => (short)i), volume.Cast<short>());

@@ -128,8 +128,9 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 
                     int newNumberOfDimensions = *(int*)(nativeData + offsets.NumberOfDimensions);
                     int newDataWidth = 1;
-                    // If the history buffer does not exist create a new one
-                    if (historyBuffer == null)
+                    // If the history buffer does not exist create a new one; data of more than one
+                    // dimension is read by its dimension sizes either way
+                    if (historyBuffer == null || newNumberOfDimensions > 1)
                     {
                         if (newNumberOfDimensions > 1)
                         {
@@ -196,7 +197,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                             numberOfNewElements = (totalSize / newDataWidth) / offsets.ElementSize;
                         }
                         // The creator receives the null buffer and makes one of the default length.
-                        historyBuffer = newBuffer(historyBuffer);
+                        historyBuffer = historyBuffer ?? newBuffer(historyBuffer);
                     }
 
                     // New data has more elements than the history buffer, only take the latest elements
