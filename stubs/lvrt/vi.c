@@ -4,17 +4,27 @@
  * The host's part: LVStubCreateContext() makes an application context (the NativeLVContext is that
  * pointer); LVStubSetVIFolder(folder) names the folder VIs are loaded from. NCGGetVIReference loads
  * the VI with runtime name N from the plain definition file <folder>/N, once per (runtime name,
- * clone number, context), and answers the same nonzero VIReference on every later call until the
- * VI is purged. The definition file, one statement a line:
+ * context), and answers the same nonzero VIReference on every later call until the VI is purged;
+ * with a clone number it answers that clone of the VI (made by a call, below), 0 when there is none.
+ * The definition file, one statement a line:
  *
  *   # comment lines and blank lines are ignored
  *   item <index> control|indicator <name> <type text>   a data item: its dataspace index (DcoIndex),
  *                                                        its name (one word) and its JSON type text,
- *                                                        the rest of the line, e.g. "F64"
+ *                                                        the rest of the line, e.g. "F64" or
+ *                                                        "{\"x\":I32,\"list\":[*]String}" (types.c)
  *   broken                                               the VI is broken and cannot run
- *   step copy <from-index> <to-index>                    the diagram copies one data item to another
- *                                                        (same type) and marks it written
+ *   step copy <from-index> <to-index>                    the diagram deep-copies one data item to
+ *                                                        another (same type) and marks it written
  *   step wait <milliseconds>                             the diagram waits; an abort ends the wait
+ *   step register <event> <instance> <oracle>            the diagram's event structure registers oracle
+ *                                                        <oracle> for event type <event> (the native
+ *                                                        event code) of instance <instance>
+ *   step unregister <event> <instance> <oracle>          it unregisters that registration
+ *   step handle [discard]                                it handles the next event delivered to one of
+ *                                                        its oracles (waits for one; an abort ends the
+ *                                                        wait); with `discard` it sets the event data's
+ *                                                        Boolean `Discard?` field
  *   step panel <to-index>                                the engine asks the context's get-VI-panel
  *                                                        callback for this VI's panel reference and
  *                                                        writes it into the item (a "U64"), marked written
@@ -47,17 +57,42 @@
  * ("I8".."U64", "F32", "F64", "Bool") that takes the dialog's answer, as a run's copy marks it
  * written. Each dialog goes through the callback the context registered with
  * NCGSetNativeDialogHelperCallbacks, from the run's thread; without one it is skipped (logged).
+ *   reentrant                                            each call of this VI runs in a clone with its
+ *                                                        own clone number and dataspace
+ *   step call <runtime name>                             the diagram calls a subVI (loaded from the
+ *                                                        caller's folder in its context) and waits for
+ *                                                        its end before going on
+ *   step chart <to-index> <sizes> <v,v,...>              the diagram adds an entry to a chart history
+ *                                                        item ("History(...)"): sizes N (1-D: N values
+ *                                                        into the ring) or AxB / AxBxC (2-D, 3-D), the
+ *                                                        values in order (lvrt_chart_append)
  *
- * The dataspace is one block: the items in index order at offsets aligned for their types, default
- * data zeros (a string: a handle to an empty string). A run (NCGRunVirtualInstrument) goes
- * idle -> reserved -> running, performs the steps in order on its own thread, and goes back to idle;
+ * Calls: the subVI runs on its caller's thread, through the same states reported the same way; a
+ * subVI that is broken or running already is not called (logged). An abort of the caller aborts
+ * the subVIs it is calling. While it runs, the subVI's caller chain is its call stack
+ * (lvrt_vi_chain); the call site is "step <n>", the call step's place among the caller's steps.
+ * A reentrant subVI is called in a clone of its own call site: the first call of a step makes it
+ * (clone numbers 1, 2, ... per VI and context, the dataspace loaded anew from the definition), the
+ * later calls of that step reuse it; a clone stays until it is purged, and its creator (the caller
+ * whose step made it, a clone itself or not) with it.
+ * The dataspace is one block: the items in index order at offsets aligned for their types, with
+ * default data (lvrt_data_init: zeros, an empty string, an empty or fixed-size array...). A run
+ * (NCGRunVirtualInstrument) goes idle -> reserved -> running, performs the steps in order on its own thread, and goes back to idle;
  * the context's execution state callback hears each change from that thread, with no engine lock
  * held. A run is refused with mgArgErr for a broken VI and with ncBusyErr while it runs.
  * NCGDoesBindingNeedUpdate is true for an item the diagram wrote, until the item is next read through
  * NCGReadFromVirtualInstrumentDataSpace.
- * Locks: g_lock (contexts, the folder, the VI list and reference counts) is never held while calling
- * out; each VI has a data lock (its dataspace, held while the managed copiers run) and a state lock
- * (state, abort, reporting order). */
+ * Events: a registration or unregistration calls the context's event-registered callback with the
+ * VI's id, source 1000 (the source of dynamic events), the event type, the instance and the oracle;
+ * registrations still standing when a run ends are unregistered so. NCGOccurEvent (execution.c)
+ * delivers an event to the running VI that registered its oracle, asking the context's
+ * get-event-source-data-type callback for the data type (event index: the event type without its
+ * filter and notify bits; source: the instance); a handle step takes it and calls the completion
+ * callback with the event data.
+ * Locks: g_lock (contexts, the folder, the VI list and reference counts, the links between callers
+ * and subVIs) is never held while calling out; each VI has a data lock (its dataspace, held while the
+ * managed copiers run) and a state lock (state, abort, reporting order), which may be taken with
+ * g_lock held, never the other way round. */
 #include "lvrt.h"
 
 #include <errno.h>
@@ -285,22 +320,29 @@ typedef struct {
     int written; /* by the diagram, since the item was last read */
 } Item;
 
-enum { kStepCopy, kStepWait, kStepError, kStepDialog };
+enum { kStepCopy, kStepWait, kStepError, kStepDialog, kStepCall };
 enum { kStepPanel = 1300, kStepTestSetAdded, kStepTestSetRemoved }; /* panels and test sets */
+enum { kStepChart = 1700 }; /* chart histories */
 
 /* The dialogs of step dialog, in the order of the context's dialog callbacks. */
 enum { kDialogOne, kDialogTwo, kDialogThree, kDialogDetails, kDialogBegin, kDialogEnd };
+enum { kStepRegister = 1000, kStepUnregister, kStepHandle }; /* events */
 
 typedef struct {
     int kind;
     int32_t from, to;     /* copy: item indices, then item slots once loaded */
     long milliseconds;    /* wait */
+    uint32_t event, instance, oracle; /* register, unregister */
+    int discard;          /* handle */
     int dialog;           /* dialog: which one */
     char *texts[5];       /* error: the message; dialog: message, titles / the source */
     int32_t numbers[9];   /* error: the code; dialog: default, justification, each shortcut's
                              control and shift, allow-close / status, code, type, user error type */
     char *keys[3];        /* dialog three: the shortcuts' keys */
     int32_t answer;       /* dialog: the answer's item index, then its slot; -1 for none */
+    char *callee;         /* call: the subVI's runtime name */
+    char *site;           /* call: the call site's identifier */
+    VIReference clone;    /* call: this site's clone of a reentrant subVI, once made */
 } Step;
 
 static void free_step_texts(Step *step)
@@ -312,6 +354,22 @@ static void free_step_texts(Step *step)
         free(step->keys[i]);
     }
 }
+
+/* An oracle an event structure registered, and an event delivered to one, not yet handled. */
+typedef struct Registration {
+    struct Registration *next;
+    uint32_t event, instance, oracle;
+} Registration;
+
+typedef void (*EventCompleteCallback)(void *eventData);
+
+typedef struct Delivery {
+    struct Delivery *next;
+    uint32_t oracle;
+    void *data;
+    void *type;           /* a copy of the event data type, or NULL */
+    EventCompleteCallback complete;
+} Delivery;
 
 typedef struct VI {
     struct VI *next;
@@ -333,10 +391,21 @@ typedef struct VI {
     int abort;
     int reporting;             /* a run thread is reporting its states */
     int cheatingFlags;
+    Registration *registrations; /* stateLock: those of the run */
+    Delivery *deliveries;        /* stateLock: in the order they came */
+    int reentrant;
+    char *folder;              /* the folder it was loaded from */
+    struct VI *caller;         /* g_lock: while it is called, its caller and the call site */
+    const char *site;
+    struct VI *callee;         /* g_lock: the subVI it is calling */
+    struct VI *creator;        /* a clone: the VI whose call site made it (a reference held) */
+    const char *creatorSite;
 } VI;
 
 static VI *g_vis;
 static VIReference g_nextReference = 1;
+
+static void release_vi(VI *vi);
 
 static void free_vi(VI *vi)
 {
@@ -354,9 +423,17 @@ static void free_vi(VI *vi)
     pthread_mutex_destroy(&vi->stateLock);
     pthread_cond_destroy(&vi->wake);
     free(vi->items);
+    for (int i = 0; i < vi->stepCount; i++) {
+        free(vi->steps[i].callee);
+        free(vi->steps[i].site);
+    }
     free(vi->steps);
     free(vi->data);
     free(vi->name);
+    free(vi->folder);
+    if (vi->creator) {
+        release_vi(vi->creator);
+    }
     free(vi);
 }
 
@@ -414,6 +491,20 @@ static int parse_long(const char *text, long minimum, long maximum, long *value)
         return 0;
     }
     *value = parsed;
+    return 1;
+}
+
+/* Reads the <event> <instance> <oracle> of a register or unregister step; 0 when malformed. */
+static int parse_event(const char *event, const char *instance, char **cursor, Step *step)
+{
+    long values[3];
+    if (!parse_long(event, 0, UINT32_MAX, &values[0]) || !parse_long(instance, 0, UINT32_MAX, &values[1]) ||
+        !parse_long(next_word(cursor), 0, UINT32_MAX, &values[2])) {
+        return 0;
+    }
+    step->event = (uint32_t)values[0];
+    step->instance = (uint32_t)values[1];
+    step->oracle = (uint32_t)values[2];
     return 1;
 }
 
@@ -553,6 +644,10 @@ static int parse_line(VI *vi, char *line)
         vi->broken = 1;
         return 1;
     }
+    if (!strcmp(word, "reentrant") && !next_word(&cursor)) {
+        vi->reentrant = 1;
+        return 1;
+    }
     if (!strcmp(word, "item")) {
         char *index = next_word(&cursor), *kind = next_word(&cursor), *name = next_word(&cursor);
         if (!parse_long(index, 0, INT32_MAX, &a) || !kind || (strcmp(kind, "control") && strcmp(kind, "indicator")) || !name) {
@@ -593,11 +688,34 @@ static int parse_line(VI *vi, char *line)
         } else if (kind && !strcmp(kind, "wait") && parse_long(first, 0, INT32_MAX, &a) && !second) {
             step.kind = kStepWait;
             step.milliseconds = a;
+        } else if (kind && (!strcmp(kind, "register") || !strcmp(kind, "unregister")) && parse_event(first, second, &cursor, &step)) {
+            step.kind = !strcmp(kind, "register") ? kStepRegister : kStepUnregister;
+        } else if (kind && !strcmp(kind, "handle") && (!first || !strcmp(first, "discard")) && !second) {
+            step.kind = kStepHandle;
+            step.discard = first != NULL;
         } else if (kind && !strcmp(kind, "panel") && parse_long(first, 0, INT32_MAX, &a) && !second) {
             step.kind = kStepPanel;
             step.to = (int32_t)a;
         } else if (kind && !strcmp(kind, "testset") && first && (!strcmp(first, "added") || !strcmp(first, "removed")) && !second) {
             step.kind = !strcmp(first, "added") ? kStepTestSetAdded : kStepTestSetRemoved;
+        } else if (kind && !strcmp(kind, "chart") && parse_long(first, 0, INT32_MAX, &a) && second) {
+            char *values = next_word(&cursor);
+            step.kind = kStepChart;
+            step.to = (int32_t)a;
+            if (!values || !(step.texts[0] = strdup(second)) || !(step.texts[1] = strdup(values))) {
+                free_step_texts(&step);
+                return 0;
+            }
+        } else if (kind && !strcmp(kind, "call") && first && !second) {
+            step.kind = kStepCall;
+            step.callee = strdup(first);
+            step.site = malloc(32);
+            if (!step.callee || !step.site) {
+                free(step.callee);
+                free(step.site);
+                return 0;
+            }
+            snprintf(step.site, 32, "step %d", vi->stepCount + 1);
         } else {
             return 0;
         }
@@ -606,6 +724,8 @@ static int parse_line(VI *vi, char *line)
         }
         Step *steps = realloc(vi->steps, (size_t)(vi->stepCount + 1) * sizeof *steps);
         if (!steps) {
+            free(step.callee);
+            free(step.site);
             return 0;
         }
         vi->steps = steps;
@@ -662,6 +782,10 @@ static int build_dataspace(VI *vi, const char *path)
         if (step->kind == kStepDialog && !resolve_answer(vi, step, path)) {
             return 0;
         }
+        if (step->kind == kStepChart && (step->to = item_slot(vi, step->to)) < 0) {
+            LVRT_LOG(kLogWarning, LOG_UID, "%s: step chart: no such item", path);
+            return 0;
+        }
         if (step->kind != kStepCopy) {
             continue;
         }
@@ -707,7 +831,7 @@ static VI *load_vi(const char *path, const char *name, int32_t cloneNumber, Cont
     }
     free(line);
     fclose(file);
-    if (vi && (!ok || !build_dataspace(vi, path))) {
+    if (vi && (!ok || !build_dataspace(vi, path) || !(vi->folder = strndup(path, strlen(path) - strlen(name) - 1)))) {
         free_vi(vi);
         vi = NULL;
     }
@@ -749,22 +873,49 @@ static VI *find_vi(const char *name, int32_t cloneNumber, const Context *context
     return vi;
 }
 
-LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context)
+/* The reference of the VI already loaded for (name, clone, context), without loading it; 0 if none. */
+VIReference lvrt_find_vi_reference(const char *name, int32_t cloneNumber, NativeLVContext context)
 {
     pthread_mutex_lock(&g_lock);
+    Context *c = find_context(context);
+    VI *vi = c ? find_vi(name, cloneNumber, c) : NULL;
+    VIReference reference = vi ? vi->reference : 0;
+    pthread_mutex_unlock(&g_lock);
+    return reference;
+}
+
+/* The AppDomain registered for the context of the VI (NCGSetDotNetAppDomain); NULL if none. */
+void *lvrt_vi_app_domain(VIReference reference)
+{
+    pthread_mutex_lock(&g_lock);
+    VI *vi = g_vis;
+    while (vi && vi->reference != reference) {
+        vi = vi->next;
+    }
+    void *appDomain = vi ? vi->context->appDomain : NULL;
+    pthread_mutex_unlock(&g_lock);
+    return appDomain;
+}
+
+/* The VI's reference, the VI loaded from the folder `from` (NULL: the one the host named) when it is
+ * not yet; a clone is never loaded here. */
+static VIReference vi_reference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context, const char *from)
+{
+    pthread_mutex_lock(&g_lock);
+    const char *folder = from ? from : g_folder;
     Context *c = find_context(context);
     VI *vi = c && runtimeName ? find_vi(runtimeName, cloneNumber, c) : NULL;
     VIReference reference = vi ? vi->reference : 0;
     char *path = NULL;
-    if (!reference && c && runtimeName && g_folder &&
-        (path = malloc(strlen(g_folder) + strlen(runtimeName) + 2))) {
-        sprintf(path, "%s/%s", g_folder, runtimeName);
+    if (!reference && !cloneNumber && c && runtimeName && folder &&
+        (path = malloc(strlen(folder) + strlen(runtimeName) + 2))) {
+        sprintf(path, "%s/%s", folder, runtimeName);
     }
     pthread_mutex_unlock(&g_lock);
     if (reference || !path) {
         if (!reference) {
             LVRT_LOG(kLogWarning, LOG_UID, "NCGGetVIReference %s: %s", runtimeName ? runtimeName : "(null)",
-                     !c ? "not a context" : "no VI folder set");
+                     !c ? "not a context" : cloneNumber ? "no such clone" : "no VI folder set");
         }
         return reference;
     }
@@ -789,6 +940,112 @@ LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t clone
         free_vi(loaded);
     }
     return reference;
+}
+
+LVRT_EXPORT VIReference NCGGetVIReference(const char *runtimeName, int32_t cloneNumber, NativeLVContext context)
+{
+    return vi_reference(runtimeName, cloneNumber, context, NULL);
+}
+
+/* A new clone of a reentrant VI for a call site of `creator`, loaded from the VI's definition, with
+ * the next free clone number; acquired (besides the VI list's reference), or NULL (logged). */
+static VI *new_clone(VI *master, VI *creator, const char *site)
+{
+    char *path = malloc(strlen(master->folder) + strlen(master->name) + 2);
+    if (path) {
+        sprintf(path, "%s/%s", master->folder, master->name);
+    }
+    VI *clone = path ? load_vi(path, master->name, 0, master->context) : NULL;
+    free(path);
+    if (!clone) {
+        return NULL;
+    }
+    pthread_mutex_lock(&g_lock);
+    int32_t number = 1;
+    for (VI *vi = g_vis; vi; vi = vi->next) {
+        if (vi->context == master->context && vi->cloneNumber >= number && !strcmp(vi->name, master->name)) {
+            number = vi->cloneNumber + 1;
+        }
+    }
+    clone->cloneNumber = number;
+    clone->creator = creator;
+    creator->references++;
+    clone->creatorSite = site;
+    clone->reference = g_nextReference++;
+    clone->references = 2;
+    clone->next = g_vis;
+    g_vis = clone;
+    pthread_mutex_unlock(&g_lock);
+    return clone;
+}
+
+/* The next VI of a chain: the caller, or for a clone the VI whose call site made it; g_lock held. */
+static VI *chain_link(const VI *vi, int creators)
+{
+    return creators ? (vi->cloneNumber ? vi->creator : NULL) : vi->caller;
+}
+
+/* The VI's chain, outermost first and the VI last (lvrt.h); the strings are the VIs'. */
+MgErr lvrt_vi_chain(int64_t reference, int creators, LvrtCallStackEntry **entries, int32_t *count)
+{
+    *entries = NULL;
+    *count = 0;
+    pthread_mutex_lock(&g_lock);
+    VI *vi = g_vis;
+    while (vi && vi->reference != reference) {
+        vi = vi->next;
+    }
+    int32_t n = 0;
+    for (VI *link = vi; link; link = chain_link(link, creators)) {
+        n++;
+    }
+    LvrtCallStackEntry *chain = n ? malloc((size_t)n * sizeof *chain) : NULL;
+    if (chain) {
+        *count = n;
+        for (VI *link = vi; link; link = chain_link(link, creators)) {
+            chain[--n] = (LvrtCallStackEntry){ creators ? link->creatorSite : link->site, link->name, link->cloneNumber };
+        }
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!chain) {
+        return vi ? mFullErr : mgArgErr;
+    }
+    *entries = chain;
+    return mgNoErr;
+}
+
+static int compare_clones(const void *a, const void *b)
+{
+    int32_t x = ((const LvrtCloneInfo *)a)->cloneNumber, y = ((const LvrtCloneInfo *)b)->cloneNumber;
+    return (x > y) - (x < y);
+}
+
+/* The clones of a VI in a context, by clone number (lvrt.h). */
+MgErr lvrt_vi_clones(const char *runtimeName, void *context, LvrtCloneInfo **clones, int32_t *count)
+{
+    *clones = NULL;
+    *count = 0;
+    pthread_mutex_lock(&g_lock);
+    Context *c = find_context(context);
+    int32_t n = 0;
+    for (VI *vi = g_vis; c && runtimeName && vi; vi = vi->next) {
+        n += vi->context == c && vi->cloneNumber && !strcmp(vi->name, runtimeName);
+    }
+    LvrtCloneInfo *list = n ? malloc((size_t)n * sizeof *list) : NULL;
+    for (VI *vi = g_vis; list && vi; vi = vi->next) {
+        if (vi->context == c && vi->cloneNumber && !strcmp(vi->name, runtimeName)) {
+            list[(*count)++] = (LvrtCloneInfo){ vi->reference, vi->cloneNumber };
+        }
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!c || (n && !list)) {
+        return c ? mFullErr : mgArgErr;
+    }
+    if (n) {
+        qsort(list, (size_t)n, sizeof *list, compare_clones);
+    }
+    *clones = list;
+    return mgNoErr;
 }
 
 /* {name (stable while the VI lives), clone number, context}; all zero for an unknown VI. */
@@ -1007,6 +1264,219 @@ static void copy_step(VI *vi, const Step *step)
     }
 }
 
+/* ---------------------------------------------------------------------------------------------
+ * Events
+ * ------------------------------------------------------------------------------------------- */
+
+typedef void (*EventRegisteredCallback)(MarshallableExecutableId id, uint32_t sourceId, uint32_t eventType, uint32_t ddoId,
+                                        uint32_t eventOracleId, int32_t registered);
+typedef TdrPointer (*GetEventSourceDataTypeCallback)(MarshallableExecutableId id, uint32_t eventIndex, uint32_t sourceId);
+
+enum { kEventSourceId = 1000 };                 /* the source of dynamic events */
+#define EVENT_CODE_MASK 0x3FFFFFFFu             /* a native event code without its filter and notify bits */
+
+/* Tells the context's event-registered callback; no lock held. */
+static void tell_registration(VI *vi, uint32_t event, uint32_t instance, uint32_t oracle, int32_t registered)
+{
+    pthread_mutex_lock(&g_lock);
+    EventRegisteredCallback callback = (EventRegisteredCallback)vi->context->eventRegistered;
+    pthread_mutex_unlock(&g_lock);
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    if (callback) {
+        callback(id, kEventSourceId, event, instance, oracle, registered);
+    }
+    LVRT_LOG(kLogWarning, LOG_UID, "%s: event %" PRIu32 " instance %" PRIu32 ": oracle %" PRIu32 " %s", vi->name, event,
+             instance, oracle, registered ? "registered" : "unregistered");
+}
+
+static void register_step(VI *vi, const Step *step)
+{
+    Registration *registration = calloc(1, sizeof *registration);
+    if (!registration) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: event registration failed: out of memory", vi->name);
+        return;
+    }
+    registration->event = step->event;
+    registration->instance = step->instance;
+    registration->oracle = step->oracle;
+    pthread_mutex_lock(&vi->stateLock);
+    Registration **link = &vi->registrations;
+    while (*link) {
+        link = &(*link)->next;
+    }
+    *link = registration;
+    pthread_mutex_unlock(&vi->stateLock);
+    tell_registration(vi, step->event, step->instance, step->oracle, 1);
+}
+
+/* Drops the registration and the events delivered to its oracle that are not handled yet (their
+ * data is the library's), then tells the callback. */
+static void unregister_event(VI *vi, uint32_t event, uint32_t instance, uint32_t oracle)
+{
+    pthread_mutex_lock(&vi->stateLock);
+    Registration **link = &vi->registrations, *registration;
+    while (*link && ((*link)->event != event || (*link)->instance != instance || (*link)->oracle != oracle)) {
+        link = &(*link)->next;
+    }
+    if ((registration = *link)) {
+        *link = registration->next;
+    }
+    Delivery **delivery = &vi->deliveries, *dropped = NULL;
+    while (registration && *delivery) {
+        if ((*delivery)->oracle == oracle) {
+            Delivery *next = (*delivery)->next;
+            (*delivery)->next = dropped;
+            dropped = *delivery;
+            *delivery = next;
+        } else {
+            delivery = &(*delivery)->next;
+        }
+    }
+    pthread_mutex_unlock(&vi->stateLock);
+    while (dropped) {
+        Delivery *next = dropped->next;
+        lvrt_tdr_delete(dropped->type);
+        free(dropped);
+        dropped = next;
+    }
+    if (!registration) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: unregister: event %" PRIu32 " instance %" PRIu32 " oracle %" PRIu32 " not registered",
+                 vi->name, event, instance, oracle);
+        return;
+    }
+    free(registration);
+    tell_registration(vi, event, instance, oracle, 0);
+}
+
+/* Sets the Boolean element named "Discard?" of event data of a cluster type. */
+static void discard_event(VI *vi, const void *type, void *data)
+{
+    int32_t count = type && lvrt_tdr_code(type) == clusterCode ? lvrt_tdr_element_count(type) : 0;
+    for (int32_t i = 0; i < count; i++) {
+        const void *element = lvrt_tdr_element(type, i);
+        if (lvrt_tdr_code(element) == boolCode && !strcmp(lvrt_tdr_name(element), "Discard?")) {
+            *((uint8_t *)data + lvrt_tdr_element_offset(type, i)) = 1;
+            return;
+        }
+    }
+    LVRT_LOG(kLogWarning, LOG_UID, "%s: the event data has no Discard? field", vi->name);
+}
+
+/* Takes the next event delivered to the VI's oracles (waits for one; an abort ends the wait), sets
+ * its Discard? field when asked, and calls its completion callback with its data. */
+static void handle_step(VI *vi, int discard)
+{
+    pthread_mutex_lock(&vi->stateLock);
+    while (!vi->abort && !vi->deliveries) {
+        pthread_cond_wait(&vi->wake, &vi->stateLock);
+    }
+    Delivery *delivery = vi->abort ? NULL : vi->deliveries;
+    if (delivery) {
+        vi->deliveries = delivery->next;
+    }
+    pthread_mutex_unlock(&vi->stateLock);
+    if (!delivery) {
+        return;
+    }
+    if (discard) {
+        discard_event(vi, delivery->type, delivery->data);
+    }
+    lvrt_tdr_delete(delivery->type);
+    delivery->complete(delivery->data);
+    free(delivery);
+}
+
+static int has_oracle(const VI *vi, uint32_t oracle)
+{
+    const Registration *registration = vi->registrations;
+    while (registration && registration->oracle != oracle) {
+        registration = registration->next;
+    }
+    return registration != NULL;
+}
+
+/* Delivers an event to the running VI that registered the oracle; mgArgErr when none did. */
+MgErr lvrt_occur_event(uint32_t oracle, uint32_t eventType, uint32_t instance, void *data, void (*complete)(void *))
+{
+    pthread_mutex_lock(&g_lock);
+    VI *vi = g_vis;
+    while (vi) {
+        pthread_mutex_lock(&vi->stateLock);
+        int found = has_oracle(vi, oracle);
+        pthread_mutex_unlock(&vi->stateLock);
+        if (found) {
+            break;
+        }
+        vi = vi->next;
+    }
+    GetEventSourceDataTypeCallback getType = NULL;
+    if (vi) {
+        vi->references++;
+        getType = (GetEventSourceDataTypeCallback)vi->context->getEventSourceDataType;
+    }
+    pthread_mutex_unlock(&g_lock);
+    if (!vi) {
+        LVRT_LOG(kLogWarning, LOG_UID, "NCGOccurEvent: no VI registered oracle %" PRIu32, oracle);
+        return mgArgErr;
+    }
+    MarshallableExecutableId id = { vi->name, vi->cloneNumber, vi->context };
+    TdrPointer type = getType ? getType(id, eventType & EVENT_CODE_MASK, instance) : NULL;
+    Delivery *delivery = calloc(1, sizeof *delivery);
+    MgErr err = delivery ? mgNoErr : mFullErr;
+    if (delivery) {
+        delivery->oracle = oracle;
+        delivery->data = data;
+        delivery->type = lvrt_tdr_valid(type) ? lvrt_tdr_copy(type) : NULL;
+        delivery->complete = complete;
+        pthread_mutex_lock(&vi->stateLock);
+        if (has_oracle(vi, oracle)) { /* still registered */
+            Delivery **link = &vi->deliveries;
+            while (*link) {
+                link = &(*link)->next;
+            }
+            *link = delivery;
+            delivery = NULL;
+            pthread_cond_broadcast(&vi->wake);
+        }
+        pthread_mutex_unlock(&vi->stateLock);
+    }
+    if (delivery) {
+        LVRT_LOG(kLogWarning, LOG_UID, "NCGOccurEvent: %s unregistered oracle %" PRIu32 " meanwhile", vi->name, oracle);
+        lvrt_tdr_delete(delivery->type);
+        free(delivery);
+        err = mgArgErr;
+    }
+    release_vi(vi);
+    return err;
+}
+
+/* Appends the step's entry (sizes "N" or "AxB[xC]", values "v,v,...") to its chart history item. */
+static void chart_step(VI *vi, const Step *step)
+{
+    Item *to = &vi->items[step->to];
+    int32_t sizes[3], rank = 0, count = 0;
+    double *values = malloc((strlen(step->texts[1]) / 2 + 1) * sizeof *values);
+    char *end = step->texts[0];
+    do {
+        char *at = end + (rank ? 1 : 0);
+        sizes[rank++] = (int32_t)strtol(at, &end, 10);
+    } while (rank < 3 && *end == 'x');
+    for (char *at = step->texts[1]; values && *at; at = *end == ',' ? end + 1 : end) {
+        values[count++] = strtod(at, &end);
+        if (end == at) {
+            break;
+        }
+    }
+    pthread_mutex_lock(&vi->dataLock);
+    MgErr err = values && !*end ? lvrt_chart_append(to->type, vi->data + to->offset, rank, sizes, values, count) : mgArgErr;
+    to->written = 1;
+    pthread_mutex_unlock(&vi->dataLock);
+    free(values);
+    if (err != mgNoErr) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: chart %d: not an entry for a chart history of its type (%d)", vi->name, (int)to->index, (int)err);
+    }
+}
+
 /* NativeRuntimeExecutionLibrary.GetVIPanelReferenceCallback; PanelReference wraps one pointer. */
 typedef struct {
     void *value;
@@ -1159,6 +1629,83 @@ static void dialog_step(VI *vi, const Step *step)
     }
 }
 
+/* Aborts the subVIs a VI is calling, all the way down. */
+static void abort_callees(VI *vi)
+{
+    pthread_mutex_lock(&g_lock);
+    for (VI *callee = vi->callee; callee; callee = callee->callee) {
+        pthread_mutex_lock(&callee->stateLock);
+        callee->abort = 1;
+        pthread_cond_broadcast(&callee->wake);
+        pthread_mutex_unlock(&callee->stateLock);
+    }
+    pthread_mutex_unlock(&g_lock);
+}
+
+/* The subVI a call step calls, acquired: for a reentrant subVI the clone of this call site (made at
+ * its first call), else the subVI itself, loaded from the caller's folder; NULL when it is none. */
+static VI *callee_of(VI *vi, Step *step)
+{
+    VI *callee = step->clone ? acquire_vi(step->clone) : NULL;
+    if (callee) {
+        return callee;
+    }
+    VI *master = acquire_vi(vi_reference(step->callee, 0, vi->context, vi->folder));
+    if (!master || !master->reentrant) {
+        return master;
+    }
+    callee = new_clone(master, vi, step->site);
+    release_vi(master);
+    if (callee) {
+        step->clone = callee->reference;
+    }
+    return callee;
+}
+
+static void *execute(void *argument);
+
+/* Runs the step's subVI on the caller's thread, linked to its caller while it runs. */
+static void call_step(VI *vi, Step *step)
+{
+    VI *callee = callee_of(vi, step);
+    if (!callee) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: %s: no subVI %s", vi->name, step->site, step->callee);
+        return;
+    }
+    pthread_mutex_lock(&callee->stateLock);
+    int refused = callee->broken || callee->state != viIdle;
+    if (!refused) {
+        callee->state = viReserved;
+        callee->abort = 0;
+    }
+    pthread_mutex_unlock(&callee->stateLock);
+    if (refused) {
+        LVRT_LOG(kLogWarning, LOG_UID, "%s: %s: %s not called: %s", vi->name, step->site, step->callee,
+                 callee->broken ? "it is broken" : "it is running");
+        release_vi(callee);
+        return;
+    }
+    pthread_mutex_lock(&g_lock);
+    callee->caller = vi;
+    callee->site = step->site;
+    callee->references++; /* the run's, which execute releases */
+    vi->callee = callee;
+    pthread_mutex_unlock(&g_lock);
+    pthread_mutex_lock(&vi->stateLock);
+    int aborted = vi->abort;
+    pthread_mutex_unlock(&vi->stateLock);
+    if (aborted) { /* came before the link */
+        abort_callees(vi);
+    }
+    execute(callee);
+    pthread_mutex_lock(&g_lock);
+    callee->caller = NULL;
+    callee->site = NULL;
+    vi->callee = NULL;
+    pthread_mutex_unlock(&g_lock);
+    release_vi(callee);
+}
+
 /* A run's thread: it holds a reference to the VI, taken over from NCGRunVirtualInstrument. */
 static void *execute(void *argument)
 {
@@ -1182,6 +1729,12 @@ static void *execute(void *argument)
         }
         if (vi->steps[i].kind == kStepCopy) {
             copy_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepRegister) {
+            register_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepUnregister) {
+            unregister_event(vi, vi->steps[i].event, vi->steps[i].instance, vi->steps[i].oracle);
+        } else if (vi->steps[i].kind == kStepHandle) {
+            handle_step(vi, vi->steps[i].discard);
         } else if (vi->steps[i].kind == kStepPanel) {
             panel_step(vi, &vi->steps[i]);
         } else if (vi->steps[i].kind == kStepTestSetAdded || vi->steps[i].kind == kStepTestSetRemoved) {
@@ -1190,9 +1743,16 @@ static void *execute(void *argument)
             error_step(vi, &vi->steps[i], i + 1);
         } else if (vi->steps[i].kind == kStepDialog) {
             dialog_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepCall) {
+            call_step(vi, &vi->steps[i]);
+        } else if (vi->steps[i].kind == kStepChart) {
+            chart_step(vi, &vi->steps[i]);
         } else {
             wait_step(vi, vi->steps[i].milliseconds);
         }
+    }
+    while (vi->registrations) { /* only this thread changes them */
+        unregister_event(vi, vi->registrations->event, vi->registrations->instance, vi->registrations->oracle);
     }
     set_state(vi, viIdle);
     report(vi, viRunning, viIdle);
@@ -1239,7 +1799,8 @@ LVRT_EXPORT MgErr NCGRunVirtualInstrument(VIReference reference)
     return mgNoErr;
 }
 
-/* Ends a run at once (a wait ends, the remaining steps are skipped); nothing to do when idle. */
+/* Ends a run at once (a wait ends, the remaining steps are skipped, the subVIs it is calling are
+ * aborted too); nothing to do when idle. */
 LVRT_EXPORT MgErr NCGAbortVirtualInstrument(VIReference reference)
 {
     VI *vi = acquire_vi(reference);
@@ -1252,6 +1813,7 @@ LVRT_EXPORT MgErr NCGAbortVirtualInstrument(VIReference reference)
         pthread_cond_broadcast(&vi->wake);
     }
     pthread_mutex_unlock(&vi->stateLock);
+    abort_callees(vi);
     release_vi(vi);
     return mgNoErr;
 }

@@ -46,7 +46,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     marshaler.InteropLibrary.GetArrayInformation((IntPtr)buffer, out sizes, out subTypes);
                     // Sizes are read from the buffer on every call, since the native dimensions
                     // can differ between calls.
-                    long dataStart = (long)buffer + dataOffset;
+                    long dataStart = (long)**(byte***)buffer + dataOffset;
                     if (canFastCopy)
                     {
                         bool success;
@@ -332,9 +332,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             return (buffer, data) =>
             {
                 bool successfulFastArrayCopy = false;
-                // Only string array segments are detected here; segments of other types go the
-                // ordinary way.
-                bool dataIsArraySegment = data is ArraySegment<string>;
+                bool dataIsArraySegment = data != null && data.GetType().IsGenericType && data.GetType().GetGenericTypeDefinition() == typeof(ArraySegment<>);
 
                 // Fast copy of arrays only works if we know all the fixed dimension sizes ahead of time.
                 if (fastCopyType != null && dimInfos != null)
@@ -357,7 +355,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     }
                     else
                     {
-                        var backingArray = ReusableData.UnwrapTo<Array>(data);
+                        var backingArray = data as Array ?? ReusableData.UnwrapTo<Array>(data);
                         if (TryCopyValidatedFixedSizedArray(backingArray, buffer))
                         {
                             successfulFastArrayCopy = true;
@@ -398,7 +396,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                         
                         if (list != null && list.Count != 0)
                         {
-                            var newArray = ((object[])list).Skip(offset).Take((int)count).ToArray();
+                            var newArray = list.Cast<object>().Skip(offset).Take((int)count).ToArray();
                             unpackedData = newArray;
                             dims = new[] { newArray.Length };
                         }
@@ -415,7 +413,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     if (unpackedData != null)
                     {
                         // This only works if our data is an array. Else, we will raise an exception.
-                        Array arrayData = ReusableData.UnwrapTo<Array>(unpackedData);
+                        Array arrayData = unpackedData as Array ?? ReusableData.UnwrapTo<Array>(unpackedData);
                         // dims are not set for array segments.
                         if (!dataIsArraySegment)
                         {
@@ -430,9 +428,9 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                         // Without fixed dimensions, default (variable) dim info is supplied for
                         // each rank.
                         var newDimInfos = dimInfos ?? Enumerable.Repeat(new NativeDataLibrary.DimInfo(), rank).ToArray();
-                        byte* currentElement = (byte*)buffer + newSizeOfRankSizes;
 
                         marshaler.InteropLibrary.ValidateArrayDims((IntPtr)buffer, unpackedData, newDimInfos, newSizeOfRankSizes, newDataOffset, elementSize, 0, 0, null);
+                        byte* currentElement = **(byte***)buffer + newDataOffset;
 
                         var index = new int[rank];
                         // If any dimension is zero, no elements are copied and only the dims are
@@ -476,12 +474,8 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     }
                     else
                     {
-                        // This case is just to set the inner type.
-                        // Since the dimension sizes is all 0, scalarCopier will not attempt to do a copy.
+                        // Null data sets zero dimensions.
                         marshaler.InteropLibrary.SetArrayDims((IntPtr)buffer, dimInfos, dims);
-                        // Null data still sets zero dimensions and gives the scalar writer a
-                        // chance to set the element's inner type.
-                        scalarCopier((byte*)buffer + sizeOfRankSizes, null);
                     }               
                 }
             };
@@ -500,7 +494,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 // helper only ever returns true.
                 marshaler.InteropLibrary.ValidateArrayDims((IntPtr)targetBuffer, arrayData, dimInfos, sizeOfRankSizes, dataOffset, elementSize, 0, 0, validOnly);
 
-                var dataStart = (byte*)targetBuffer + sizeOfRankSizes + dataOffset;
+                var dataStart = **(byte***)targetBuffer + dataOffset;
                 marshaler.InteropLibrary.CopyArrayData((IntPtr)dataStart, arrayData, fastCopyType);
 
                 // The main benefit we get out of the fast copy is that we will not have to
