@@ -112,9 +112,10 @@ LVRT_EXPORT MgErr NCGReleaseClassReference(const char *className, NativeLVContex
 }
 
 /* Unflattens data of the type (flattened data: types.c) from the first flattenedTdrDataSize of the
- * rawDataSize bytes (the library passes the byte count for both) into `destination`, raw memory of
- * the type's size (a new data buffer), which then holds data the caller deflates; the data must
- * take exactly those bytes. chartInfoTableEntryCount: no chart history here, callers pass 0. */
+ * rawDataSize bytes (the library passes the byte count for both) into `destination`, data of the
+ * type (a new data buffer, holding default data, which is freed first), which then holds data the
+ * caller deflates; the data must take exactly those bytes. chartInfoTableEntryCount: no chart
+ * history here, callers pass 0. */
 LVRT_EXPORT MgErr NCGUnflattenDataToTdrDataPointer(const uint8_t *rawData, uint32_t rawDataSize, uint32_t flattenedTdrDataSize,
                                                    uint32_t chartInfoTableEntryCount, TdrPointer type, void *destination)
 {
@@ -123,6 +124,7 @@ LVRT_EXPORT MgErr NCGUnflattenDataToTdrDataPointer(const uint8_t *rawData, uint3
     if (!lvrt_tdr_valid(type) || !destination || (!rawData && rawDataSize) || flattenedTdrDataSize > rawDataSize) {
         return mgArgErr;
     }
+    lvrt_data_deflate(type, destination);
     MgErr err = lvrt_data_unflatten(type, rawData, flattenedTdrDataSize, destination, &used);
     if (err == mgNoErr && used != flattenedTdrDataSize) {
         lvrt_data_deflate(type, destination);

@@ -69,6 +69,13 @@ namespace NativeTarget.Tests
             }
         }
 
+        /// <summary>A string flattened as the engine flattens data: its byte count, then its UTF-8 bytes.</summary>
+        private static byte[] FlattenedString(string text)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            return BitConverter.GetBytes(bytes.Length).Concat(bytes).ToArray();
+        }
+
         [Fact]
         public void Probes_HoldTheEngineValuesUntilReadClearedOrTheTableIsDisposed()
         {
@@ -82,12 +89,16 @@ namespace NativeTarget.Tests
                 table.OnProbeDataAvailable("wire", ProbeBuffer(text, "first"));
                 table.OnProbeDataAvailable("wire", ProbeBuffer(text, "s\u00e9cond"));
                 table.OnProbeDataAvailable("count", ProbeBuffer(count, 7));
-                // One string copy (its block, and its handle's master pointer and block) is held;
+                table.OnProbeDataAvailable("flattened", NativeDataBuffer.CreateNativeDataBuffer(FlattenedString("fl\u00e4t"), text, Marshaler));
+                // Two strings (each a block, and its handle's master pointer and block) are held;
                 // the replaced one is freed and the number is held as a managed value.
-                Assert.Equal(before + 3, LiveBlocks());
+                Assert.Equal(before + 6, LiveBlocks());
 
                 Assert.True(table.GetLatestProbeValue("wire", out object value, out DateTime lastUpdate));
                 Assert.Equal("s\u00e9cond", value);
+                Assert.InRange(lastUpdate, start, DateTime.UtcNow);
+                Assert.True(table.GetLatestProbeValue("flattened", out value, out lastUpdate));
+                Assert.Equal("fl\u00e4t", value);
                 Assert.InRange(lastUpdate, start, DateTime.UtcNow);
                 Assert.Equal(before, LiveBlocks());
                 Assert.True(table.GetLatestProbeValue("count", out value, out lastUpdate));
