@@ -82,6 +82,10 @@ namespace NativeTarget.Tests
             using (var text = EngineType(PFTypes.String))
             using (var count = EngineType(PFTypes.Int32))
             {
+                // Data other tests left to finalizers is freed first, so that only this test's
+                // blocks come and go.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 long before = LiveBlocks();
                 DateTime start = DateTime.UtcNow;
                 var table = new ProbeDataTable();
