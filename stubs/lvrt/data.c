@@ -2,7 +2,8 @@
  * - the memory manager (DSNewHandle, DSSetHandleSize, DSGetHandleSize, DSDisposeHandle,
  *   DSNewPointer, DSDisposePointer), done for real: a handle points to a master pointer that
  *   points to the block, and every block (the master pointer too) has a header in front of it
- *   that keeps its size and what it is;
+ *   that keeps its size and what it is; the host sees how many blocks are live through
+ *   LVStubLiveBlockCount;
  * - the exports that NativeDataLibrary binds for data of arrays (dimensions), sub-arrays and
  *   sub-strings, paths (layouts: types.c), variants with attributes, tag refnums and their names,
  *   class data and its cookies (the objects their data points to: their sections below), and for
@@ -105,6 +106,9 @@ static size_t block_magic(void *block)
     return block_header(block)->info.magic;
 }
 
+/* Blocks allocated and not yet freed (master pointers of handles included). */
+static int64_t g_liveBlocks;
+
 /* A new zeroed block of the given size with its header filled in, or NULL. */
 static void *new_block(size_t size, size_t magic)
 {
@@ -117,6 +121,7 @@ static void *new_block(size_t size, size_t magic)
     }
     header->info.size = size;
     header->info.magic = magic;
+    __atomic_add_fetch(&g_liveBlocks, 1, __ATOMIC_RELAXED);
     return header + 1;
 }
 
@@ -125,6 +130,14 @@ static void free_block(void *block)
     BlockHeader *header = block_header(block);
     header->info.magic = 0;
     free(header);
+    __atomic_sub_fetch(&g_liveBlocks, 1, __ATOMIC_RELAXED);
+}
+
+/* Host side: how many blocks of the memory manager are live (allocated and not yet freed; a
+ * handle counts two, its master pointer and its block), so the host can see data being freed. */
+LVRT_EXPORT int64_t LVStubLiveBlockCount(void)
+{
+    return __atomic_load_n(&g_liveBlocks, __ATOMIC_RELAXED);
 }
 
 /* The master pointer block of a handle: the pointer to the block first (a handle is a pointer to
