@@ -22,9 +22,10 @@ namespace NativeTarget.Tests
     public class DebuggingTests : IDisposable
     {
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate long LiveBlockCountDelegate();
+        internal delegate long LiveBlockCountDelegate();
 
-        private static readonly LiveBlockCountDelegate LiveBlocks = EngineHost.Engine.LoadFunction<LiveBlockCountDelegate>("LVStubLiveBlockCount");
+        /// <summary>How many blocks the engine's memory manager holds.</summary>
+        internal static readonly LiveBlockCountDelegate LiveBlocks = EngineHost.Engine.LoadFunction<LiveBlockCountDelegate>("LVStubLiveBlockCount");
 
         private readonly NativeRuntimeExecutionLibrary _library;
         private readonly LocalNativeRuntimeExecutionTarget _target = EngineHost.CreateTarget();

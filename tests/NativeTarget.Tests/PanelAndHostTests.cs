@@ -317,16 +317,6 @@ namespace NativeTarget.Tests
             Assert.Equal(new NativeExecutableId("Target\\PanelReference.vi", 0, target.LVContext, string.Empty), editorId);
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        private struct MallInfo2
-        {
-            public UIntPtr Arena, Ordblks, Smblks, Hblks, Hblkhd, Usmblks, Fsmblks, Uordblks, Fordblks, Keepcost;
-        }
-
-        /// <summary>What the C library's allocator holds in blocks of their own (large ones, such as the engine's big handles).</summary>
-        [DllImport("libc")]
-        private static extern MallInfo2 mallinfo2();
-
         [Fact]
         public void FlattenedBuffer_CopiesAnEngineHandleBothWaysComparesByContentAndFreesTheHandle()
         {
@@ -351,12 +341,11 @@ namespace NativeTarget.Tests
             Assert.Equal(IntPtr.Zero, empty.AllocateNativeFlattenedObjectBuffer(_library).Value);
             Assert.True(empty == new ManagedFlattenedObjectBuffer(new Utf8StringBuilder(string.Empty)));
 
-            var large = new ManagedFlattenedObjectBuffer(new Utf8StringBuilder(new string('x', 40 << 20)));
-            var held = mallinfo2().Hblkhd.ToUInt64();
-            var handle = large.AllocateNativeFlattenedObjectBuffer(_library);
-            Assert.True(mallinfo2().Hblkhd.ToUInt64() >= held + (40u << 20));
+            long held = DebuggingTests.LiveBlocks();
+            var handle = new ManagedFlattenedObjectBuffer(text).AllocateNativeFlattenedObjectBuffer(_library);
+            Assert.Equal(held + 2, DebuggingTests.LiveBlocks());
             handle.DisposeHandle(_library);
-            Assert.True(mallinfo2().Hblkhd.ToUInt64() < held + (40u << 20));
+            Assert.Equal(held, DebuggingTests.LiveBlocks());
         }
     }
 }
