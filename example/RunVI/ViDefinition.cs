@@ -28,7 +28,7 @@ namespace RunVI
             Items = File.ReadAllLines(path)
                 .Select(line => line.Trim().Split(new[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries))
                 .Where(words => words.Length == 5 && words[0] == "item")
-                .Select(words => new DataItem(int.Parse(words[1], CultureInfo.InvariantCulture), words[2] == "control", words[3], _clrTypes[words[4].Trim()]))
+                .Select(words => new DataItem(int.Parse(words[1], CultureInfo.InvariantCulture), words[2] == "control", words[3], ClrType(words[4].Trim())))
                 .OrderBy(item => item.Index)
                 .ToArray();
             SubVIs = File.ReadAllLines(path)
@@ -38,6 +38,9 @@ namespace RunVI
                 .Distinct()
                 .ToArray();
         }
+
+        /// <summary>The managed type of a data item's values: of a scalar, its own; else left to the library.</summary>
+        private static Type ClrType(string typeText) => _clrTypes.TryGetValue(typeText, out var type) ? type : typeof(object);
 
         /// <summary>The VI's runtime name: its file name.</summary>
         public string RuntimeName { get; }
