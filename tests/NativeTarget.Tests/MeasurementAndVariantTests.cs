@@ -347,6 +347,28 @@ namespace NativeTarget.Tests
             Assert.Equal(Enumerable.Range(1, 24).Select(i => (short)i), volume.Cast<short>());
         }
 
+        [Fact]
+        public void ChartHistory_ReadIntoAFullBuffer_IsTheEnginesWholeHistoryEachTime()
+        {
+            EngineHost.Engine.LoadFunction<SetVIFolder>("LVStubSetVIFolder")(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs"));
+            var reference = _library.GetVIReference("WaveformStrip.vi", 0, _target.LVContext);
+            var executable = _target.GetOrCreateRuntimeVI(reference, "WaveformStrip.vi", null, new Dictionary<string, int> { { "Strip", 0 } },
+                new INativeDataItemStorage[] { new BasicNativeDataItemStorage(typeof(HistoryBuffer<double>)) }, _library.MainNativeThreadDispatcher);
+            var dataspace = (NativeDataspace)executable.Dataspace;
+            var strip = new HistoryBuffer<double>(4);
+            strip.Append(new[] { 9.0, 8.0, 7.0, 6.0 }, 4);
+            dataspace.SetPropertyValue("Strip", strip);
+            int changes = 0;
+            dataspace.PropertyChanged += (sender, e) => changes++;
+            foreach (var history in new[] { new[] { 1.0, 2.0, 7.0, 6.0 }, new[] { 1.0, 2.0, 1.0, 2.0 } })
+            {
+                int seen = changes;
+                executable.StartRun();
+                Assert.True(EngineHost.WaitUntil(() => changes > seen && _library.GetExecutionState(reference) == ExecutionState.viIdle, Patience));
+                Assert.Equal(history, (HistoryBuffer<double>)dataspace.GetPropertyValue("Strip"));
+            }
+        }
+
         private static T[,] Rows<T>(I2DHistoryBuffer<T> buffer)
         {
             var rows = new T[buffer.Count, buffer.Width];

@@ -124,6 +124,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     {
                         numberOfNewElements = hb.Capacity;
                         insertIndex = 0;
+                        src = arrayHandle;
                     }
 
                     int newNumberOfDimensions = *(int*)(nativeData + offsets.NumberOfDimensions);
