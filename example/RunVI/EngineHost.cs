@@ -43,6 +43,12 @@ namespace RunVI
             Engine.LoadFunction<SetMainThreadPump>("LVStubSetMainThreadPump")(_pump);
         }
 
+        /// <summary>Creates a new application context in the engine.</summary>
+        public static NativeLVContext CreateContext() => new NativeLVContext(Engine.LoadFunction<CreateContextDelegate>("LVStubCreateContext")());
+
+        /// <summary>Names the folder the engine loads VIs from.</summary>
+        public static void SetVIFolder(string folder) => Engine.LoadFunction<SetVIFolderDelegate>("LVStubSetVIFolder")(folder);
+
         /// <summary>
         /// Creates an execution target on a new application context of the engine, initialized; its
         /// automatic error handling setting is the default the host's parts give. The target's own
@@ -54,7 +60,7 @@ namespace RunVI
         /// <param name="hostParts">The host program's own exported parts, besides the library's.</param>
         public static LocalNativeRuntimeExecutionTarget CreateTarget(bool hostReportsErrors = false, params Type[] hostParts)
         {
-            var context = new NativeLVContext(Engine.LoadFunction<CreateContextDelegate>("LVStubCreateContext")());
+            var context = CreateContext();
             var host = new CompositionHost(new TypeCatalog(LibraryTypes().Concat(hostParts)));
             var target = LocalNativeRuntimeExecutionTarget.CreateInstance(host, host.IsAutomaticErrorHandlingEnabledByDefault);
             if (hostReportsErrors)
@@ -80,7 +86,7 @@ namespace RunVI
         /// </summary>
         public static LocalNativeRuntimeExecutableFunction OpenVI(LocalNativeRuntimeExecutionTarget target, ViDefinition vi)
         {
-            Engine.LoadFunction<SetVIFolderDelegate>("LVStubSetVIFolder")(vi.Folder);
+            SetVIFolder(vi.Folder);
             var viReference = NativeRuntimeExecutionLibrary.Instance.GetVIReference(vi.RuntimeName, 0, target.LVContext);
             return target.GetOrCreateRuntimeVI(viReference, vi.RuntimeName, null, vi.DataItemMap, vi.DataItemStorages, NativeRuntimeExecutionLibrary.Instance.MainNativeThreadDispatcher);
         }
@@ -100,7 +106,7 @@ namespace RunVI
         /// The library's exported parts. MEF is handed just these, since under Mono, which has no
         /// WPF, the dialog windows cannot be reflected over.
         /// </summary>
-        private static IEnumerable<Type> LibraryTypes()
+        public static IEnumerable<Type> LibraryTypes()
         {
             Type[] types;
             try

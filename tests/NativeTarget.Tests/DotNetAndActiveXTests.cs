@@ -31,9 +31,6 @@ namespace NativeTarget.Tests
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate IntPtr CreateContextDelegate();
-
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate IntPtr GetVIReferenceAppDomainDelegate(VIReference viReference);
 
         private static ViDefinition Definition(string name) => new ViDefinition(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs", name));
@@ -95,7 +92,7 @@ namespace NativeTarget.Tests
             Assert.Equal(NCGLibrary.AppDomainHandle, answer);
             Assert.Same(AppDomain.CurrentDomain, GCHandle.FromIntPtr(answer).Target);
 
-            var bareContext = new NativeLVContext(EngineHost.Engine.LoadFunction<CreateContextDelegate>("LVStubCreateContext")());
+            var bareContext = EngineHost.CreateContext();
             var bareVI = _library.GetVIReference(vi.RuntimeName, 0, bareContext);
             Assert.NotEqual(viReference, bareVI);
             Assert.Null(_library.GetVIReferenceAppDomain(bareVI));

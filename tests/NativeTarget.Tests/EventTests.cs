@@ -26,9 +26,6 @@ namespace NativeTarget.Tests
         private readonly LocalNativeRuntimeExecutionTarget _target = EngineHost.CreateTarget();
         private readonly List<VIReference> _started = new List<VIReference>();
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void SetVIFolderDelegate([MarshalAs(UnmanagedType.LPStr)] string folder);
-
         public EventTests(EngineFixture engine)
         {
             _library = engine.Library;
@@ -49,7 +46,7 @@ namespace NativeTarget.Tests
         /// <summary>Runs the VI in the engine, before or without its executable, as the host's runs do.</summary>
         private VIReference RunInEngine(string name)
         {
-            EngineHost.Engine.LoadFunction<SetVIFolderDelegate>("LVStubSetVIFolder")(Definition(name).Folder);
+            EngineHost.SetVIFolder(Definition(name).Folder);
             var reference = _library.GetVIReference(name, 0, _target.LVContext);
             _started.Add(reference);
             _library.RunVirtualInstrument(reference);

@@ -309,7 +309,7 @@ namespace NativeTarget.Tests
             };
             var map = names.Select((name, index) => new { name, index }).ToDictionary(item => item.name, item => item.index);
             var storages = clrTypes.Select(type => (INativeDataItemStorage)new BasicNativeDataItemStorage(type)).ToArray();
-            EngineHost.Engine.LoadFunction<SetVIFolder>("LVStubSetVIFolder")(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs"));
+            EngineHost.SetVIFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs"));
             var reference = _library.GetVIReference("WaveformCharts.vi", 0, _target.LVContext);
             var executable = _target.GetOrCreateRuntimeVI(reference, "WaveformCharts.vi", null, map, storages, _library.MainNativeThreadDispatcher);
             var dataspace = (NativeDataspace)executable.Dataspace;
@@ -350,7 +350,7 @@ namespace NativeTarget.Tests
         [Fact]
         public void ChartHistory_ReadIntoAFullBuffer_IsTheEnginesWholeHistoryEachTime()
         {
-            EngineHost.Engine.LoadFunction<SetVIFolder>("LVStubSetVIFolder")(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs"));
+            EngineHost.SetVIFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs"));
             var reference = _library.GetVIReference("WaveformStrip.vi", 0, _target.LVContext);
             var executable = _target.GetOrCreateRuntimeVI(reference, "WaveformStrip.vi", null, new Dictionary<string, int> { { "Strip", 0 } },
                 new INativeDataItemStorage[] { new BasicNativeDataItemStorage(typeof(HistoryBuffer<double>)) }, _library.MainNativeThreadDispatcher);
@@ -381,8 +381,5 @@ namespace NativeTarget.Tests
             }
             return rows;
         }
-
-        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private delegate void SetVIFolder([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)] string folder);
     }
 }

@@ -31,12 +31,6 @@ namespace NativeTarget.Tests
         private readonly NativeRuntimeExecutionLibrary _library;
         private readonly List<LocalNativeRuntimeExecutionTarget> _targets = new List<LocalNativeRuntimeExecutionTarget>();
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate IntPtr CreateContextDelegate();
-
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void SetVIFolderDelegate([MarshalAs(UnmanagedType.LPStr)] string folder);
-
         public PanelAndHostTests(EngineFixture engine)
         {
             _library = engine.Library;
@@ -54,25 +48,14 @@ namespace NativeTarget.Tests
         private LocalNativeRuntimeExecutionTarget CreateTarget(CompositionHost host)
         {
             var target = LocalNativeRuntimeExecutionTarget.CreateInstance(host, () => false);
-            target.Initialize(NewContext());
+            target.Initialize(EngineHost.CreateContext());
             _targets.Add(target);
             return target;
         }
 
-        private static NativeLVContext NewContext() => new NativeLVContext(EngineHost.Engine.LoadFunction<CreateContextDelegate>("LVStubCreateContext")());
-
         private static CompositionHost Host(PlatformDispatcher dispatcher = null, IPanelReferenceProvider panels = null)
         {
-            Type[] types;
-            try
-            {
-                types = typeof(NativeRuntimeExecutionLibrary).Assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException partlyLoaded)
-            {
-                types = partlyLoaded.Types;
-            }
-            var container = new CompositionContainer(new TypeCatalog(types.Where(type => type != null && type.BaseType?.Name != nameof(BaseWindow) && type.IsDefined(typeof(ExportAttribute), false))), true);
+            var container = new CompositionContainer(new TypeCatalog(EngineHost.LibraryTypes()), true);
             if (panels != null)
             {
                 container.ComposeExportedValue(panels);
@@ -84,7 +67,7 @@ namespace NativeTarget.Tests
         private static LocalNativeRuntimeExecutableFunction Open(LocalNativeRuntimeExecutionTarget target, string name)
         {
             var vi = new ViDefinition(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs", name));
-            EngineHost.Engine.LoadFunction<SetVIFolderDelegate>("LVStubSetVIFolder")(vi.Folder);
+            EngineHost.SetVIFolder(vi.Folder);
             var viReference = NativeRuntimeExecutionLibrary.Instance.GetVIReference(vi.RuntimeName, 0, target.LVContext);
             return target.GetOrCreateRuntimeVI(viReference, vi.RuntimeName, string.Empty, vi.DataItemMap, vi.DataItemStorages, NativeRuntimeExecutionLibrary.Instance.MainNativeThreadDispatcher);
         }
@@ -238,7 +221,7 @@ namespace NativeTarget.Tests
             var references = new List<VIReference>();
             AddedToTestSetCallback added = (viReference, id) => { references.Add(viReference); calls.Add($"added {id.Name} {id.CloneNumber} {id.NativeLVContext == target.LVContext}"); };
             RemovedFromTestSetCallback removed = id => calls.Add($"removed {id.Name} {id.CloneNumber} {id.NativeLVContext == target.LVContext}");
-            target.Initialize(NewContext(), id => target.TryGetNativeExecutable(id.ToManagedRuntimeId()), (a, b, c, d, e) => { }, added, removed, false);
+            target.Initialize(EngineHost.CreateContext(), id => target.TryGetNativeExecutable(id.ToManagedRuntimeId()), (a, b, c, d, e) => { }, added, removed, false);
             _targets.Add(target);
             var executable = Open(target, "TestSet.vi");
 
@@ -304,7 +287,7 @@ namespace NativeTarget.Tests
         [Fact]
         public void ExecutableIds_GiveDocumentNamesAndEditorIds()
         {
-            var context = NewContext();
+            var context = EngineHost.CreateContext();
             var id = new NativeExecutableId("Component::a||b.vi|clone info", context, "Component");
             Assert.Equal("Component::a||b.vi", id.GetDocumentName());
             Assert.Equal("clone info", id.GetDocumentExtraInfo());

@@ -132,7 +132,7 @@ namespace NativeTarget.Tests
             var map = names.Select((name, index) => new { name, index }).ToDictionary(item => item.name, item => item.index);
             var clrTypes = new[] { typeof(ICluster), typeof(ushort), typeof(Number), typeof(string[,]), typeof(PrecisionDateTime) };
             var storages = names.Select((name, index) => (INativeDataItemStorage)new BasicNativeDataItemStorage(clrTypes[index % 5])).ToArray();
-            EngineHost.Engine.LoadFunction<SetVIFolder>("LVStubSetVIFolder")(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs"));
+            EngineHost.SetVIFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs"));
             var reference = _library.GetVIReference("MarshalKinds.vi", 0, _target.LVContext);
             var executable = _target.GetOrCreateRuntimeVI(reference, "MarshalKinds.vi", null, map, storages, _library.MainNativeThreadDispatcher);
             var dataspace = (NativeDataspace)executable.Dataspace;
@@ -169,8 +169,5 @@ namespace NativeTarget.Tests
             Assert.Equal(new[,] { { "a", "b", "c" }, { "d", "e", "\u00df" } }, dataspace.GetPropertyValue("MatrixOut"));
             Assert.Equal(when, dataspace.GetPropertyValue("WhenOut"));
         }
-
-        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private delegate void SetVIFolder([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)] string folder);
     }
 }
