@@ -120,6 +120,8 @@ namespace NativeTarget.Tests
         [Fact]
         public void Arrays_RoundTrip()
         {
+            // Reading element by element (strings) asks the engine about no freed element type.
+            int typeErrors = _library.Log.Entries.Count(e => e.Id == 401);
             AssertRoundTrip(PFTypes.DoubleArray1D, new[] { 1.5, -2.0, 3e10 });
             AssertRoundTrip(PFTypes.Int32Array1D, new int[0]);
             AssertRoundTrip(PFTypes.StringArray1D, new[] { "", "\u00e9t\u00e9", "three" });
@@ -128,6 +130,8 @@ namespace NativeTarget.Tests
             AssertRoundTrip(PFTypes.Double.MakeArray(2), new double[0, 4]);
             AssertRoundTrip(PFTypes.Int32.MakeFixedSizeArray(new[] { 3 }), new[] { 7, 8, 9 });
             AssertRoundTrip(PFTypes.String.MakeFixedSizeArray(new[] { 2 }), new[] { "fixed", "size" });
+            Assert.Equal(new[] { 8, 9, 10 }, RoundTrip(PFTypes.Int32.MakeFixedSizeArray(new[] { 3 }), new ArraySegment<int>(new[] { 7, 8, 9, 10, 11 }, 1, 3)));
+            Assert.Equal(typeErrors, _library.Log.Entries.Count(e => e.Id == 401));
 
             // A shorter array written over a longer one, of strings, leaves only the new elements.
             using (var nativeType = NativeDataType.FromNIType(PFTypes.StringArray1D, JsonTypeSerialization.Default, _library))

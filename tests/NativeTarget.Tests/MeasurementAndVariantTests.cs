@@ -174,7 +174,12 @@ namespace NativeTarget.Tests
 
             var table = Digital(new[,] { { DigitalState.ForceUp }, { DigitalState.ForceOff } }, new uint[] { 5, 6, 7 }, false);
             var other = Digital(new[,] { { DigitalState.CompareHigh, DigitalState.ForceDown } }, new uint[] { 9 }, false);
-            Assert.Equal(new object[] { table, other }, RoundTrips(PFTypes.DigitalTable, _marshal, table, other));
+            var tables = RoundTrips(PFTypes.DigitalTable, _marshal, table, other, null);
+            Assert.Equal(new object[] { table, other }, tables.Take(2));
+            // Null writes an empty table, not the one written before.
+            var empty = (DigitalWaveform)tables[2];
+            Assert.Empty(empty.GetService<IDigitalWaveformService>().GetData());
+            Assert.False(empty.ExtendedProperties.Contains("NI.TransitionsToCompressData"));
         }
 
         [Fact]

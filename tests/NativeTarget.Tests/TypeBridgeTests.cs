@@ -113,6 +113,10 @@ namespace NativeTarget.Tests
                 writer.Write(Encoding.UTF8.GetBytes("dir"));
             }
 
+            // The engine memory it unflattens into is freed, whether the value fits its type or not.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            long before = DebuggingTests.LiveBlocks();
             var value = (ICluster)_target.UnflattenToManagedData(Convert.ToBase64String(Encoding.UTF8.GetBytes(typeText)), Convert.ToBase64String(flattened.ToArray()));
 
             Assert.Equal(new[] { "id", "name", "values", "where" }, value.Names);
@@ -122,6 +126,7 @@ namespace NativeTarget.Tests
             Assert.Equal(new NIPath(NIPathType.Relative, new[] { "dir" }), value[3]);
             // Bytes left over, or too few, do not fit the type.
             Assert.ThrowsAny<Exception>(() => _target.UnflattenToManagedData(Convert.ToBase64String(Encoding.UTF8.GetBytes("\"I32\"")), Convert.ToBase64String(new byte[5])));
+            Assert.Equal(before, DebuggingTests.LiveBlocks());
         }
 
         [Fact]

@@ -43,14 +43,14 @@ namespace NationalInstruments.NativeTarget.Runtime
         public string CancelButtonTitle { get; private set; }
         public Visibility CancelButtonVisible { get; private set; }
         public bool CancelButtonIsDefault { get { return _defaultButton == NativeDialogButton.Cancel; } }
-        public bool CancelButtonIsCancel { get { return _cancelButton == NativeDialogButton.Ok; } }
+        public bool CancelButtonIsCancel { get { return _cancelButton == NativeDialogButton.Cancel; } }
         #endregion
 
         #region No
         public string NoButtonTitle { get; private set; }
         public Visibility NoButtonVisible { get; private set; }
         public bool NoButtonIsDefault { get { return _defaultButton == NativeDialogButton.No; } }
-        public bool NoButtonIsCancel { get { return _cancelButton == NativeDialogButton.Ok; } }
+        public bool NoButtonIsCancel { get { return _cancelButton == NativeDialogButton.No; } }
         #endregion
 
         readonly NativeDialogButton _cancelButton;

@@ -67,14 +67,24 @@ namespace NationalInstruments.NativeTarget.Runtime
         public static NativeDataBuffer CreateNativeDataBuffer(byte[] flattenedData, NativeDataType type, NativeMarshal marshaler)
         {
             IntPtr buffer = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(type, false);
-            // Unflattens the whole byte array, starting at offset 0, into the newly allocated
-            // buffer.
-            NativeRuntimeExecutionLibrary.Instance.UnflattenDataToTdrDataPointer(flattenedData, //data
-                flattenedData.Length, //sizeInBytes
-                0, //offset
-                type, //type
-                buffer); //buffer
-            return new NativeDataBuffer(marshaler, buffer, type.Copy(), type.NativeTypeCode);
+            var dataBuffer = new NativeDataBuffer(marshaler, buffer, type.Copy(), type.NativeTypeCode);
+            try
+            {
+                // Unflattens the whole byte array, starting at offset 0, into the newly allocated
+                // buffer.
+                NativeRuntimeExecutionLibrary.Instance.UnflattenDataToTdrDataPointer(flattenedData, //data
+                    flattenedData.Length, //sizeInBytes
+                    0, //offset
+                    type, //type
+                    buffer); //buffer
+            }
+            catch
+            {
+                // The buffer is freed when unflattening fails.
+                dataBuffer.Dispose();
+                throw;
+            }
+            return dataBuffer;
         }
 
         /// <summary>   Initializes from a native data type. </summary>

@@ -563,13 +563,8 @@ namespace NationalInstruments.NativeTarget.Runtime
 
             using (NativeDataType nativeDataType = NativeRuntimeExecutionLibrary.Instance.UnflattenNativeDataType(LVContext, Convert.FromBase64String(flattenedType)))
             {
-                // This buffer is passed to NativeDataBuffer after unflattening. If unflattening
-                // throws, the buffer is never wrapped by NativeDataBuffer.
-                IntPtr nativeData = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(nativeDataType, false);
-
-                NativeRuntimeExecutionLibrary.Instance.UnflattenDataToTdrDataPointer(flattenedData, flattenedData.Length, 0, nativeDataType, nativeData);
-
-                using (NativeDataBuffer nativeDataBuffer = NativeDataBuffer.CreateNativeDataBuffer(marshaler, nativeData, nativeDataType))
+                // The data buffer allocates the native buffer, unflattens into it and frees it.
+                using (NativeDataBuffer nativeDataBuffer = NativeDataBuffer.CreateNativeDataBuffer(flattenedData, nativeDataType, marshaler))
                 {
                     // The managed value is read before the buffer and type are disposed, so it
                     // must not depend on either of them afterwards.

@@ -39,6 +39,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 
                 // One-dimensional cluster arrays take a dedicated path in ArrayReader.CreateArray.
                 bool isClusterArray1D = (elementTypeClr == typeof(ICluster)) && (rank == 1);
+                bool isUserDefinedClass = NativeDataTypeHelper.IsUserDefinedClass(elementType);
                 return (buffer, data) =>
                 {
                     int[] sizes;
@@ -69,7 +70,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     bool reuseArrayElements = false;
                     // Class elements are reused only when the caller supplied a ReusableClass;
                     // otherwise every element is read fresh.
-                    if (NativeDataTypeHelper.IsUserDefinedClass(elementType) && data != null)
+                    if (isUserDefinedClass && data != null)
                     {
                         var reusableClass = data as ReusableClass;
                         reuseArrayElements = reusableClass != null;
@@ -346,7 +347,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                         {
                             // Only the segment's window (offset, count) is copied into a new
                             // array, not the whole backing array.
-                            var newArray = ((object[])list).Skip(offset).Take((int)count).ToArray();
+                            var newArray = list.Cast<object>().Skip(offset).Take((int)count).ToArray();
                             if (TryCopyValidatedFixedSizedArray(newArray, buffer))
                             {
                                 successfulFastArrayCopy = true;

@@ -397,11 +397,11 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         private static DataToBufferCopier GetDigitalTableWriter(NativeMarshal marshaler, NativeDataType waveformType)
         {
             DigitalTableInfo<DataToBufferCopier> info = GetDigitalTableInfo<DataToBufferCopier>(marshaler, marshaler.GetWriter);
-            UInt32[] transitions = null;
-            Byte[,] data = null;
 
             return (nativeData, source) =>
             {
+                UInt32[] transitions = null;
+                Byte[,] data = null;
                 if (source != null)
                 {
                     DigitalWaveform waveform = (DigitalWaveform)source;
