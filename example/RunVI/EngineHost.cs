@@ -21,12 +21,19 @@ namespace RunVI
     public static class EngineHost
     {
         private static readonly MessagePump _pump = PumpPendingWork;
+        private static readonly IUnknownForHandle _iUnknownForHandle = handle => Marshal.GetIUnknownForObject(GCHandle.FromIntPtr(handle).Target);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void MessagePump();
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void SetMainThreadPump(MessagePump pump);
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate IntPtr IUnknownForHandle(IntPtr handle);
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate void SetIUnknownForHandle(IUnknownForHandle function);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate IntPtr CreateContextDelegate();
@@ -37,10 +44,14 @@ namespace RunVI
         /// <summary>The engine the library loads, for the host's own calls into it.</summary>
         public static NativeSharedLibrary Engine { get; } = new NativeSharedLibrary(NCGLibrary.GetRuntimeLibraryPath(NCGLibraryKind.Execution), false);
 
-        /// <summary>Hands the engine the pump for its main thread; call before starting the library.</summary>
+        /// <summary>
+        /// Hands the engine the pump for its main thread, and the host's way to turn the library's
+        /// GCHandle of an object into the object's COM IUnknown; call before starting the library.
+        /// </summary>
         public static void Join()
         {
             Engine.LoadFunction<SetMainThreadPump>("LVStubSetMainThreadPump")(_pump);
+            Engine.LoadFunction<SetIUnknownForHandle>("LVStubSetIUnknownForHandle")(_iUnknownForHandle);
         }
 
         /// <summary>Creates a new application context in the engine.</summary>

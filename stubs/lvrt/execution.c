@@ -14,8 +14,11 @@
  *   GCHandle of the object, which stays the library's: the stand-in never frees it) with its
  *   context under a new nonzero cookie, NCGGetDotNetObjectForCookie gives it back for that context,
  *   DNReleaseCookie drops it; an unknown cookie gives mgArgErr;
- * - NCGGetVIReferenceAppDomain answers the AppDomain handle registered for the VI's context with
- *   NCGSetDotNetAppDomain (vi.c), NULL for an unknown VI or a context with none;
+ * - NCGGetVIReferenceAppDomain answers the COM IUnknown of the AppDomain registered for the VI's
+ *   context with NCGSetDotNetAppDomain (vi.c), NULL for an unknown VI or a context with none: as the
+ *   engine's own .NET support does, it turns the library's GCHandle into its object's IUnknown, here
+ *   through the function the host hands in (LVStubSetIUnknownForHandle); the context holds that
+ *   IUnknown until its AppDomain changes, and then releases it;
  * - NCGReleaseClassReference releases the context's reference to the class of that runtime name,
  *   which the stand-in loads as it loads a VI (NCGGetVIReference): the class is purged; mgArgErr
  *   when it is not loaded in the context;
@@ -95,8 +98,42 @@ LVRT_EXPORT MgErr NCGGetAllClones(const char *runtimeName, NativeLVContext conte
     return lvrt_vi_clones(runtimeName, context, clones, count);
 }
 
-/* The AppDomain handle registered for the context of the VI; NULL when there is none. */
+/* The IUnknown of the AppDomain registered for the context of the VI; NULL when there is none. */
 LVRT_EXPORT void *NCGGetVIReferenceAppDomain(VIReference vi) { return lvrt_vi_app_domain(vi); }
+
+typedef void *(*IUnknownForHandle)(void *handle);
+static IUnknownForHandle g_iUnknownForHandle;
+
+/* Host side: the host hands in the function that turns a GCHandle into its object's IUnknown (with
+ * a reference taken), which the engine's own .NET support does itself. */
+LVRT_EXPORT void LVStubSetIUnknownForHandle(IUnknownForHandle function)
+{
+    __atomic_store_n(&g_iUnknownForHandle, function, __ATOMIC_RELEASE);
+}
+
+void *lvrt_iunknown_for_handle(void *handle)
+{
+    IUnknownForHandle function = __atomic_load_n(&g_iUnknownForHandle, __ATOMIC_ACQUIRE);
+    if (!function) {
+        LVRT_LOG(kLogWarning, LOG_UID, "no IUnknown for a .NET object: the host handed in no function for it");
+        return NULL;
+    }
+    return function(handle);
+}
+
+/* The first three entries of every COM interface's table. */
+typedef struct {
+    void *queryInterface;
+    uint32_t (*addRef)(void *self);
+    uint32_t (*release)(void *self);
+} IUnknownVtbl;
+
+void lvrt_iunknown_release(void *unknown)
+{
+    if (unknown) {
+        (*(IUnknownVtbl **)unknown)->release(unknown);
+    }
+}
 
 /* Releases the context's reference to the class of that runtime name: the class is purged. */
 LVRT_EXPORT MgErr NCGReleaseClassReference(const char *className, NativeLVContext context)

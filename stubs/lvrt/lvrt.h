@@ -174,10 +174,16 @@ void lvrt_activex_variant_deflate(void *data);
 MgErr lvrt_activex_variant_copy(const void *from, void *to);
 
 /* VIs (vi.c): the reference of the VI loaded for (name, clone, context) without loading it, 0 if
- * none; the AppDomain registered for the context of a VI, NULL if none; NCGPurge forgets a VI. */
+ * none; the IUnknown of the AppDomain registered for the context of a VI, NULL if none; NCGPurge
+ * forgets a VI. */
 int64_t lvrt_find_vi_reference(const char *name, int32_t cloneNumber, void *context);
 void *lvrt_vi_app_domain(int64_t reference);
 void NCGPurge(int64_t reference);
+
+/* .NET (execution.c): the IUnknown of the object a GCHandle holds, made by the host's function (one
+ * reference taken; NULL when the host handed in none); releasing such an IUnknown (NULL: nothing). */
+void *lvrt_iunknown_for_handle(void *handle);
+void lvrt_iunknown_release(void *unknown);
 
 /* Events (vi.c): delivers an event to the running VI whose event structure registered the oracle,
  * to be handled there and completed with complete(data); mgArgErr when no running VI did. */

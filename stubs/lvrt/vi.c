@@ -139,6 +139,7 @@ typedef struct Context {
     Callback allocate, release, lifetimeAdded, lifetimeRemoved;
     int32_t needToCreateComponent;
     void *appDomain;
+    void *appDomainUnknown; /* its IUnknown, made when first asked for, released when it changes */
     char application; /* its address is the context's application reference */
 } Context;
 
@@ -293,8 +294,14 @@ LVRT_EXPORT MgErr NCGSetDotNetAppDomain(NativeLVContext context, void *appDomain
     if (!c) {
         return mgArgErr;
     }
+    void *dropped = NULL;
+    if (c->appDomain != appDomain) {
+        dropped = c->appDomainUnknown;
+        c->appDomainUnknown = NULL;
+    }
     c->appDomain = appDomain;
     unlock_context(c, ".NET AppDomain", "registered");
+    lvrt_iunknown_release(dropped);
     return mgNoErr;
 }
 
@@ -884,7 +891,8 @@ VIReference lvrt_find_vi_reference(const char *name, int32_t cloneNumber, Native
     return reference;
 }
 
-/* The AppDomain registered for the context of the VI (NCGSetDotNetAppDomain); NULL if none. */
+/* The IUnknown of the AppDomain registered for the context of the VI (NCGSetDotNetAppDomain), made
+ * from its handle outside g_lock when first asked for and kept by the context; NULL if none. */
 void *lvrt_vi_app_domain(VIReference reference)
 {
     pthread_mutex_lock(&g_lock);
@@ -892,9 +900,22 @@ void *lvrt_vi_app_domain(VIReference reference)
     while (vi && vi->reference != reference) {
         vi = vi->next;
     }
-    void *appDomain = vi ? vi->context->appDomain : NULL;
+    Context *c = vi ? vi->context : NULL;
+    void *appDomain = c ? c->appDomain : NULL, *unknown = c ? c->appDomainUnknown : NULL;
     pthread_mutex_unlock(&g_lock);
-    return appDomain;
+    if (!appDomain || unknown) {
+        return unknown;
+    }
+    unknown = lvrt_iunknown_for_handle(appDomain);
+    pthread_mutex_lock(&g_lock);
+    if (c->appDomain == appDomain && !c->appDomainUnknown) {
+        c->appDomainUnknown = unknown;
+        unknown = NULL;
+    }
+    void *answer = c->appDomain == appDomain ? c->appDomainUnknown : NULL;
+    pthread_mutex_unlock(&g_lock);
+    lvrt_iunknown_release(unknown); /* made twice at once, or the AppDomain changed meanwhile */
+    return answer;
 }
 
 /* The VI's reference, the VI loaded from the folder `from` (NULL: the one the host named) when it is

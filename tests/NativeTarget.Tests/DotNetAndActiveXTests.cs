@@ -30,9 +30,6 @@ namespace NativeTarget.Tests
             _target.Uninitialize();
         }
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate IntPtr GetVIReferenceAppDomainDelegate(VIReference viReference);
-
         private static ViDefinition Definition(string name) => new ViDefinition(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VIs", name));
 
         /// <summary>The library's own way back from a cookie (internal: nothing in the library calls it yet).</summary>
@@ -85,12 +82,9 @@ namespace NativeTarget.Tests
             var vi = Definition("DotNetObjects.vi");
             EngineHost.OpenVI(_target, vi);
             var viReference = _library.GetVIReference(vi.RuntimeName, 0, _target.LVContext);
-
-            // Under Mono the library's COM round trip (Marshal.GetObjectForIUnknown) cannot turn the
-            // engine's answer into the AppDomain; the engine's answer is checked instead.
-            IntPtr answer = EngineHost.Engine.LoadFunction<GetVIReferenceAppDomainDelegate>("NCGGetVIReferenceAppDomain")(viReference);
-            Assert.Equal(NCGLibrary.AppDomainHandle, answer);
-            Assert.Same(AppDomain.CurrentDomain, GCHandle.FromIntPtr(answer).Target);
+            Assert.Same(AppDomain.CurrentDomain, _library.GetVIReferenceAppDomain(viReference));
+            // Asked again, the engine answers the IUnknown its context kept.
+            Assert.Same(AppDomain.CurrentDomain, _library.GetVIReferenceAppDomain(viReference));
 
             var bareContext = EngineHost.CreateContext();
             var bareVI = _library.GetVIReference(vi.RuntimeName, 0, bareContext);
