@@ -144,9 +144,14 @@ namespace NativeTarget.Tests
 
             var changed = new HashSet<string>();
             double unmanagedNumber = 0;
-            dataspace.UnmanagedDataspace["NumberOut"].PropertyChanged += (sender, e) =>
-                ((NativeUnmanagedBindableData)sender).AccessData<double>((data, value) => unmanagedNumber = *(double*)data);
-            dataspace.PropertyChanged += (sender, e) => { lock (changed) { changed.Add(e.PropertyName); } };
+            // Both handlers are attached in one go on the engine's main thread, where the periodic
+            // updates run, so that no update reads the indicators for the first alone.
+            _library.MainNativeThreadDispatcher.Invoke(() =>
+            {
+                dataspace.UnmanagedDataspace["NumberOut"].PropertyChanged += (sender, e) =>
+                    ((NativeUnmanagedBindableData)sender).AccessData<double>((data, value) => unmanagedNumber = *(double*)data);
+                dataspace.PropertyChanged += (sender, e) => { lock (changed) { changed.Add(e.PropertyName); } };
+            });
             Assert.True(EngineHost.WaitUntil(() => { lock (changed) { return changed.Contains("TextOut") && unmanagedNumber == 2.5; } }, Patience));
 
             Assert.False(dataspace.DoesBindingNeedUpdate(numberOut));
