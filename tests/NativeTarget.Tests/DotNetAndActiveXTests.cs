@@ -267,6 +267,7 @@ namespace NativeTarget.Tests
             Assert.Equal("\nType : VT_BSTR\nValue : text", new NIActiveXVariant("text", VarEnum.VT_BSTR).ToString());
 
             Assert.Equal(new NIActiveXVariant(new[] { 1, 2 }, VarEnum.VT_ARRAY | VarEnum.VT_I4), new NIActiveXVariant(new[] { 1, 2 }, VarEnum.VT_ARRAY | VarEnum.VT_I4));
+            Assert.Single(new System.Collections.Generic.HashSet<NIActiveXVariant> { new NIActiveXVariant(new[] { 1, 2 }, VarEnum.VT_ARRAY | VarEnum.VT_I4), new NIActiveXVariant(new[] { 1, 2 }, VarEnum.VT_ARRAY | VarEnum.VT_I4) });
             Assert.NotEqual(new NIActiveXVariant(42, VarEnum.VT_I4), new NIActiveXVariant(42, VarEnum.VT_INT));
             Assert.True(NIActiveXVariant.EmptyNIActiveXVariant == new NIActiveXVariant(null, VarEnum.VT_EMPTY));
         }

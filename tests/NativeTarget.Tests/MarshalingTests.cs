@@ -131,6 +131,9 @@ namespace NativeTarget.Tests
             AssertRoundTrip(PFTypes.Int32.MakeFixedSizeArray(new[] { 3 }), new[] { 7, 8, 9 });
             AssertRoundTrip(PFTypes.String.MakeFixedSizeArray(new[] { 2 }), new[] { "fixed", "size" });
             Assert.Equal(new[] { 8, 9, 10 }, RoundTrip(PFTypes.Int32.MakeFixedSizeArray(new[] { 3 }), new ArraySegment<int>(new[] { 7, 8, 9, 10, 11 }, 1, 3)));
+            Assert.Equal(new int[0], RoundTrip(PFTypes.Int32.MakeFixedSizeArray(new[] { 3 }), null));
+            Assert.Equal(new[,] { { "a", "b", "c" } }, RoundTrip(PFTypes.String.MakeArray(2), new[] { "a", "b", "c" }));
+            Assert.Equal(new Array[] { new[] { 1, 2 }, new[] { 3 } }, RoundTrip(PFTypes.Int32Array1D.MakeArray(1), new Array[] { new[] { 1, 2 }, new[] { 3 } }));
             Assert.Equal(typeErrors, _library.Log.Entries.Count(e => e.Id == 401));
 
             // A shorter array written over a longer one, of strings, leaves only the new elements.

@@ -365,7 +365,7 @@ namespace NativeTarget.Tests
             dataspace.SetPropertyValue("Strip", strip);
             int changes = 0;
             dataspace.PropertyChanged += (sender, e) => changes++;
-            foreach (var history in new[] { new[] { 1.0, 2.0, 7.0, 6.0 }, new[] { 1.0, 2.0, 1.0, 2.0 } })
+            foreach (var history in new[] { new[] { 7.0, 6.0, 1.0, 2.0 }, new[] { 1.0, 2.0, 1.0, 2.0 } })
             {
                 int seen = changes;
                 executable.StartRun();

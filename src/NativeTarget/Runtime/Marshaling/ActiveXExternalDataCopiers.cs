@@ -73,18 +73,24 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 // received it, so SetActiveXVariantInformation must copy what it needs before
                 // returning.
                 var variantDataPointer = Marshal.AllocCoTaskMem(_sizeOfNativeVariant);
-                Marshal.GetNativeVariantForObject(niActiveXVariant.Data, variantDataPointer);
-
-                var activeXVariantInformationStruct = new ActiveXVariantInformationStruct()
+                try
                 {
-                    ActiveXVariantType = niActiveXVariant.ActiveXVariantType,
-                    VariantDataPointer = variantDataPointer
-                };
+                    Marshal.GetNativeVariantForObject(niActiveXVariant.Data, variantDataPointer);
 
-                marshaler.InteropLibrary.SetActiveXVariantInformation(new IntPtr(buffer), activeXVariantInformationStruct);
-                // If GetNativeVariantForObject or SetActiveXVariantInformation throws, this free
-                // is skipped.
-                Marshal.FreeCoTaskMem(variantDataPointer);
+                    var activeXVariantInformationStruct = new ActiveXVariantInformationStruct()
+                    {
+                        ActiveXVariantType = niActiveXVariant.ActiveXVariantType,
+                        VariantDataPointer = variantDataPointer
+                    };
+
+                    marshaler.InteropLibrary.SetActiveXVariantInformation(new IntPtr(buffer), activeXVariantInformationStruct);
+                }
+                finally
+                {
+                    // Freed also when GetNativeVariantForObject or SetActiveXVariantInformation
+                    // throws.
+                    Marshal.FreeCoTaskMem(variantDataPointer);
+                }
             };
         }
 

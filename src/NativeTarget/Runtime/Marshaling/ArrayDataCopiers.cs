@@ -356,8 +356,9 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     }
                     else
                     {
+                        // Null data is left to the null-data branch below.
                         var backingArray = data as Array ?? ReusableData.UnwrapTo<Array>(data);
-                        if (TryCopyValidatedFixedSizedArray(backingArray, buffer))
+                        if (backingArray != null && TryCopyValidatedFixedSizedArray(backingArray, buffer))
                         {
                             successfulFastArrayCopy = true;
                         }
@@ -371,17 +372,20 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 else if (data is string[] && rank == 2)
                 {
                     // Happens on settings of multi-dimensional string arrays. dataIsArraySegment is false in both cases.
+                    // The strings fill rows of the type's fixed width, or make one row.
                     var dims = new NativeDataLibrary.DimInfo[2];
-                    dims[0] = new NativeDataLibrary.DimInfo(NativeDataLibrary.ArrayType.Fixed, 0);
-                    dims[1] = new NativeDataLibrary.DimInfo(NativeDataLibrary.ArrayType.Fixed, elementSize);
-                    byte* currentElement = (byte*)buffer + sizeOfRankSizes;
                     var strings = (string[])data;
+                    dims[0] = new NativeDataLibrary.DimInfo(NativeDataLibrary.ArrayType.Fixed, 0);
+                    dims[1] = new NativeDataLibrary.DimInfo(NativeDataLibrary.ArrayType.Fixed,
+                        dimInfos != null && dimInfos[1].ArrayType == NativeDataLibrary.ArrayType.Fixed ? dimInfos[1].Size : strings.Length);
                     // Integer division drops any remainder, so strings beyond the last full row
-                    // are still written but not counted in the dimension.
-                    dims[0].Size = strings.Length / dims[1].Size;
+                    // are neither written nor counted in the dimension.
+                    dims[0].Size = dims[1].Size == 0 ? 0 : strings.Length / dims[1].Size;
                     marshaler.InteropLibrary.SetArrayDim((IntPtr)buffer, dims);
+                    // The elements start in the array's handle, which SetArrayDim has sized.
+                    byte* currentElement = **(byte***)buffer + dataOffset;
 
-                    for (int i = 0; i < strings.Length; i++)
+                    for (int i = 0; i < dims[0].Size * dims[1].Size; i++)
                     {
                         scalarCopier(currentElement, strings[i]);
                         currentElement = currentElement + elementSize; // skip all byte offset

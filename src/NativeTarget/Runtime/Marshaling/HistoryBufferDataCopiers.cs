@@ -118,16 +118,17 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     // Check if it is the same size buffer and if the wrong number of elements were actually returned
                     // if so fix and reset insert index
                     var hb = (IHistoryBuffer)historyBuffer;
+                    int newNumberOfDimensions = *(int*)(nativeData + offsets.NumberOfDimensions);
                     // A full CLR buffer whose capacity differs from the reported count is re-read
-                    // whole from index 0, so the native count is not trusted in that case.
+                    // whole, so the native count is not trusted in that case: a 1-D ring in order
+                    // from its oldest entry, the one after the newest entries; other data from 0.
                     if (historyBuffer != null && hb.Capacity != numberOfNewElements && hb.Count == hb.Capacity)
                     {
+                        insertIndex = newNumberOfDimensions > 1 ? 0 : (insertIndex + numberOfNewElements) % hb.Capacity;
                         numberOfNewElements = hb.Capacity;
-                        insertIndex = 0;
-                        src = arrayHandle;
+                        src = arrayHandle + insertIndex * offsets.ElementSize;
                     }
 
-                    int newNumberOfDimensions = *(int*)(nativeData + offsets.NumberOfDimensions);
                     int newDataWidth = 1;
                     // If the history buffer does not exist create a new one; data of more than one
                     // dimension is read by its dimension sizes either way
@@ -194,8 +195,9 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                                 totalSize *= (int)dimensionSizes[i];
                             }
                             // totalSize is the byte size of all elements, for example 8 * 2 * 3 =
-                            // 48; divided by width 3 and then by 8 it gives the 2 rows.
-                            numberOfNewElements = (totalSize / newDataWidth) / offsets.ElementSize;
+                            // 48; divided by width 3 and then by 8 it gives the 2 rows. Rows of
+                            // no elements add nothing.
+                            numberOfNewElements = newDataWidth == 0 ? 0 : (totalSize / newDataWidth) / offsets.ElementSize;
                         }
                         // The creator receives the null buffer and makes one of the default length.
                         historyBuffer = historyBuffer ?? newBuffer(historyBuffer);

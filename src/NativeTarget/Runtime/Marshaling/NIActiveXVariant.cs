@@ -164,9 +164,8 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         /// </returns>
         public override int GetHashCode()
         {
-            // Null data hashes as 0. Equal variants whose equivalence is decided by DataServices
-            // can still hash differently if their Data objects hash differently.
-            return HashCodeHelper.CombineHashCodes(ActiveXVariantType.GetHashCode(), Data != null ? Data.GetHashCode() : 0);
+            // Null data hashes as 0, and an array by its length, since arrays compare by content.
+            return HashCodeHelper.CombineHashCodes(ActiveXVariantType.GetHashCode(), Data == null ? 0 : Data is Array array ? array.Length : Data.GetHashCode());
         }
         
         /// <summary>

@@ -125,9 +125,18 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         public IntPtr WriteIntoNativeHandle(NativeDataType nativeType, object value)
         {
             // The caller owns the returned handle and must free it; if the write throws, the
-            // handle is not returned.
+            // handle is freed and not returned.
             IntPtr handle = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(nativeType, false);
-            Write(handle, nativeType, value);
+            try
+            {
+                Write(handle, nativeType, value);
+            }
+            catch
+            {
+                NativeRuntimeExecutionLibrary.Instance.DeflateNativeData(nativeType, handle);
+                NativeRuntimeExecutionLibrary.Instance.DSDisposePointer(handle);
+                throw;
+            }
             return handle;
         }
 
@@ -202,8 +211,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         {
             using (var nativeType = NativeDataType.FromNIType(dataNIType, Serializer, InteropLibrary))
             {
-                var dataHandle = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(nativeType, false);
-                this.Write(dataHandle, nativeType, data);
+                var dataHandle = WriteIntoNativeHandle(nativeType, data);
                 // The block holds two pointer-sized slots: the data size, then the data pointer.
                 // On 64-bit this is 16 bytes.
                 var size = new UIntPtr((uint)(Marshal.SizeOf(typeof(IntPtr))*2)); //LV DSHandle has 2 pointers
@@ -358,7 +366,6 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     return (buffer, data) => *(ComplexSingle*)buffer = (ComplexSingle)data;
                 case NativeTypeCode.cD:
                     return (buffer, data) => *(ComplexDouble*)buffer = (ComplexDouble)data;
-                case NativeTypeCode.cX:
                 case NativeTypeCode.cfpCode:
                     return ScalarDataCopiers.CreateComplexFixedPointWriter(this, type);
                 case NativeTypeCode.boolCode:
@@ -381,6 +388,8 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 case NativeTypeCode.measureDataCode:
                     return NativeDataWrapperDataCopiers.CreateWaveformWriter(this, type);
 
+                // Like the reader and the CLR type, cX is written as fixed point.
+                case NativeTypeCode.cX:
                 case NativeTypeCode.fxpCode:
                     return ScalarDataCopiers.CreateFixedPointWriter(this, type);
                 case NativeTypeCode.refNumCode:
@@ -457,6 +466,9 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 case NativeTypeCode.pathCode:
                     return blittableOnly ? null : typeof(NIPath);
 
+                case NativeTypeCode.arrayCode:
+                case NativeTypeCode.subArrayCode:
+                    return blittableOnly ? null : typeof(Array);
                 case NativeTypeCode.clusterCode:
                     return blittableOnly ? null : typeof(ICluster);
                 case NativeTypeCode.measureDataCode:
