@@ -86,6 +86,9 @@ namespace NativeTarget.Tests
             Assert.True(EngineHost.WaitUntil(() => stopped, Patience));
             Assert.Equal(new[] { "Reserved", "Running", "Idle" }, states);
             Assert.Equal(ExecutionState.viIdle, _library.GetExecutionState(Reference("Copy.vi")));
+            // An active VI runs; only a suspended one is paused.
+            Assert.True(ExecutionState.viActive.ToDefaultExecutionState().IsRunningAndNotPaused());
+            Assert.True(ExecutionState.viSuspended.ToDefaultExecutionState().IsRunningButPaused());
         }
 
         [Fact]
@@ -158,6 +161,23 @@ namespace NativeTarget.Tests
             Assert.Equal(2.5, dataspace.GetPropertyValue("NumberOut"));
             Assert.Equal("h\u00e9llo", dataspace.GetPropertyValue("TextOut"));
             Assert.Equal(-7, dataspace.GetPropertyValue("CountOut"));
+        }
+
+        [Fact]
+        public void DataItems_AnUpdateMissedWhileUnobservedLeavesTheValueReadableAfterTheDataspaceIsDisposed()
+        {
+            var executable = Open("Copy.vi");
+            var dataspace = (NativeDataspace)executable.Dataspace;
+            bool stopped = false;
+            RecordStates(executable, () => stopped = true);
+            dataspace.SetPropertyValue("Number", 2.5);
+            executable.StartRun();
+            Assert.True(EngineHost.WaitUntil(() => stopped, Patience));
+
+            var numberOut = dataspace["NumberOut"];
+            Assert.False(numberOut.ShouldUpdateBinding(PeriodicUpdateCondition.AfterEveryVIExecution)); // nobody observes it
+            dataspace.Dispose();
+            Assert.Equal(0.0, numberOut.Value); // the value it held
         }
     }
 }

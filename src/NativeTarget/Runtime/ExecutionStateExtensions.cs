@@ -15,10 +15,10 @@ namespace NationalInstruments.NativeTarget.Runtime
         public static DefaultExecutionState ToDefaultExecutionState(this ExecutionState execState)
         {
             // The running flags are checked before Reserved and Idle, so a value that combines
-            // them maps to Running. Any value with viActive is reported as paused.
+            // them maps to Running. Only a suspended VI is reported as paused.
             if (execState.HasFlag(ExecutionState.viActive) || execState.HasFlag(ExecutionState.viRunning))
             {
-                var isPaused = execState.HasFlag(ExecutionState.viActive);
+                var isPaused = execState.HasFlag(ExecutionState.viSuspended);
                 return new DefaultExecutionState(BriefExecutionState.Running, isPaused);
             }
             if (execState.HasFlag(ExecutionState.viReserved))

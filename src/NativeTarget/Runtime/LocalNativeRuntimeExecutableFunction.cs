@@ -133,8 +133,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             var marshaler = new NativeMarshal(NativeRuntimeExecutionLibrary.Instance, Host.GetSharedExportedValue<IJsonTypeSerialization>(), LVContext);
             using (var nativeType = NativeRuntimeExecutionLibrary.Instance.UnflattenNativeDataType(LVContext, Convert.FromBase64String(type)))
             {
-                IntPtr buf = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(nativeType, false);
-                marshaler.Write(buf, nativeType, buffer);
+                IntPtr buf = marshaler.WriteIntoNativeHandle(nativeType, buffer);
 
                 // The wrapper is two pointer-sized slots: the data size, then the buffer pointer.
                 // Both are written as 64-bit values, so this layout fits only 64-bit processes. On
@@ -538,10 +537,15 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <returns>An awaitable for the pending events.</returns>
         public async Task WaitForEventsMustCompleteBeforeAbort()
         {
-            // The snapshot is taken with ToArray without the lock. Occurrences added afterwards
-            // are not awaited.
-            await Task.WhenAll(from item in _occurredEventData.Where(item => item.Value.MustCompletedBeforeAbort).ToArray()
-                               select item.Value.EventCompleteTask.Task);
+            // The snapshot is taken with ToArray under the lock that guards the occurrence table.
+            // Occurrences added afterwards are not awaited.
+            Task[] pending;
+            lock (_eventRegistrationMap)
+            {
+                pending = (from item in _occurredEventData.Where(item => item.Value.MustCompletedBeforeAbort).ToArray()
+                           select item.Value.EventCompleteTask.Task).ToArray();
+            }
+            await Task.WhenAll(pending);
         }
 
         private NativeDataType GetEventDataNativeType(string runtimeDataType)

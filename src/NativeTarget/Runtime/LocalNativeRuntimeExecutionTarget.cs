@@ -287,8 +287,12 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             var marshallableExecutableId = NativeExecutionLib.Instance.GetVIIdentity(viReference);
             // The owning target is found through the static map keyed by the native context value
-            // that Uninitialize removes.
+            // that Uninitialize removes; without one there is no executable.
             var target = NativeRuntimeExecutionTarget.GetTargetFromContext(marshallableExecutableId.NativeLVContext.Value);
+            if (target == null)
+            {
+                return null;
+            }
 
             var ret = target.TryGetOrCreateNativeExecutableSynchronous(marshallableExecutableId);
             if (ret != null)

@@ -16,7 +16,7 @@ namespace NationalInstruments.NativeTarget.Runtime
     {
         /// <summary>
         /// One native library per kind is shared by every NCGLibrary in the process; entries are
-        /// added under _nativeInstanceLock and are never removed here.
+        /// added under _nativeInstanceLock and removed only when the native client fails to start.
         /// </summary>
         private static Dictionary<NCGLibraryKind, NativeSharedLibrary> _nativeInstances = new Dictionary<NCGLibraryKind, NativeSharedLibrary>();
         private static readonly object _nativeInstanceLock = new object();
@@ -59,8 +59,8 @@ namespace NationalInstruments.NativeTarget.Runtime
 
         /// <summary>
         /// The first instance of a kind loads the library, registers log forwarding, and starts and
-        /// waits for the native client; later instances of the same kind reuse all of that and only
-        /// rebind the entry points.
+        /// waits for the native client; later instances of the same kind reuse all of that (log
+        /// forwarding that a Dispose took away is registered again) and only rebind the entry points.
         /// </summary>
         public NCGLibrary(NCGLibraryKind kind, string language)
         {
@@ -95,6 +95,11 @@ namespace NationalInstruments.NativeTarget.Runtime
                     _log = _coreEventLogs[kind];
                 }
                 NativeInstance = _nativeInstances[kind];
+                // Log forwarding that an earlier Dispose took away is registered again.
+                if (!_nativeLogRegistrations.ContainsKey(kind))
+                {
+                    _nativeLogRegistrations[kind] = new NativeLogRegistration(NativeInstance, HandleLogEntry);
+                }
                 _initLVClient = NativeInstance.LoadFunction<InitLVClientDelegate>("InitLVClient");
                 _waitLVClientReady = NativeInstance.LoadFunction<WaitLVClientReadyDelegate>("WaitLVClientReady");
                 _postUserProcedure = NativeInstance.LoadFunction<PostUserProcedureDelegate>("NCGLVPostUserProcess");
@@ -115,10 +120,18 @@ namespace NationalInstruments.NativeTarget.Runtime
                         try
                         {
                             // WaitLVClientReady must follow InitLVClient on the same client
-                            // handle; a non-success MgErr from either throws and leaves the
-                            // library registered without a ready client.
+                            // handle; a non-success MgErr from either throws.
                             _initLVClient(out _client, ClientKind.kNCGClientKind, language_).ThrowIfError("InitLVClient");
                             _waitLVClientReady(_client).ThrowIfError("WaitLVClientReady");
+                        }
+                        catch
+                        {
+                            // The library is taken out again, so the next instance of this kind
+                            // loads and starts it anew.
+                            _nativeLogRegistrations[kind].Dispose();
+                            _nativeLogRegistrations.Remove(kind);
+                            _nativeInstances.Remove(kind);
+                            throw;
                         }
                         finally
                         {
@@ -239,7 +252,8 @@ namespace NationalInstruments.NativeTarget.Runtime
 
         /// <summary>
         /// Disposes the log registrations of every kind, not just this instance's, and clears the
-        /// shared table, while the shared library table keeps its entries.
+        /// shared table, while the shared library table keeps its entries; the next instance of a
+        /// kind registers its log forwarding again.
         /// </summary>
         private void Dispose(bool disposing)
         {
@@ -254,11 +268,15 @@ namespace NationalInstruments.NativeTarget.Runtime
                     _client = IntPtr.Zero;
                 }
 
-                foreach (var nativeLogRegistration in _nativeLogRegistrations.Values)
+                // Under the constructor's lock, which reads and fills the same table.
+                lock (_nativeInstanceLock)
                 {
-                    nativeLogRegistration.Dispose();
+                    foreach (var nativeLogRegistration in _nativeLogRegistrations.Values)
+                    {
+                        nativeLogRegistration.Dispose();
+                    }
+                    _nativeLogRegistrations.Clear();
                 }
-                _nativeLogRegistrations.Clear();
 
                 _initLVClient = null;
                 _waitLVClientReady = null;

@@ -256,8 +256,8 @@ namespace NationalInstruments.NativeTarget.Runtime
             get
             {
                 // With no subscribers nothing refreshes the cache periodically, so a skipped
-                // runtime update is pulled in here before the read.
-                if (_missedManagedUpdate && _propertyChangedHandler == null && ShouldUpdateBinding(PeriodicUpdateCondition.Always))
+                // runtime update is pulled in here before the read, while the dataspace is valid.
+                if (_dataspaceIsValid && _missedManagedUpdate && _propertyChangedHandler == null && ShouldUpdateBinding(PeriodicUpdateCondition.Always))
                 {
                     // We are reading the Value property with no PropertyChanged subscribers and
                     // may have missed an update from the runtime, so read it now and fire the change events.

@@ -336,8 +336,8 @@ namespace NationalInstruments.NativeTarget.Runtime
                     return null;
                 }
 
-                // An unknown name returns null, but SetPropertyValue dereferences it, so setting
-                // an unknown name throws NullReferenceException instead of ArgumentException.
+                // An unknown name returns null; GetPropertyValue and SetPropertyValue turn that
+                // into an ArgumentException.
                 return _dataspaceInfo[new DcoIndex(index)].BindableData;
             }
         }
@@ -523,10 +523,17 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// </summary>
         /// <param name="propertyName">The property name.</param>
         /// <param name="value">The value to set.</param>
+        /// <exception cref="ArgumentException">Thrown if the given PE property does not exist.</exception>
         public void SetPropertyValue(string propertyName, object value)
         {
             ThrowIfDisposed();
-            this[propertyName].SetValue(value);
+            var bindableData = this[propertyName];
+            if (bindableData == null)
+            {
+                throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "Property not found in Dataspace: '{0}', property: '{1}'", ExecutableFunction.CompiledName, propertyName), "propertyName");
+            }
+
+            bindableData.SetValue(value);
         }
 
         /// <summary>

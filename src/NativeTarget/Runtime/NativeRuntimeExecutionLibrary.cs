@@ -1055,14 +1055,21 @@ namespace NationalInstruments.NativeTarget.Runtime
             IntPtr valueIntPtr = (IntPtr)GCHandle.Alloc(value);
 
             uint cookie;
+            MgErr error;
 
-            try { _getCookieForDotNetObject(context, valueIntPtr, out cookie); }
+            try { error = _getCookieForDotNetObject(context, valueIntPtr, out cookie); }
             catch (Exception err)
             {
                 Log.ReportError(1771344837u, err, NCGLibrary.ExceptionAcrossBoundariesErrorMessage);
                 throw;
             }
 
+            // Without a cookie the native side keeps nothing, so the handle is freed.
+            if (error != MgErr.mgNoErr)
+            {
+                GCHandle.FromIntPtr(valueIntPtr).Free();
+            }
+            error.ThrowIfError("NCGGetCookieForDotNetObject");
             return cookie;
         }
 

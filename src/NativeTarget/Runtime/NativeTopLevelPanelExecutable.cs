@@ -210,16 +210,18 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <inheritdoc />
         protected override void SetDetached()
         {
-            // Detaching drops the dataspace subscription but does not dispose the dataspace.
-            // Disposal happens only in DisposeCore or when the dataspace is replaced.
-            UnsubscribeDataspaceDataListenerAddedOrRemoved();
+            // Detaching drops the dataspace subscription, if there is a dataspace, but does not
+            // dispose it. Disposal happens only in DisposeCore or when the dataspace is replaced.
+            if (_abstractDataspace != null)
+            {
+                UnsubscribeDataspaceDataListenerAddedOrRemoved();
+            }
             base.SetDetached();
         }
 
         private void UnsubscribeDataspaceDataListenerAddedOrRemoved()
         {
-            // This assumes _abstractDataspace is non-null. SetDetached calls it without a null
-            // check, unlike DisposeCore.
+            // This assumes _abstractDataspace is non-null; its callers check.
             _abstractDataspace.OnlyDataListenerAddedOrRemoved -= HandleDataspaceOnlySubscriberAddedOrRemoved;
         }
 
@@ -392,11 +394,11 @@ namespace NationalInstruments.NativeTarget.Runtime
                         lock (_lock)
                         {
                             // The release is attempted before checking for a panel. If it fails,
-                            // the code still goes on to create or fetch the panel, and the throw
-                            // comes only after the dispatch returns.
+                            // no panel is created and the owner is kept; the throw comes only
+                            // after the dispatch returns.
                             takeOwnershipSucceeded = TryToReleasePanelOwnershipIfNeeded(owner);
                             panel = ActivePanel;
-                            if (panel == null)
+                            if (panel == null && takeOwnershipSucceeded)
                             {
                                 //Create the ui thread platform specific panel as WPF Visual or other
                                 PlatformVisual platformPanel = CreatePanel(owner);

@@ -68,7 +68,8 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // throws ArgumentNullException.
                 if (_probeDataTable.TryGetValue(probeId, out value))
                 {
-                    value.Dispose();
+                    // A probe that the engine reported no data for holds null.
+                    value?.Dispose();
                     _probeDataTable.Remove(probeId);
                 }
             }
