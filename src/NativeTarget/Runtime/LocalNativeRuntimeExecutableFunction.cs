@@ -542,7 +542,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             Task[] pending;
             lock (_eventRegistrationMap)
             {
-                pending = (from item in _occurredEventData.Where(item => item.Value.MustCompletedBeforeAbort).ToArray()
+                pending = (from item in _occurredEventData.Where(item => item.Value.MustCompletedBeforeAbort)
                            select item.Value.EventCompleteTask.Task).ToArray();
             }
             await Task.WhenAll(pending);

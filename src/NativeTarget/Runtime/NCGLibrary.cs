@@ -75,9 +75,6 @@ namespace NationalInstruments.NativeTarget.Runtime
                 if (createNativeLibrary)
                 {
                     _nativeInstances[kind] = new NativeSharedLibrary(InitializedLocation, false);
-                    // Log forwarding is registered before the client starts, so entries produced
-                    // during InitLVClient already reach the managed log.
-                    _nativeLogRegistrations[kind] = new NativeLogRegistration(_nativeInstances[kind], HandleLogEntry);
                     _log = Core.Log.Global.AddChildLog(GetLogNameForLibraryKind(kind));
                     _coreEventLogs[kind] = _log;
 
@@ -95,7 +92,9 @@ namespace NationalInstruments.NativeTarget.Runtime
                     _log = _coreEventLogs[kind];
                 }
                 NativeInstance = _nativeInstances[kind];
-                // Log forwarding that an earlier Dispose took away is registered again.
+                // Log forwarding is registered before the client starts, so entries produced
+                // during InitLVClient already reach the managed log; forwarding that an earlier
+                // Dispose took away is registered again.
                 if (!_nativeLogRegistrations.ContainsKey(kind))
                 {
                     _nativeLogRegistrations[kind] = new NativeLogRegistration(NativeInstance, HandleLogEntry);
