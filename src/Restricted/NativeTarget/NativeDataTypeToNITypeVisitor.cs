@@ -28,23 +28,23 @@ namespace NationalInstruments.Restricted.NativeTarget
 
         private NIType ToNIType(NativeDataType nativeDataType)
         {
-            var typedef = ToNITypeCore(nativeDataType);
+            var type = ToNITypeCore(nativeDataType);
             if (nativeDataType.HasTypedef)
             {
                 var typedefName = nativeDataType.TypedefName;
                 // The error cluster is matched by typedef name and structure; on a match the
                 // canonical error type is returned instead of wrapping a copy in a new typedef, so
                 // it compares equal to PFTypes.Error.
-                if ((typedefName == PFTypes.Error.GetTypedefName()) && typedef.EqualsWithoutModifiers(PFTypes.Error))
+                if ((typedefName == PFTypes.Error.GetTypedefName()) && type.EqualsWithoutModifiers(PFTypes.Error))
                 {
-                    typedef = PFTypes.Error;
+                    type = PFTypes.Error;
                 }
                 else
                 {
-                    typedef = typedef.MakeTypedef(typedefName);
+                    type = type.MakeTypedef(typedefName);
                 }
             }
-            return typedef;
+            return type;
         }
 
         private NIType ToNITypeCore(NativeDataType nativeDataType)
