@@ -46,10 +46,10 @@ namespace NationalInstruments.Restricted.NativeTarget.Runtime
                 }
             }
 
-            CheckObjectInviarant();
+            CheckObjectInvariant();
         }
 
-        private void CheckObjectInviarant()
+        private void CheckObjectInvariant()
         {
             Verifier.VerifyArgumentIsNotNull(_signalDataInfoArray, nameof(_signalDataInfoArray));
             Verifier.VerifyArgumentIsNotNull(_wireIdentifiers, nameof(_wireIdentifiers));
