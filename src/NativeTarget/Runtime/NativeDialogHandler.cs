@@ -233,7 +233,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 _exceptionHandler(e);
                 // A zero owner handle is returned when the lock could not be taken or the call
                 // failed.
-                ownerWindow = new IntPtr(0);
+                ownerWindow = IntPtr.Zero;
             }
         }
 

@@ -37,9 +37,8 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             // The owner window is always zero here; BeginModal therefore always hands back a zero
             // handle.
-            IntPtr ownerWindow = IntPtr.Zero;
             _uiDispatcher = uiDispatcher;
-            _ownerWindow = ownerWindow;
+            _ownerWindow = IntPtr.Zero;
         }
 
         /// <summary>
@@ -136,8 +135,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                         PlatformDispatcher.AsyncOperationAlwaysValid,
                         (Action)(() =>
                     {
-                        NIMessageBoxModes messageMode = NIMessageBox.Mode;
-                        switch (messageMode)
+                        switch (NIMessageBox.Mode)
                         {
                             case NIMessageBoxModes.Show:
                                 NButtonDialog dialog = new NButtonDialog(message, okButtonTitle, cancelTitle, defaultButton, dialogTitle);
@@ -210,8 +208,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                         PlatformDispatcher.AsyncOperationAlwaysValid,
                         (Action)(() =>
                     {
-                        NIMessageBoxModes messageMode = NIMessageBox.Mode;
-                        switch (messageMode)
+                        switch (NIMessageBox.Mode)
                         {
                             case NIMessageBoxModes.Show:
                                 NButtonDialog dialog = new NButtonDialog(message, oneTitle, twoTitle, threeTitle, defaultButton, dialogTitle, justification, shortcutsCollection, allowClose);
@@ -265,8 +262,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                         PlatformDispatcher.AsyncOperationAlwaysValid,
                         (Action)(() =>
                     {
-                        NIMessageBoxModes messageMode = NIMessageBox.Mode;
-                        switch (messageMode)
+                        switch (NIMessageBox.Mode)
                         {
                             case NIMessageBoxModes.Show:
                                 ErrorHandlerDialog dlg = new ErrorHandlerDialog(source, details, boldStart, boldLengths, button1Title, button2Title, warning, null);
