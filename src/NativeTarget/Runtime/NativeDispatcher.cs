@@ -202,7 +202,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 		{
 			// The delegate is called through DynamicInvoke inside the wrapper, so exceptions it
 			// raises are caught and wrapped like any other action's.
-			var wrapper = new ResultWrapper<object>(() => (object)method.DynamicInvoke(args));
+			var wrapper = new ResultWrapper<object>(() => method.DynamicInvoke(args));
 			// The cast to Action and then Delegate makes the call go to the inner dispatcher's
 			// Delegate-based Invoke overload, with the wrapper's parameterless Invoke as the
 			// method.
@@ -240,7 +240,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
 		public override Object InvokeIfNecessary(CheckAsyncOperationValid isValid, Delegate method, params object[] args)
 		{
-			var wrapper = new ResultWrapper<object>(() => (object)method.DynamicInvoke(args));
+			var wrapper = new ResultWrapper<object>(() => method.DynamicInvoke(args));
 			_dispatcher.InvokeIfNecessary(isValid, wrapper.Invoke, "InvokeIfNecessary");
 			wrapper.RethrowIfNecessary();
 			return wrapper.Result;
