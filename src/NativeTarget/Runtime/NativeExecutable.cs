@@ -212,9 +212,9 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             // Listeners are skipped when both states report the same simple state, even though the
             // underlying states differ.
-            if (!EasySimpleExecutionStateEquality.ReportsSameExecutionState(oldState, (ISimpleExecutionState)newState))
+            if (!EasySimpleExecutionStateEquality.ReportsSameExecutionState(oldState, newState))
             {
-                CurrentStateChangedEventArgs<ISimpleExecutionState> eventArgs = new CurrentStateChangedEventArgs<ISimpleExecutionState>(ExecutionTarget, this, oldState, (ISimpleExecutionState)newState);
+                CurrentStateChangedEventArgs<ISimpleExecutionState> eventArgs = new CurrentStateChangedEventArgs<ISimpleExecutionState>(ExecutionTarget, this, oldState, newState);
                 CurrentSimpleExecutionStateChanging?.Invoke(this, eventArgs);
             }
         }
@@ -227,9 +227,9 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <param name="reason">The reason that the state changed.</param>
         protected virtual void OnExecutionStateChanged(DefaultExecutionState oldState, DefaultExecutionState newState, ExecutionStateChangeReason reason)
         {
-            if (!EasySimpleExecutionStateEquality.ReportsSameExecutionState(oldState, (ISimpleExecutionState)newState))
+            if (!EasySimpleExecutionStateEquality.ReportsSameExecutionState(oldState, newState))
             {
-                CurrentStateChangedEventArgs<ISimpleExecutionState> eventArgs = new CurrentStateChangedEventArgs<ISimpleExecutionState>(ExecutionTarget, this, oldState, (ISimpleExecutionState)newState);
+                CurrentStateChangedEventArgs<ISimpleExecutionState> eventArgs = new CurrentStateChangedEventArgs<ISimpleExecutionState>(ExecutionTarget, this, oldState, newState);
                 CurrentSimpleExecutionStateChanged?.Invoke(this, eventArgs);
                 // Property-changed is raised only together with the changed event, never for a
                 // state that reports the same simple state.
@@ -318,7 +318,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <summary>
         /// Gets the UI-level Current State enum value - convenient for binding to.
         /// </summary>
-        public ISimpleExecutionState CurrentSimpleExecutionState => (ISimpleExecutionState)_currentState;
+        public ISimpleExecutionState CurrentSimpleExecutionState => _currentState;
 
         /// <summary>
         /// Returns the overall execution state of the executable.
@@ -328,7 +328,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             get
             {
-                return (DefaultExecutionState)_currentState;
+                return _currentState;
             }
         }
 
