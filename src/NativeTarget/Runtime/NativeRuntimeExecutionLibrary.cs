@@ -208,7 +208,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// </summary>
         private CallStackEntry[] MarshalCallStackEntryData(CallStackEntryData[] data, Int32 entryCount)
         {
-            CallStackEntry[] CallStack = new CallStackEntry[entryCount];
+            CallStackEntry[] callStack = new CallStackEntry[entryCount];
 
             for (int i = 0; i < entryCount; i++)
             {
@@ -221,13 +221,13 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // record had no name.
                 string labelOfCallingFrameViElement = RuntimeNameHelper.GetComponentNameFromRuntimeString(runtimeName);
 
-                CallStack[i] = new CallStackEntry(runtimeName,
+                callStack[i] = new CallStackEntry(runtimeName,
                                                 caller,
                                                 cloneNumber,
                                                 labelOfCallingFrameViElement);
             }
 
-            return CallStack;
+            return callStack;
         }
 
         /// <summary>
@@ -637,11 +637,11 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             try
             {
-                IntPtr pointerToVariant = _getVIReferenceAppDomain(viReference);
+                IntPtr appDomainIUnknown = _getVIReferenceAppDomain(viReference);
 
                 // A null pointer from the native side means no AppDomain is associated with the
                 // VI, and null is returned.
-                if (pointerToVariant == IntPtr.Zero)
+                if (appDomainIUnknown == IntPtr.Zero)
                 {
                     return null;
                 }
@@ -649,8 +649,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // GetObjectForIUnknown wraps the COM pointer in a runtime callable wrapper. If
                 // that object is not an AppDomain, the cast below throws InvalidCastException,
                 // which is logged and rethrown.
-                object oAppDomain = Marshal.GetObjectForIUnknown(pointerToVariant);
-                return (AppDomain) oAppDomain;
+                return (AppDomain)Marshal.GetObjectForIUnknown(appDomainIUnknown);
             }
             catch (Exception err)
             {
