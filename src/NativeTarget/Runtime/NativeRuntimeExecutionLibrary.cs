@@ -38,7 +38,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         private SetUnSetHackyCheatingFlags _setUnSetHackyCheatingFlags;
         private RegisterReportExecutionErrorCallbackDelegate _registerReportExecutionErrorCallback;
         private NCGRegisterMemoryAllocatorCallbacks _registerMemoryAllocatorCallbacks;
-        private NCGPurgeCallback _purge;
+        private NCGPurgeDelegate _purge;
         private NCGAllocateTdrDataBufferDelegate _allocateTdrDataBuffer;
         private GetAllClonesDelegate _getAllClones;
         private RegisterGetVIPanelCallbacksDelegate _registerGetVIPanelCallbacks;
@@ -49,7 +49,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         private SetDotNetAppDomainDelegate _setDotNetAppDomain;
         private GetCookieForDotNetObjectDelegate _getCookieForDotNetObject;
         private DotNetReleaseCookieDelegate _dotNetReleaseCookie;
-        private SetGetEventSourceDataTypeCallback _setGetEventSourceDataTypeCallback;
+        private SetGetEventSourceDataTypeCallbackDelegate _setGetEventSourceDataTypeCallback;
         private GetDotNetObjectForCookieDelegate _getDotNetObjectForCookie;
         private GetActiveXRefnumDelegate _getActiveXRefnum;
         private ReleaseActiveXRefnumDelegate _releaseActiveXRefnum;
@@ -888,7 +888,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void NCGPurgeCallback(VIReference viRef);
+        private delegate void NCGPurgeDelegate(VIReference viRef);
 
         internal void Purge(VIReference viReference)
         {
@@ -1014,7 +1014,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void SetGetEventSourceDataTypeCallback(NativeLVContext owningContext, GetEventSourceDataTypeCallback callback);
+        private delegate void SetGetEventSourceDataTypeCallbackDelegate(NativeLVContext owningContext, GetEventSourceDataTypeCallback callback);
 
         internal void RegisterGetEventSourceDataTypeCallback(NativeLVContext context, GetEventSourceDataTypeCallback callback)
         {
@@ -1311,7 +1311,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 ("NCGRegisterReportExecutionErrorCallback");
             _registerMemoryAllocatorCallbacks = NativeInstance.LoadFunction<NCGRegisterMemoryAllocatorCallbacks>
                 ("NCGRegisterMemoryAllocatorCallbacks");
-            _purge = NativeInstance.LoadFunction<NCGPurgeCallback>
+            _purge = NativeInstance.LoadFunction<NCGPurgeDelegate>
                 ("NCGPurge");
             _allocateTdrDataBuffer = NativeInstance.LoadFunction<NCGAllocateTdrDataBufferDelegate>
                 ("NCGAllocateTdrDataBuffer");
@@ -1331,7 +1331,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 ("NCGGetIUnknownPointerForActiveXRefnum");
             _registerGetVIPanelCallbacks = NativeInstance.LoadFunction<RegisterGetVIPanelCallbacksDelegate>
                 ("NCGRegisterGetVIPanelCallbacks");
-            _setGetEventSourceDataTypeCallback = NativeInstance.LoadFunction<SetGetEventSourceDataTypeCallback>
+            _setGetEventSourceDataTypeCallback = NativeInstance.LoadFunction<SetGetEventSourceDataTypeCallbackDelegate>
                 ("NCGSetGetEventSourceDataTypeCallback");
             _registerLifetimeCallbacks = NativeInstance.LoadFunction<RegisterLifetimeCallbacksDelegate>
                 ("NCGRegisterLifetimeCallbacks");
