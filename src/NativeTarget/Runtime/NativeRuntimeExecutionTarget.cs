@@ -54,7 +54,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             // The marshaler is built on first use and captures this.LVContext at that moment. If
             // LVContext is set after Marshaler is first read, the marshaler keeps the earlier
             // value.
-            _targetMarshaler = new Lazy<NativeMarshal>(() => new NativeMarshal((NativeDataLibrary)NativeRuntimeExecutionLibrary.Instance, serializer, this.LVContext));
+            _targetMarshaler = new Lazy<NativeMarshal>(() => new NativeMarshal(NativeRuntimeExecutionLibrary.Instance, serializer, this.LVContext));
         }
 
         /// <summary>
@@ -218,8 +218,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
         public NativeTopLevelPanelExecutable TryGetOrCreateNativeExecutableSynchronous(MarshallableExecutableId marshallableExecutableId)
         {
-            var nativeExecutableId = marshallableExecutableId.ToManagedRuntimeId();
-            return TryGetOrCreateNativeExecutableSynchronous(nativeExecutableId);
+            return TryGetOrCreateNativeExecutableSynchronous(marshallableExecutableId.ToManagedRuntimeId());
         }
 
         public NativeTopLevelPanelExecutable TryGetOrCreateNativeExecutableSynchronous(NativeExecutableId nativeExecutableId)
@@ -555,7 +554,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             // A new marshaler is built on each call instead of using Marshaler, so it uses the
             // current LVContext and serializer.
-            var marshaler = new NativeMarshal((NativeDataLibrary)NativeRuntimeExecutionLibrary.Instance, Host.GetSharedExportedValue<IJsonTypeSerialization>(), this.LVContext);
+            var marshaler = new NativeMarshal(NativeRuntimeExecutionLibrary.Instance, Host.GetSharedExportedValue<IJsonTypeSerialization>(), this.LVContext);
 
             // Both arguments are expected as Base64. Malformed input throws FormatException before
             // any native memory is allocated.
