@@ -193,7 +193,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <summary>
         /// Gets the ICompositionHost associated with this instance
         /// </summary>
-        public ICompositionHost Host { get { return ((IRuntimeExecutionTarget)NativeRuntimeExecutionTarget).Host; } }
+        public ICompositionHost Host { get { return NativeRuntimeExecutionTarget.Host; } }
 
         /// <summary>
         /// Gets the LabVIEW context for this executable
@@ -334,9 +334,9 @@ namespace NationalInstruments.NativeTarget.Runtime
                     hostPanel.AddContent(newPanel, this);
                     // Every MEF-exported IInitializeRuntimePanel gets a chance to decorate the
                     // host panel before it is published as active.
-                    foreach (var affix in Host.GetSharedExportedValues<IInitializeRuntimePanel>())
+                    foreach (var panelInitializer in Host.GetSharedExportedValues<IInitializeRuntimePanel>())
                     {
-                        affix.InitializePanel(hostPanel);
+                        panelInitializer.InitializePanel(hostPanel);
                     }
                     ActivePanel = hostPanel;
                     return (PlatformVisual)(FrameworkElement)hostPanel;
@@ -401,7 +401,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                             if (panel == null && takeOwnershipSucceeded)
                             {
                                 //Create the ui thread platform specific panel as WPF Visual or other
-                                PlatformVisual platformPanel = CreatePanel(owner);
+                                CreatePanel(owner);
                                 // Re-read from ActivePanel rather than using CreatePanel's return
                                 // value. When the host type is missing, ActivePanel is never set,
                                 // so this stays null.
