@@ -38,7 +38,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         private SetUnSetHackyCheatingFlags _setUnSetHackyCheatingFlags;
         private RegisterReportExecutionErrorCallbackDelegate _registerReportExecutionErrorCallback;
         private NCGRegisterMemoryAllocatorCallbacks _registerMemoryAllocatorCallbacks;
-        private NCGPurgeCallback _purge;
+        private NCGPurgeDelegate _purge;
         private NCGAllocateTdrDataBufferDelegate _allocateTdrDataBuffer;
         private GetAllClonesDelegate _getAllClones;
         private RegisterGetVIPanelCallbacksDelegate _registerGetVIPanelCallbacks;
@@ -49,7 +49,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         private SetDotNetAppDomainDelegate _setDotNetAppDomain;
         private GetCookieForDotNetObjectDelegate _getCookieForDotNetObject;
         private DotNetReleaseCookieDelegate _dotNetReleaseCookie;
-        private SetGetEventSourceDataTypeCallback _setGetEventSourceDataTypeCallback;
+        private SetGetEventSourceDataTypeCallbackDelegate _setGetEventSourceDataTypeCallback;
         private GetDotNetObjectForCookieDelegate _getDotNetObjectForCookie;
         private GetActiveXRefnumDelegate _getActiveXRefnum;
         private ReleaseActiveXRefnumDelegate _releaseActiveXRefnum;
@@ -208,7 +208,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// </summary>
         private CallStackEntry[] MarshalCallStackEntryData(CallStackEntryData[] data, Int32 entryCount)
         {
-            CallStackEntry[] CallStack = new CallStackEntry[entryCount];
+            CallStackEntry[] callStack = new CallStackEntry[entryCount];
 
             for (int i = 0; i < entryCount; i++)
             {
@@ -221,13 +221,13 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // record had no name.
                 string labelOfCallingFrameViElement = RuntimeNameHelper.GetComponentNameFromRuntimeString(runtimeName);
 
-                CallStack[i] = new CallStackEntry(runtimeName,
+                callStack[i] = new CallStackEntry(runtimeName,
                                                 caller,
                                                 cloneNumber,
                                                 labelOfCallingFrameViElement);
             }
 
-            return CallStack;
+            return callStack;
         }
 
         /// <summary>
@@ -637,11 +637,11 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             try
             {
-                IntPtr pointerToVariant = _getVIReferenceAppDomain(viReference);
+                IntPtr appDomainIUnknown = _getVIReferenceAppDomain(viReference);
 
                 // A null pointer from the native side means no AppDomain is associated with the
                 // VI, and null is returned.
-                if (pointerToVariant == IntPtr.Zero)
+                if (appDomainIUnknown == IntPtr.Zero)
                 {
                     return null;
                 }
@@ -649,8 +649,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // GetObjectForIUnknown wraps the COM pointer in a runtime callable wrapper. If
                 // that object is not an AppDomain, the cast below throws InvalidCastException,
                 // which is logged and rethrown.
-                object oAppDomain = Marshal.GetObjectForIUnknown(pointerToVariant);
-                return (AppDomain) oAppDomain;
+                return (AppDomain)Marshal.GetObjectForIUnknown(appDomainIUnknown);
             }
             catch (Exception err)
             {
@@ -889,7 +888,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void NCGPurgeCallback(VIReference viRef);
+        private delegate void NCGPurgeDelegate(VIReference viRef);
 
         internal void Purge(VIReference viReference)
         {
@@ -1015,7 +1014,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void SetGetEventSourceDataTypeCallback(NativeLVContext owningContext, GetEventSourceDataTypeCallback callback);
+        private delegate void SetGetEventSourceDataTypeCallbackDelegate(NativeLVContext owningContext, GetEventSourceDataTypeCallback callback);
 
         internal void RegisterGetEventSourceDataTypeCallback(NativeLVContext context, GetEventSourceDataTypeCallback callback)
         {
@@ -1312,7 +1311,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 ("NCGRegisterReportExecutionErrorCallback");
             _registerMemoryAllocatorCallbacks = NativeInstance.LoadFunction<NCGRegisterMemoryAllocatorCallbacks>
                 ("NCGRegisterMemoryAllocatorCallbacks");
-            _purge = NativeInstance.LoadFunction<NCGPurgeCallback>
+            _purge = NativeInstance.LoadFunction<NCGPurgeDelegate>
                 ("NCGPurge");
             _allocateTdrDataBuffer = NativeInstance.LoadFunction<NCGAllocateTdrDataBufferDelegate>
                 ("NCGAllocateTdrDataBuffer");
@@ -1332,7 +1331,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 ("NCGGetIUnknownPointerForActiveXRefnum");
             _registerGetVIPanelCallbacks = NativeInstance.LoadFunction<RegisterGetVIPanelCallbacksDelegate>
                 ("NCGRegisterGetVIPanelCallbacks");
-            _setGetEventSourceDataTypeCallback = NativeInstance.LoadFunction<SetGetEventSourceDataTypeCallback>
+            _setGetEventSourceDataTypeCallback = NativeInstance.LoadFunction<SetGetEventSourceDataTypeCallbackDelegate>
                 ("NCGSetGetEventSourceDataTypeCallback");
             _registerLifetimeCallbacks = NativeInstance.LoadFunction<RegisterLifetimeCallbacksDelegate>
                 ("NCGRegisterLifetimeCallbacks");
