@@ -228,12 +228,12 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             // A new VIReference is issued for the same VI each time, so the cache is keyed by the
             // runtime id derived from the VI identity, not by the reference.
-            var oMArgIndex = NativeExecutionLib.Instance.GetVIIdentity(viReference);
-            var nativeContextUniquifier = oMArgIndex.ToManagedRuntimeId();
+            var viIdentity = NativeExecutionLib.Instance.GetVIIdentity(viReference);
+            var runtimeId = viIdentity.ToManagedRuntimeId();
 
             // The cast assumes only LocalNativeRuntimeExecutableFunction instances are stored
             // under these ids. Another type here throws InvalidCastException.
-            var nativeExecutable = (LocalNativeRuntimeExecutableFunction)TryGetNativeExecutable(nativeContextUniquifier);
+            var nativeExecutable = (LocalNativeRuntimeExecutableFunction)TryGetNativeExecutable(runtimeId);
             if (nativeExecutable != null)
             {
                 return nativeExecutable;
@@ -258,7 +258,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             // Initialize before AddExecutable so that any lookup through the map finds an
             // executable whose dataspace is already attached.
             nativeExecutable.Initialize(dataspace, frontPanel);
-            AddExecutable(nativeContextUniquifier, nativeExecutable);
+            AddExecutable(runtimeId, nativeExecutable);
             // Must follow AddExecutable: the default lookup delegate goes through
             // TryGetNativeExecutable, so deferred registrations for this VI only succeed once it
             // is in the map.
@@ -621,9 +621,9 @@ namespace NationalInstruments.NativeTarget.Runtime
             var executionErrorSb = new StringBuilder();
             // A known code puts its description first, followed by a blank line. For example, a
             // description "D" with message "M" gives "D", an empty line, then "M".
-            if (ErrorDatabase.TryGetDescription((int)errorCode, out var dsError))
+            if (ErrorDatabase.TryGetDescription((int)errorCode, out var errorDescription))
             {
-                executionErrorSb.AppendLine(dsError);
+                executionErrorSb.AppendLine(errorDescription);
                 executionErrorSb.AppendLine();
             }
 
@@ -660,14 +660,14 @@ namespace NationalInstruments.NativeTarget.Runtime
 
         private void OnRemovedFromTestSet(MarshallableExecutableId marshallableExecutableId)
         {
-            var nativeContextUniquifier = marshallableExecutableId.ToManagedRuntimeId();
+            var runtimeId = marshallableExecutableId.ToManagedRuntimeId();
 
             // the reference was had added by LV by calling AddRef from native on the back of incrementing the executable count.
             // disposing of the executable will release this reference
-            NativeTopLevelPanelExecutable panelExecutable = TryGetNativeExecutable(nativeContextUniquifier);
+            NativeTopLevelPanelExecutable panelExecutable = TryGetNativeExecutable(runtimeId);
             // The executable leaves the map before it is disposed, so lookups that happen while
             // disposal is still pending return null.
-            RemoveExecutable(nativeContextUniquifier);
+            RemoveExecutable(runtimeId);
             if (panelExecutable != null)
             {
                 // Dispose is posted to the dispatcher and runs later on its thread, not inside
