@@ -8,7 +8,6 @@ using NationalInstruments.Core;
 using NationalInstruments.ExecutionFramework;
 using NationalInstruments.NativeTarget.Runtime.Resources;
 using NationalInstruments.Restricted.NativeTarget.Runtime;
-using NativeExecutionLib = NationalInstruments.NativeTarget.Runtime.NativeRuntimeExecutionLibrary;
 
 namespace NationalInstruments.NativeTarget.Runtime
 {
@@ -159,11 +158,11 @@ namespace NationalInstruments.NativeTarget.Runtime
                 _removedFromTestSetCallback = removedFromTestSetCallback;
                 _needToCreateComponent = needToCreateComponent;
 
-                NativeExecutionLib.Instance.RegisterExecutionStateChangedCallback(
+                NativeRuntimeExecutionLibrary.Instance.RegisterExecutionStateChangedCallback(
                     LVContext,
                     _executionStateChangedCallback);
 
-                NativeExecutionLib.Instance.RegisterNativeDialogHelperCallbacks(
+                NativeRuntimeExecutionLibrary.Instance.RegisterNativeDialogHelperCallbacks(
                     LVContext,
                     _runOneButtonDialogCallback,
                     _runTwoButtonDialogCallback,
@@ -172,26 +171,26 @@ namespace NationalInstruments.NativeTarget.Runtime
                     _beginModalDialogCallback,
                     _endModalDialogCallback);
 
-                NativeExecutionLib.Instance.RegisterEventRegisteredCallback(LVContext, _eventRegisteredCallback);
+                NativeRuntimeExecutionLibrary.Instance.RegisterEventRegisteredCallback(LVContext, _eventRegisteredCallback);
 
-                NativeExecutionLib.Instance.RegisterManagedMemoryCallbacks(
+                NativeRuntimeExecutionLibrary.Instance.RegisterManagedMemoryCallbacks(
                     LVContext,
                     _memoryAllocationCallback,
                     _memoryFreeCallback);
 
-                NativeExecutionLib.Instance.RegisterReportExecutionErrorCallback(
+                NativeRuntimeExecutionLibrary.Instance.RegisterReportExecutionErrorCallback(
                     LVContext,
                     _reportExecutionErrorCallback);
 
-                NativeExecutionLib.Instance.RegisterGetVIPanelCallbacks(LVContext, _getVIPanelReferenceCallback);
+                NativeRuntimeExecutionLibrary.Instance.RegisterGetVIPanelCallbacks(LVContext, _getVIPanelReferenceCallback);
 
-                NativeExecutionLib.Instance.RegisterGetEventSourceDataTypeCallback(
+                NativeRuntimeExecutionLibrary.Instance.RegisterGetEventSourceDataTypeCallback(
                     LVContext,
                     _getEventSourceDataTypeCallback);
 
                 // Added-to-test-set and removed-from-test-set callbacks may be null. Only
                 // Uninitialize unregisters these lifetime callbacks.
-                NativeExecutionLib.Instance.RegisterLifetimeCallbacks(
+                NativeRuntimeExecutionLibrary.Instance.RegisterLifetimeCallbacks(
                     LVContext,
                     _addedToTestSetCallback,
                     _removedFromTestSetCallback,
@@ -202,7 +201,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 AddRefAndRegisterManagedReferenceToDialogCallbacks();
 
                 // Done last, after every callback for this context has been registered.
-                NativeExecutionLib.Instance.RegisterAppDomainWithNativeContext(LVContext);
+                NativeRuntimeExecutionLibrary.Instance.RegisterAppDomainWithNativeContext(LVContext);
             }
         }
 
@@ -228,7 +227,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             // A new VIReference is issued for the same VI each time, so the cache is keyed by the
             // runtime id derived from the VI identity, not by the reference.
-            var viIdentity = NativeExecutionLib.Instance.GetVIIdentity(viReference);
+            var viIdentity = NativeRuntimeExecutionLibrary.Instance.GetVIIdentity(viReference);
             var runtimeId = viIdentity.ToManagedRuntimeId();
 
             // The cast assumes only LocalNativeRuntimeExecutableFunction instances are stored
@@ -285,7 +284,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <returns>An instance of the VIExecutable the PanelEvent belongs to.</returns>
         public static IPanelExecutable GetPanelExecutableOfVIReference(VIReference viReference)
         {
-            var marshallableExecutableId = NativeExecutionLib.Instance.GetVIIdentity(viReference);
+            var marshallableExecutableId = NativeRuntimeExecutionLibrary.Instance.GetVIIdentity(viReference);
             // The owning target is found through the static map keyed by the native context value
             // that Uninitialize removes; without one there is no executable.
             var target = NativeRuntimeExecutionTarget.GetTargetFromContext(marshallableExecutableId.NativeLVContext.Value);
@@ -302,7 +301,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
             // IF null, invoke VIC LoadFrontPanelWithoutShowing to hopefully get a reference in a load/unload
             // scenario where this could be null.
-            if (NativeExecutionLib.Instance.LoadFrontPanelWithoutShowing(viReference) != NIError.Success)
+            if (NativeRuntimeExecutionLibrary.Instance.LoadFrontPanelWithoutShowing(viReference) != NIError.Success)
             {
                 return null;
             }
@@ -320,7 +319,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <returns></returns>
         public static IPanelExecutable TryGetPanelExecutable(VIReference viReference)
         {
-            var marshallableExecutableId = NativeExecutionLib.Instance.GetVIIdentity(viReference);
+            var marshallableExecutableId = NativeRuntimeExecutionLibrary.Instance.GetVIIdentity(viReference);
             var target = (LocalNativeRuntimeExecutionTarget)NativeRuntimeExecutionTarget.GetTargetFromContext(
                 marshallableExecutableId.NativeLVContext.Value);
             // Returns null when no target is registered for this context. Unlike
@@ -335,7 +334,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             if (!LVContext.IsNull())
             {
-                NativeExecutionLib.Instance.UnregisterLifetimeCallbacks(LVContext);
+                NativeRuntimeExecutionLibrary.Instance.UnregisterLifetimeCallbacks(LVContext);
                 // After this, static panel lookups no longer resolve this context to this target.
                 RemoveFromTargetContextMap(LVContext.Value);
             }
@@ -354,7 +353,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             _endModalDialogCallback = _nativeDialogHelper.OnEndModalDialog;
 
             // register the delegates
-            NativeExecutionLib.Instance.RegisterNativeDialogHelperCallbacks(
+            NativeRuntimeExecutionLibrary.Instance.RegisterNativeDialogHelperCallbacks(
                 LVContext,
                 _runOneButtonDialogCallback,
                 _runTwoButtonDialogCallback,
@@ -521,7 +520,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             }
             catch (Exception ex) when (ExceptionHelper.ShouldExceptionBeCaught(ex))
             {
-                NativeExecutionLib.Instance.Log.ReportErrorInternal(
+                NativeRuntimeExecutionLibrary.Instance.Log.ReportErrorInternal(
                     521685773u,
                     ex);
             }
@@ -568,7 +567,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             }
             catch (Exception ex) when (ExceptionHelper.ShouldExceptionBeCaught(ex))
             {
-                NativeExecutionLib.Instance.Log.ReportErrorInternal(
+                NativeRuntimeExecutionLibrary.Instance.Log.ReportErrorInternal(
                     1373960018u,
                     ex);
             }
@@ -605,7 +604,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             }
             catch (Exception ex) when (ExceptionHelper.ShouldExceptionBeCaught(ex))
             {
-                NativeExecutionLib.Instance.Log.ReportError(
+                NativeRuntimeExecutionLibrary.Instance.Log.ReportError(
                     2002926183u,
                     ex);
             }
@@ -650,7 +649,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             }
             catch (Exception ex) when (ExceptionHelper.ShouldExceptionBeCaught(ex))
             {
-                NativeExecutionLib.Instance.Log.ReportError(
+                NativeRuntimeExecutionLibrary.Instance.Log.ReportError(
                     1604040288u,
                     ex);
             }
