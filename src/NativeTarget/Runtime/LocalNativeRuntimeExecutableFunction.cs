@@ -84,7 +84,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             // A zero reference marks the executable as detached. Later native calls receive 0 as
             // the VI reference.
-            VIReference = (VIReference)0;
+            VIReference = VIReference.Null;
         }
 
         public override bool MatchesUnmodifiedSource
@@ -104,7 +104,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <returns></returns>
         public DotNetReference RegisterDotNetObject(object toRegister)
         {
-            return (DotNetReference)(int)NativeRuntimeExecutionLibrary.Instance.GetCookieForDotNetObject(LVContext, toRegister);
+            return (DotNetReference)NativeRuntimeExecutionLibrary.Instance.GetCookieForDotNetObject(LVContext, toRegister);
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <param name="dotNetReference"></param>
         public void ReleaseDotNetReference(NationalInstruments.ExecutionFramework.DotNetReference dotNetReference)
         {
-            NativeRuntimeExecutionLibrary.Instance.DotNetReleaseCookie((uint)(int)dotNetReference);
+            NativeRuntimeExecutionLibrary.Instance.DotNetReleaseCookie((uint)dotNetReference);
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 {
                     // An oracle id of zero removes no single oracle. It is handled below as "drop
                     // the whole registration".
-                    if (eventOracleId != (uint)0)
+                    if (eventOracleId != 0)
                     {
                         oracleInfo.OracleId.Remove(eventOracleId);
                     }
@@ -221,7 +221,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                     // When eventOracleId==0, all oracles registered for the event will be 
                     // unregistered, even if there are multiple oracles.
                     // BUT we only want to complete the outstanding event waits if all oracles are unregistered
-                    if (eventOracleId == (uint)0 || !oracleInfo.OracleId.Any())
+                    if (eventOracleId == 0 || !oracleInfo.OracleId.Any())
                     {
                         // Removing the entry first means OccurEventAsync can no longer find the
                         // event. Then each pending occurrence is finished with completed=false, so
@@ -345,7 +345,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                                 {
                                         // Dynamic occur the event - but reusing the previous data buffer
                                         NativeRuntimeExecutionLibrary.Instance.OccurEvent(eventComplete.EventInfo.OracleId[nextOccurrence],
-                                        1000u, eventComplete.EventInfo.NativeEventCode, (uint)0,
+                                        EventInteropUtilities.EventSourceId, eventComplete.EventInfo.NativeEventCode, 0,
                                         (uint)Environment.TickCount, eventComplete.InstanceId, eventComplete.EventData, _eventComplete);
                                 }), "HandleEventComplete");
                                 //Do not call NotifyEventComplete here because we have not totally fired the event.  We just fired the check to
@@ -391,7 +391,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             {
                 // A native type code of zero means the event has no data. In that case the
                 // awaiting task gets a null result instead of a marshaled cluster.
-                if (completed && (short)info.EventInfo.EventDataType.NativeTypeCode != 0)
+                if (completed && info.EventInfo.EventDataType.NativeTypeCode != NativeTypeCode.voidCode)
                 {
                     // The result is read before the buffer is deflated and disposed below. After
                     // that point the data is gone.
@@ -497,8 +497,8 @@ namespace NationalInstruments.NativeTarget.Runtime
                         // that the client module has registered for.  For the other clones we are going to
                         // take the handler of the event and call dynamic occur on the first oracle.  When that
                         // returns we will count which oracle we are going to dynamic occur for the next.
-                        NativeRuntimeExecutionLibrary.Instance.OccurEvent(oracleIds.First(), 1000u,
-                            nativeEventCode, (uint)0, tickCount, instanceId, tdrEventBuffer, _eventComplete);
+                        NativeRuntimeExecutionLibrary.Instance.OccurEvent(oracleIds.First(), EventInteropUtilities.EventSourceId,
+                            nativeEventCode, 0, tickCount, instanceId, tdrEventBuffer, _eventComplete);
                     }
                     else
                     {
@@ -506,8 +506,8 @@ namespace NationalInstruments.NativeTarget.Runtime
                         {
                             // All oracles share one buffer and one tick count. The occurrence
                             // completes once each of them has called back.
-                            NativeRuntimeExecutionLibrary.Instance.OccurEvent(oracleId, 1000u,
-                                nativeEventCode, (uint)0, tickCount, instanceId, tdrEventBuffer, _eventComplete);
+                            NativeRuntimeExecutionLibrary.Instance.OccurEvent(oracleId, EventInteropUtilities.EventSourceId,
+                                nativeEventCode, 0, tickCount, instanceId, tdrEventBuffer, _eventComplete);
                         }
                     }
                 }
@@ -556,7 +556,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         private IntPtr AllocateNativeEventData(object eventData, NativeDataType eventDataType)
         {
             IntPtr tdrEventBuffer = NativeRuntimeExecutionLibrary.Instance.AllocateTdrDataBuffer(eventDataType, false);
-            if ((short)eventDataType.NativeTypeCode != 0)
+            if (eventDataType.NativeTypeCode != NativeTypeCode.voidCode)
             {
                 Marshaler.Write(tdrEventBuffer, eventDataType, eventData);
             }
@@ -570,7 +570,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 var numElements = Marshaler.InteropLibrary.GetNativeDataTypeNumberOfElements(nativeType);
                 // Returns the index of the first boolean element named exactly "Discard?". Returns
                 // -1 when there is none or when the type is not a cluster.
-                for (int i = 0; i < (long)numElements; i++)
+                for (int i = 0; i < numElements; i++)
                 {                    
                     var elementType = Marshaler.InteropLibrary.GetNativeDataTypeElementType(nativeType, (uint)i);
                     if (elementType.NativeTypeCode == NativeTypeCode.boolCode &&
