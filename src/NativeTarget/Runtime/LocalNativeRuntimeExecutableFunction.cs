@@ -317,11 +317,11 @@ namespace NationalInstruments.NativeTarget.Runtime
                             // part to the standard callback mechanism
                             // Get the event data structure from the shared memory perspective because of pack
                             // alignment
-                            var eventData_struct = (ICluster)Marshaler.Read(eventComplete.EventData, eventComplete.EventInfo.EventDataType);
+                            var eventCluster = (ICluster)Marshaler.Read(eventComplete.EventData, eventComplete.EventInfo.EventDataType);
                             // The handler may have written the discard flag into the shared
                             // buffer. The buffer is read back so the handler's decision is seen
                             // before the event goes to the next oracle.
-                            if (EventDiscarded(eventData_struct, eventComplete.EventDiscardField) == false)
+                            if (EventDiscarded(eventCluster, eventComplete.EventDiscardField) == false)
                             {
 
                                 // Need to calculate the modulus of the number of occurred events versus total registered
@@ -445,7 +445,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                     {
                         // The event data is wrapped so the marshaler writes it as a runtime event
                         // data collection rather than as the raw object.
-                        RuntimeEventDataCollection val = new RuntimeEventDataCollection(eventData);
+                        RuntimeEventDataCollection eventDataCollection = new RuntimeEventDataCollection(eventData);
   
                         // Always create a new event data buffer, even if there isn't an event data type.  This
                         // is because the occur event uses the same call back as the dynamic event
@@ -458,7 +458,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                         }
                             // A buffer is allocated even when the type code is zero. The buffer
                             // pointer is the key that completion callbacks are matched by.
-                            tdrEventBuffer = AllocateNativeEventData(val, eventInfo.EventDataType);
+                            tdrEventBuffer = AllocateNativeEventData(eventDataCollection, eventInfo.EventDataType);
                         // Create the tracking info to know when the event will complete.  This is used
                         // when allowing clones to wait for all clients to respond to the event.
                         var newEventData = new OccuredEventInfo
