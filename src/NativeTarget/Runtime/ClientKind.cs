@@ -11,10 +11,9 @@ namespace NationalInstruments.NativeTarget.Runtime
         kNETAssemblyClientKind,
         kNCGClientKind,
         /// <summary>
-        /// Implicit values run 0 to 6 above, making this 7; kBogusClient is (int)1e5, that is
-        /// 100000.
+        /// Implicit values run 0 to 6 above, making this 7; kBogusClient is 100000.
         /// </summary>
         kNClientKinds,
-        kBogusClient = (int)1e5
+        kBogusClient = 100000
     }
 }
