@@ -28,12 +28,12 @@ namespace NationalInstruments.NativeTarget.Runtime
                     return;
                 }
 
-                NativeSharedLibrary _nativeSharedLibrary = NativeRuntimeExecutionLibrary.Instance.NativeInstance;
-                _ffrtGGetOneErrorCode = _nativeSharedLibrary.LoadFunction<GGetOneErrorCodeDelegate>(@"GGetOneErrorCode");
-                _ffrtDsDisposeHandle = _nativeSharedLibrary.LoadFunction<DsDisposeHandleDelegate>(@"DSDisposeHandle");
+                NativeSharedLibrary nativeSharedLibrary = NativeRuntimeExecutionLibrary.Instance.NativeInstance;
+                _ffrtGGetOneErrorCode = nativeSharedLibrary.LoadFunction<GGetOneErrorCodeDelegate>(@"GGetOneErrorCode");
+                _ffrtDsDisposeHandle = nativeSharedLibrary.LoadFunction<DsDisposeHandleDelegate>(@"DSDisposeHandle");
                 // Unlike the two names above, this one is a regular literal; the @ prefix makes no
                 // difference for these names.
-                _getFormattedErrorDescription = _nativeSharedLibrary.LoadFunction<GetFormattedErrorDescriptionDelegate>("NCGGetFormattedDescription");
+                _getFormattedErrorDescription = nativeSharedLibrary.LoadFunction<GetFormattedErrorDescriptionDelegate>("NCGGetFormattedDescription");
 
                 _isInitialized = true;
             }
