@@ -336,9 +336,9 @@ namespace NationalInstruments.NativeTarget.Runtime
                         // The code counts only when it deserializes as an int.
                         bool status = statusObject is bool ? (bool)statusObject : false;
                         int code = codeObject is int ? (int)codeObject : 0;
-                        string source2 = sourceObject as string ?? string.Empty;
+                        string entrySource = sourceObject as string ?? string.Empty;
 
-                        string location = ReadLocation(source2);
+                        string location = ReadLocation(entrySource);
                         if (string.IsNullOrEmpty(location))
                         {
                             location = Resources.LocalizedStrings.UnknownLocation;
@@ -346,7 +346,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
                         string severity = status ? Resources.LocalizedStrings.Error : Resources.LocalizedStrings.Warning;
 
-                        string partialDescription = ReadDescription(status, code, source2);
+                        string partialDescription = ReadDescription(status, code, entrySource);
                         description += string.Format(CultureInfo.CurrentCulture, ErrorReportedFormattingStrings.ExplainErrorMultipleErrors, i, severity, code, location, partialDescription);
                     }
                     // Null entries still advance i, so the printed number matches the entry's
@@ -413,11 +413,9 @@ namespace NationalInstruments.NativeTarget.Runtime
             string header = match.Value;
 
             source = source.Substring(match.Index + match.Value.Length);
-            
-            var length = header.Length - 2;
 
             // Drops the angle brackets, so "<12>" gives "12".
-            var number = header.Substring(1, length);
+            var number = header.Substring(1, header.Length - 2);
 
             switch (number)
             {
