@@ -236,14 +236,14 @@ namespace NationalInstruments.NativeTarget.Runtime
 		public static string EscapeStringLiteralTwiceForJsonSerialization(string fieldName)
 		{
 			//the full serialization is: first, adding tabs and such, then, adding backslaces to fix up the encodings that the first process added
-			String untyped = EscapeStringLiteral(fieldName, true);
+			String escapedOnce = EscapeStringLiteral(fieldName, true);
 
 			//add backslashes before quotes, backslashes and newlines
-			String typed = EscapeStringLiteral(untyped, false);
+			String escapedTwice = EscapeStringLiteral(escapedOnce, false);
 			// The second pass runs over the quoted output of the first, so the quotes and
 			// backslashes added there are escaped again. This lets the result be nested inside
 			// another JSON string.
-			return typed;
+			return escapedTwice;
 		}
 
 		/// <summary>
