@@ -98,7 +98,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// Applies bold formatting to the given ranges of the details text, such as
         /// VI names in the call hierarchy.
         /// </summary>
-        private static Paragraph ApplyBold(int[] boldLengths, int[] boldStarts, string source)
+        private static Paragraph ApplyBold(int[] boldLengths, int[] boldStarts, string details)
         {
             var boldLengthsLength = boldLengths != null ? boldLengths.Length : 0;
             var boldStartsLength = boldStarts != null ? boldStarts.Length : 0;
@@ -110,7 +110,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             if (!assertionFailed)
             {
                 int minStart = 0;
-                // Verify the input bold lengths and starts make sense in the context of the source string provided.
+                // Verify the input bold lengths and starts make sense in the context of the details text provided.
                 for (int i = 0; !assertionFailed && i < boldStartsLength; i++)
                 {
                     // Ranges must be ascending and non-overlapping: each start must be at or past
@@ -121,7 +121,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 }
                 // The last range must also end within the text. For a 7-character text, a range
                 // ending at 8 fails.
-                assertionFailed = assertionFailed || minStart > source.Length;
+                assertionFailed = assertionFailed || minStart > details.Length;
             }
 
             var result = new Paragraph();
@@ -130,8 +130,8 @@ namespace NationalInstruments.NativeTarget.Runtime
             // constructor.
             if (assertionFailed)
             {
-                // Just add the source which won't have any bold information.
-                result.Inlines.Add(source);
+                // Just add the details which won't have any bold information.
+                result.Inlines.Add(details);
             }
             else
             {
@@ -140,22 +140,22 @@ namespace NationalInstruments.NativeTarget.Runtime
                 int boldFinalPos = 0;
                 for(int currentIndex = 0; currentIndex < boldStartsLength; currentIndex++)
                 {
-                    // Check if there is valid source string remaining and add the rest if there is not.
+                    // Check if there is valid details text remaining and add the rest if there is not.
                     if(boldStarts[currentIndex] > boldFinalPos)
                     {
-                        // There is some source string to handle add it.
-                        result.Inlines.Add(source.Substring(boldFinalPos, boldStarts[currentIndex] - boldFinalPos));
+                        // There is some details text to handle add it.
+                        result.Inlines.Add(details.Substring(boldFinalPos, boldStarts[currentIndex] - boldFinalPos));
                     }
 
                     // Add bold information
-                    result.Inlines.Add(new Bold(new Run(source.Substring(boldStarts[currentIndex], boldLengths[currentIndex]))));
+                    result.Inlines.Add(new Bold(new Run(details.Substring(boldStarts[currentIndex], boldLengths[currentIndex]))));
                     // Adjust the final position.
                     boldFinalPos = boldStarts[currentIndex] + boldLengths[currentIndex];
                 }
                 // Adds any text that follows the last bold range.
-                if (boldFinalPos < source.Length)
+                if (boldFinalPos < details.Length)
                 {
-                    result.Inlines.Add(source.Substring(boldFinalPos, source.Length - boldFinalPos));
+                    result.Inlines.Add(details.Substring(boldFinalPos, details.Length - boldFinalPos));
                 }
             }
 
