@@ -132,10 +132,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                     modifierKeys = modifierKeys | ModifierKeys.Control;
                 }
 
-                KeyBinding binding =
-                    new KeyBinding() { Command = command, Key = key, Modifiers = modifierKeys };
-
-                InputBindings.Add(binding);
+                InputBindings.Add(new KeyBinding() { Command = command, Key = key, Modifiers = modifierKeys });
             }
         }
 
@@ -273,12 +270,12 @@ namespace NationalInstruments.NativeTarget.Runtime
                 titleText.TextWrapping = TextWrapping.NoWrap;
                 if (closeButton != null)
                 {
-                    Binding listenerHeightBinding;
+                    Binding maxWidthBinding;
                     // The title's MaxWidth follows the window Width through SubtractionConverter.
                     // The parameter depends on whether the close button is shown.
                     if (!ShowCloseButton)
                     {
-                        listenerHeightBinding =
+                        maxWidthBinding =
                             new Binding("Width")
                             {
                                 ElementName = "NButtonDialogWindow",
@@ -288,14 +285,14 @@ namespace NationalInstruments.NativeTarget.Runtime
                     }
                     else
                     {
-                        listenerHeightBinding = new Binding("Width")
+                        maxWidthBinding = new Binding("Width")
                         {
                             ElementName = "NButtonDialogWindow",
                             Converter = new SubtractionConverter(),
                             ConverterParameter = closeButton.Width + titleText.Margin.Left
                         };
                     }
-                    BindingOperations.SetBinding(titleText, MaxWidthProperty, listenerHeightBinding);
+                    BindingOperations.SetBinding(titleText, MaxWidthProperty, maxWidthBinding);
                 }
             }
         }
