@@ -115,12 +115,12 @@ namespace NationalInstruments.NativeTarget.Runtime
                     {
                         // The language string is marshaled by hand because InitLVClient takes a
                         // raw pointer; the finally block frees it even if either call throws.
-                        IntPtr language_ = Utf8Marshaler.GetInstance(string.Empty).MarshalManagedToNative(GetNCGLanguage(language));
+                        IntPtr nativeLanguage = Utf8Marshaler.GetInstance(string.Empty).MarshalManagedToNative(GetNCGLanguage(language));
                         try
                         {
                             // WaitLVClientReady must follow InitLVClient on the same client
                             // handle; a non-success MgErr from either throws.
-                            _initLVClient(out _client, ClientKind.kNCGClientKind, language_).ThrowIfError("InitLVClient");
+                            _initLVClient(out _client, ClientKind.kNCGClientKind, nativeLanguage).ThrowIfError("InitLVClient");
                             _waitLVClientReady(_client).ThrowIfError("WaitLVClientReady");
                         }
                         catch
@@ -134,7 +134,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                         }
                         finally
                         {
-                            Utf8Marshaler.GetInstance(string.Empty).CleanUpNativeData(language_);
+                            Utf8Marshaler.GetInstance(string.Empty).CleanUpNativeData(nativeLanguage);
                         }
                     }
 
@@ -154,8 +154,8 @@ namespace NationalInstruments.NativeTarget.Runtime
             {
                 // The low 16 bits of the LCID are the language identifier; for example LCID 0x0409
                 // gives 0x0409.
-                ushort NT_LANGID_For_UI_CultureInfo = Convert.ToUInt16(CultureInfo.CurrentUICulture.LCID & 65535) ;
-                SetThreadUILanguage(NT_LANGID_For_UI_CultureInfo);
+                ushort uiLanguageId = Convert.ToUInt16(CultureInfo.CurrentUICulture.LCID & 65535);
+                SetThreadUILanguage(uiLanguageId);
             },
             ".ctor");
         }
@@ -245,8 +245,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
         private bool IsStartupThread()
         {
-            int isStartupThread = _isStartupThread(); 
-            return (isStartupThread != 0);
+            return _isStartupThread() != 0;
         }
 
         /// <summary>
