@@ -344,7 +344,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             if (nativeDataType.IsArrayType())
             {
                 // Arrays and sub-arrays have a single element type, at index 0.
-                return nativeDataType.GetElementType(0).IsOrContains(t => predicate(t));
+                return nativeDataType.GetElementType(0).IsOrContains(predicate);
             }
 
             if (nativeDataType.NativeTypeCode == NativeTypeCode.clusterCode)
@@ -353,7 +353,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // Returns at the first matching element; a cluster with no elements yields false.
                 for (int i = 0; i < numElements; i++)
                 {
-                    if (nativeDataType.GetElementType(i).IsOrContains(t => predicate(t)))
+                    if (nativeDataType.GetElementType(i).IsOrContains(predicate))
                     {
                         return true;
                     }
