@@ -56,8 +56,8 @@ namespace NationalInstruments.NativeTarget.Runtime
             
             // The delegates are stored in fields so they stay referenced for as long as the
             // dataspace and can be passed to native code many times.
-            _managedDataspaceToUnmanagedDataspaceCopyProc = CreateToUnmanagedCopyProc;
-            _unmanagedDataspaceToManagedDataspaceCopyProc = CreateToManagedCopyProc;
+            _managedDataspaceToUnmanagedDataspaceCopyProc = CopyToUnmanaged;
+            _unmanagedDataspaceToManagedDataspaceCopyProc = CopyToManaged;
         }
 
         /// <summary>
@@ -261,8 +261,8 @@ namespace NationalInstruments.NativeTarget.Runtime
 
             _bindingsToUpdate = new List<NativeDataspaceInfo>(DataItemsCount());
             
-            _managedDataspaceToUnmanagedDataspaceCopyProc = CreateToUnmanagedCopyProc;
-            _unmanagedDataspaceToManagedDataspaceCopyProc = CreateToManagedCopyProc;
+            _managedDataspaceToUnmanagedDataspaceCopyProc = CopyToUnmanaged;
+            _unmanagedDataspaceToManagedDataspaceCopyProc = CopyToManaged;
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         }
 
         [UnfortunateButNecessary]
-        private unsafe void CreateToUnmanagedCopyProc(byte* buffer, DcoIndex dataIndex)
+        private unsafe void CopyToUnmanaged(byte* buffer, DcoIndex dataIndex)
         {
             var info = _dataspaceInfo[dataIndex];
             DataToBufferCopier copier = info.CopyToNativeProc;
@@ -298,7 +298,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         }
 
         [UnfortunateButNecessary]
-        private unsafe void CreateToManagedCopyProc(byte* buffer, DcoIndex dataIndex)
+        private unsafe void CopyToManaged(byte* buffer, DcoIndex dataIndex)
         {
             var info = _dataspaceInfo[dataIndex];
             BufferToDataCopier copier = info.CopyFromNativeProc;
