@@ -169,26 +169,26 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// lock.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private object GetPropertyChangedHandlerLockAndAssertMutexOrdering()
+        private object GetPropertyChangedHandlerLock()
         {
             return _propertyChangedHandlerLock;
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private object GetPanelUpdateStateLockAndAssertMutexOrdering()
+        private object GetPanelUpdateStateLock()
         {
             return _panelUpdateStateLock;
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal object GetNativeReferenceLockAndAssertMutexOrdering()
+        internal object GetNativeReferenceLock()
         {
             return _nativeReferenceLock;
         }
         
         protected object NativeReferenceLock
         {
-            get { return GetNativeReferenceLockAndAssertMutexOrdering(); }
+            get { return GetNativeReferenceLock(); }
         }
 
         /// <summary>
@@ -383,7 +383,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             ThrowIfDisposed();
             // Taken before the validity check so the native reference cannot change between the
             // check and the read.
-            lock(GetNativeReferenceLockAndAssertMutexOrdering())
+            lock(GetNativeReferenceLock())
             {
                 if (!IsValidVI())
                 {
@@ -415,7 +415,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             ThrowIfDisposed();
             ThrowIfInvalidIndex(index);
 
-            lock(GetNativeReferenceLockAndAssertMutexOrdering())
+            lock(GetNativeReferenceLock())
             {
                 if (!IsValidVI())
                 {
@@ -445,7 +445,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         internal void WriteToNativeDiagram(DcoIndex index)
         {
             ThrowIfDisposed();
-            lock(GetNativeReferenceLockAndAssertMutexOrdering())
+            lock(GetNativeReferenceLock())
             {
                 if (!IsValidVI())
                 {
@@ -544,7 +544,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             add
             {
                 ThrowIfDisposed();
-                lock(GetPropertyChangedHandlerLockAndAssertMutexOrdering())
+                lock(GetPropertyChangedHandlerLock())
                 {
                     // Counted as a dataspace monitor, so subscribing starts periodic updates for
                     // this dataspace.
@@ -554,7 +554,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             }
             remove
             {
-                lock(GetPropertyChangedHandlerLockAndAssertMutexOrdering())
+                lock(GetPropertyChangedHandlerLock())
                 {
                     // Dispose already cleared the handler and the counts, so removing after
                     // disposal must not decrement again.
@@ -605,7 +605,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             ThrowIfDisposed();
             
             EventHandler<OnlyDataListenerAddedOrRemovedArgs> eventToRaise = null;
-            lock(GetPropertyChangedHandlerLockAndAssertMutexOrdering())
+            lock(GetPropertyChangedHandlerLock())
             {
                 // Only WatchForDataspaceChanges listeners count as monitors. The first monitor
                 // registers with the periodic update manager, and RemovingDataListener unregisters
@@ -645,7 +645,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         internal void RemovingDataListener(AddDataListenerOption optionUsedWhenAddingListener)
         {
             EventHandler<OnlyDataListenerAddedOrRemovedArgs> eventToRaise = null;
-            lock(GetPropertyChangedHandlerLockAndAssertMutexOrdering())
+            lock(GetPropertyChangedHandlerLock())
             {
                 // After Dispose the counters are no longer kept. A late DisposeAction from
                 // EnsureDataAvailability or an event removal does nothing instead of driving the
@@ -696,7 +696,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             add
             {
                 ThrowIfDisposed();
-                lock(GetPropertyChangedHandlerLockAndAssertMutexOrdering())
+                lock(GetPropertyChangedHandlerLock())
                 {
                     // A new subscriber is called at once with the current state so it needs no
                     // separate query. This call runs while holding the handler lock, unlike the
@@ -713,7 +713,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             remove
             {
                 ThrowIfDisposed();
-                lock(GetPropertyChangedHandlerLockAndAssertMutexOrdering())
+                lock(GetPropertyChangedHandlerLock())
                 {
                     _onlyDataListenerAddedOrRemovedSubscribers -= value;
                 }
@@ -754,7 +754,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             // Takes the handler lock before the native reference lock, and no path takes them the
             // other way round. Returns at once after Dispose, so a pending periodic tick never
             // touches cleared bindings or a disposed native reference.
-            lock(GetPropertyChangedHandlerLockAndAssertMutexOrdering())
+            lock(GetPropertyChangedHandlerLock())
             {
                 if (_alreadyDisposed)
                 {
@@ -781,7 +781,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                     // The native reference lock is held only while deciding which bindings
                     // changed. The data changed events are raised after it is released so handlers
                     // can read from native without blocking on this lock.
-                    lock(GetNativeReferenceLockAndAssertMutexOrdering())
+                    lock(GetNativeReferenceLock())
                     {
                         foreach(var info in _dataspaceInfo.Values)
                         {
@@ -815,7 +815,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         public void EnableFrontPanelUpdates(ExecutionStateUpdateOption executionStateUpdateOption)
         {
             ThrowIfDisposed();
-            lock(GetPanelUpdateStateLockAndAssertMutexOrdering())
+            lock(GetPanelUpdateStateLock())
             {
                 // Enabling twice is a no-op. The state is recorded only after
                 // DoEnableFrontPanelUpdates returns, so if it throws the state stays Disabled.
@@ -841,7 +841,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <param name="closeVIOption">Options on whether or not to close the reference before disabling FPUs.</param>
         public void DisableFrontPanelUpdates(CloseVIOption closeVIOption)
         {
-            lock(GetPanelUpdateStateLockAndAssertMutexOrdering())
+            lock(GetPanelUpdateStateLock())
             {
                 // Unlike enable, this does not throw after disposal and just returns.
                 if (_alreadyDisposed || !AreFrontPanelUpdatesEnabled())
@@ -901,7 +901,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         public bool AreFrontPanelUpdatesEnabled()
         {
             ThrowIfDisposed();
-            lock(GetPanelUpdateStateLockAndAssertMutexOrdering())
+            lock(GetPanelUpdateStateLock())
             {
                 // We have to cache the last known state because we cannot
                 // check native as the deadlock will not know that the dataspace
@@ -937,7 +937,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             // Dispose holds the handler lock and calls RemovingDataListener, which takes the same
             // lock again. This works because Monitor locks are re-entrant. _alreadyDisposed is set
             // last, so the loop below can still decrement.
-            lock(GetPropertyChangedHandlerLockAndAssertMutexOrdering())
+            lock(GetPropertyChangedHandlerLock())
             {
                 foreach (var nativeDataspaceInfo in _dataspaceInfo.Values.Where(info => info.BindableData != null))
                 {
