@@ -39,10 +39,9 @@ namespace NationalInstruments.NativeTarget.Runtime
             _alreadyDisposed = false;
 
             // populate our local data spaces
-            var dataItemsCount = propertyNameToIndex.Count;
             // There is one info per distinct DCO index. Two names mapping to the same index would
             // share one entry, and the count check in CheckObjectInvariants would then fail.
-            _dataspaceInfo = new Dictionary<DcoIndex, NativeDataspaceInfo>(dataItemsCount);
+            _dataspaceInfo = new Dictionary<DcoIndex, NativeDataspaceInfo>(propertyNameToIndex.Count);
             
             foreach (var indexValue in propertyNameToIndex.Values)
             {
@@ -247,8 +246,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             _unmanagedDataspace = new UnmanagedNativeDataspace(this);
             _propertyNameToIndex = abstractDataspace._propertyNameToIndex;
 
-            var itemCount = _propertyNameToIndex.Count;
-            _dataspaceInfo = new Dictionary<DcoIndex, NativeDataspaceInfo>(itemCount);
+            _dataspaceInfo = new Dictionary<DcoIndex, NativeDataspaceInfo>(_propertyNameToIndex.Count);
             
             foreach (var indexValue in _propertyNameToIndex.Values)
             {
