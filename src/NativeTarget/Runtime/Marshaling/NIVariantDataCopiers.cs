@@ -115,7 +115,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 }
                 IntPtr innerDataPtr;
 
-                using (var innerType2 = marshaler.InteropLibrary.GetInnerTypeAndDataPtrOfVariant((IntPtr) buffer,
+                using (var nativeInnerType = marshaler.InteropLibrary.GetInnerTypeAndDataPtrOfVariant((IntPtr) buffer,
                     out innerDataPtr))
                 {
                     // Call the marshaler for this inner type if its not void
@@ -123,7 +123,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     {
                         // The inner data writer is chosen from the native type read back from the
                         // buffer, not from the managed type, so it matches the inflated layout.
-                        marshaler.GetWriter(innerType2)((void*) innerDataPtr, variant.Data);
+                        marshaler.GetWriter(nativeInnerType)((void*) innerDataPtr, variant.Data);
                     }
                 }
 
