@@ -362,11 +362,11 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         internal static DataToBufferCopier GetHistoryBufferWriter(
             NativeMarshal marshaler, Type clrType, NativeDataType nativeType)
         {
-            var elementTypes = clrType.GetGenericArguments().First();
+            var clrElementType = clrType.GetGenericArguments().First();
 
             return (DataToBufferCopier)typeof(HistoryBufferDataCopiers)
                 .GetMethod("GetHistoryBufferWriterGeneric",BindingFlags.Static | BindingFlags.NonPublic)
-                .MakeGenericMethod(elementTypes)
+                .MakeGenericMethod(clrElementType)
                 .Invoke(null, new object[] { marshaler, clrType, nativeType });
         }
 
