@@ -49,9 +49,9 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         /// Computes the field offsets of a native waveform from the native data type. Element 0 of
         /// waveformType is the inner cluster, whose elements 0 to 4 must be, in order, timestamp,
         /// delta time, Y data, error and attributes. The element types are disposed on return, so
-        /// extra must build its copiers while they are still alive.
+        /// createCopier must build its copiers while they are still alive.
         /// </summary>
-        private static WaveformInfo<TCopier> GetWaveformInfo<TCopier>(NativeMarshal marshaler, NativeDataType waveformType, Func<NativeDataType, TCopier> extra)
+        private static WaveformInfo<TCopier> GetWaveformInfo<TCopier>(NativeMarshal marshaler, NativeDataType waveformType, Func<NativeDataType, TCopier> createCopier)
         {
             using (NativeDataType pfAnalogWaveformType = waveformType.GetElementType(0))
             using (NativeDataType sampleType = pfAnalogWaveformType.GetElementType(0))
@@ -83,9 +83,9 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 info.YOffset = yOffset;
                 info.ErrorOffset = errorOffset;
                 info.AttributesOffset = attributesOffset;
-                info.YCopier = extra(yType);
-                info.ErrorCopier = extra(errorType);
-                info.AttributesCopier = extra(attributesType);
+                info.YCopier = createCopier(yType);
+                info.ErrorCopier = createCopier(errorType);
+                info.AttributesCopier = createCopier(attributesType);
                 return info;
             }
         }
@@ -95,7 +95,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         /// caller's type. The transitions array comes first and the data array follows at the next
         /// aligned offset.
         /// </summary>
-        private static DigitalTableInfo<TCopier> GetDigitalTableInfo<TCopier>(NativeMarshal marshaler, Func<NativeDataType, TCopier> extra)
+        private static DigitalTableInfo<TCopier> GetDigitalTableInfo<TCopier>(NativeMarshal marshaler, Func<NativeDataType, TCopier> createCopier)
         {
             // Grab metadata for the header to figure out header size and get the data type.
             using (NativeDataType headerType = NativeDataType.FromNIType(PFTypes.DigitalTable, JsonTypeSerialization.Default, marshaler.InteropLibrary))
@@ -110,8 +110,8 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 var info = new DigitalTableInfo<TCopier>();
                 info.TransitionsOffset = 0;
                 info.DataOffset = dataOffset;
-                info.TransitionCopier = extra(transitionsType);
-                info.DataCopier = extra(datumType);
+                info.TransitionCopier = createCopier(transitionsType);
+                info.DataCopier = createCopier(datumType);
                 return info;
             }
         }
