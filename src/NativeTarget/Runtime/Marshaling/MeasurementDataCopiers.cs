@@ -535,7 +535,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             if (Double.IsInfinity(delta) || Double.IsNaN(delta))
             {
                 waveform.ExtendedProperties["NI.DeltaTimeOverride"] = delta;
-                if ((Object)waveform is DigitalWaveform)
+                if (waveform is DigitalWaveform)
                 {
                     waveform.PrecisionTiming = PrecisionWaveformTiming.CreateWithRegularInterval(PrecisionTimeSpan.Zero, timestamp);
                 }
