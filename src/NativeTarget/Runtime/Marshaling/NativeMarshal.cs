@@ -519,12 +519,12 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 
                 // Types are keyed by their permanent checked-in form so equal descriptors from
                 // different callers share one entry.
-                var nativeTypeTdr = _tdrCache.CheckInPermanentType(nativeType);
+                var permanentType = _tdrCache.CheckInPermanentType(nativeType);
 
                 lock (_cache)
                 {
                     TCopier cachedCopier;
-                    if (_cache.TryGetValue(nativeTypeTdr, out cachedCopier))
+                    if (_cache.TryGetValue(permanentType, out cachedCopier))
                     {
                         return cachedCopier;
                     }
@@ -532,18 +532,18 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 
                 // Two threads may both build a copier for the same type; only the first one stored
                 // is kept and returned to all later callers.
-                var copier = _createCopier(nativeTypeTdr);
+                var copier = _createCopier(permanentType);
 
                 lock (_cache)
                 {
                     TCopier cachedCopier;
-                    if (_cache.TryGetValue(nativeTypeTdr, out cachedCopier))
+                    if (_cache.TryGetValue(permanentType, out cachedCopier))
                     {
                         // another thread snuck in and created this copier while we were creating it
                         return cachedCopier;
                     }
 
-                    _cache.Add(nativeTypeTdr, copier);
+                    _cache.Add(permanentType, copier);
 
                     return copier;
                 }
