@@ -167,17 +167,17 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             /// </summary>
             public static unsafe ClusterFieldCollection GetOptimizedClusterFieldCollection(int length, BufferToDataCopier scalarCopier, byte* currentElement, int elementSize)
             {
-                var keysArray = new ClusterFieldCollection(length);
+                var clusterArray = new ClusterFieldCollection(length);
                 // Each element is read with null current data, so every cluster gets its own new
                 // model and none is shared.
                 for (int i = 0; i < length; i++)
                 {
                     var elem = (ICluster)scalarCopier(currentElement, null);
-                    keysArray[i] = elem;
+                    clusterArray[i] = elem;
 
                     currentElement = currentElement + elementSize; // skip all byte offset
                 }
-                return keysArray;
+                return clusterArray;
             }
 
             public static Array ReuseOrCreateArray(object currentData, Type elementTypeClr, int[] sizes, out bool isReuse)
