@@ -428,14 +428,12 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                                 dims[i] = arrayData.GetUpperBound(i) + 1;
                             }
                         }
-                        long newSizeOfRankSizes = rank * 4;
-                        long newDataOffset = dataOffset;
                         // Without fixed dimensions, default (variable) dim info is supplied for
                         // each rank.
                         var newDimInfos = dimInfos ?? Enumerable.Repeat(new NativeDataLibrary.DimInfo(), rank).ToArray();
 
-                        marshaler.InteropLibrary.ValidateArrayDims((IntPtr)buffer, unpackedData, newDimInfos, newSizeOfRankSizes, newDataOffset, elementSize, 0, 0, null);
-                        byte* currentElement = **(byte***)buffer + newDataOffset;
+                        marshaler.InteropLibrary.ValidateArrayDims((IntPtr)buffer, unpackedData, newDimInfos, sizeOfRankSizes, dataOffset, elementSize, 0, 0, null);
+                        byte* currentElement = **(byte***)buffer + dataOffset;
 
                         var index = new int[rank];
                         // If any dimension is zero, no elements are copied and only the dims are
