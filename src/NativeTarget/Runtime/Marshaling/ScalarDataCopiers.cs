@@ -418,8 +418,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             // The runtime allocates a new refnum object, and only its handle is stored in the
             // buffer.
             marshaler.InteropLibrary.CreateRefnum( tag, tagKind, out lstrHandle );
-            var pTypedInternal = (IntPtr*)buffer;
-            *pTypedInternal = lstrHandle;
+            *(IntPtr*)buffer = lstrHandle;
          };
       }
 
