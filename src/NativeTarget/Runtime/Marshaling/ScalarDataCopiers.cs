@@ -414,11 +414,11 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                         : NativeDataLibrary.RefnumKind.GenClassTagFlattenRefnumKind;
             }
 
-            IntPtr lstrHandle;
+            IntPtr refnumObject;
             // The runtime allocates a new refnum object, and only its handle is stored in the
             // buffer.
-            marshaler.InteropLibrary.CreateRefnum( tag, tagKind, out lstrHandle );
-            *(IntPtr*)buffer = lstrHandle;
+            marshaler.InteropLibrary.CreateRefnum( tag, tagKind, out refnumObject );
+            *(IntPtr*)buffer = refnumObject;
          };
       }
 
