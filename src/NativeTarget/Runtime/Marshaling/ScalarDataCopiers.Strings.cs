@@ -18,7 +18,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             return string.Empty;
          }
          byte* text = *(byte**)handle;
-         return Encoding.UTF8.GetString( text + sizeof( int ), *(int*)text );
+         return Encoding.UTF8.GetString( text + SizeOfStringLengthField, *(int*)text );
       }
 
       /// <summary>
@@ -28,7 +28,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
       public static unsafe void WriteString( NativeMarshal marshaler, void* buffer, object data )
       {
          byte[] bytes = Encoding.UTF8.GetBytes( (string)data ?? string.Empty );
-         var size = (UIntPtr)(sizeof( int ) + bytes.Length);
+         var size = (UIntPtr)(SizeOfStringLengthField + bytes.Length);
          IntPtr* handlePlace = (IntPtr*)buffer;
          if (*handlePlace != IntPtr.Zero && marshaler.InteropLibrary.DSGetHandleSize( *handlePlace ).ToUInt64() < size.ToUInt64())
          {
@@ -41,7 +41,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
          }
          byte* text = *(byte**)*handlePlace;
          *(int*)text = bytes.Length;
-         Marshal.Copy( bytes, 0, (IntPtr)(text + sizeof( int )), bytes.Length );
+         Marshal.Copy( bytes, 0, (IntPtr)(text + SizeOfStringLengthField), bytes.Length );
       }
    }
 }
