@@ -32,10 +32,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             // The pointers are passed straight through; the caller must ensure both ranges hold
             // count bytes and do not overlap, since memcpy gives no guarantee for overlapping
             // ranges.
-            byte* pDst = (byte*) destination.ToPointer();
-            byte* pSrc = (byte*) source.ToPointer();
-
-            memcpy(pDst, pSrc, count);
+            memcpy(destination.ToPointer(), source.ToPointer(), count);
         }
     }
 }
