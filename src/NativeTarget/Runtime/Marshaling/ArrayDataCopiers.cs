@@ -167,17 +167,17 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             /// </summary>
             public static unsafe ClusterFieldCollection GetOptimizedClusterFieldCollection(int length, BufferToDataCopier scalarCopier, byte* currentElement, int elementSize)
             {
-                var keysArray = new ClusterFieldCollection(length);
+                var clusterArray = new ClusterFieldCollection(length);
                 // Each element is read with null current data, so every cluster gets its own new
                 // model and none is shared.
                 for (int i = 0; i < length; i++)
                 {
                     var elem = (ICluster)scalarCopier(currentElement, null);
-                    keysArray[i] = elem;
+                    clusterArray[i] = elem;
 
                     currentElement = currentElement + elementSize; // skip all byte offset
                 }
-                return keysArray;
+                return clusterArray;
             }
 
             public static Array ReuseOrCreateArray(object currentData, Type elementTypeClr, int[] sizes, out bool isReuse)
@@ -428,14 +428,12 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                                 dims[i] = arrayData.GetUpperBound(i) + 1;
                             }
                         }
-                        long newSizeOfRankSizes = rank * 4;
-                        long newDataOffset = dataOffset;
                         // Without fixed dimensions, default (variable) dim info is supplied for
                         // each rank.
                         var newDimInfos = dimInfos ?? Enumerable.Repeat(new NativeDataLibrary.DimInfo(), rank).ToArray();
 
-                        marshaler.InteropLibrary.ValidateArrayDims((IntPtr)buffer, unpackedData, newDimInfos, newSizeOfRankSizes, newDataOffset, elementSize, 0, 0, null);
-                        byte* currentElement = **(byte***)buffer + newDataOffset;
+                        marshaler.InteropLibrary.ValidateArrayDims((IntPtr)buffer, unpackedData, newDimInfos, sizeOfRankSizes, dataOffset, elementSize, 0, 0, null);
+                        byte* currentElement = **(byte***)buffer + dataOffset;
 
                         var index = new int[rank];
                         // If any dimension is zero, no elements are copied and only the dims are
