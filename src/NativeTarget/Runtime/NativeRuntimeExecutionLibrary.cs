@@ -217,14 +217,14 @@ namespace NationalInstruments.NativeTarget.Runtime
                 string runtimeName = data[i].VIName == IntPtr.Zero ? null : Utf8Marshaler.NativeToString(data[i].VIName);
                 string caller = data[i].CallerIdentifier == IntPtr.Zero ? null : Utf8Marshaler.NativeToString(data[i].CallerIdentifier);
                 Int32 cloneNumber = data[i].CloneNumber;
-                // The label is derived from runtimeName, which may be null here if the native
+                // The component name is derived from runtimeName, which may be null here if the native
                 // record had no name.
-                string labelOfCallingFrameViElement = RuntimeNameHelper.GetComponentNameFromRuntimeString(runtimeName);
+                string compiledComponentName = RuntimeNameHelper.GetComponentNameFromRuntimeString(runtimeName);
 
                 callStack[i] = new CallStackEntry(runtimeName,
                                                 caller,
                                                 cloneNumber,
-                                                labelOfCallingFrameViElement);
+                                                compiledComponentName);
             }
 
             return callStack;
