@@ -600,28 +600,28 @@ namespace NationalInstruments.NativeTarget.Runtime
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void RegisterNativeDialogHelperCallbacksDelegate(
             NativeLVContext owningContext,
-            RunOneButtonDialogCallback callback1,
-            RunTwoButtonDialogCallback callback2,
-            RunThreeButtonDialogCallback callback3,
-            RunDetailsDisplayDialogCallback callback4,
-            BeginModalDialogCallback callback5,
-            EndModalDialogCallback callback6);
+            RunOneButtonDialogCallback runOneButtonDialogCallback,
+            RunTwoButtonDialogCallback runTwoButtonDialogCallback,
+            RunThreeButtonDialogCallback runThreeButtonDialogCallback,
+            RunDetailsDisplayDialogCallback runDetailsDisplayDialogCallback,
+            BeginModalDialogCallback beginModalDialogCallback,
+            EndModalDialogCallback endModalDialogCallback);
 
         /// <summary>
         /// Calls NCGSetNativeDialogHelperCallbacks to register callbacks for Native dialogs.
         /// </summary>
         internal void RegisterNativeDialogHelperCallbacks(
             NativeLVContext context,
-            RunOneButtonDialogCallback callback1,
-            RunTwoButtonDialogCallback callback2,
-            RunThreeButtonDialogCallback callback3,
-            RunDetailsDisplayDialogCallback callback4,
-            BeginModalDialogCallback callback5,
-            EndModalDialogCallback callback6)
+            RunOneButtonDialogCallback runOneButtonDialogCallback,
+            RunTwoButtonDialogCallback runTwoButtonDialogCallback,
+            RunThreeButtonDialogCallback runThreeButtonDialogCallback,
+            RunDetailsDisplayDialogCallback runDetailsDisplayDialogCallback,
+            BeginModalDialogCallback beginModalDialogCallback,
+            EndModalDialogCallback endModalDialogCallback)
         {
             try
             {
-                _registerNativeDialogHelperCallbacks(context, callback1, callback2, callback3, callback4, callback5, callback6);
+                _registerNativeDialogHelperCallbacks(context, runOneButtonDialogCallback, runTwoButtonDialogCallback, runThreeButtonDialogCallback, runDetailsDisplayDialogCallback, beginModalDialogCallback, endModalDialogCallback);
             }
             catch (Exception err)
             {
