@@ -513,7 +513,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "NationalInstruments.NativeTarget.Runtime.Utf8Marshaler")] string continueTitle,
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "NationalInstruments.NativeTarget.Runtime.Utf8Marshaler")] string stopTitle,
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "NationalInstruments.NativeTarget.Runtime.Utf8Marshaler")] string okTitle,
-            UserErrorType unhandled,
+            UserErrorType userErrorType,
             out int stopEventPropagated);
 
         /// <summary>
