@@ -1091,9 +1091,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
             // The pointer returned by the native side is treated as the GCHandle created in
             // GetCookieForDotNetObject. A pointer from any other source is not a valid handle.
-            GCHandle classHandle = (GCHandle)classInstance;
-
-            return classHandle.Target;
+            return ((GCHandle)classInstance).Target;
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
