@@ -217,14 +217,14 @@ namespace NationalInstruments.NativeTarget.Runtime
                 string runtimeName = data[i].VIName == IntPtr.Zero ? null : Utf8Marshaler.NativeToString(data[i].VIName);
                 string caller = data[i].CallerIdentifier == IntPtr.Zero ? null : Utf8Marshaler.NativeToString(data[i].CallerIdentifier);
                 Int32 cloneNumber = data[i].CloneNumber;
-                // The label is derived from runtimeName, which may be null here if the native
+                // The component name is derived from runtimeName, which may be null here if the native
                 // record had no name.
-                string labelOfCallingFrameViElement = RuntimeNameHelper.GetComponentNameFromRuntimeString(runtimeName);
+                string compiledComponentName = RuntimeNameHelper.GetComponentNameFromRuntimeString(runtimeName);
 
                 callStack[i] = new CallStackEntry(runtimeName,
                                                 caller,
                                                 cloneNumber,
-                                                labelOfCallingFrameViElement);
+                                                compiledComponentName);
             }
 
             return callStack;
@@ -513,7 +513,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "NationalInstruments.NativeTarget.Runtime.Utf8Marshaler")] string continueTitle,
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "NationalInstruments.NativeTarget.Runtime.Utf8Marshaler")] string stopTitle,
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "NationalInstruments.NativeTarget.Runtime.Utf8Marshaler")] string okTitle,
-            UserErrorType unhandled,
+            UserErrorType userErrorType,
             out int stopEventPropagated);
 
         /// <summary>
@@ -600,28 +600,28 @@ namespace NationalInstruments.NativeTarget.Runtime
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void RegisterNativeDialogHelperCallbacksDelegate(
             NativeLVContext owningContext,
-            RunOneButtonDialogCallback callback1,
-            RunTwoButtonDialogCallback callback2,
-            RunThreeButtonDialogCallback callback3,
-            RunDetailsDisplayDialogCallback callback4,
-            BeginModalDialogCallback callback5,
-            EndModalDialogCallback callback6);
+            RunOneButtonDialogCallback runOneButtonDialogCallback,
+            RunTwoButtonDialogCallback runTwoButtonDialogCallback,
+            RunThreeButtonDialogCallback runThreeButtonDialogCallback,
+            RunDetailsDisplayDialogCallback runDetailsDisplayDialogCallback,
+            BeginModalDialogCallback beginModalDialogCallback,
+            EndModalDialogCallback endModalDialogCallback);
 
         /// <summary>
         /// Calls NCGSetNativeDialogHelperCallbacks to register callbacks for Native dialogs.
         /// </summary>
         internal void RegisterNativeDialogHelperCallbacks(
             NativeLVContext context,
-            RunOneButtonDialogCallback callback1,
-            RunTwoButtonDialogCallback callback2,
-            RunThreeButtonDialogCallback callback3,
-            RunDetailsDisplayDialogCallback callback4,
-            BeginModalDialogCallback callback5,
-            EndModalDialogCallback callback6)
+            RunOneButtonDialogCallback runOneButtonDialogCallback,
+            RunTwoButtonDialogCallback runTwoButtonDialogCallback,
+            RunThreeButtonDialogCallback runThreeButtonDialogCallback,
+            RunDetailsDisplayDialogCallback runDetailsDisplayDialogCallback,
+            BeginModalDialogCallback beginModalDialogCallback,
+            EndModalDialogCallback endModalDialogCallback)
         {
             try
             {
-                _registerNativeDialogHelperCallbacks(context, callback1, callback2, callback3, callback4, callback5, callback6);
+                _registerNativeDialogHelperCallbacks(context, runOneButtonDialogCallback, runTwoButtonDialogCallback, runThreeButtonDialogCallback, runDetailsDisplayDialogCallback, beginModalDialogCallback, endModalDialogCallback);
             }
             catch (Exception err)
             {
@@ -1091,9 +1091,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
             // The pointer returned by the native side is treated as the GCHandle created in
             // GetCookieForDotNetObject. A pointer from any other source is not a valid handle.
-            GCHandle classHandle = (GCHandle)classInstance;
-
-            return classHandle.Target;
+            return ((GCHandle)classInstance).Target;
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
