@@ -49,7 +49,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// Sets the user interface language of the calling thread.
         /// </summary>
 		[DllImport("Kernel32.dll")]
-		private static extern ushort SetThreadUILanguage(UInt16 locale);
+		private static extern ushort SetThreadUILanguage(UInt16 languageId);
 
 #pragma warning disable 1591 // Missing XML comment - I don't want to document these
         /// <summary>
@@ -522,7 +522,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 	    private delegate void SetUseSharedErrorFilesDelegate(bool useSharedErrorFiles);
 
 	    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		private delegate MgErr InitLVClientDelegate(out IntPtr client, ClientKind kind, IntPtr init);
+		private delegate MgErr InitLVClientDelegate(out IntPtr client, ClientKind kind, IntPtr language);
 
 	    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate MgErr WaitLVClientReadyDelegate(IntPtr client);
