@@ -316,7 +316,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             string ret = "English";
             if (languageCode != null && !languages.TryGetValue(languageCode, out ret))
             {
-                LogExtensions.ReportErrorInternal(Log, 56434134u, "Language code" + languageCode + " not supported by NCG?");
+                Log.ReportErrorInternal(56434134u, "Language code" + languageCode + " not supported by NCG?");
                 ret = "English";
             }
             return ret;
