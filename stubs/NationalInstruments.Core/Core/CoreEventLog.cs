@@ -121,11 +121,4 @@ namespace NationalInstruments.Core
         public static void ReportErrorInternal(uint id, string format, params object[] args) =>
             Global.ReportErrorInternal(id, string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args));
     }
-
-    /// <summary>Extension methods on logs.</summary>
-    public static class LogExtensions
-    {
-        /// <summary>Records an internal error in the given log.</summary>
-        public static void ReportErrorInternal(this CoreEventLog log, uint id, string message) => log.ReportErrorInternal(id, message);
-    }
 }
