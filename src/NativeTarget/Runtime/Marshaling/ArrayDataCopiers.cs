@@ -541,15 +541,15 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             }
             return (buffer, currentData) =>
             {
-                IntPtr srcVoid;
+                IntPtr arrayHandle;
                 // Each read converts the sub-array into a temporary native array handle, reads it
                 // as a normal array and then frees that handle.
-                marshaler.InteropLibrary.ConvertSubArrayToArray(permanentSubArrayType.TdrPointer, (IntPtr)buffer, out srcVoid);
+                marshaler.InteropLibrary.ConvertSubArrayToArray(permanentSubArrayType.TdrPointer, (IntPtr)buffer, out arrayHandle);
                 // The array reader expects a pointer to the handle, so the address of the local
                 // handle is passed.
-                var result = arrayReader((void*)&srcVoid, currentData);
+                var result = arrayReader(&arrayHandle, currentData);
                 // If arrayReader throws, this dispose is skipped.
-                marshaler.InteropLibrary.DSDisposeHandle(srcVoid);
+                marshaler.InteropLibrary.DSDisposeHandle(arrayHandle);
                 return result;
             };
         }
