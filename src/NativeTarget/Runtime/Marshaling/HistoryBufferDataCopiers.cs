@@ -187,8 +187,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 
                             // The arrayHandle, that was previously pointing to dimensionSizes[0], now points to the first element
                             // So take the elementSize to get the proper Size of the first dimension
-                            int eachDimensionSize = offsets.ElementSize;
-                            int totalSize = eachDimensionSize;
+                            int totalSize = offsets.ElementSize;
 
                             for (int i=0; i < newNumberOfDimensions; i++)
                             {
