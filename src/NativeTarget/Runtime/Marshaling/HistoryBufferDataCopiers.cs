@@ -295,8 +295,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 {
                     elementPtr = arrayData;
                 }
-                var data = elementReader(elementPtr.ToPointer(), null);
-                result[i] = (T)data;
+                result[i] = (T)elementReader(elementPtr.ToPointer(), null);
                 elementPtr = IntPtr.Add(elementPtr, elementSize);
             }
             return result;
@@ -330,8 +329,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 }
                 for (int j = 0; j < newDataWidth; ++j)
                 {
-                    var data = elementReader(elementPtr.ToPointer(), null);
-                    result[i, j] = (T)data;
+                    result[i, j] = (T)elementReader(elementPtr.ToPointer(), null);
                     elementPtr = IntPtr.Add(elementPtr, elementSize);
                 }
             }
