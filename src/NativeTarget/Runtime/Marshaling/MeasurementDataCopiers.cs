@@ -518,8 +518,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
         /// </summary>
         private static unsafe T[] GetNewArray<T>(WaveformInfo<BufferToDataCopier> info, T[] oldArray, void* buffer)
         {
-            Byte* p = (Byte*)buffer + info.YOffset;
-            T[] newArray = (T[])info.YCopier(p, ReusableData.Wrap(oldArray));
+            T[] newArray = (T[])info.YCopier((Byte*)buffer + info.YOffset, ReusableData.Wrap(oldArray));
             return newArray ?? new T[0];
         }
 
