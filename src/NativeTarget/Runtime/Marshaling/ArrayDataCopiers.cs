@@ -172,8 +172,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 // model and none is shared.
                 for (int i = 0; i < length; i++)
                 {
-                    var elem = (ICluster)scalarCopier(currentElement, null);
-                    clusterArray[i] = elem;
+                    clusterArray[i] = (ICluster)scalarCopier(currentElement, null);
 
                     currentElement = currentElement + elementSize; // skip all byte offset
                 }
