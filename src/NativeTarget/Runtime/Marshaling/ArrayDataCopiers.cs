@@ -72,8 +72,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     // otherwise every element is read fresh.
                     if (isUserDefinedClass && data != null)
                     {
-                        var reusableClass = data as ReusableClass;
-                        reuseArrayElements = reusableClass != null;
+                        reuseArrayElements = data is ReusableClass;
                     }
 
                     return ArrayReader.CreateArray(scalarCopier, sizes, elementTypeClr, isClusterArray1D, (byte*)(dataStart),
