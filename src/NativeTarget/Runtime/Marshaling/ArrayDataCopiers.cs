@@ -72,8 +72,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                     // otherwise every element is read fresh.
                     if (isUserDefinedClass && data != null)
                     {
-                        var reusableClass = data as ReusableClass;
-                        reuseArrayElements = reusableClass != null;
+                        reuseArrayElements = data is ReusableClass;
                     }
 
                     return ArrayReader.CreateArray(scalarCopier, sizes, elementTypeClr, isClusterArray1D, (byte*)(dataStart),
@@ -172,8 +171,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 // model and none is shared.
                 for (int i = 0; i < length; i++)
                 {
-                    var elem = (ICluster)scalarCopier(currentElement, null);
-                    clusterArray[i] = elem;
+                    clusterArray[i] = (ICluster)scalarCopier(currentElement, null);
 
                     currentElement = currentElement + elementSize; // skip all byte offset
                 }
@@ -541,15 +539,15 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
             }
             return (buffer, currentData) =>
             {
-                IntPtr srcVoid;
+                IntPtr arrayHandle;
                 // Each read converts the sub-array into a temporary native array handle, reads it
                 // as a normal array and then frees that handle.
-                marshaler.InteropLibrary.ConvertSubArrayToArray(permanentSubArrayType.TdrPointer, (IntPtr)buffer, out srcVoid);
+                marshaler.InteropLibrary.ConvertSubArrayToArray(permanentSubArrayType.TdrPointer, (IntPtr)buffer, out arrayHandle);
                 // The array reader expects a pointer to the handle, so the address of the local
                 // handle is passed.
-                var result = arrayReader((void*)&srcVoid, currentData);
+                var result = arrayReader(&arrayHandle, currentData);
                 // If arrayReader throws, this dispose is skipped.
-                marshaler.InteropLibrary.DSDisposeHandle(srcVoid);
+                marshaler.InteropLibrary.DSDisposeHandle(arrayHandle);
                 return result;
             };
         }

@@ -187,8 +187,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
 
                             // The arrayHandle, that was previously pointing to dimensionSizes[0], now points to the first element
                             // So take the elementSize to get the proper Size of the first dimension
-                            int eachDimensionSize = offsets.ElementSize;
-                            int totalSize = eachDimensionSize;
+                            int totalSize = offsets.ElementSize;
 
                             for (int i=0; i < newNumberOfDimensions; i++)
                             {
@@ -296,8 +295,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 {
                     elementPtr = arrayData;
                 }
-                var data = elementReader(elementPtr.ToPointer(), null);
-                result[i] = (T)data;
+                result[i] = (T)elementReader(elementPtr.ToPointer(), null);
                 elementPtr = IntPtr.Add(elementPtr, elementSize);
             }
             return result;
@@ -331,8 +329,7 @@ namespace NationalInstruments.NativeTarget.Runtime.Marshaling
                 }
                 for (int j = 0; j < newDataWidth; ++j)
                 {
-                    var data = elementReader(elementPtr.ToPointer(), null);
-                    result[i, j] = (T)data;
+                    result[i, j] = (T)elementReader(elementPtr.ToPointer(), null);
                     elementPtr = IntPtr.Add(elementPtr, elementSize);
                 }
             }
