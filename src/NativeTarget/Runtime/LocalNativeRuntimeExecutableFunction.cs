@@ -41,7 +41,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <summary>
         /// Table for tracking the event memory that will need to be retired when the OccurrenceComplete callback is received.
         /// </summary>
-        private readonly Dictionary<IntPtr, OccuredEventInfo> _occurredEventData = new Dictionary<IntPtr, OccuredEventInfo>();
+        private readonly Dictionary<IntPtr, OccurredEventInfo> _occurredEventData = new Dictionary<IntPtr, OccurredEventInfo>();
 
         /// <summary>
         /// Stores the occurrence complete callback.
@@ -183,7 +183,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
                 // Adding the same oracle id twice makes a second entry. Both entries receive an
                 // occurrence and both count toward OutstandingCount.
-                oracleInfo.OracleId.Add(eventOracleId);
+                oracleInfo.OracleIds.Add(eventOracleId);
                 // The last registration sets the native code. This assumes every native code that
                 // maps to one managed code is interchangeable.
                 oracleInfo.NativeEventCode = eventTypeId;
@@ -213,7 +213,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                     // the whole registration".
                     if (eventOracleId != 0)
                     {
-                        oracleInfo.OracleId.Remove(eventOracleId);
+                        oracleInfo.OracleIds.Remove(eventOracleId);
                     }
 
                     // If there is more than one oracle registered for the event, we don't want to unregister
@@ -221,7 +221,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                     // When eventOracleId==0, all oracles registered for the event will be 
                     // unregistered, even if there are multiple oracles.
                     // BUT we only want to complete the outstanding event waits if all oracles are unregistered
-                    if (eventOracleId == 0 || !oracleInfo.OracleId.Any())
+                    if (eventOracleId == 0 || !oracleInfo.OracleIds.Any())
                     {
                         // Removing the entry first means OccurEventAsync can no longer find the
                         // event. Then each pending occurrence is finished with completed=false, so
@@ -254,7 +254,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 RegisteredEventInfo oracleInfo;
                 if (_eventRegistrationMap.TryGetValue(eventIndex, out oracleInfo))
                 {
-                    count = oracleInfo.OracleId.Count;
+                    count = oracleInfo.OracleIds.Count;
                 }
             }
             return count;
@@ -299,7 +299,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             try
             {
-                OccuredEventInfo eventComplete = null;
+                OccurredEventInfo eventComplete = null;
                 lock (_eventRegistrationMap)
                 {
                     if (_occurredEventData.TryGetValue(eventData, out eventComplete))
@@ -337,14 +337,14 @@ namespace NationalInstruments.NativeTarget.Runtime
                                 // Note that the outstanding count hits zero after the first event complete because of the
                                 // exectution order.  What we are trying to get at is taht in this case we should be
                                 // calling dynamic occur with the second oracle id
-                                int nextOccurrence = eventComplete.EventInfo.OracleId.Count - eventComplete.OutstandingCount;
+                                int nextOccurrence = eventComplete.EventInfo.OracleIds.Count - eventComplete.OutstandingCount;
                                 // The next OccurEvent is sent through the UI dispatcher instead of
                                 // being called here. That way it does not run inside the
                                 // completion callback or while the registration lock is held.
                                 PlatformDispatcher.UIDispatcher.BeginInvoke(new CheckAsyncOperationValid(PlatformDispatcher.AsyncOperationAlwaysValid), (Action)(() =>
                                 {
                                         // Dynamic occur the event - but reusing the previous data buffer
-                                        NativeRuntimeExecutionLibrary.Instance.OccurEvent(eventComplete.EventInfo.OracleId[nextOccurrence],
+                                        NativeRuntimeExecutionLibrary.Instance.OccurEvent(eventComplete.EventInfo.OracleIds[nextOccurrence],
                                         EventInteropUtilities.EventSourceId, eventComplete.EventInfo.NativeEventCode, 0,
                                         (uint)Environment.TickCount, eventComplete.InstanceId, eventComplete.EventData, _eventComplete);
                                 }), "HandleEventComplete");
@@ -384,7 +384,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <param name="info">Info struct about this event</param>
         /// <param name="completed">True if the event has completed, false if the handler has
         /// aborted for this event</param>
-        private void NotifyEventComplete(OccuredEventInfo info, bool completed)
+        private void NotifyEventComplete(OccurredEventInfo info, bool completed)
         {
             ICluster result = null;
             if (info.EventData != IntPtr.Zero)
@@ -461,13 +461,13 @@ namespace NationalInstruments.NativeTarget.Runtime
                             tdrEventBuffer = AllocateNativeEventData(eventDataCollection, eventInfo.EventDataType);
                         // Create the tracking info to know when the event will complete.  This is used
                         // when allowing clones to wait for all clients to respond to the event.
-                        var newEventData = new OccuredEventInfo
+                        var newEventData = new OccurredEventInfo
                         {
-                            OutstandingCount = eventInfo.OracleId.Count,
+                            OutstandingCount = eventInfo.OracleIds.Count,
                             EventData = tdrEventBuffer,
                             EventCompleteTask = new TaskCompletionSource<ICluster>(),
                             EventInfo = eventInfo,
-                            MustCompletedBeforeAbort = mustCompletedBeforeAbort,
+                            MustCompleteBeforeAbort = mustCompletedBeforeAbort,
                             EventDiscardField = GetEventDiscardField(eventInfo.EventDataType),
                             InstanceId = instanceId
                         };
@@ -477,7 +477,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                         _occurredEventData.Add(tdrEventBuffer, newEventData);
                         eventInfo.OccurredEvents.Add(newEventData);
                         // Get the local variables that we'll need for outside the event registration lock
-                        oracleIds = eventInfo.OracleId.ToList();
+                        oracleIds = eventInfo.OracleIds.ToList();
                         completeTask = newEventData.EventCompleteTask.Task;
                         nativeEventCode = eventInfo.NativeEventCode;
                         useDynamicOccur = newEventData.EventDiscardField != -1;
@@ -542,7 +542,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             Task[] pending;
             lock (_eventRegistrationMap)
             {
-                pending = (from item in _occurredEventData.Where(item => item.Value.MustCompletedBeforeAbort)
+                pending = (from item in _occurredEventData.Where(item => item.Value.MustCompleteBeforeAbort)
                            select item.Value.EventCompleteTask.Task).ToArray();
             }
             await Task.WhenAll(pending);
@@ -730,20 +730,20 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             public NativeDataType EventDataType;
             public uint NativeEventCode;
-            public List<uint> OracleId = new List<uint>();
-            public List<OccuredEventInfo> OccurredEvents = new List<OccuredEventInfo>();
+            public List<uint> OracleIds = new List<uint>();
+            public List<OccurredEventInfo> OccurredEvents = new List<OccurredEventInfo>();
         }
 
         /// <summary>
         /// Information about an event occurrence that has not completed yet.
         /// </summary>
-        private class OccuredEventInfo
+        private class OccurredEventInfo
         {
             public int OutstandingCount;
             public IntPtr EventData;
             public TaskCompletionSource<ICluster> EventCompleteTask;
             public RegisteredEventInfo EventInfo;
-            public bool MustCompletedBeforeAbort;
+            public bool MustCompleteBeforeAbort;
             public uint InstanceId;
             public int EventDiscardField;
         }
