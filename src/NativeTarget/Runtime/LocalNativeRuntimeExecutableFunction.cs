@@ -227,9 +227,9 @@ namespace NationalInstruments.NativeTarget.Runtime
                         // event. Then each pending occurrence is finished with completed=false, so
                         // its buffer is freed and its awaiting task gets a null result.
                         _eventRegistrationMap.Remove(eventIndex);
-                        foreach (var eventInfo in oracleInfo.OccurredEvents)
+                        foreach (var occurredEvent in oracleInfo.OccurredEvents)
                         {
-                            NotifyEventComplete(eventInfo, false);
+                            NotifyEventComplete(occurredEvent, false);
                         }
                     }
                 }
@@ -299,29 +299,29 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             try
             {
-                OccurredEventInfo eventComplete = null;
+                OccurredEventInfo occurredEvent = null;
                 lock (_eventRegistrationMap)
                 {
-                    if (_occurredEventData.TryGetValue(eventData, out eventComplete))
+                    if (_occurredEventData.TryGetValue(eventData, out occurredEvent))
                     {
                         // Each OccurEvent call made with this buffer reports completion here once.
                         // When the count reaches zero, every oracle has handled the occurrence.
-                        eventComplete.OutstandingCount--;
+                        occurredEvent.OutstandingCount--;
                         // This branch applies only to events with a "Discard?" field that still
                         // have oracles waiting. Those events are sent to one oracle at a time, so
                         // the next oracle is started only after the previous handler finishes.
-                        if (eventComplete.EventDiscardField != -1 &&
-                            eventComplete.OutstandingCount > 0)
+                        if (occurredEvent.EventDiscardField != -1 &&
+                            occurredEvent.OutstandingCount > 0)
                         {
                             // If we have the discard field then first will the event that is the second
                             // part to the standard callback mechanism
                             // Get the event data structure from the shared memory perspective because of pack
                             // alignment
-                            var eventCluster = (ICluster)Marshaler.Read(eventComplete.EventData, eventComplete.EventInfo.EventDataType);
+                            var eventCluster = (ICluster)Marshaler.Read(occurredEvent.EventData, occurredEvent.EventInfo.EventDataType);
                             // The handler may have written the discard flag into the shared
                             // buffer. The buffer is read back so the handler's decision is seen
                             // before the event goes to the next oracle.
-                            if (EventDiscarded(eventCluster, eventComplete.EventDiscardField) == false)
+                            if (EventDiscarded(eventCluster, occurredEvent.EventDiscardField) == false)
                             {
 
                                 // Need to calculate the modulus of the number of occurred events versus total registered
@@ -337,16 +337,16 @@ namespace NationalInstruments.NativeTarget.Runtime
                                 // Note that the outstanding count hits zero after the first event complete because of the
                                 // exectution order.  What we are trying to get at is taht in this case we should be
                                 // calling dynamic occur with the second oracle id
-                                int nextOccurrence = eventComplete.EventInfo.OracleIds.Count - eventComplete.OutstandingCount;
+                                int nextOccurrence = occurredEvent.EventInfo.OracleIds.Count - occurredEvent.OutstandingCount;
                                 // The next OccurEvent is sent through the UI dispatcher instead of
                                 // being called here. That way it does not run inside the
                                 // completion callback or while the registration lock is held.
                                 PlatformDispatcher.UIDispatcher.BeginInvoke(new CheckAsyncOperationValid(PlatformDispatcher.AsyncOperationAlwaysValid), (Action)(() =>
                                 {
                                         // Dynamic occur the event - but reusing the previous data buffer
-                                        NativeRuntimeExecutionLibrary.Instance.OccurEvent(eventComplete.EventInfo.OracleIds[nextOccurrence],
-                                        EventInteropUtilities.EventSourceId, eventComplete.EventInfo.NativeEventCode, 0,
-                                        (uint)Environment.TickCount, eventComplete.InstanceId, eventComplete.EventData, _eventComplete);
+                                        NativeRuntimeExecutionLibrary.Instance.OccurEvent(occurredEvent.EventInfo.OracleIds[nextOccurrence],
+                                        EventInteropUtilities.EventSourceId, occurredEvent.EventInfo.NativeEventCode, 0,
+                                        (uint)Environment.TickCount, occurredEvent.InstanceId, occurredEvent.EventData, _eventComplete);
                                 }), "HandleEventComplete");
                                 //Do not call NotifyEventComplete here because we have not totally fired the event.  We just fired the check to
                                 //see if we should fire the event.
@@ -354,17 +354,17 @@ namespace NationalInstruments.NativeTarget.Runtime
                             else
                             {
                                 // In this case the event has been discarded and we don't want to drive it throuhgh.
-                                eventComplete.OutstandingCount = 0;
+                                occurredEvent.OutstandingCount = 0;
                             }
                         }
                         // Check count again because it could have been set to zero above or discard is not true
-                        if (eventComplete.OutstandingCount == 0)
+                        if (occurredEvent.OutstandingCount == 0)
                         {
                             // NotifyEventComplete frees the buffer and removes it from
                             // _occurredEventData. It must run before the occurrence is dropped
                             // from the registration's list. Both happen under the lock.
-                            NotifyEventComplete(eventComplete, true);
-                            eventComplete.EventInfo.OccurredEvents.Remove(eventComplete);
+                            NotifyEventComplete(occurredEvent, true);
+                            occurredEvent.EventInfo.OccurredEvents.Remove(occurredEvent);
                         }
                     }
                 }
@@ -461,7 +461,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                             tdrEventBuffer = AllocateNativeEventData(eventDataCollection, eventInfo.EventDataType);
                         // Create the tracking info to know when the event will complete.  This is used
                         // when allowing clones to wait for all clients to respond to the event.
-                        var newEventData = new OccurredEventInfo
+                        var occurredEvent = new OccurredEventInfo
                         {
                             OutstandingCount = eventInfo.OracleIds.Count,
                             EventData = tdrEventBuffer,
@@ -474,13 +474,13 @@ namespace NationalInstruments.NativeTarget.Runtime
                         // Each allocation is a fresh native buffer, so the key is unique while the
                         // occurrence is live. Dictionary.Add would throw if the same buffer were
                         // reused before it was freed.
-                        _occurredEventData.Add(tdrEventBuffer, newEventData);
-                        eventInfo.OccurredEvents.Add(newEventData);
+                        _occurredEventData.Add(tdrEventBuffer, occurredEvent);
+                        eventInfo.OccurredEvents.Add(occurredEvent);
                         // Get the local variables that we'll need for outside the event registration lock
                         oracleIds = eventInfo.OracleIds.ToList();
-                        completeTask = newEventData.EventCompleteTask.Task;
+                        completeTask = occurredEvent.EventCompleteTask.Task;
                         nativeEventCode = eventInfo.NativeEventCode;
-                        useDynamicOccur = newEventData.EventDiscardField != -1;
+                        useDynamicOccur = occurredEvent.EventDiscardField != -1;
                     }
                 }
 
