@@ -682,7 +682,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             foreach (var entry in rawCallStack)
             {
                 callStack[i] = new CallStackRuntimeElement();
-                callStack[i].CallStackFunction = (ITopLevelExecutable)NativeRuntimeExecutionTarget.TryGetOrCreateNativeExecutableSynchronous(CallStackEntryToNativeExecutableId(entry));
+                callStack[i].CallStackFunction = NativeRuntimeExecutionTarget.TryGetOrCreateNativeExecutableSynchronous(CallStackEntryToNativeExecutableId(entry));
                 callStack[i].CallSiteRuntimeIdentifier = null;
                 if ((i > 0) && (!String.IsNullOrEmpty(entry.CallerIdentifier)))
                 {
