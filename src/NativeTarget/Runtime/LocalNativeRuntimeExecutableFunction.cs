@@ -263,17 +263,17 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <summary>
         /// Gets the event source memory for the specified event.
         /// </summary>
-        /// <param name="eventIndex">Event Index of the event</param>
-        /// <param name="sourceId">Source ID of the event's source</param>
+        /// <param name="eventTypeId">The type of event</param>
+        /// <param name="instanceId">The instance that the event belongs to</param>
         /// <returns>TdrPointer to Source's Event Data memory</returns>
-        internal TdrPointer GetEventSourceDataType(uint eventIndex, uint sourceId)
+        internal TdrPointer GetEventSourceDataType(uint eventTypeId, uint instanceId)
         {
             lock (_eventRegistrationMap)
             {
                 // GetRegisteredEventInfo uses the dictionary indexer, so an unknown event throws
                 // KeyNotFoundException rather than returning null. The null check only covers an
                 // entry that was stored as null.
-                var registeredEventInfo = GetRegisteredEventInfo(eventIndex, sourceId);
+                var registeredEventInfo = GetRegisteredEventInfo(eventTypeId, instanceId);
                 if (registeredEventInfo != null)
                 {
                     return registeredEventInfo.EventDataType.TdrPointer;

@@ -554,15 +554,15 @@ namespace NationalInstruments.NativeTarget.Runtime
 
         private TdrPointer GetEventSourceDataType(
             MarshallableExecutableId nativeExecutableId,
-            uint eventIndex,
-            uint sourceId)
+            uint eventTypeId,
+            uint instanceId)
         {
             try
             {
                 // A null result or an executable of another type yields a null TDR.
                 if ((_getExecutableDelegate(nativeExecutableId)) is LocalNativeRuntimeExecutableFunction executable)
                 {
-                    return executable.GetEventSourceDataType(eventIndex, sourceId);
+                    return executable.GetEventSourceDataType(eventTypeId, instanceId);
                 }
             }
             catch (Exception ex) when (ExceptionHelper.ShouldExceptionBeCaught(ex))
