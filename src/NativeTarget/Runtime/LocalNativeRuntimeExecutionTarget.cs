@@ -50,7 +50,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
         private readonly NativeRuntimeExecutionLibrary.GetVIPanelReferenceCallback _getVIPanelReferenceCallback;
         private readonly EventRegisteredCallback _eventRegisteredCallback;
-        private NativeDialogHandler _nativeDialogHelper;
+        private NativeDialogHandler _nativeDialogHandler;
         private GetExecutable _getExecutableDelegate;
         private readonly GetEventSourceDataTypeCallback _getEventSourceDataTypeCallback;
         private AddedToTestSetCallback _addedToTestSetCallback;
@@ -150,8 +150,8 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // Static panel lookups find this target from the context until Uninitialize.
                 AddToTargetContextMap(LVContext.Value, this);
                 // Created before AddRefAndRegisterManagedReferenceToDialogCallbacks, which binds
-                // delegates to this helper's methods.
-                _nativeDialogHelper = NativeDialogHandler.CreateWithLoggingExceptionBehavior();
+                // delegates to this handler's methods.
+                _nativeDialogHandler = NativeDialogHandler.CreateWithLoggingExceptionBehavior();
                 _getExecutableDelegate = getExecutable;
                 _reportExecutionErrorCallback = reportExecutionErrorCallback;
                 _addedToTestSetCallback = addedToTestSetCallback;
@@ -196,7 +196,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                     _removedFromTestSetCallback,
                     _needToCreateComponent);
 
-                // Runs after LVContext and _nativeDialogHelper are set, because it reads both to
+                // Runs after LVContext and _nativeDialogHandler are set, because it reads both to
                 // bind and register the dialog delegates.
                 AddRefAndRegisterManagedReferenceToDialogCallbacks();
 
@@ -345,12 +345,12 @@ namespace NationalInstruments.NativeTarget.Runtime
         private void AddRefAndRegisterManagedReferenceToDialogCallbacks()
         {
             // add a reference so the delegates don't get GC'd when native calls the delegates.
-            _runOneButtonDialogCallback = _nativeDialogHelper.OnRunOneButtonDialog;
-            _runTwoButtonDialogCallback = _nativeDialogHelper.OnRunTwoButtonDialog;
+            _runOneButtonDialogCallback = _nativeDialogHandler.OnRunOneButtonDialog;
+            _runTwoButtonDialogCallback = _nativeDialogHandler.OnRunTwoButtonDialog;
             _runThreeButtonDialogCallback = OnRunThreeButtonDialog;
             _detailsDisplayDialogCallback = OnRunDetailsDisplayDialog;
-            _beginModalDialogCallback = _nativeDialogHelper.OnBeginModalDialog;
-            _endModalDialogCallback = _nativeDialogHelper.OnEndModalDialog;
+            _beginModalDialogCallback = _nativeDialogHandler.OnBeginModalDialog;
+            _endModalDialogCallback = _nativeDialogHandler.OnEndModalDialog;
 
             // register the delegates
             NativeRuntimeExecutionLibrary.Instance.RegisterNativeDialogHelperCallbacks(
@@ -387,7 +387,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             executionShortcuts.ButtonThreeShortcut.WithShift = shortcuts.ButtonThreeKey.WithShift != 0;
             executionShortcuts.ButtonThreeShortcut.Key = shortcuts.ButtonThreeKey.Key;
 
-            return _nativeDialogHelper.OnRunThreeButtonDialog(
+            return _nativeDialogHandler.OnRunThreeButtonDialog(
                 message,
                 oneTitle,
                 twoTitle,
@@ -421,7 +421,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             if (unhandled == UserErrorType.NonInteractive ||
                 (automaticErrorHandlingEnabled && unhandled == UserErrorType.Unhandled))
             {
-                _nativeDialogHelper.OnRunDetailsDisplayDialog(
+                _nativeDialogHandler.OnRunDetailsDisplayDialog(
                     boldLengths,
                     boldStarts,
                     boldCount,
@@ -627,7 +627,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             }
 
             executionErrorSb.AppendLine(message);
-            _nativeDialogHelper.OnRunOneButtonDialog(
+            _nativeDialogHandler.OnRunOneButtonDialog(
                 executionErrorSb.ToString(),
                 string.Empty,
                 LocalizedStrings.VIExecutionErrorDialogTitle);
