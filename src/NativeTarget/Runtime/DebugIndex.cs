@@ -172,26 +172,26 @@ namespace NationalInstruments.NativeTarget.Runtime
         private string JsonCallChainToDescription(string source)
         {
             string description;
-            string translatedDescription = UnflattenErrorCallChain(source, out description);
+            string location = UnflattenErrorCallChain(source, out description);
             if (!string.IsNullOrEmpty(description))
             {
                 description = ErrorTag + Environment.NewLine + description;
                 // An empty char array makes TrimEnd strip trailing white space.
                 description = description.TrimEnd(Array.Empty<char>());
             }
-            return translatedDescription + description;
+            return location + description;
         }
 
         private string JsonLocationToDescription(string source)
         {
             string description;
-            string translatedDescription = UnflattenErrorLocation(source, out description);
+            string location = UnflattenErrorLocation(source, out description);
             if (!string.IsNullOrEmpty(description))
             {
                 description = ErrorTag + Environment.NewLine + description;
                 description = description.TrimEnd(Array.Empty<char>());
             }
-            return translatedDescription + description;
+            return location + description;
         }
 
         private string JsonMultipleDescriptionsToSingleDescription(string source)
