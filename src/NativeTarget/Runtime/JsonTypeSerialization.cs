@@ -63,12 +63,12 @@ namespace NationalInstruments.NativeTarget.Runtime
 					dataType = dataType.GetAttributedType();
 				}
             
-				// Only the branches that set prefix are cached here. Branches that return early
+				// Only the branches that set serializedType are cached here. Branches that return early
 				// rely on the walker's _basicTypeCache instead.
-				string prefix;
+				string serializedType;
 				if (dataType.Equals(NativeMethodParameterType.AdaptToTypePointerToHandle))
 				{
-					prefix = @"*";
+					serializedType = @"*";
 				}
 				else if (dataType.Equals(NativeMethodParameterType.AdaptToTypeHandleByValue))
 				{
@@ -86,19 +86,19 @@ namespace NationalInstruments.NativeTarget.Runtime
 					dataType = NativeMethodParameterType.GetArrayTypeFromArrayDataPointer(dataType);
 					// The element type is serialized unquoted and then prefixed: an element
 					// serialized as X becomes @X, and a pointer to X becomes &X.
-					prefix = $"@{BasicTypeFromIParameterInfo(dataType, false, typeInfo)}";
+					serializedType = $"@{BasicTypeFromIParameterInfo(dataType, false, typeInfo)}";
 				}
 				else if (dataType.IsPointer())
 				{
-					prefix = $"&{BasicTypeFromIParameterInfo(dataType.GetDereferenceType(), false, typeInfo)}";
+					serializedType = $"&{BasicTypeFromIParameterInfo(dataType.GetDereferenceType(), false, typeInfo)}";
 				}
 				else if (dataType.Equals(NativeMethodParameterType.CString))
 				{
-					prefix = @"Sc";
+					serializedType = @"Sc";
 				}
 				else if (dataType.Equals(NativeMethodParameterType.PascalString))
 				{
-					prefix = @"Sp";
+					serializedType = @"Sp";
 				}
 				else if (dataType.Equals(NativeMethodParameterType.StringHandle))
 				{
@@ -119,9 +119,8 @@ namespace NationalInstruments.NativeTarget.Runtime
 					return BasicTypeFromNIType(dataType, needQuoting, typeInfo);
 				}
 
-				_basicTypeFromIParameterInfo.Add(parameter, prefix);
-				ret = needQuoting ? JsonSerializationHelper.Quote(prefix) : prefix;
-				return ret;
+				_basicTypeFromIParameterInfo.Add(parameter, serializedType);
+				return needQuoting ? JsonSerializationHelper.Quote(serializedType) : serializedType;
 			}
 		}
 		public string BasicTypeFromNIType(NIType type, IJsonSourceBasedTypeInfo typeInfo) 
