@@ -788,8 +788,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 // Only the first Length bytes of the UTF-8 data are copied.
                 var size = (int)stringBuffer.Length;
                 _buffer = new PooledByteArray(size);
-                var buffer = _buffer.GetBytes();
-                Array.Copy(stringBuffer.GetUtf8Bytes(), buffer, size);
+                Array.Copy(stringBuffer.GetUtf8Bytes(), _buffer.GetBytes(), size);
             }
             else
             {
