@@ -662,8 +662,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <returns>A list of the call stack for this LVRuntimeVIPanel.</returns>
         public IReadOnlyList<CallStackRuntimeElement> GetCallStack()
         {
-            var callStack = NativeRuntimeExecutionLibrary.Instance.GetFullCallStack(VIReference);
-            return CallStackEntryToCallStackElement(callStack);
+            return CallStackEntryToCallStackElement(NativeRuntimeExecutionLibrary.Instance.GetFullCallStack(VIReference));
         }
         protected virtual NativeExecutableId CallStackEntryToNativeExecutableId(CallStackEntry entry)
         {
