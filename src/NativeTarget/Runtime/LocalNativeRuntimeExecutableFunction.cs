@@ -41,7 +41,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <summary>
         /// Table for tracking the event memory that will need to be retired when the OccurrenceComplete callback is received.
         /// </summary>
-        private readonly Dictionary<IntPtr, OccuredEventInfo> _occurredEventData = new Dictionary<IntPtr, OccuredEventInfo>();
+        private readonly Dictionary<IntPtr, OccurredEventInfo> _occurredEventData = new Dictionary<IntPtr, OccurredEventInfo>();
 
         /// <summary>
         /// Stores the occurrence complete callback.
@@ -183,7 +183,7 @@ namespace NationalInstruments.NativeTarget.Runtime
 
                 // Adding the same oracle id twice makes a second entry. Both entries receive an
                 // occurrence and both count toward OutstandingCount.
-                oracleInfo.OracleId.Add(eventOracleId);
+                oracleInfo.OracleIds.Add(eventOracleId);
                 // The last registration sets the native code. This assumes every native code that
                 // maps to one managed code is interchangeable.
                 oracleInfo.NativeEventCode = eventTypeId;
@@ -213,7 +213,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                     // the whole registration".
                     if (eventOracleId != 0)
                     {
-                        oracleInfo.OracleId.Remove(eventOracleId);
+                        oracleInfo.OracleIds.Remove(eventOracleId);
                     }
 
                     // If there is more than one oracle registered for the event, we don't want to unregister
@@ -221,15 +221,15 @@ namespace NationalInstruments.NativeTarget.Runtime
                     // When eventOracleId==0, all oracles registered for the event will be 
                     // unregistered, even if there are multiple oracles.
                     // BUT we only want to complete the outstanding event waits if all oracles are unregistered
-                    if (eventOracleId == 0 || !oracleInfo.OracleId.Any())
+                    if (eventOracleId == 0 || !oracleInfo.OracleIds.Any())
                     {
                         // Removing the entry first means OccurEventAsync can no longer find the
                         // event. Then each pending occurrence is finished with completed=false, so
                         // its buffer is freed and its awaiting task gets a null result.
                         _eventRegistrationMap.Remove(eventIndex);
-                        foreach (var eventInfo in oracleInfo.OccurredEvents)
+                        foreach (var occurredEvent in oracleInfo.OccurredEvents)
                         {
-                            NotifyEventComplete(eventInfo, false);
+                            NotifyEventComplete(occurredEvent, false);
                         }
                     }
                 }
@@ -254,7 +254,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                 RegisteredEventInfo oracleInfo;
                 if (_eventRegistrationMap.TryGetValue(eventIndex, out oracleInfo))
                 {
-                    count = oracleInfo.OracleId.Count;
+                    count = oracleInfo.OracleIds.Count;
                 }
             }
             return count;
@@ -263,17 +263,17 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <summary>
         /// Gets the event source memory for the specified event.
         /// </summary>
-        /// <param name="eventIndex">Event Index of the event</param>
-        /// <param name="sourceId">Source ID of the event's source</param>
+        /// <param name="eventTypeId">The type of event</param>
+        /// <param name="instanceId">The instance that the event belongs to</param>
         /// <returns>TdrPointer to Source's Event Data memory</returns>
-        internal TdrPointer GetEventSourceDataType(uint eventIndex, uint sourceId)
+        internal TdrPointer GetEventSourceDataType(uint eventTypeId, uint instanceId)
         {
             lock (_eventRegistrationMap)
             {
                 // GetRegisteredEventInfo uses the dictionary indexer, so an unknown event throws
                 // KeyNotFoundException rather than returning null. The null check only covers an
                 // entry that was stored as null.
-                var registeredEventInfo = GetRegisteredEventInfo(eventIndex, sourceId);
+                var registeredEventInfo = GetRegisteredEventInfo(eventTypeId, instanceId);
                 if (registeredEventInfo != null)
                 {
                     return registeredEventInfo.EventDataType.TdrPointer;
@@ -299,29 +299,29 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             try
             {
-                OccuredEventInfo eventComplete = null;
+                OccurredEventInfo occurredEvent = null;
                 lock (_eventRegistrationMap)
                 {
-                    if (_occurredEventData.TryGetValue(eventData, out eventComplete))
+                    if (_occurredEventData.TryGetValue(eventData, out occurredEvent))
                     {
                         // Each OccurEvent call made with this buffer reports completion here once.
                         // When the count reaches zero, every oracle has handled the occurrence.
-                        eventComplete.OutstandingCount--;
+                        occurredEvent.OutstandingCount--;
                         // This branch applies only to events with a "Discard?" field that still
                         // have oracles waiting. Those events are sent to one oracle at a time, so
                         // the next oracle is started only after the previous handler finishes.
-                        if (eventComplete.EventDiscardField != -1 &&
-                            eventComplete.OutstandingCount > 0)
+                        if (occurredEvent.EventDiscardField != -1 &&
+                            occurredEvent.OutstandingCount > 0)
                         {
                             // If we have the discard field then first will the event that is the second
                             // part to the standard callback mechanism
                             // Get the event data structure from the shared memory perspective because of pack
                             // alignment
-                            var eventCluster = (ICluster)Marshaler.Read(eventComplete.EventData, eventComplete.EventInfo.EventDataType);
+                            var eventCluster = (ICluster)Marshaler.Read(occurredEvent.EventData, occurredEvent.EventInfo.EventDataType);
                             // The handler may have written the discard flag into the shared
                             // buffer. The buffer is read back so the handler's decision is seen
                             // before the event goes to the next oracle.
-                            if (EventDiscarded(eventCluster, eventComplete.EventDiscardField) == false)
+                            if (EventDiscarded(eventCluster, occurredEvent.EventDiscardField) == false)
                             {
 
                                 // Need to calculate the modulus of the number of occurred events versus total registered
@@ -337,16 +337,16 @@ namespace NationalInstruments.NativeTarget.Runtime
                                 // Note that the outstanding count hits zero after the first event complete because of the
                                 // exectution order.  What we are trying to get at is taht in this case we should be
                                 // calling dynamic occur with the second oracle id
-                                int nextOccurrence = eventComplete.EventInfo.OracleId.Count - eventComplete.OutstandingCount;
+                                int nextOccurrence = occurredEvent.EventInfo.OracleIds.Count - occurredEvent.OutstandingCount;
                                 // The next OccurEvent is sent through the UI dispatcher instead of
                                 // being called here. That way it does not run inside the
                                 // completion callback or while the registration lock is held.
                                 PlatformDispatcher.UIDispatcher.BeginInvoke(new CheckAsyncOperationValid(PlatformDispatcher.AsyncOperationAlwaysValid), (Action)(() =>
                                 {
                                         // Dynamic occur the event - but reusing the previous data buffer
-                                        NativeRuntimeExecutionLibrary.Instance.OccurEvent(eventComplete.EventInfo.OracleId[nextOccurrence],
-                                        EventInteropUtilities.EventSourceId, eventComplete.EventInfo.NativeEventCode, 0,
-                                        (uint)Environment.TickCount, eventComplete.InstanceId, eventComplete.EventData, _eventComplete);
+                                        NativeRuntimeExecutionLibrary.Instance.OccurEvent(occurredEvent.EventInfo.OracleIds[nextOccurrence],
+                                        EventInteropUtilities.EventSourceId, occurredEvent.EventInfo.NativeEventCode, 0,
+                                        (uint)Environment.TickCount, occurredEvent.InstanceId, occurredEvent.EventData, _eventComplete);
                                 }), "HandleEventComplete");
                                 //Do not call NotifyEventComplete here because we have not totally fired the event.  We just fired the check to
                                 //see if we should fire the event.
@@ -354,17 +354,17 @@ namespace NationalInstruments.NativeTarget.Runtime
                             else
                             {
                                 // In this case the event has been discarded and we don't want to drive it throuhgh.
-                                eventComplete.OutstandingCount = 0;
+                                occurredEvent.OutstandingCount = 0;
                             }
                         }
                         // Check count again because it could have been set to zero above or discard is not true
-                        if (eventComplete.OutstandingCount == 0)
+                        if (occurredEvent.OutstandingCount == 0)
                         {
                             // NotifyEventComplete frees the buffer and removes it from
                             // _occurredEventData. It must run before the occurrence is dropped
                             // from the registration's list. Both happen under the lock.
-                            NotifyEventComplete(eventComplete, true);
-                            eventComplete.EventInfo.OccurredEvents.Remove(eventComplete);
+                            NotifyEventComplete(occurredEvent, true);
+                            occurredEvent.EventInfo.OccurredEvents.Remove(occurredEvent);
                         }
                     }
                 }
@@ -384,7 +384,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <param name="info">Info struct about this event</param>
         /// <param name="completed">True if the event has completed, false if the handler has
         /// aborted for this event</param>
-        private void NotifyEventComplete(OccuredEventInfo info, bool completed)
+        private void NotifyEventComplete(OccurredEventInfo info, bool completed)
         {
             ICluster result = null;
             if (info.EventData != IntPtr.Zero)
@@ -461,26 +461,26 @@ namespace NationalInstruments.NativeTarget.Runtime
                             tdrEventBuffer = AllocateNativeEventData(eventDataCollection, eventInfo.EventDataType);
                         // Create the tracking info to know when the event will complete.  This is used
                         // when allowing clones to wait for all clients to respond to the event.
-                        var newEventData = new OccuredEventInfo
+                        var occurredEvent = new OccurredEventInfo
                         {
-                            OutstandingCount = eventInfo.OracleId.Count,
+                            OutstandingCount = eventInfo.OracleIds.Count,
                             EventData = tdrEventBuffer,
                             EventCompleteTask = new TaskCompletionSource<ICluster>(),
                             EventInfo = eventInfo,
-                            MustCompletedBeforeAbort = mustCompletedBeforeAbort,
+                            MustCompleteBeforeAbort = mustCompletedBeforeAbort,
                             EventDiscardField = GetEventDiscardField(eventInfo.EventDataType),
                             InstanceId = instanceId
                         };
                         // Each allocation is a fresh native buffer, so the key is unique while the
                         // occurrence is live. Dictionary.Add would throw if the same buffer were
                         // reused before it was freed.
-                        _occurredEventData.Add(tdrEventBuffer, newEventData);
-                        eventInfo.OccurredEvents.Add(newEventData);
+                        _occurredEventData.Add(tdrEventBuffer, occurredEvent);
+                        eventInfo.OccurredEvents.Add(occurredEvent);
                         // Get the local variables that we'll need for outside the event registration lock
-                        oracleIds = eventInfo.OracleId.ToList();
-                        completeTask = newEventData.EventCompleteTask.Task;
+                        oracleIds = eventInfo.OracleIds.ToList();
+                        completeTask = occurredEvent.EventCompleteTask.Task;
                         nativeEventCode = eventInfo.NativeEventCode;
-                        useDynamicOccur = newEventData.EventDiscardField != -1;
+                        useDynamicOccur = occurredEvent.EventDiscardField != -1;
                     }
                 }
 
@@ -542,7 +542,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             Task[] pending;
             lock (_eventRegistrationMap)
             {
-                pending = (from item in _occurredEventData.Where(item => item.Value.MustCompletedBeforeAbort)
+                pending = (from item in _occurredEventData.Where(item => item.Value.MustCompleteBeforeAbort)
                            select item.Value.EventCompleteTask.Task).ToArray();
             }
             await Task.WhenAll(pending);
@@ -662,8 +662,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <returns>A list of the call stack for this LVRuntimeVIPanel.</returns>
         public IReadOnlyList<CallStackRuntimeElement> GetCallStack()
         {
-            var callStack = NativeRuntimeExecutionLibrary.Instance.GetFullCallStack(VIReference);
-            return CallStackEntryToCallStackElement(callStack);
+            return CallStackEntryToCallStackElement(NativeRuntimeExecutionLibrary.Instance.GetFullCallStack(VIReference));
         }
         protected virtual NativeExecutableId CallStackEntryToNativeExecutableId(CallStackEntry entry)
         {
@@ -682,7 +681,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             foreach (var entry in rawCallStack)
             {
                 callStack[i] = new CallStackRuntimeElement();
-                callStack[i].CallStackFunction = (ITopLevelExecutable)NativeRuntimeExecutionTarget.TryGetOrCreateNativeExecutableSynchronous(CallStackEntryToNativeExecutableId(entry));
+                callStack[i].CallStackFunction = NativeRuntimeExecutionTarget.TryGetOrCreateNativeExecutableSynchronous(CallStackEntryToNativeExecutableId(entry));
                 callStack[i].CallSiteRuntimeIdentifier = null;
                 if ((i > 0) && (!String.IsNullOrEmpty(entry.CallerIdentifier)))
                 {
@@ -730,20 +729,20 @@ namespace NationalInstruments.NativeTarget.Runtime
         {
             public NativeDataType EventDataType;
             public uint NativeEventCode;
-            public List<uint> OracleId = new List<uint>();
-            public List<OccuredEventInfo> OccurredEvents = new List<OccuredEventInfo>();
+            public List<uint> OracleIds = new List<uint>();
+            public List<OccurredEventInfo> OccurredEvents = new List<OccurredEventInfo>();
         }
 
         /// <summary>
         /// Information about an event occurrence that has not completed yet.
         /// </summary>
-        private class OccuredEventInfo
+        private class OccurredEventInfo
         {
             public int OutstandingCount;
             public IntPtr EventData;
             public TaskCompletionSource<ICluster> EventCompleteTask;
             public RegisteredEventInfo EventInfo;
-            public bool MustCompletedBeforeAbort;
+            public bool MustCompleteBeforeAbort;
             public uint InstanceId;
             public int EventDiscardField;
         }
