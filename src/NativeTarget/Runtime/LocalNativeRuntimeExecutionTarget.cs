@@ -410,7 +410,7 @@ namespace NationalInstruments.NativeTarget.Runtime
             string continueTitle,
             string stopTitle,
             string okTitle,
-            UserErrorType unhandled,
+            UserErrorType userErrorType,
             out int stopEventPropagated)
         {
             var automaticErrorHandlingEnabled = _getAutomaticErrorHandlingUserSetting();
@@ -418,8 +418,8 @@ namespace NationalInstruments.NativeTarget.Runtime
             // when automatic error handling is on. In every other case no dialog appears and
             // stopEventPropagated is reported as 0. The user setting is read on each call, so a
             // change takes effect on the next error.
-            if (unhandled == UserErrorType.NonInteractive ||
-                (automaticErrorHandlingEnabled && unhandled == UserErrorType.Unhandled))
+            if (userErrorType == UserErrorType.NonInteractive ||
+                (automaticErrorHandlingEnabled && userErrorType == UserErrorType.Unhandled))
             {
                 _nativeDialogHandler.OnRunDetailsDisplayDialog(
                     boldLengths,
