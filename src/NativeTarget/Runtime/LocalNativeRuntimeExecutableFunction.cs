@@ -424,11 +424,11 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// the target expects. eventData can be a .NET type the the target can map to a native data
         /// type, that is, numerics, Booleans, strings, clusters, arrays, native array
         /// data, StrPtrs, variants, and enums.</param>
-        /// <param name="mustCompletedBeforeAbort">Determines whether the event handling must complete
+        /// <param name="mustCompleteBeforeAbort">Determines whether the event handling must complete
         /// processing prior to abort of the toplevel component</param>
         /// <exception cref="System.InvalidOperationException">Thrown if an error occurs when communicating with the runtime.</exception>
         /// <returns>A copy of the eventData after the event is completed.</returns>
-        public override Task<ICluster> OccurEventAsync(uint instanceId, uint eventTypeId, object eventData, string runtimeDataType, bool mustCompletedBeforeAbort)
+        public override Task<ICluster> OccurEventAsync(uint instanceId, uint eventTypeId, object eventData, string runtimeDataType, bool mustCompleteBeforeAbort)
         {
             try
             {
@@ -467,7 +467,7 @@ namespace NationalInstruments.NativeTarget.Runtime
                             EventData = tdrEventBuffer,
                             EventCompleteTask = new TaskCompletionSource<ICluster>(),
                             EventInfo = eventInfo,
-                            MustCompleteBeforeAbort = mustCompletedBeforeAbort,
+                            MustCompleteBeforeAbort = mustCompleteBeforeAbort,
                             EventDiscardField = GetEventDiscardField(eventInfo.EventDataType),
                             InstanceId = instanceId
                         };

@@ -102,7 +102,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// <param name="eventTypeId">The event type ID of the event to occur</param>
         /// <param name="eventData">The arbitrary event data to pass into the event structure</param>
         /// <param name="runtimeDataType">The type of the given arbitrary event data</param>
-        /// <param name="mustCompletedBeforeAbort">
+        /// <param name="mustCompleteBeforeAbort">
         /// If <see langword="true"/>, the abort operation cannot be performed until the event has occurred. In this case,
         /// <see cref="OccurEventAsync"/> is called on the ui thread to prevent deadlocks.
         /// <para/>
@@ -112,7 +112,7 @@ namespace NationalInstruments.NativeTarget.Runtime
         /// if the event should be run asynchronously relative to the caller.
         /// </param>
         /// <returns>The resulting event data structure upon the completion of the event.</returns>
-        public abstract Task<ICluster> OccurEventAsync(UInt32 instanceId, UInt32 eventTypeId, object eventData, string runtimeDataType, bool mustCompletedBeforeAbort);
+        public abstract Task<ICluster> OccurEventAsync(UInt32 instanceId, UInt32 eventTypeId, object eventData, string runtimeDataType, bool mustCompleteBeforeAbort);
 
         /// <summary>
         /// Abort the execution
